@@ -1,0 +1,11 @@
+namespace RhinoIfcViewer;
+
+/// <summary>
+/// Display modes of the panel, plus Disposed for after teardown.
+/// </summary>
+internal enum PanelPresentationMode
+{
+    Panel,
+    Expanded,
+    Disposed
+}

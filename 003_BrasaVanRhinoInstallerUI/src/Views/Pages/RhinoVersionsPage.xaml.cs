@@ -1,0 +1,17 @@
+namespace BrasaVan.Rhino.Installer.UI.Views.Pages
+{
+    using System.Windows.Controls;
+    using BrasaVan.Rhino.Installer.UI.ViewModels;
+
+    public partial class RhinoVersionsPage : UserControl
+    {
+        /// <summary>
+        /// Binds to the shared view model. The page keeps no state.
+        /// </summary>
+        internal RhinoVersionsPage(InstallerViewModel vm)
+        {
+            InitializeComponent();
+            DataContext = vm;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace BrasaVan.Rhino.Installer.UI.Views.Pages
+{
+    using System.Windows.Controls;
+    using BrasaVan.Rhino.Installer.UI.ViewModels;
+
+    public partial class WelcomePage : UserControl
+    {
+        /// <summary>
+        /// Shows the shared installer view model. The page holds no state.
+        /// </summary>
+        internal WelcomePage(InstallerViewModel vm)
+        {
+            InitializeComponent();
+            DataContext = vm;
+        }
+    }
+}
