@@ -11,8 +11,7 @@ public sealed record ArchitecturalPanelConstruction(Guid OwnerId,Guid TypeId,Gui
 public bool Matches(Guid ownerId,double tolerance)
 {bool ok=ownerId!=Guid.Empty&&OwnerId==ownerId&&TypeId!=Guid.Empty&&StoreyId!=Guid.Empty&&ReferenceFrame is not null&&ReferenceFrame.ZAxis.Z>1e-6&&ValidLevel(Level)&&ValidRetainedLevels()&&(TypeName is null||(SupportsReversePanel(Role)&&TypeName.Length<=128&&!string.IsNullOrWhiteSpace(TypeName)))
 &&ArchitecturalLayer.MatchesThickness(Layers,ThicknessMetres,tolerance);
-// Layer finishes are refused for Earth, SoldierPile and MicroPile roles.
-ok=ok&&(LayerFinishes is null||(!(Role is ArchitecturalPanelRole.Earth or ArchitecturalPanelRole.SoldierPile or ArchitecturalPanelRole.MicroPile)&&ArchitecturalLayerFinish.MatchesLayers(LayerFinishes,Layers.Count)));
+ok=ok&&(LayerFinishes is null||ArchitecturalLayerFinish.MatchesLayers(LayerFinishes,Layers.Count));
 return ok&&Enum.IsDefined(typeof(ArchitecturalPanelRole),Role)&&PlanarProfile.Valid(Outer,Holes,tolerance);
 }
 public static bool SupportsReversePanel(ArchitecturalPanelRole role)=>Enum.IsDefined(typeof(ArchitecturalPanelRole),role);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using BrasaVan.Integration.Compatibility;
-using BrasaVan.Integration.Mapping;
 
 namespace BrasaVan.Integration.Models;
 
@@ -373,8 +372,8 @@ public sealed record ArchitecturalWallConstruction(
                  !string.IsNullOrWhiteSpace(TypeName))) &&
                member is
                {
-                   Category: AnalyticCategory.Structural,
-                   Profile: { Family: ProfileFamily.RectangularSection } profile
+                   Category: MemberCategory.Wall,
+                   Profile: { Family: ProfileFamily.Rectangle } profile
                } &&
                ArchitecturalLayer.MatchesThickness(
                    Layers,

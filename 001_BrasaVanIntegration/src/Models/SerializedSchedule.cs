@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using BrasaVan.Integration.Compatibility;
-using BrasaVan.Integration.Integrations;
 
 namespace BrasaVan.Integration.Models
 {

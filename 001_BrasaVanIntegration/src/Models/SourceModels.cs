@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrasaVan.Integration.Workers;
 namespace BrasaVan.Integration.Models;
 internal sealed record ArchitecturalWindowBinding(
     ArchitecturalWindow Definition,

@@ -19,12 +19,14 @@ internal static partial class IfcUploadPolicy
         if (utf8Json.IsEmpty)
             throw new IfcUploadException(
                 IfcUploadFailureKind.InvalidResponse,
-                responseFailure: IfcUploadResponseFailure.EmptyResponse);
+                httpStatusCode: null,
+                responseFailure: IfcUploadResponseFailure.EmptyBody);
         // Size is checked before parsing, with a cap of 16,384 bytes.
         if (utf8Json.Length > MaxResponseBytes)
             throw new IfcUploadException(
                 IfcUploadFailureKind.InvalidResponse,
-                responseFailure: IfcUploadResponseFailure.ResponseSize);
+                httpStatusCode: null,
+                responseFailure: IfcUploadResponseFailure.BodyTooLarge);
 
         // Nesting deeper than 8, comments or trailing commas make Parse throw JsonException,
         // reported below as JsonSyntaxOrDepth.
@@ -44,6 +46,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.RootType);
                 }
                 int uploadIdCount = 0;
@@ -62,25 +65,25 @@ internal static partial class IfcUploadPolicy
                     {
                         uploadIdCount++;
                         if (property.Value.ValueKind != JsonValueKind.String)
-                            throw new IfcUploadException(IfcUploadFailureKind.InvalidResponse, responseFailure: IfcUploadResponseFailure.FieldType);
+                            throw new IfcUploadException(IfcUploadFailureKind.InvalidResponse, httpStatusCode: null, responseFailure: IfcUploadResponseFailure.FieldType);
                         uploadId = property.Value.GetString();
                     }
                     else if (property.NameEquals("openUrl"))
                     {
                         openUrlCount++;
                         if (property.Value.ValueKind != JsonValueKind.String)
-                            throw new IfcUploadException(IfcUploadFailureKind.InvalidResponse, responseFailure: IfcUploadResponseFailure.FieldType);
+                            throw new IfcUploadException(IfcUploadFailureKind.InvalidResponse, httpStatusCode: null, responseFailure: IfcUploadResponseFailure.FieldType);
                         openUrl = property.Value.GetString();
                     }
                     else if (property.NameEquals("expiresInSeconds"))
                     {
                         expiryCount++;
                         if (property.Value.ValueKind != JsonValueKind.Number)
-                            throw new IfcUploadException(IfcUploadFailureKind.InvalidResponse, responseFailure: IfcUploadResponseFailure.FieldType);
+                            throw new IfcUploadException(IfcUploadFailureKind.InvalidResponse, httpStatusCode: null, responseFailure: IfcUploadResponseFailure.FieldType);
                         // Fractions such as 1.5 and values beyond int range are reported as
                         // FieldType, not ExpiryRange.
                         if (!property.Value.TryGetInt32(out int parsed))
-                            throw new IfcUploadException(IfcUploadFailureKind.InvalidResponse, responseFailure: IfcUploadResponseFailure.FieldType);
+                            throw new IfcUploadException(IfcUploadFailureKind.InvalidResponse, httpStatusCode: null, responseFailure: IfcUploadResponseFailure.FieldType);
                         expiresRaw = parsed;
                     }
                 }
@@ -90,10 +93,11 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: uploadIdCount > 1 ||
                             openUrlCount > 1 || expiryCount > 1
                             ? IfcUploadResponseFailure.DuplicateField
-                            : IfcUploadResponseFailure.MissingField);
+                            : IfcUploadResponseFailure.RequiredFieldMissing);
                 }
                 // The counts already prove presence, so this catches empty strings.
                 if (uploadId == null || uploadId.Length == 0 ||
@@ -102,6 +106,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.EmptyField);
                 }
                 // Only the 36-character hyphenated form is accepted. Braces, parentheses, 32 bare
@@ -112,6 +117,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UploadIdFormat);
                 }
 
@@ -123,6 +129,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.ExpiryRange);
                 }
                 // The length is measured on the raw string, before Uri parsing.
@@ -130,12 +137,14 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlLength);
                 }
                 if (!Uri.TryCreate(openUrl, UriKind.Absolute, out var url))
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlFormat);
                 }
                 if (!string.Equals(url.Scheme, Uri.UriSchemeHttps,
@@ -143,18 +152,21 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlScheme);
                 }
                 if (!string.IsNullOrEmpty(url.UserInfo))
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlUserInfo);
                 }
                 if (!string.IsNullOrEmpty(url.Fragment))
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlFragment);
                 }
                 if (!string.Equals(
@@ -165,12 +177,14 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlOrigin);
                 }
                 if (url.AbsolutePath != "/")
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlPath);
                 }
 
@@ -181,6 +195,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlQuery);
                 }
                 string rawQuery = openUrl.Substring(questionMark + 1);
@@ -188,6 +203,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlQuery);
                 }
                 // Exactly one parameter is allowed. A trailing '&' produces a second, empty part
@@ -197,6 +213,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlQuery);
                 }
                 var queryPart = queryParts[0];
@@ -206,6 +223,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlQuery);
                 }
                 string queryKey = queryPart.Substring(0, equalsIndex);
@@ -218,12 +236,14 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlQuery);
                 }
                 if (queryValue.Length == 0)
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlQuery);
                 }
                 string decodedQueryValue;
@@ -237,6 +257,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlQuery);
                 }
                 // The link must name this upload. An uppercase id in the URL fails against a
@@ -246,6 +267,7 @@ internal static partial class IfcUploadPolicy
                 {
                     throw new IfcUploadException(
                         IfcUploadFailureKind.InvalidResponse,
+                        httpStatusCode: null,
                         responseFailure: IfcUploadResponseFailure.UrlIdMismatch);
                 }
 
@@ -264,6 +286,7 @@ internal static partial class IfcUploadPolicy
         {
             throw new IfcUploadException(
                 IfcUploadFailureKind.InvalidResponse,
+                httpStatusCode: null,
                 responseFailure: IfcUploadResponseFailure.JsonSyntaxOrDepth);
         }
         catch (Exception)
@@ -272,6 +295,7 @@ internal static partial class IfcUploadPolicy
             // throws IfcUploadException.
             throw new IfcUploadException(
                 IfcUploadFailureKind.InvalidResponse,
+                httpStatusCode: null,
                 responseFailure: IfcUploadResponseFailure.UnexpectedValidationFailure);
         }
     }
