@@ -65,7 +65,7 @@ namespace BrasaVan.Rhino.Installer.UI.Services {
   /// Only the four host packages are tracked. A negative status or an unmapped state gives Unknown,
   /// which later fails detection. Superseded counts as Absent only when uninstalling.
   /// </summary>
-  void PackageDetected(object sender,DetectPackageCompleteEventArgs e){int major=Major(e.PackageId);if(major==0)return;lock(_gate){if(_stage!=Stage.Detecting)return;_states[major]=e.Status<0?PackagePresence.Unknown:e.State==PackageState.Present?PackagePresence.Installed:e.State==PackageState.Absent || e.State==PackageState.Obsolete || (_requestedAction==InstallerAction.Uninstall && e.State==PackageState.Superseded)?PackagePresence.Absent:PackagePresence.Unknown;}}
+  void PackageDetected(object sender,DetectPackageCompleteEventArgs e){int major=Major(e.PackageId);if(major==0)return;lock(_gate){if(_stage!=Stage.Detecting)return;_states[major]=e.Status<0?PackagePresence.Unknown:e.State==PackageState.Present?PackagePresence.Present:e.State==PackageState.Absent || e.State==PackageState.Obsolete || (_requestedAction==InstallerAction.Uninstall && e.State==PackageState.Superseded)?PackagePresence.Absent:PackagePresence.Unknown;}}
   /// <summary>
   /// Related packages are ignored when uninstalling. A downgrade fails detection, while an upgrade
   /// or update marks that major as installed.
@@ -74,10 +74,10 @@ namespace BrasaVan.Rhino.Installer.UI.Services {
   void DetectionComplete(object sender,DetectCompleteEventArgs e){CompleteDetection(e.Status<0?new InstallerFailure(InstallerDiagnostic.DetectionFailed):null);}
   /// <summary>
   /// The snapshot always holds majors 6 to 9, and an upgrade overrides the detected state with
-  /// Installed. For example, if only 7 and 8 were reported, 6 and 9 stay Unknown and detection
+  /// Present. For example, if only 7 and 8 were reported, 6 and 9 stay Unknown and detection
   /// faults.
   /// </summary>
-  void CompleteDetection(InstallerFailure error){CancellationTokenRegistration registration;lock(_gate){if(_stage!=Stage.Detecting)return;_stage=Stage.Detected;registration=_cancellation;_cancellation=default(CancellationTokenRegistration);var snapshots=new[]{6,7,8,9}.Select(major=>new InstallerPackageSnapshot(major,_upgrades.Contains(major)?PackagePresence.Installed:_states.TryGetValue(major,out var state)?state:PackagePresence.Unknown,_upgrades.Contains(major))).ToArray();
+  void CompleteDetection(InstallerFailure error){CancellationTokenRegistration registration;lock(_gate){if(_stage!=Stage.Detecting)return;_stage=Stage.Detected;registration=_cancellation;_cancellation=default(CancellationTokenRegistration);var snapshots=new[]{6,7,8,9}.Select(major=>new InstallerPackageSnapshot(major,_upgrades.Contains(major)?PackagePresence.Present:_states.TryGetValue(major,out var state)?state:PackagePresence.Unknown,_upgrades.Contains(major))).ToArray();
    // A failure outranks cancellation here, so a cancelled run with an Unknown package still
    // faults.
    if(error!=null || _newerProduct || snapshots.Any(p=>p.Presence==PackagePresence.Unknown))_detection.TrySetException(error??new InstallerFailure(InstallerDiagnostic.DetectionFailed));
@@ -93,7 +93,7 @@ namespace BrasaVan.Rhino.Installer.UI.Services {
   /// These statuses count as Cancelled even without a local cancel request. Apply never faults:
   /// every path resolves with an outcome.
   /// </summary>
-  void ApplyComplete(object sender,ApplyCompleteEventArgs e){var outcome=e.Status==1223 || e.Status==unchecked((int)0x800704C7) || (e.Status<0 && (e.Status&0xffff)==1602)?InstallerOutcome.Cancelled:e.Status>=0?(e.Restart!=ApplyRestart.None?InstallerOutcome.CompletedWithPendingRestart:InstallerOutcome.Completed):InstallerOutcome.Failed;CompleteApply(outcome);}
+  void ApplyComplete(object sender,ApplyCompleteEventArgs e){var outcome=e.Status==1223 || e.Status==unchecked((int)0x800704C7) || (e.Status<0 && (e.Status&0xffff)==1602)?InstallerOutcome.Cancelled:e.Status>=0?(e.Restart!=ApplyRestart.None?InstallerOutcome.RebootRequired:InstallerOutcome.Success):InstallerOutcome.Failed;CompleteApply(outcome);}
   void CompleteApply(InstallerOutcome outcome){CancellationTokenRegistration registration;lock(_gate){if(_stage!=Stage.Applying)return;_stage=Stage.Complete;registration=_cancellation;_cancellation=default(CancellationTokenRegistration);_applying.TrySetResult(outcome);}registration.Dispose();if(_disposed!=0)_subscriptions.Dispose();}
   /// <summary>
   /// Callbacks OR in the flag, so a cancel set by another handler is never cleared.

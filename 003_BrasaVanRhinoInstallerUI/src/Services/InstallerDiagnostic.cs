@@ -34,6 +34,8 @@ namespace BrasaVan.Rhino.Installer.UI.Services
         RegistrationPluginDefault,
         RegistrationPluginFile,
         RegistrationName,
-        RegistrationDirectory
+        RegistrationDirectory,
+        EngineFailed,
+        ControlBootstrapFailed
     }
 }
