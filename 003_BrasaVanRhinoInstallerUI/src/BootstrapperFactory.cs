@@ -1,3 +1,5 @@
+[assembly: WixToolset.Mba.Core.BootstrapperApplicationFactory(typeof(BrasaVan.Rhino.Installer.UI.BootstrapperFactory))]
+
 namespace BrasaVan.Rhino.Installer.UI
 {
     using WixToolset.Mba.Core;

@@ -82,7 +82,7 @@ namespace BrasaVan.Rhino.Installer.UI.Services {
    // faults.
    if(error!=null || _newerProduct || snapshots.Any(p=>p.Presence==PackagePresence.Unknown))_detection.TrySetException(error??new InstallerFailure(InstallerDiagnostic.DetectionFailed));
    else if(_cancelled!=0)_detection.TrySetCanceled();else _detection.TrySetResult(snapshots);}registration.Dispose();if(_disposed!=0)_subscriptions.Dispose();}
-  void PackagePlanning(object sender,PlanPackageBeginEventArgs e){e.Cancel|=_cancelled!=0;lock(_gate){if(_stage!=Stage.Planning||_plan==null||Major(e.PackageId)==0)return;var decision=_plan.DecisionFor(e.PackageId,PackageRequest.None);e.State=decision==PackageRequest.Present?RequestState.Present:decision==PackageRequest.Absent?RequestState.Absent:decision==PackageRequest.Repair?RequestState.Repair:RequestState.None;}}
+  void PackagePlanning(object sender,PlanPackageBeginEventArgs e){e.Cancel|=_cancelled!=0;lock(_gate){if(_stage!=Stage.Planning||_plan==null||Major(e.PackageId)==0)return;var decision=_plan.DecisionFor(e.PackageId,PackageRequest.None);e.State=decision==PackageRequest.Present?RequestState.Present:decision==PackageRequest.Absent||decision==PackageRequest.Remove?RequestState.Absent:decision==PackageRequest.Repair?RequestState.Repair:RequestState.None;}}
   void PlanComplete(object sender,PlanCompleteEventArgs e){CompletePlan(e.Status<0?new InstallerFailure(InstallerDiagnostic.PlanningFailed):null);}
   /// <summary>
   /// Unlike detection, cancellation outranks a planning error. When Dispose ran mid-stage,

@@ -21,10 +21,10 @@ private async Task DrainProgressAsync(Task start){await start.ConfigureAwait(fal
 /// <summary>
 /// Callbacks are skipped after disposal, once the token is cancelled, and while closing unless
 /// finishing. Finishing calls swallow cancellation and failures, so finish and failure reporting
-/// never throw. Other failures mark the outcome Failed unless already finished and surface as
-/// DispatchFailed.
+/// never throw. An InstallerFailure keeps its code; other failures mark the outcome Failed unless
+/// already finished and surface as DispatchFailed.
 /// </summary>
-private async Task DispatchAsync(Action callback,CancellationToken token, bool finishing = false){try{await _dispatcher.InvokeAsync(()=>{if(_disposed!=0)return;if((_closing && !finishing) || token.IsCancellationRequested)return;callback();},token).ConfigureAwait(false);}catch(OperationCanceledException) when(token.IsCancellationRequested){if(!finishing)throw;}catch{if(!_finished)Outcome=InstallerOutcome.Failed;Log(InstallerDiagnostic.DispatchFailed);if(!finishing)throw new InstallerFailure(InstallerDiagnostic.DispatchFailed);}}
+private async Task DispatchAsync(Action callback,CancellationToken token, bool finishing = false){try{await _dispatcher.InvokeAsync(()=>{if(_disposed!=0)return;if((_closing && !finishing) || token.IsCancellationRequested)return;callback();},token).ConfigureAwait(false);}catch(OperationCanceledException) when(token.IsCancellationRequested){if(!finishing)throw;}catch(InstallerFailure) when(!finishing){throw;}catch{if(!_finished)Outcome=InstallerOutcome.Failed;Log(InstallerDiagnostic.DispatchFailed);if(!finishing)throw new InstallerFailure(InstallerDiagnostic.DispatchFailed);}}
 /// <summary>
 /// _finished is set before dispatching so a later Cancel cannot overwrite the failure with
 /// Cancelled. The finishing dispatch with no token shows the Finish page even after cancellation.

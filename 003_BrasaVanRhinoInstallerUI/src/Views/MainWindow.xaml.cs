@@ -110,6 +110,8 @@ namespace BrasaVan.Rhino.Installer.UI.Views
                 : Visibility.Visible;
             // On the versions page, Next starts the install instead of advancing.
             BtnNext.Command = page == InstallerPage.RhinoVersions ? _vm.InstallCommand : _vm.NextCommand;
+            // CancelCommand is also CloseCommand: on the Finish page it leaves the wizard.
+            BtnCancel.Content = page == InstallerPage.Finish ? "Close" : "Cancel";
             // Exactly one sidebar step, the current page, is highlighted.
             foreach (var (value, dot, label) in new (InstallerPage Page, Ellipse Dot, TextBlock Label)[]
             {
