@@ -1,0 +1,135 @@
+// Stand-in for Rhino's SDK (RhinoCommon): written from this project's callers. Polygon meshes and mass properties.
+using Rhino.Geometry.Collections;
+
+namespace Rhino.Geometry;
+
+/// <summary>A triangle repeats C as D.</summary>
+public struct MeshFace
+{
+    public MeshFace(int a, int b, int c, int d) { A = a; B = b; C = c; D = d; }
+    public int A { get; set; }
+    public int B { get; set; }
+    public int C { get; set; }
+    public int D { get; set; }
+    public bool IsTriangle => C == D;
+    public bool IsQuad => C != D;
+    internal int[] Corners => IsQuad ? new[] { A, B, C, D } : new[] { A, B, C };
+}
+
+public class Mesh : GeometryBase
+{
+    internal readonly List<Point3d> V = new();
+    internal readonly List<MeshFace> F = new();
+    internal readonly List<Vector3f> N = new(), FN = new();
+    internal bool DoublePrecision;
+
+    public Mesh() { }
+    public MeshVertexList Vertices => new(this);
+    public MeshFaceList Faces => new(this);
+    public MeshVertexNormalList Normals => new(this);
+    public MeshFaceNormalList FaceNormals => new(this);
+
+    internal static Vector3f Single(Vector3d v) => new((float)v.X, (float)v.Y, (float)v.Z);
+    /// <summary>Half the sum of corner cross products: the face's area times its unit normal.</summary>
+    internal Vector3d AreaVector(MeshFace face)
+    {
+        var corners = face.Corners;
+        return corners.Select((c, i) => Vector3d.CrossProduct(V[c].AsVector, V[corners[(i + 1) % corners.Length]].AsVector))
+            .Aggregate(default(Vector3d), (sum, v) => sum + v) * 0.5;
+    }
+    /// <summary>Triangles (quads split a-b-c, a-c-d).</summary>
+    internal IEnumerable<(Point3d A, Point3d B, Point3d C)> Triangles() => F.SelectMany(f => f.IsQuad
+        ? new[] { (V[f.A], V[f.B], V[f.C]), (V[f.A], V[f.C], V[f.D]) } : new[] { (V[f.A], V[f.B], V[f.C]) });
+    /// <summary>Uses of each edge between positions, keyed by the pair of position indices (lower first), counting forward and backward runs.</summary>
+    Dictionary<(int, int), (int Forward, int Backward)> EdgeUses()
+    {
+        var position = new Dictionary<Point3d, int>();
+        var uses = new Dictionary<(int, int), (int Forward, int Backward)>();
+        foreach (var face in F)
+        {
+            var corners = face.Corners.Select(i => position.TryGetValue(V[i], out int p) ? p : position[V[i]] = position.Count).ToArray();
+            for (int i = 0; i < corners.Length; i++)
+            {
+                int a = corners[i], b = corners[(i + 1) % corners.Length];
+                var key = (Math.Min(a, b), Math.Max(a, b));
+                uses.TryGetValue(key, out var use);
+                uses[key] = a < b ? (use.Forward + 1, use.Backward) : (use.Forward, use.Backward + 1);
+            }
+        }
+        return uses;
+    }
+    /// <summary>Every edge (between vertex positions) borders exactly two faces.</summary>
+    public bool IsClosed => F.Count > 0 && EdgeUses().Values.All(use => use.Forward + use.Backward == 2);
+    public bool IsManifold(bool topologicalTest, out bool isOriented, out bool hasBoundary)
+    {
+        var uses = EdgeUses().Values.ToList();
+        isOriented = uses.All(use => use.Forward <= 1 && use.Backward <= 1);
+        hasBoundary = uses.Any(use => use.Forward + use.Backward == 1);
+        return uses.All(use => use.Forward + use.Backward <= 2);
+    }
+    public Mesh DuplicateMesh()
+    {
+        var copy = new Mesh { DoublePrecision = DoublePrecision };
+        copy.V.AddRange(V); copy.F.AddRange(F); copy.N.AddRange(N); copy.FN.AddRange(FN);
+        return copy;
+    }
+    public override GeometryBase Duplicate() => DuplicateMesh();
+    public void Flip(bool vertexNormals, bool faceNormals, bool faceOrientation)
+    {
+        if (vertexNormals) for (int i = 0; i < N.Count; i++) N[i] = new Vector3f(-N[i].X, -N[i].Y, -N[i].Z);
+        if (faceNormals) for (int i = 0; i < FN.Count; i++) FN[i] = new Vector3f(-FN[i].X, -FN[i].Y, -FN[i].Z);
+        if (faceOrientation) for (int i = 0; i < F.Count; i++)
+            F[i] = F[i].IsQuad ? new MeshFace(F[i].A, F[i].D, F[i].C, F[i].B) : new MeshFace(F[i].A, F[i].C, F[i].B, F[i].B);
+    }
+    /// <summary>Moves the vertices; normals follow through the inverse transpose.</summary>
+    public override bool Transform(Transform xform)
+    {
+        if (!xform.TryGetInverse(out var inverse)) return false;
+        var normal = inverse.Transpose();
+        for (int i = 0; i < V.Count; i++) V[i] = xform.Apply(V[i]);
+        for (int i = 0; i < N.Count; i++) N[i] = Single(normal.Apply(new Vector3d(N[i].X, N[i].Y, N[i].Z)).Unit);
+        for (int i = 0; i < FN.Count; i++) FN[i] = Single(normal.Apply(new Vector3d(FN[i].X, FN[i].Y, FN[i].Z)).Unit);
+        return true;
+    }
+    public override bool IsValid => F.Count > 0 && V.All(p => p.IsFinite)
+        && F.All(f => f.Corners.All(i => i >= 0 && i < V.Count) && f.Corners.Distinct().Count() == f.Corners.Length);
+    internal override void Grow(ref BoundingBox box, Transform xform) { foreach (var p in V) box.Union(xform.Apply(p)); }
+    public static Mesh? CreateFromClosedPolyline(Polyline polyline) =>
+        throw new NotImplementedException("[reverse] Mesh.CreateFromClosedPolyline");
+}
+
+public sealed class VolumeMassProperties : IDisposable
+{
+    VolumeMassProperties(double volume) => Volume = volume;
+    /// <summary>Signed: positive for outward-facing closed geometry.</summary>
+    public double Volume { get; }
+    /// <summary>Breps, extrusions and meshes (by the divergence theorem over their faces); null for anything else.</summary>
+    public static VolumeMassProperties? Compute(GeometryBase geometry) => Compute(new[] { geometry });
+    public static VolumeMassProperties? Compute(IEnumerable<GeometryBase> geometry)
+    {
+        double total = 0;
+        foreach (var item in geometry)
+        {
+            double? volume = item switch
+            {
+                Brep brep => brep.GetVolume(),
+                Extrusion extrusion => extrusion.ToBrep(false).GetVolume(),
+                Mesh mesh => mesh.Triangles().Sum(t => t.A.AsVector * Vector3d.CrossProduct(t.B.AsVector, t.C.AsVector)) / 6,
+                _ => null
+            };
+            if (volume is null) return null;
+            total += volume.Value;
+        }
+        return new VolumeMassProperties(total);
+    }
+    public void Dispose() { }
+}
+
+public sealed class AreaMassProperties : IDisposable
+{
+    AreaMassProperties(double area) => Area = area;
+    public double Area { get; }
+    public static AreaMassProperties? Compute(Mesh mesh) =>
+        new(mesh.Triangles().Sum(t => Vector3d.CrossProduct(t.B - t.A, t.C - t.A).Length / 2));
+    public void Dispose() { }
+}
