@@ -30,7 +30,7 @@ namespace RhinoIfcViewer
             {
                 // Only a fresh or failed browser may start a new attempt. Each attempt gets the
                 // next id and resets the navigation id.
-                if (_state != BrowserState.NotInitialized && _state != BrowserState.Failed)
+                if (_state != BrowserState.NotStarted && _state != BrowserState.Failed)
                 {
                     attemptId = 0;
                     return false;

@@ -56,6 +56,19 @@ internal sealed class HeaderActionButton : Button
     public ToolTip? ToolTip { get; set; }
 
     /// <summary>
+    /// Hides Control.DeviceDpi, which Mono's Windows Forms lacks: the DPI is read from the control's
+    /// Graphics.
+    /// </summary>
+    private new int DeviceDpi
+    {
+        get
+        {
+            using Graphics g = CreateGraphics();
+            return (int)Math.Round(g.DpiX);
+        }
+    }
+
+    /// <summary>
     /// A mouse press shows as pressed only while the pointer is over the button and the button
     /// holds capture. Holding Space also counts.
     /// </summary>

@@ -16,6 +16,11 @@ internal static class AtomicCompatibility
         Interlocked.And(ref location, value);
 }
 
+static class TaskCompatibility
+{
+    internal static Task CancelAsync(CancellationTokenSource source) => source.CancelAsync();
+}
+
 internal static class MonotonicClock
 {
     internal static TimeSpan GetElapsedTime(long start) =>

@@ -7,11 +7,6 @@ using System.Threading.Tasks;
 
 namespace RhinoIfcViewer;
 
-static class TaskCompatibility
-{
-    internal static Task CancelAsync(CancellationTokenSource source) => source.CancelAsync();
-}
-
 static class HeaderExportComposition
 {
     internal static BrasaVan.Integration.Export.IIfcWriter CreateWriter() =>
@@ -53,17 +48,6 @@ static class PlatformUploadComposition
         // overload.
         return builder(platformOrigin, tokenProvider, null);
     }
-}
-
-static class BrasaVanConfig
-{
-    internal const string PlatformUrl = "https://platform.example";
-    internal static readonly Uri[] ApprovedOrigins =
-    [
-        new(PlatformUrl),
-        new("https://login.microsoftonline.com"),
-        new("https://login.live.com")
-    ];
 }
 
 static class ObjectConversion
