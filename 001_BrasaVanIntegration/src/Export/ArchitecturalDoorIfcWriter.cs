@@ -4,7 +4,6 @@ namespace BrasaVan.Integration.Export
     using System.Collections.Generic;
     using System.Linq;
     using BrasaVan.Integration.Models;
-    using Xbim.Common.Geometry;
     using Xbim.Ifc;
     using Xbim.Ifc4.GeometricConstraintResource;
     using Xbim.Ifc4.GeometricModelResource;

@@ -217,9 +217,9 @@ internal static class ArchitecturalPanelIfcWriter
             _ => false,
         };
         IIfcBuildingElement containmentProduct = product;
-        // Roofing or a roof may be aggregated into a roof. In that case the spatial containment is
+        // Roofing, a roof slab or a roof may be aggregated into a roof. In that case the spatial containment is
         // on the aggregating roof, not on the product.
-        if (source.Role is ArchitecturalPanelRole.Roofing or ArchitecturalPanelRole.Roof)
+        if (source.Role is ArchitecturalPanelRole.Roofing or ArchitecturalPanelRole.Roof or ArchitecturalPanelRole.RoofSlab)
         {
             var aggregate = product.Decomposes.SingleOrDefault();
             if (aggregate?.RelatingObject is IIfcRoof aggregatedRoof)

@@ -137,7 +137,7 @@ internal static class ArchitecturalRampAssemblyIfcWriter
             || product.IsTypedBy.Single().RelatingType.GlobalId
             != IfcGloballyUniqueId.ConvertToBase64(source.TypeId)
             || !new HashSet<Guid>(childIds).SetEquals(source.PanelIds
-                .Concat(source.ChildIds)) || product.Representation is not null)
+                .Concat(source.ChildIds)))
             throw new InvalidOperationException(
                 "Ramp aggregate lost its native identity or exact ownership.");
     }

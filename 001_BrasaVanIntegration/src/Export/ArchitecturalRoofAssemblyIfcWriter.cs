@@ -41,7 +41,7 @@ internal static class ArchitecturalRoofAssemblyIfcWriter
             foreach (var panelId in assembly.PanelIds)
             {
                 if (!sources.TryGetValue(panelId, out var source)
-                    || source.EditableSource?.RoofConstruction is not { Role: ArchitecturalPanelRole.Panel or ArchitecturalPanelRole.Skylight } construction)
+                    || source.EditableSource?.RoofConstruction is not { Role: ArchitecturalPanelRole.RoofSlab or ArchitecturalPanelRole.Roofing } construction)
                 {
                     throw new InvalidOperationException(
                         $"Roof assembly '{assembly.Name}' has a missing or unqualified panel ({panelId}).");

@@ -5,7 +5,6 @@ using System.Text.Json;
 using BrasaVan.Integration.Compatibility;
 using BrasaVan.Integration.Models;
 using Xbim.Common;
-using Xbim.Common.Geometry;
 using Xbim.Ifc;
 using Xbim.Ifc4.GeometricConstraintResource;
 using Xbim.Ifc4.GeometricModelResource;

@@ -388,8 +388,7 @@ public sealed record ArchitecturalWallConstruction(
 
     [System.Text.Json.Serialization.JsonIgnore(Condition =
         System.Text.Json.Serialization.JsonIgnoreCondition.Always)]
-    public IReadOnlyList<ArchitecturalLayerFinish> LayerFinishes { get; init; } =
-        Array.Empty<ArchitecturalLayerFinish>();
+    public IReadOnlyList<ArchitecturalLayerFinish>? LayerFinishes { get; init; }
     [System.Text.Json.Serialization.JsonIgnore(Condition =
         System.Text.Json.Serialization.JsonIgnoreCondition.Always)]
     public SourceLevel? TopLevel { get; init; }
