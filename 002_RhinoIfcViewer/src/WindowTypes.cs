@@ -3,7 +3,6 @@ using System.Text.Json;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
-using Rhino.FileIO;
 using Rhino.DocObjects;
 using Rhino.Input;
 using Rhino.Input.Custom;
