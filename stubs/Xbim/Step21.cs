@@ -121,7 +121,8 @@ namespace Xbim.Common.Step21
                 case null: return null;
                 case Reference reference: return labels[reference.Label];
                 case Typed typed: return ToValue(typed.Value, Types[typed.Name], labels);
-                case Symbol symbol: return type == typeof(bool) ? symbol.Name == "T" : Enum.Parse(type, symbol.Name);
+                case Symbol symbol when type.IsEnum: return Enum.Parse(type, symbol.Name);
+                case Symbol symbol when type == typeof(bool): return symbol.Name == "T";
                 case List<object?> items:
                     var set = (IList)Activator.CreateInstance(typeof(ItemSet<>).MakeGenericType(type.GetGenericArguments()[0]));
                     Fill(set, items, type, labels);

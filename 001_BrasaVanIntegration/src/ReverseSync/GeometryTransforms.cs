@@ -1,6 +1,3 @@
-using Xbim.Common.Step21;
-using Xbim.Ifc4.Interfaces;
-using Xbim.Ifc4.ProductExtension;
 
 namespace BrasaVan.Integration.ReverseSync
 {
