@@ -96,6 +96,82 @@ public class Mesh : GeometryBase
     internal override void Grow(ref BoundingBox box, Transform xform) { foreach (var p in V) box.Union(xform.Apply(p)); }
     public static Mesh? CreateFromClosedPolyline(Polyline polyline) =>
         throw new NotImplementedException("[reverse] Mesh.CreateFromClosedPolyline");
+
+    /// <summary>
+    /// One mesh per face, its vertices on the face's boundary: the loops are laid flat (a planar face in its
+    /// plane, a swept face in its (u, v) parameters) and cut into triangles that face the way the face does.
+    /// Arcs are split into 16 pieces; faces that share an edge share its points.
+    /// </summary>
+    public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) => brep.FaceItems.Select(face =>
+    {
+        var mesh = new Mesh();
+        var loops = face.LoopItems.OrderBy(loop => loop.LoopType != BrepLoopType.Outer)
+            .Select(loop => loop.TrimItems.SelectMany(trim => Run(brep, trim)).Select(mesh.Vertices.Add).ToList()).ToList();
+        Curve c = face.C;
+        Point3d start = c.PointAtStart;
+        var plane = new Plane(start, c.PointAtEnd - start, face.D);
+        var bend = Vector3d.CrossProduct(c.At(c.Len / 2) - start, c.PointAtEnd - start);
+        var flat = mesh.V.Select(p =>
+        {
+            if (c is LineCurve) { plane.RemapToPlaneSpace(p, out var q); return (X: q.X, Y: q.Y); }
+            double v = (p - start) * bend / (face.D * bend);
+            return (X: c.Closest(p - face.D * v), Y: v * face.D.Length);
+        }).ToList();
+        // Counter-clockwise outer loop: mirrored when the flattening reversed it.
+        if (loops[0].Select((a, i) => flat[a].X * flat[loops[0][(i + 1) % loops[0].Count]].Y - flat[loops[0][(i + 1) % loops[0].Count]].X * flat[a].Y).Sum() < 0)
+            flat = flat.Select(p => (-p.X, p.Y)).ToList();
+        foreach (var (a, b, d) in Triangulate(flat, loops)) mesh.Faces.AddFace(a, b, d);
+        return mesh;
+    }).ToArray();
+
+    /// <summary>The trim's points in its direction: its start vertex, then the edge's inner points.</summary>
+    static IEnumerable<Point3d> Run(Brep brep, BrepTrim trim)
+    {
+        var points = trim.Edge.Parts.SelectMany(part => Enumerable.Range(0, part is LineCurve ? 1 : 16)
+            .Select(i => part.At(part.Len * i / (part is LineCurve ? 1 : 16)))).Skip(1).ToList();
+        if (trim.Backward) points.Reverse();
+        return points.Prepend(brep.VertexItems[trim.Backward ? trim.Edge.B : trim.Edge.A].Location);
+    }
+
+    /// <summary>Ear clipping of the outer loop (counter-clockwise) with each hole joined to it by a bridge to the nearest visible vertex.</summary>
+    static IEnumerable<(int, int, int)> Triangulate(List<(double X, double Y)> p, List<List<int>> loops)
+    {
+        double Cross(int a, int b, int c) => (p[b].X - p[a].X) * (p[c].Y - p[a].Y) - (p[b].Y - p[a].Y) * (p[c].X - p[a].X);
+        bool Same(int a, int b) => p[a] == p[b];
+        bool Crosses(int a, int b, int c, int d) => !Same(a, c) && !Same(a, d) && !Same(b, c) && !Same(b, d)
+            && Cross(a, b, c) * Cross(a, b, d) < 0 && Cross(c, d, a) * Cross(c, d, b) < 0;
+        var ring = loops[0].ToList();
+        foreach (var hole in loops.Skip(1).OrderByDescending(h => h.Max(i => p[i].X)))
+        {
+            int m = hole.OrderByDescending(i => p[i].X).First();
+            var edges = loops.Skip(1).Append(ring).SelectMany(l => l.Select((a, i) => (a, b: l[(i + 1) % l.Count]))).ToList();
+            int r = ring.Where(i => !edges.Any(e => Crosses(m, i, e.a, e.b)))
+                .OrderBy(i => Math.Pow(p[i].X - p[m].X, 2) + Math.Pow(p[i].Y - p[m].Y, 2)).First();
+            int at = hole.IndexOf(m);
+            ring.InsertRange(ring.IndexOf(r) + 1, hole.Skip(at).Concat(hole.Take(at + 1)).Append(r));
+        }
+        while (ring.Count > 2)
+        {
+            int n = ring.Count;
+            (int A, int B, int C) At(int i) => (ring[(i + n - 1) % n], ring[i], ring[(i + 1) % n]);
+            double Longest((int A, int B, int C) t) => new[] { (t.A, t.B), (t.B, t.C), (t.C, t.A) }.Max(e => Math.Pow(p[e.Item1].X - p[e.Item2].X, 2) + Math.Pow(p[e.Item1].Y - p[e.Item2].Y, 2));
+            // Of the ears (convex corners with no other vertex in them) the one with the shortest sides goes first,
+            // so a swept face is cut across, piece by piece.
+            int ear = Enumerable.Range(0, n).Where(i => At(i) is var t && Cross(t.A, t.B, t.C) > 0 && !ring.Any(k => !Same(k, t.A) && !Same(k, t.B)
+                && !Same(k, t.C) && Cross(t.A, t.B, k) >= 0 && Cross(t.B, t.C, k) >= 0 && Cross(t.C, t.A, k) >= 0))
+                .OrderBy(i => Longest(At(i))).DefaultIfEmpty(-1).First();
+            // No ear left: only straight runs remain, and a vertex on one adds no triangle.
+            if (ear < 0) ear = Enumerable.Range(0, n).OrderBy(i => Math.Abs(Cross(At(i).A, At(i).B, At(i).C))).First();
+            else yield return At(ear);
+            ring.RemoveAt(ear);
+        }
+    }
+}
+
+/// <summary>How finely to mesh: every face here is meshed on its boundary points, so there is nothing to set.</summary>
+public sealed class MeshingParameters
+{
+    public static MeshingParameters Default => new();
 }
 
 public sealed class VolumeMassProperties : IDisposable
