@@ -4,17 +4,14 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Rhino;
 using Rhino.Commands;
-using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using BrasaVan.Integration.Models;
-using System.Runtime.Loader;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Unicode;
-using System.Threading.Channels;
 
 namespace RhinoIfcViewer;
 
@@ -59,8 +56,8 @@ internal static class RhinoArchitecturalPanelReader
             if (!bounds.IsValid ||
                 !ArchitecturalLayer.MatchesThickness(settings.Layers, thickness * metresPerUnit, toleranceMetres))
                 return null;
-            var downward = settings.Role == ArchitecturalPanelRole.RoofDeck;
-            // Roof decks are referenced at their bottom face and extrude upward; other roles at
+            var downward = settings.Role == ArchitecturalPanelRole.Ceiling;
+            // Ceilings are referenced at their bottom face and extrude upward; other roles at
             // their top face and extrude downward. Moving the origin to the minimum X and Y of the
             // bounds measures the loop coordinates from that corner.
             plane.Origin = plane.PointAt(bounds.Min.X, bounds.Min.Y, downward ? bounds.Min.Z : bounds.Max.Z);
@@ -135,7 +132,7 @@ internal static class RhinoArchitecturalPanelReader
         var thickness = panel.ThicknessMetres / metresPerUnit;
         var extrusion = kind == SourceGeometryKind.Extrusion;
         if (!extrusion && kind != SourceGeometryKind.Brep) return null;
-        var downward = panel.Role == ArchitecturalPanelRole.RoofDeck;
+        var downward = panel.Role == ArchitecturalPanelRole.Ceiling;
         var offset = plane.Origin + plane.ZAxis * (downward ? thickness : -thickness);
         var curves = new List<PolylineCurve>();
         GeometryBase? candidate = null;

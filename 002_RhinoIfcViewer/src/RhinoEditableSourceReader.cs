@@ -3,6 +3,7 @@ using BrasaVan.Integration.Models;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using Rhino.Runtime;
 using System.Linq;
 using System.Text.RegularExpressions;
 using RhinoMaterialRef = Rhino.DocObjects.MaterialRef;
@@ -38,8 +39,8 @@ internal static class RhinoEditableSourceReader
     {
         ArchitecturalPanelRole.Floor => FloorConstructionKey,
         ArchitecturalPanelRole.Ceiling => CeilingConstructionKey,
-        ArchitecturalPanelRole.Roof or ArchitecturalPanelRole.PitchedRoof or ArchitecturalPanelRole.FlatRoofUnderside => RoofConstructionKey,
-        ArchitecturalPanelRole.Ramp or ArchitecturalPanelRole.RampFrame or ArchitecturalPanelRole.RampExternalEdge => RampConstructionKey,
+        ArchitecturalPanelRole.Roof or ArchitecturalPanelRole.RoofSlab or ArchitecturalPanelRole.Roofing => RoofConstructionKey,
+        ArchitecturalPanelRole.Ramp or ArchitecturalPanelRole.RampFlight or ArchitecturalPanelRole.RampLanding => RampConstructionKey,
         _ => throw new InvalidOperationException("Unsupported architectural panel role.")
     };
     /// <summary>
@@ -58,7 +59,7 @@ internal static class RhinoEditableSourceReader
         GeometryBase geometry = obj.Geometry;
         // Extrusion derives from Surface, so it must be tested before Surface, or extrusions would
         // be classed as single surfaces.
-        SourceGeometryKind kind = geometry switch { Mesh => SourceGeometryKind.Mesh, Extrusion => SourceGeometryKind.ExtrusionGeometry, Brep => SourceGeometryKind.Brep, Surface => SourceGeometryKind.SingleSurface, _ => throw new InvalidOperationException("Unsupported source geometry.") };
+        SourceGeometryKind kind = geometry switch { Mesh => SourceGeometryKind.Mesh, Extrusion => SourceGeometryKind.Extrusion, Brep => SourceGeometryKind.Brep, Surface => SourceGeometryKind.Surface, _ => throw new InvalidOperationException("Unsupported source geometry.") };
         Plane plane = SourcePlane(obj, document, scale); BoundingBox bounds = BoundsInPlane(geometry, plane);
         if (!bounds.IsValid) throw new InvalidOperationException("Source edit bounds are invalid.");
         // The origin is the minimum bounds corner in plane coordinates, mapped back to world and
@@ -213,9 +214,9 @@ internal static class RhinoEditableSourceReader
             || scale <= 0 || !NumericCompatibility.IsFinite(member.SweepMetres) || member.SweepMetres <= toleranceMetres
             || !ValidProfile(member.Profile, toleranceMetres) || !TryPlane(member.Placement, scale, out Plane plane)) return false;
         if (member.BaseLevel is { } localLevel && (string.IsNullOrWhiteSpace(localLevel.Name) || localLevel.Name.Length > 256 || !NumericCompatibility.IsFinite(localLevel.ElevationMetres))) return false;
-        if ((member.Category is MemberCategory.Straight or MemberCategory.Opening) && member.Profile.Family != ProfileFamily.Rectangular) return false;
+        if ((member.Category is MemberCategory.Wall or MemberCategory.Slab) && member.Profile.Family != ProfileFamily.Rectangle) return false;
         // 0.99999999 as a cosine allows about 0.008° between the member axis and world Z.
-        if ((member.Category is MemberCategory.Straight or MemberCategory.Swept or MemberCategory.Opening) && Vector3d.Multiply(plane.ZAxis, Vector3d.ZAxis) < 0.99999999) return false;
+        if ((member.Category is MemberCategory.Wall or MemberCategory.Column or MemberCategory.Slab) && Vector3d.Multiply(plane.ZAxis, Vector3d.ZAxis) < 0.99999999) return false;
         // Tolerance is converted back to model units, because the expected solid is built in model
         // space.
         double tolerance = toleranceMetres / scale;
@@ -243,7 +244,7 @@ internal static class RhinoEditableSourceReader
             brep.Faces.SplitKinkyFaces(Math.PI / 180, true);
             if (brep.IsSolid && brep.IsManifold && brep.IsDuplicate(expected, tolerance)) return true;
         }
-        if (member.Profile.Family != ProfileFamily.Rectangular) return false;
+        if (member.Profile.Family != ProfileFamily.Rectangle) return false;
         // This box lies in plane space, centred in X and Y, with Z from 0 to the sweep. Example:
         // 0.2 × 0.4 × 3 m in a millimetre model spans X ±100, Y ±200 and Z 0–3000.
         var bounds = new BoundingBox(-member.Profile.WidthMetres / (2 * scale), -member.Profile.DepthMetres / (2 * scale), 0, member.Profile.WidthMetres / (2 * scale), member.Profile.DepthMetres / (2 * scale), member.SweepMetres / scale);
@@ -285,9 +286,9 @@ internal static class RhinoEditableSourceReader
         double w = p.WidthMetres / scale, d = p.DepthMetres / scale, web = p.WebMetres / scale, flange = p.FlangeMetres / scale, girth = p.GirthMetres / scale;
         (double X, double Y)[] outline = p.Family switch
         {
-            ProfileFamily.Rectangular => [(-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, d / 2), (-w / 2, d / 2)],
-            ProfileFamily.Channel => [(-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, -d / 2 + flange), (web / 2, -d / 2 + flange), (web / 2, d / 2 - flange), (w / 2, d / 2 - flange), (w / 2, d / 2), (-w / 2, d / 2), (-w / 2, d / 2 - flange), (-web / 2, d / 2 - flange), (-web / 2, -d / 2 + flange), (-w / 2, -d / 2 + flange)],
-            ProfileFamily.I => [(-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, -d / 2 + flange), (-w / 2 + web, -d / 2 + flange), (-w / 2 + web, d / 2 - flange), (w / 2, d / 2 - flange), (w / 2, d / 2), (-w / 2, d / 2)],
+            ProfileFamily.Rectangle => [(-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, d / 2), (-w / 2, d / 2)],
+            ProfileFamily.I => [(-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, -d / 2 + flange), (web / 2, -d / 2 + flange), (web / 2, d / 2 - flange), (w / 2, d / 2 - flange), (w / 2, d / 2), (-w / 2, d / 2), (-w / 2, d / 2 - flange), (-web / 2, d / 2 - flange), (-web / 2, -d / 2 + flange), (-w / 2, -d / 2 + flange)],
+            ProfileFamily.U => [(-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, -d / 2 + flange), (-w / 2 + web, -d / 2 + flange), (-w / 2 + web, d / 2 - flange), (w / 2, d / 2 - flange), (w / 2, d / 2), (-w / 2, d / 2)],
             ProfileFamily.C => [(-w / 2, -d / 2), (w / 2, -d / 2), (w / 2, -d / 2 + girth), (w / 2 - web, -d / 2 + girth), (w / 2 - web, -d / 2 + web), (-w / 2 + web, -d / 2 + web), (-w / 2 + web, d / 2 - web), (w / 2 - web, d / 2 - web), (w / 2 - web, d / 2 - girth), (w / 2, d / 2 - girth), (w / 2, d / 2), (-w / 2, d / 2)],
             _ => throw new InvalidOperationException("Unsupported section.")
         };
@@ -299,7 +300,7 @@ internal static class RhinoEditableSourceReader
             // corner, and those corners take the root radius. For C, corners 0, 1, 10 and 11 are
             // the outer corners of the bent plate and take radius plus web thickness.
             bool convex = Vector3d.CrossProduct(previous, next).Z < 0;
-            double joinRadius = p.Family == ProfileFamily.Rectangular ? 0
+            double joinRadius = p.Family == ProfileFamily.Rectangle ? 0
                 : convex ? p.RadiusMetres / scale
                 : p.Family == ProfileFamily.C && i is 0 or 1 or 10 or 11 ? (p.RadiusMetres + p.WebMetres) / scale
                 : 0;
@@ -378,8 +379,8 @@ internal static class RhinoEditableSourceReader
     {
         double[] values = [p.WidthMetres, p.DepthMetres, p.WebMetres, p.FlangeMetres, p.RadiusMetres, p.GirthMetres];
         return values.All(NumericCompatibility.IsFinite) && p.WidthMetres > tolerance && p.DepthMetres > tolerance && p.RadiusMetres >= 0
-            && (p.Family == ProfileFamily.Rectangular || (p.WebMetres > tolerance && p.FlangeMetres > tolerance && p.WebMetres < p.WidthMetres && p.FlangeMetres * 2 < p.DepthMetres
-                && p.RadiusMetres <= Math.Min((p.DepthMetres - 2 * p.FlangeMetres) / 2, (p.WidthMetres - p.WebMetres) / (p.Family == ProfileFamily.Channel ? 2 : 1))))
+            && (p.Family == ProfileFamily.Rectangle || (p.WebMetres > tolerance && p.FlangeMetres > tolerance && p.WebMetres < p.WidthMetres && p.FlangeMetres * 2 < p.DepthMetres
+                && p.RadiusMetres <= Math.Min((p.DepthMetres - 2 * p.FlangeMetres) / 2, (p.WidthMetres - p.WebMetres) / (p.Family == ProfileFamily.I ? 2 : 1))))
             && (p.Family != ProfileFamily.C || (p.WebMetres == p.FlangeMetres && p.GirthMetres > p.WebMetres && p.GirthMetres < p.DepthMetres / 2));
     }
 

@@ -54,8 +54,8 @@ internal static class RhinoStairSettings
         var digest = Digest(original);
         var frame = original.Frame;
         var baseStorey = original.BaseStoreyId;
-        // First throws if no part has the Assembly role.
-        var assembly = original.Parts.First(part => part.Role == ArchitecturalStairRole.Assembly).Id;
+        // The first flight carries the assembly's frame, storey and datum overrides.
+        var assembly = original.Parts.First(part => part.Role == ArchitecturalStairRole.Flight).Id;
         var parts = new List<ArchitecturalStairPart>();
         foreach (var sourcePart in original.Parts)
         {
