@@ -562,7 +562,7 @@ internal sealed class HeaderExportOperation : IDisposable
                     }
                 }
 
-                // Sent or SendFailure is shown only while this run is still valid, so a late
+                // Opened or SendFailure is shown only while this run is still valid, so a late
                 // delivery cannot overwrite the status of a newer document or run.
                 bool isDeliveryValid;
                 lock (_syncRoot)
@@ -573,7 +573,7 @@ internal sealed class HeaderExportOperation : IDisposable
                 isDeliveryValid = isDeliveryValid && _revisionState.IsCurrent(operationRevision);
                 if (isDeliveryValid)
                 {
-                    _statusState.SetActionOutcome(delivered ? HeaderActionOutcomeKind.Sent : HeaderActionOutcomeKind.SendFailure, null);
+                    _statusState.SetActionOutcome(delivered ? HeaderActionOutcomeKind.Opened : HeaderActionOutcomeKind.SendFailure, null);
                     NotifyStateChanged();
                 }
 
@@ -1431,19 +1431,19 @@ private void NotifyStateChanged()
     {
         return ex.Kind switch
         {
-            IfcUploadFailureKind.InvalidConfiguration => "Upload configuration invalid",
+            IfcUploadFailureKind.Configuration => "Upload configuration invalid",
             IfcUploadFailureKind.FileUnavailable => "Exported file unavailable",
             IfcUploadFailureKind.FileTooLarge => "File exceeds platform size limit",
-            IfcUploadFailureKind.InvalidIfc => "Invalid IFC file",
+            IfcUploadFailureKind.InvalidFile => "Invalid IFC file",
             IfcUploadFailureKind.Unauthorized => "Authorization failed",
-            IfcUploadFailureKind.RequestRejected => "Upload request rejected",
+            IfcUploadFailureKind.BadRequest => "Upload request rejected",
             IfcUploadFailureKind.RateLimited => "Rate limit exceeded",
             IfcUploadFailureKind.ServerUnavailable => "Platform server unavailable",
             IfcUploadFailureKind.UnexpectedStatus => ex.HttpStatusCode.HasValue
                 ? $"Unexpected platform status ({ex.HttpStatusCode.Value})"
                 : "Unexpected platform status",
             IfcUploadFailureKind.InvalidResponse => "Invalid platform response [" + ex.ResponseCode + "]",
-            IfcUploadFailureKind.NetworkFailure => "Network transport failure",
+            IfcUploadFailureKind.Transport => "Network transport failure",
             IfcUploadFailureKind.Timeout => "Upload timed out",
             _ => "Upload failed",
         };

@@ -19,7 +19,7 @@ static class HeaderExportComposition
         string outputDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "BrasaVan", "RhinoConnector", "exports");
-        BrasaVan.Integration.Export.IModelSnapshotSource source =
+        IActiveModelSnapshotSource source =
             new RhinoActiveModelSnapshotSource(revisionState, captureScheduler);
         var exportService = new BrasaVan.Integration.Export.IfcExportService(
             CreateWriter(), outputDirectory);

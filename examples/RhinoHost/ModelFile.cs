@@ -18,6 +18,7 @@ internal sealed class ModelFile(string path)
 
     internal void Read(RhinoDoc document)
     {
+        document.Name = Path.GetFileNameWithoutExtension(path);
         document.ModelUnitSystem = Enum.Parse<UnitSystem>((string?)_root["units"] ?? "Meters");
         document.ModelAbsoluteTolerance = (double?)_root["tolerance"] ?? 0.001;
         foreach (var node in Items("materials"))

@@ -133,6 +133,8 @@ public sealed class RhinoDoc
     }
 
     public uint RuntimeSerialNumber { get; }
+    /// <summary>The model's name, empty until the host opens a file into the document.</summary>
+    public string Name { get; set; } = string.Empty;
     public ObjectTable Objects { get; }
     public StringTable Strings { get; }
     public LayerTable Layers { get; }
