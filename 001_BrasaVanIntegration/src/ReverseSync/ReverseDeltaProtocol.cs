@@ -104,7 +104,7 @@ namespace BrasaVan.Integration.ReverseSync
         private static bool Appearance(JsonElement value)
         {
             return Exact(value, "colorHex,transparency,materialName,materialClass")
-                && Scalar(value, "colorHex", "^#[a-fA-F0-9]{6}$")
+                && Scalar(value, "colorHex", "^#[a-fA-F0-9]{6}\\z")
                 && Finite(value.GetProperty("transparency"))
                 && value.GetProperty("transparency").GetDouble() >= 0
                 && value.GetProperty("transparency").GetDouble() <= 1
@@ -120,7 +120,7 @@ namespace BrasaVan.Integration.ReverseSync
                 && value.GetProperty("typeGlobalIds").ValueKind == JsonValueKind.Array
                 && value.GetProperty("typeGlobalIds").GetArrayLength() <= Occurrences
                 && value.GetProperty("typeGlobalIds").EnumerateArray().All(id => id.ValueKind == JsonValueKind.String
-                    && Regex.IsMatch(id.GetString(), "^[0-3][A-Za-z0-9_$]{21}$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50)));
+                    && Regex.IsMatch(id.GetString(), "^[0-3][A-Za-z0-9_$]{21}\\z", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50)));
         }
 
         private static bool Geometry(JsonElement value, string lane)
@@ -153,7 +153,7 @@ namespace BrasaVan.Integration.ReverseSync
             if (lane != "prismatic") return false;
             if (!Exact(value, "kind,category,profile,origin,axes,sweepM")
                 || !Matches(value, "kind", "prismatic-v1")
-                || !Scalar(value, "category", "^Ifc(Wall|Column|Beam|Slab)$")
+                || !Scalar(value, "category", "^Ifc(Wall|Column|Beam|Slab)\\z")
                 || !Vector(value.GetProperty("origin"))
                 || !Finite(value.GetProperty("sweepM"))
                 || !(value.GetProperty("sweepM").GetDouble() > 0))
@@ -175,7 +175,8 @@ namespace BrasaVan.Integration.ReverseSync
             }
             JsonElement profile = value.GetProperty("profile");
             if (profile.ValueKind != JsonValueKind.Object
-                || !profile.TryGetProperty("kind", out JsonElement kind))
+                || !profile.TryGetProperty("kind", out JsonElement kind)
+                || kind.ValueKind != JsonValueKind.String)
             {
                 return false;
             }
@@ -274,7 +275,7 @@ namespace BrasaVan.Integration.ReverseSync
                     ? "globalId,widthM,heightM,sillM,centerM"
                     : "globalId,widthM,heightM,sillM")
                 && (!centres || Finite(opening.GetProperty("centerM")))
-                && Scalar(opening, "globalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                && Scalar(opening, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 && ReadIfcId(opening.GetProperty("globalId")) is var openingId
                 && openingId != Guid.Empty
                 && seen.Add(openingId)
@@ -296,8 +297,8 @@ namespace BrasaVan.Integration.ReverseSync
             }
             if (!Exact(value, contract)
                 || !Matches(value, "kind", "architectural-stair-part-v1")
-                || !Scalar(value, "assemblyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                || !Scalar(value, "assemblyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 || !Vector(value.GetProperty("origin"))
                 || !Vector(value.GetProperty("scale"))
                 || !Vector(value.GetProperty("shift"))
@@ -313,7 +314,7 @@ namespace BrasaVan.Integration.ReverseSync
             // integers from 2 to 513 and both sizes are positive. A mix of null and set values
             // fails. TryGetInt32 also rejects fractions such as 12.5.
             return counts.Concat(sizes).All(key => value.GetProperty(key).ValueKind == JsonValueKind.Null)
-                || counts.All(key => value.GetProperty(key).TryGetInt32(out int number) && number >= 2 && number <= 513)
+                || counts.All(key => value.GetProperty(key).ValueKind == JsonValueKind.Number && value.GetProperty(key).TryGetInt32(out int number) && number >= 2 && number <= 513)
                 && sizes.All(key => Positive(value.GetProperty(key)));
         }
 
@@ -329,10 +330,11 @@ namespace BrasaVan.Integration.ReverseSync
             if (!Exact(value, contract)
                 || !Matches(value, "kind", "architectural-door-v1")
                 || !Vector(value.GetProperty("origin"))
-                || !Scalar(value, "hostGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                || !Scalar(value, "hostGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 || !Positive(value.GetProperty("widthM"))
                 || !Positive(value.GetProperty("heightM"))
+                || value.GetProperty("operation").ValueKind != JsonValueKind.Number
                 || !value.GetProperty("operation").TryGetInt32(out int operation)
                 || operation < 0
                 || operation > 2)
@@ -350,7 +352,7 @@ namespace BrasaVan.Integration.ReverseSync
                 || roles.GetArrayLength() > 4
                 || !roles.EnumerateArray().All(role =>
                     Exact(role, "role,appearance,typeAppearance")
-                    && Scalar(role, "role", "^(Frame|Leaf|Glazing|Hardware)$")
+                    && Scalar(role, "role", "^(Frame|Leaf|Glazing|Hardware)\\z")
                     && names.Add(role.GetProperty("role").GetString())
                     && Appearance(role.GetProperty("appearance"))
                     && Appearance(role.GetProperty("typeAppearance")))
@@ -365,11 +367,12 @@ namespace BrasaVan.Integration.ReverseSync
                 && parts.GetArrayLength() <= 32
                 && parts.EnumerateArray().All(part =>
                 {
+                    if (part.ValueKind != JsonValueKind.Object) return false;
                     // Whether light is present is read before Exact, so the contract names it only
                     // when it was sent.
                     bool light = part.TryGetProperty("light", out JsonElement providedLight);
                     if (Exact(part, light ? "id,min,max,light" : "id,min,max")
-                        && Scalar(part, "id", "^[a-fA-F0-9-]{36}$"))
+                        && Scalar(part, "id", "^[a-fA-F0-9-]{36}\\z"))
                     {
                         JsonElement partId = part.GetProperty("id");
                         // The regex only limits the characters and length; the "D" parse enforces
@@ -419,8 +422,8 @@ namespace BrasaVan.Integration.ReverseSync
             if (!Exact(value, contract)
                 || !Matches(value, "kind", "architectural-window-v1")
                 || !Vector(value.GetProperty("origin"))
-                || !Scalar(value, "hostGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                || !Scalar(value, "hostGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 || !Positive(value.GetProperty("widthM"))
                 || !Positive(value.GetProperty("heightM"))
                 || !Appearance(value.GetProperty("frame"))
@@ -438,7 +441,7 @@ namespace BrasaVan.Integration.ReverseSync
                 && parts.GetArrayLength() <= 32
                 && parts.EnumerateArray().All(part =>
                     Exact(part, "id,min,max")
-                    && Scalar(part, "id", "^[a-fA-F0-9-]{36}$")
+                    && Scalar(part, "id", "^[a-fA-F0-9-]{36}\\z")
                     && Guid.TryParseExact(part.GetProperty("id").GetString(), "D", out Guid id)
                     && id != Guid.Empty
                     && seen.Add(id)
@@ -470,10 +473,10 @@ namespace BrasaVan.Integration.ReverseSync
                 foreach (JsonElement assembly in assemblies.EnumerateArray())
                 {
                     if (!Exact(assembly, "globalId,typeGlobalId,origin,storeyGlobalId")
-                        || !Scalar(assembly, "globalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                        || !Scalar(assembly, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                         || !ids.Add(assembly.GetProperty("globalId").GetString())
-                        || !Scalar(assembly, "typeGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                        || !Scalar(assembly, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                        || !Scalar(assembly, "typeGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                        || !Scalar(assembly, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                         || !Vector(assembly.GetProperty("origin")))
                     {
                         return false;
@@ -484,7 +487,7 @@ namespace BrasaVan.Integration.ReverseSync
             return Exact(value, contract)
                 && Matches(value, "kind", "architectural-ramp-v1")
                 && Vector(value.GetProperty("origin"))
-                && Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$") && ValidLayers(value.GetProperty("layers"))
+                && Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z") && ValidLayers(value.GetProperty("layers"))
                 && Positive(value.GetProperty("widthM"));
         }
 
@@ -503,8 +506,8 @@ namespace BrasaVan.Integration.ReverseSync
                 // payload.
                 if (kind != "architectural-roof-v1"
                     || !Exact(assembly, "globalId,typeGlobalId")
-                    || !Scalar(assembly, "globalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                    || !Scalar(assembly, "typeGlobalId", "^[0-3][A-Za-z0-9_$]{21}$"))
+                    || !Scalar(assembly, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                    || !Scalar(assembly, "typeGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z"))
                 {
                     return false;
                 }
@@ -517,7 +520,7 @@ namespace BrasaVan.Integration.ReverseSync
             return Exact(value, contract)
                 && Matches(value, "kind", kind)
                 && Vector(value.GetProperty("origin"))
-                && Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                && Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 && ValidLayers(value.GetProperty("layers"))
                 && (!value.TryGetProperty("layerFinishes", out JsonElement finishes)
                     || ValidLayerFinishes(finishes, value.GetProperty("layers").GetArrayLength()));
@@ -535,7 +538,7 @@ namespace BrasaVan.Integration.ReverseSync
                 && value.EnumerateArray().Any(finish => finish.ValueKind != JsonValueKind.Null)
                 && value.EnumerateArray().All(finish => finish.ValueKind == JsonValueKind.Null
                     || (Exact(finish, "colorHex,transparency")
-                        && Scalar(finish, "colorHex", "^#[a-fA-F0-9]{6}$")
+                        && Scalar(finish, "colorHex", "^#[a-fA-F0-9]{6}\\z")
                         && Finite(finish.GetProperty("transparency"))
                         && finish.GetProperty("transparency").GetDouble() >= 0
                         && finish.GetProperty("transparency").GetDouble() <= 1));
@@ -567,7 +570,7 @@ namespace BrasaVan.Integration.ReverseSync
             // The id must decode to a GUID that is not empty. The name must be 1 to 128 characters
             // and not all whitespace.
             if (!Exact(value, "globalId,name")
-                || !Scalar(value, "globalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                || !Scalar(value, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 || ReadTypeId(value) == Guid.Empty)
             {
                 return false;

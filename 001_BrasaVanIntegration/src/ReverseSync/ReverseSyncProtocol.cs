@@ -135,24 +135,24 @@ public static class ReverseSyncProtocol
             if(actual.Length!=expected.Length||actual.Distinct(StringComparer.Ordinal).Count()!=actual.Length
                 ||!actual.OrderBy(value=>value,StringComparer.Ordinal).SequenceEqual(expected.OrderBy(value=>value,StringComparer.Ordinal))
                 ||!Integer(root,"version",1,1))return false;
-            if(kind!="hello"&&(!Text(root,"channel",@"^[a-f0-9]{32}$")||!Integer(root,"generation",1)))return false;
-            if(own.Contains("transferId")&&!Text(root,"transferId",@"^[A-Za-z0-9-]{1,64}$"))return false;
+            if(kind!="hello"&&(!Text(root,"channel",@"^[a-f0-9]{32}\z")||!Integer(root,"generation",1)))return false;
+            if(own.Contains("transferId")&&!Text(root,"transferId",@"^[A-Za-z0-9-]{1,64}\z"))return false;
             if(own.Contains("index")&&!Integer(root,"index",0))return false;
             if(own.Contains("sourceGeneration")&&!Integer(root,"sourceGeneration",1))return false;
             if(own.Contains("exportId"))
             {
                 // The regex limits the character set and length, and the GUID "D" format then
                 // fixes where the hyphens go.
-                if(!Text(root,"exportId",@"^[a-f0-9-]{36}$")
+                if(!Text(root,"exportId",@"^[a-f0-9-]{36}\z")
                     ||!Guid.TryParseExact(root.GetProperty("exportId").GetString(),"D",out _))return false;
             }
-            if(own.Contains("sourceDigest")&&!Text(root,"sourceDigest",@"^[a-f0-9]{64}$"))return false;
-            if(own.Contains("bindingId")&&!Text(root,"bindingId",@"^[a-f0-9]{32}$"))return false;
-            if(own.Contains("sessionId")&&!Text(root,"sessionId",@"^[A-Za-z0-9-]{1,80}$"))return false;
+            if(own.Contains("sourceDigest")&&!Text(root,"sourceDigest",@"^[a-f0-9]{64}\z"))return false;
+            if(own.Contains("bindingId")&&!Text(root,"bindingId",@"^[a-f0-9]{32}\z"))return false;
+            if(own.Contains("sessionId")&&!Text(root,"sessionId",@"^[A-Za-z0-9-]{1,80}\z"))return false;
             if(own.Contains("requestId"))
             {
-                if(!Text(root,"requestId",@"^[A-Za-z0-9-]{1,80}$")
-                    ||!Text(root,"payloadDigest",@"^[a-f0-9]{64}$"))return false;
+                if(!Text(root,"requestId",@"^[A-Za-z0-9-]{1,80}\z")
+                    ||!Text(root,"payloadDigest",@"^[a-f0-9]{64}\z"))return false;
             }
             // chunkCount must equal ceil(byteLength/ChunkBytes). For example, 131073 bytes needs 2
             // chunks, and the 8 MiB ceiling needs exactly 64.
@@ -169,7 +169,7 @@ public static class ReverseSyncProtocol
                 // characters. The pattern accepts only canonical padding, so the length is always
                 // a multiple of 4.
                 if(data is null||data.Length<=0||data.Length>((ChunkBytes+2)/3)*4
-                    ||!Regex.IsMatch(data,"^(?:[A-Za-z0-9+/]{4})*(?:[A-Za-z0-9+/]{2}==|[A-Za-z0-9+/]{3}=)?$",Base64Options,TimeSpan.FromMilliseconds(100)))return false;
+                    ||!Regex.IsMatch(data,"^(?:[A-Za-z0-9+/]{4})*(?:[A-Za-z0-9+/]{2}==|[A-Za-z0-9+/]{3}=)?\\z",Base64Options,TimeSpan.FromMilliseconds(100)))return false;
             }
             // Clone is required because the document is disposed when the using scope ends.
             message=root.Clone();return true;
