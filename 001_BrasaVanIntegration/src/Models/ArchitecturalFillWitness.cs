@@ -133,5 +133,9 @@ namespace BrasaVan.Integration.Models
 
     public sealed record SourceAppearance(byte Red, byte Green, byte Blue,
         double Transparency, string MaterialName, string MaterialClass,
-        string Provenance);
+        string Provenance)
+    {
+        [JsonIgnore]
+        public bool IsOpaque => Transparency == 0;
+    }
 }

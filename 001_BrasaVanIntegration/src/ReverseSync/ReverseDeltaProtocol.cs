@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using BrasaVan.Integration.Compatibility;
@@ -24,6 +25,70 @@ namespace BrasaVan.Integration.ReverseSync
         /// Upper bound on typeGlobalIds in a semantic entry.
         /// </summary>
         public const int Occurrences = 1000;
+
+        /// <summary>
+        /// Reads a staged batch: strict UTF-8 JSON of at most BatchBytes,
+        /// {"version":1,"requestId","bindingId","hostStamp","throughRevision","occurrences":[…]}, where the
+        /// binding id and host stamp are the binding's and throughRevision is past its acknowledged revision.
+        /// Each occurrence is {"globalId","lane","impact":{"geometry","appearance"},"geometry","semantic",
+        /// "appearance"}: a bound GlobalId, once, under its bound lane, with geometry valid for that lane, a null
+        /// or valid semantic, and an appearance exactly when impact.appearance is set; its State is the whole
+        /// object. A batch without occurrences is metadata only. The batch carries the binding instance given.
+        /// </summary>
+        public static bool TryRead(byte[] utf8Json, ReverseBinding binding, out ReverseDeltaBatch batch)
+        {
+            batch = null;
+            if (utf8Json == null || utf8Json.Length > BatchBytes || binding?.Sources == null) return false;
+            try
+            {
+                string json = new UTF8Encoding(false, true).GetString(utf8Json);
+                using (JsonDocument document = JsonDocument.Parse(json, new JsonDocumentOptions { MaxDepth = 8 }))
+                {
+                    JsonElement root = document.RootElement;
+                    if (!Exact(root, "version,requestId,bindingId,hostStamp,throughRevision,occurrences")
+                        || !Integer(root, "version", 1, 1)
+                        || !Scalar(root, "requestId", "^[A-Za-z0-9-]{1,80}\\z")
+                        || !Matches(root, "bindingId", binding.BindingId)
+                        || !Matches(root, "hostStamp", binding.HostStamp)
+                        || !Integer(root, "throughRevision", binding.AcknowledgedRevision + 1)
+                        || root.GetProperty("occurrences").ValueKind != JsonValueKind.Array)
+                    {
+                        return false;
+                    }
+                    Dictionary<string, string> lanes = binding.Sources.ToDictionary(source => source.GlobalId, source => source.Lane, StringComparer.Ordinal);
+                    List<ReverseOccurrence> occurrences = new List<ReverseOccurrence>();
+                    HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
+                    foreach (JsonElement occurrence in root.GetProperty("occurrences").EnumerateArray())
+                    {
+                        if (!Exact(occurrence, "globalId,lane,impact,geometry,semantic,appearance")
+                            || !Scalar(occurrence, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")) return false;
+                        string globalId = occurrence.GetProperty("globalId").GetString();
+                        JsonElement impact = occurrence.GetProperty("impact");
+                        JsonElement semantic = occurrence.GetProperty("semantic");
+                        JsonElement appearance = occurrence.GetProperty("appearance");
+                        if (!seen.Add(globalId)
+                            || !lanes.TryGetValue(globalId, out string lane)
+                            || !Matches(occurrence, "lane", lane)
+                            || !Exact(impact, "geometry,appearance")
+                            || !Boolean(impact, "geometry")
+                            || !Boolean(impact, "appearance")
+                            || !Geometry(occurrence.GetProperty("geometry"), lane)
+                            || (semantic.ValueKind != JsonValueKind.Null && !Semantic(semantic))
+                            || !(impact.GetProperty("appearance").GetBoolean()
+                                ? Appearance(appearance)
+                                : appearance.ValueKind == JsonValueKind.Null)) return false;
+                        occurrences.Add(new ReverseOccurrence(globalId, occurrence.Clone()));
+                    }
+                    batch = new ReverseDeltaBatch(root.GetProperty("requestId").GetString(), binding,
+                        root.GetProperty("throughRevision").GetInt64(), occurrences.Count == 0, occurrences.AsReadOnly());
+                    return true;
+                }
+            }
+            catch (Exception exception) when (exception is JsonException or DecoderFallbackException or RegexMatchTimeoutException)
+            {
+                return false;
+            }
+        }
 
         internal static bool Exact(JsonElement value, string fields)
         {
