@@ -25,7 +25,7 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
             obj.Geometry is Brep brep&&RhinoEditableSourceReader.HasFaceColors(brep))return null;
         var current=CurrentStair(stair.Assembly.Id);
         var currentPart=current.Parts.SingleOrDefault(
-            part=>part.Id==occurrence.ParentId);
+            part=>part.Id==mapping.SourceId);
         // The part ids must appear in the same order as the recorded assembly, and the edited part
         // must keep its role.
         if(currentPart is null||currentPart.Role!=stair.Part.Role||

@@ -185,16 +185,13 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                ArchitecturalFillLight exact = new(
                   light.GetProperty("left").GetDouble(), light.GetProperty("right").GetDouble(),
                   light.GetProperty("bottom").GetDouble(), light.GetProperty("top").GetDouble());
-               // Maps one local light coordinate from part.Min through the placement; axis 0 is
-               // used for left and right, axis 2 for bottom and top.
-               double L(double value, int axis) => placement.ToHost(part.Min, value)[axis];
-               // If the edited light edges match the stored light mapped into host coordinates
-               // within 1e-8, the leaf is only transformed; otherwise the leaf is rebuilt around
-               // the new light.
-               target = Math.Abs(L(part.Light.Left, 0) - exact.Left) < 1e-8 &&
-                        Math.Abs(L(part.Light.Right, 0) - exact.Right) < 1e-8 &&
-                        Math.Abs(L(part.Light.Bottom, 2) - exact.Bottom) < 1e-8 &&
-                        Math.Abs(L(part.Light.Top, 2) - exact.Top) < 1e-8
+               // If the edited light edges match the stored light within 1e-8 (both are in the
+               // placement's coordinates, like the part bounds), the leaf is only transformed;
+               // otherwise the leaf is rebuilt around the new light.
+               target = Math.Abs(part.Light.Left - exact.Left) < 1e-8 &&
+                        Math.Abs(part.Light.Right - exact.Right) < 1e-8 &&
+                        Math.Abs(part.Light.Bottom - exact.Bottom) < 1e-8 &&
+                        Math.Abs(part.Light.Top - exact.Top) < 1e-8
                   ? new ArchitecturalFillPartTarget(PartTransform(placement, origin, part.Min, part.Max, low, high,
                      source.ToleranceMetres))
                   : new ArchitecturalLeafTarget(placement, placement with { OriginMetres = origin },
