@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using BrasaVan.Integration.Export;
 using BrasaVan.Integration.Models;
+using Xbim.Ifc4.UtilityResource;
 using Xunit;
 
 namespace Integration.Tests;
@@ -27,10 +29,10 @@ public class ExportTests : IDisposable
     { Member = new AnalyticMember(MemberCategory.Column, new SourceProfile(ProfileFamily.Rectangle, 0.3, 0.3), Frame(5, 0, 0), 3, Level1) }, closed);
 
     // Layer names exercise the file's string escapes: a quote, a backslash and non-ASCII letters.
-    private static MeshObject Wall(double secondLayer = 0.1)
+    private static MeshObject Wall(double secondLayer = 0.1, Guid typeId = default)
     {
         var mesh = Box("Wall", null);
-        var construction = new ArchitecturalWallConstruction(mesh.SourceId, Guid.NewGuid(), [new("Béton 'C30'", 0.2), new("Plâtre \\ Ø", secondLayer)])
+        var construction = new ArchitecturalWallConstruction(mesh.SourceId, typeId == default ? Guid.NewGuid() : typeId, [new("Béton 'C30'", 0.2), new("Plâtre \\ Ø", secondLayer)])
         { Openings = [new(Guid.NewGuid(), "Door opening", 0.5, 0, 0.9, 2.1, 0, null, false)] };
         return mesh with
         {
@@ -42,10 +44,12 @@ public class ExportTests : IDisposable
         };
     }
 
-    private static MeshObject Floor()
+    private static readonly Guid StoreyId = Guid.NewGuid();
+
+    private static MeshObject Floor(Guid typeId = default)
     {
         var mesh = Box("Floor", null);
-        var panel = new ArchitecturalPanelConstruction(mesh.SourceId, Guid.NewGuid(), Guid.NewGuid(), Frame(0, 0, 0.25), Level1, 0.25,
+        var panel = new ArchitecturalPanelConstruction(mesh.SourceId, typeId == default ? Guid.NewGuid() : typeId, StoreyId, Frame(0, 0, 0.25), Level1, 0.25,
             [new(0, 0), new(6, 0), new(6, 5), new(0, 5)], [], [new("Screed", 0.05), new("Slab", 0.2)]) { Role = ArchitecturalPanelRole.Floor };
         return mesh with { EditableSource = new EditableSource(SourceGeometryKind.Brep, panel.ReferenceFrame, new(6, 5, 0.25), 0.001, Grey) { FloorConstruction = panel } };
     }
@@ -69,6 +73,19 @@ public class ExportTests : IDisposable
             Assert.Equal(BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(result.FilePath))).Replace("-", "").ToLowerInvariant(), receipt.ExportedByteSha256);
         Assert.All(receipt.Occurrences, occurrence => Assert.Contains($"('{occurrence.GlobalId}',", text));
         Assert.Equal(["Affine", "Analytic", "ArchitecturalWall", "ArchitecturalFloor"], receipt.Occurrences.Select(o => o.Lane));
+    }
+
+    [Fact]
+    public void Export_WritesOneTypeForElementsSharingATypeId()
+    {
+        Guid wallType = Guid.NewGuid(), floorType = Guid.NewGuid();
+        var result = new IfcExporter().Write(Snapshot(Wall(typeId: wallType), Wall(typeId: wallType), Floor(floorType), Floor(floorType)), Path.Combine(_directory, "shared.ifc"), default);
+
+        var text = File.ReadAllText(result.FilePath);
+        Assert.Equal([2, 1, 2, 1], new[] { "IFCWALL", "IFCWALLTYPE", "IFCSLAB", "IFCSLABTYPE" }.Select(e => Count(text, e)));
+        var globalIds = Regex.Matches(text, @"\('([0-3][0-9A-Za-z_$]{21})',").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+        Assert.All(new[] { wallType, floorType }, id => Assert.Single(globalIds, IfcGloballyUniqueId.ConvertToBase64(id)));
+        Assert.Equal(globalIds.Length, globalIds.Distinct().Count());
     }
 
     public static TheoryData<MeshObject, string> InvalidSources => new()

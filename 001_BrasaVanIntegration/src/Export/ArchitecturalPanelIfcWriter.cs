@@ -10,6 +10,7 @@ using Xbim.Ifc4.GeometricConstraintResource;
 using Xbim.Ifc4.GeometryResource;
 using Xbim.Ifc4.Interfaces;
 using Xbim.Ifc4.Kernel;
+using Xbim.Ifc4.MaterialResource;
 using Xbim.Ifc4.MeasureResource;
 using Xbim.Ifc4.ProductExtension;
 using Xbim.Ifc4.RepresentationResource;
@@ -27,7 +28,8 @@ internal static class ArchitecturalPanelIfcWriter
         IfcStore model,
         MeshObject source,
         IfcGeometricRepresentationContext context,
-        IfcBuildingStorey storey)
+        IfcBuildingStorey storey,
+        IDictionary<Guid, IfcRelDefinesByType> types)
     {
         var appearance = source.EditableSource.Appearance;
         var panel = source.EditableSource.PanelConstruction;
@@ -35,24 +37,27 @@ internal static class ArchitecturalPanelIfcWriter
         // +thickness). Every other role stacks below it, so with 0.3 m the layers run from -0.3 to
         // 0.
         var normalDown = panel.Role == ArchitecturalPanelRole.Ceiling;
+        // Panels sharing a TypeId share one type entity, named by the first of them.
+        types.TryGetValue(panel.TypeId, out var typing);
+        var shared = typing?.RelatingType as IfcTypeProduct;
         var (product, type, quantityMethod) = panel.Role switch
         {
-            ArchitecturalPanelRole.Floor => CreateSlab(model, IfcSlabTypeEnum.FLOOR),
-            ArchitecturalPanelRole.RoofSlab => CreateSlab(model, IfcSlabTypeEnum.ROOF),
+            ArchitecturalPanelRole.Floor => CreateSlab(model, IfcSlabTypeEnum.FLOOR, shared),
+            ArchitecturalPanelRole.RoofSlab => CreateSlab(model, IfcSlabTypeEnum.ROOF, shared),
             ArchitecturalPanelRole.Ceiling =>
-                CreateCovering(model, IfcCoveringTypeEnum.CEILING),
+                CreateCovering(model, IfcCoveringTypeEnum.CEILING, shared),
             ArchitecturalPanelRole.Roofing =>
-                CreateCovering(model, IfcCoveringTypeEnum.ROOFING),
-            ArchitecturalPanelRole.Roof => CreateRoof(model, RoofType(panel)),
+                CreateCovering(model, IfcCoveringTypeEnum.ROOFING, shared),
+            ArchitecturalPanelRole.Roof => CreateRoof(model, RoofType(panel), shared),
             _ => throw new InvalidOperationException("Unsupported architectural panel role."),
         };
         // The panel type name takes precedence, with the object name as the fallback.
-        type.Name = panel.TypeName ?? source.Name;
-        model.Instances.New<IfcRelDefinesByType>(relation =>
+        if (typing is null)
         {
-            relation.RelatingType = type;
-            relation.RelatedObjects.Add(product);
-        });
+            type.Name = panel.TypeName ?? source.Name;
+            types.Add(panel.TypeId, typing = model.Instances.New<IfcRelDefinesByType>(relation => relation.RelatingType = type));
+        }
+        typing.RelatedObjects.Add(product);
 
         // The placement is relative to the storey, so Z is made storey-relative. For example,
         // origin Z 3.2 on a storey at 3.0 gives 0.2. A storey without an elevation counts as 0.
@@ -93,7 +98,8 @@ internal static class ArchitecturalPanelIfcWriter
                 solid.ExtrudedDirection = model.Instances.New<IfcDirection>(d => d.SetXYZ(0, 0, 1));
                 solid.Depth = layer.ThicknessMetres;
             }),
-            layerFinishes: panel.LayerFinishes);
+            shared is null ? null : (IfcMaterialLayerSet)shared.HasAssociations.OfType<IfcRelAssociatesMaterial>().Single().RelatingMaterial,
+            panel.LayerFinishes);
         if (panel.Role == ArchitecturalPanelRole.Floor
             && product is IfcSlab slab)
         {
@@ -107,22 +113,22 @@ internal static class ArchitecturalPanelIfcWriter
 
     private static (IfcBuildingElement Product, IfcTypeProduct Type, string Quantities) CreateSlab(
         IfcStore model,
-        IfcSlabTypeEnum type) =>
+        IfcSlabTypeEnum type, IfcTypeProduct? shared) =>
         (model.Instances.New<IfcSlab>(slab => slab.PredefinedType = type),
-            model.Instances.New<IfcSlabType>(slab => slab.PredefinedType = type),
+            shared ?? model.Instances.New<IfcSlabType>(slab => slab.PredefinedType = type),
             "Qto_SlabBaseQuantities");
 
     private static (IfcBuildingElement Product, IfcTypeProduct Type, string Quantities) CreateCovering(
         IfcStore model,
-        IfcCoveringTypeEnum type) =>
+        IfcCoveringTypeEnum type, IfcTypeProduct? shared) =>
         (model.Instances.New<IfcCovering>(cover => cover.PredefinedType = type),
-            model.Instances.New<IfcCoveringType>(cover => cover.PredefinedType = type),
+            shared ?? model.Instances.New<IfcCoveringType>(cover => cover.PredefinedType = type),
             "Qto_CoveringBaseQuantities");
 
     private static (IfcBuildingElement Product, IfcTypeProduct Type, string Quantities) CreateRoof(
-        IfcStore model, IfcRoofTypeEnum type) =>
+        IfcStore model, IfcRoofTypeEnum type, IfcTypeProduct? shared) =>
         (model.Instances.New<IfcRoof>(roof => roof.PredefinedType = type),
-            model.Instances.New<IfcRoofType>(roof => roof.PredefinedType = type),
+            shared ?? model.Instances.New<IfcRoofType>(roof => roof.PredefinedType = type),
             "Qto_RoofBaseQuantities");
 
     /// <summary>

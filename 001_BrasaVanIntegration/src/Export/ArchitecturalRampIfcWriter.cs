@@ -19,27 +19,30 @@ static class ArchitecturalRampIfcWriter
 {
     internal static Xbim.Ifc4.ProductExtension.IfcBuildingElement Write(
         IfcStore model, MeshObject mesh, IfcGeometricRepresentationContext context,
-        Xbim.Ifc4.ProductExtension.IfcBuildingStorey storey)
+        Xbim.Ifc4.ProductExtension.IfcBuildingStorey storey, IDictionary<Guid, Xbim.Ifc4.Kernel.IfcRelDefinesByType> types)
     {
         var source = mesh.EditableSource;
         var ramp = source.RampConstruction;
+        // Ramps sharing a TypeId share one type entity and its layer set, written by the first of them.
+        types.TryGetValue(ramp.TypeId, out var typing);
+        var shared = typing?.RelatingType as IfcTypeProduct;
         // A landing is written as a slab with the LANDING type. An unknown role throws before any
         // instance is created.
         var (product, type) = ramp.Role switch
         {
-            ArchitecturalPanelRole.Ramp => ((Xbim.Ifc4.ProductExtension.IfcBuildingElement)model.Instances.New<IfcRamp>(p => p.PredefinedType = Xbim.Ifc4.Interfaces.IfcRampTypeEnum.STRAIGHT_RUN_RAMP), (IfcTypeProduct)model.Instances.New<IfcRampType>(t => t.PredefinedType = Xbim.Ifc4.Interfaces.IfcRampTypeEnum.STRAIGHT_RUN_RAMP)),
-            ArchitecturalPanelRole.RampFlight => ((Xbim.Ifc4.ProductExtension.IfcBuildingElement)model.Instances.New<IfcRampFlight>(p => p.PredefinedType = Xbim.Ifc4.Interfaces.IfcRampFlightTypeEnum.STRAIGHT), (IfcTypeProduct)model.Instances.New<IfcRampFlightType>(t => t.PredefinedType = Xbim.Ifc4.Interfaces.IfcRampFlightTypeEnum.STRAIGHT)),
-            ArchitecturalPanelRole.RampLanding => ((Xbim.Ifc4.ProductExtension.IfcBuildingElement)model.Instances.New<IfcSlab>(p => p.PredefinedType = Xbim.Ifc4.Interfaces.IfcSlabTypeEnum.LANDING), (IfcTypeProduct)model.Instances.New<IfcSlabType>(t => t.PredefinedType = Xbim.Ifc4.Interfaces.IfcSlabTypeEnum.LANDING)),
+            ArchitecturalPanelRole.Ramp => ((Xbim.Ifc4.ProductExtension.IfcBuildingElement)model.Instances.New<IfcRamp>(p => p.PredefinedType = Xbim.Ifc4.Interfaces.IfcRampTypeEnum.STRAIGHT_RUN_RAMP), shared ?? (IfcTypeProduct)model.Instances.New<IfcRampType>(t => t.PredefinedType = Xbim.Ifc4.Interfaces.IfcRampTypeEnum.STRAIGHT_RUN_RAMP)),
+            ArchitecturalPanelRole.RampFlight => ((Xbim.Ifc4.ProductExtension.IfcBuildingElement)model.Instances.New<IfcRampFlight>(p => p.PredefinedType = Xbim.Ifc4.Interfaces.IfcRampFlightTypeEnum.STRAIGHT), shared ?? (IfcTypeProduct)model.Instances.New<IfcRampFlightType>(t => t.PredefinedType = Xbim.Ifc4.Interfaces.IfcRampFlightTypeEnum.STRAIGHT)),
+            ArchitecturalPanelRole.RampLanding => ((Xbim.Ifc4.ProductExtension.IfcBuildingElement)model.Instances.New<IfcSlab>(p => p.PredefinedType = Xbim.Ifc4.Interfaces.IfcSlabTypeEnum.LANDING), shared ?? (IfcTypeProduct)model.Instances.New<IfcSlabType>(t => t.PredefinedType = Xbim.Ifc4.Interfaces.IfcSlabTypeEnum.LANDING)),
             _ => throw new InvalidOperationException("Unsupported native ramp role.")
         };
         // The type id is derived from TypeId, so Verify can match it after the file is reopened.
         type.GlobalId = IfcGloballyUniqueId.ConvertToBase64(ramp.TypeId);
-        type.Name = ramp.TypeName ?? mesh.Name;
-        model.Instances.New<Xbim.Ifc4.Kernel.IfcRelDefinesByType>(r =>
+        if (typing is null)
         {
-            r.RelatingType = type;
-            r.RelatedObjects.Add(product);
-        });
+            type.Name = ramp.TypeName ?? mesh.Name;
+            types.Add(ramp.TypeId, typing = model.Instances.New<Xbim.Ifc4.Kernel.IfcRelDefinesByType>(r => r.RelatingType = type));
+        }
+        typing.RelatedObjects.Add(product);
 
         var frame = ramp.ReferenceFrame;
         product.ObjectPlacement = model.Instances.New<Xbim.Ifc4.GeometricConstraintResource.IfcLocalPlacement>(p =>
@@ -84,8 +87,8 @@ static class ArchitecturalRampIfcWriter
                 body.Items.Add(solid);
             })));
 
-        var set = model.Instances.New<IfcMaterialLayerSet>();
-        for (int ordinal = 0; ordinal < ramp.Layers.Count; ordinal++)
+        var set = shared is null ? model.Instances.New<IfcMaterialLayerSet>() : (IfcMaterialLayerSet)shared.HasAssociations.OfType<IfcRelAssociatesMaterial>().Single().RelatingMaterial;
+        for (int ordinal = 0; shared is null && ordinal < ramp.Layers.Count; ordinal++)
         {
             var layer = ramp.Layers[ordinal];
             set.MaterialLayers.Add(model.Instances.New<IfcMaterialLayer>(l =>
@@ -102,7 +105,7 @@ static class ArchitecturalRampIfcWriter
                 });
             }));
         }
-        model.Instances.New<IfcRelAssociatesMaterial>(r =>
+        if (shared is null) model.Instances.New<IfcRelAssociatesMaterial>(r =>
         {
             r.RelatingMaterial = set;
             // The layer set belongs to the type, and the usage below places it on this product.

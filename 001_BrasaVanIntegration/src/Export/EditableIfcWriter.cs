@@ -86,9 +86,9 @@ internal static class EditableIfcWriter
         };
         var architectural = mesh.EditableSource!.WallConstruction;
         IfcRelDefinesByType? typeRelation = null;
-        // Types are shared only when the construction has a type name, keyed by TypeId. Without
-        // one, every element gets its own new type.
-        if (architectural?.TypeName is not null) wallTypes.TryGetValue(architectural.TypeId, out typeRelation);
+        // Architectural wall types are shared by TypeId, so each TypeId is written once. Other
+        // members get their own new type.
+        if (architectural is not null) wallTypes.TryGetValue(architectural.TypeId, out typeRelation);
         var reusedType = typeRelation is not null;
         var typeObject = typeRelation?.RelatingType as IfcTypeProduct ?? (IfcTypeProduct)(member.Category switch
         {
@@ -104,7 +104,7 @@ internal static class EditableIfcWriter
             typeObject.Name = architectural?.TypeName ?? mesh.Name;
             typeRelation = model.Instances.New<IfcRelDefinesByType>();
             typeRelation.RelatingType = typeObject;
-            if (architectural?.TypeName is not null) wallTypes.Add(architectural.TypeId, typeRelation);
+            if (architectural is not null) wallTypes.Add(architectural.TypeId, typeRelation);
         }
         typeRelation.RelatedObjects.Add(product);
         var absolute = member.Placement.OriginMetres;

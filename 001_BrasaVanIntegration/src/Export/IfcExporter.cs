@@ -34,6 +34,8 @@ public sealed class IfcExporter : IIfcWriter
             EditableIfcWriter.Validate(mesh);
         }
         var reserved = new HashSet<Guid>(objects.Keys);
+        var typeIds = snapshot.Objects.Select(mesh => mesh.EditableSource?.WallConstruction?.TypeId ?? mesh.EditableSource?.PanelConstruction?.TypeId).OfType<Guid>();
+        if (typeIds.Distinct().Any(id => !reserved.Add(id))) throw new InvalidOperationException("A wall or panel type identity collides with an exported object.");
         var roofOwners = ArchitecturalRoofAssemblyIfcWriter.Validate(snapshot.RoofAssemblies, objects, reserved);
         var windows = ArchitecturalWindowBinding.Resolve(snapshot.Windows, objects, roofOwners, reserved);
         var doors = ArchitecturalDoorBinding.Resolve(snapshot.Doors, objects, roofOwners, reserved,
@@ -128,7 +130,8 @@ public sealed class IfcExporter : IIfcWriter
         var roofs = snapshot.RoofAssemblies.ToDictionary(roof => roof.Id, roof =>
             ArchitecturalRoofAssemblyIfcWriter.Write(model, roof, storeys[objects[roof.PanelIds[0]].EditableSource!.PanelConstruction!.Level.Name]));
         var rampGroups = ArchitecturalRampAssemblyIfcWriter.Write(model, snapshot.RampAssemblies, storeys);
-        var wallTypes = new Dictionary<Guid, IfcRelDefinesByType>();
+        // Walls, panels and ramps keep one type entity per TypeId, so no GlobalId is written twice.
+        var types = new Dictionary<Guid, IfcRelDefinesByType>();
         var products = new Dictionary<Guid, IfcBuildingElement>();
         foreach (var mesh in standalone)
         {
@@ -138,11 +141,11 @@ public sealed class IfcExporter : IIfcWriter
             IfcBuildingElement product;
             if (source?.Member is { } member)
             {
-                product = EditableIfcWriter.WriteAnalytic(model, mesh, context, storey, wallTypes);
+                product = EditableIfcWriter.WriteAnalytic(model, mesh, context, storey, types);
                 if (source.WallConstruction?.TopLevel is { } top) ArchitecturalWallIfcWriter.WriteConstraints(model, product, member, storey, storeys[top.Name]);
             }
-            else if (source?.RampConstruction is not null) product = ArchitecturalRampIfcWriter.Write(model, mesh, context, storey);
-            else if (source?.PanelConstruction is not null) product = ArchitecturalPanelIfcWriter.Write(model, mesh, context, storey);
+            else if (source?.RampConstruction is not null) product = ArchitecturalRampIfcWriter.Write(model, mesh, context, storey, types);
+            else if (source?.PanelConstruction is not null) product = ArchitecturalPanelIfcWriter.Write(model, mesh, context, storey, types);
             else product = Proxy(model, mesh, context, storey);
             products.Add(mesh.SourceId, product);
             var occurrence = Plan(mesh.SourceId, product, source);
