@@ -11,7 +11,7 @@ namespace Xbim.Common
     {
         public int EntityLabel { get; internal set; }
         internal Ifc.IfcStore Model = null!;
-        protected IEnumerable<T> Inverse<T>(Func<T, bool> match) => Model.Instances.OfType<T>().Where(match);
+        protected IEnumerable<T> Inverse<T>(Func<T, bool> match) => ((EntityCollection)Model.Instances).OfType<T>().Where(match);
     }
 
     public interface IEntityCollection : IEnumerable<IPersistEntity>
@@ -40,6 +40,8 @@ namespace Xbim.Common
     internal sealed class EntityCollection(Ifc.IfcStore model) : IEntityCollection
     {
         private readonly List<PersistEntity> _items = [];
+        // Entities by class, so an inverse look-up reads only the relationships that can hold it.
+        private readonly Dictionary<Type, List<PersistEntity>> _byType = [];
 
         public T New<T>(Action<T>? init = null) where T : PersistEntity, new()
         {
@@ -55,8 +57,12 @@ namespace Xbim.Common
             entity.EntityLabel = label;
             entity.Model = model;
             _items.Add(entity);
+            if (!_byType.TryGetValue(entity.GetType(), out var same)) _byType.Add(entity.GetType(), same = []);
+            same.Add(entity);
             return entity;
         }
+
+        internal IEnumerable<T> OfType<T>() => _byType.Where(entry => typeof(T).IsAssignableFrom(entry.Key)).SelectMany(entry => entry.Value).OfType<T>();
 
         public IEnumerator<IPersistEntity> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
