@@ -1,8 +1,10 @@
 // Example host: does Rhino's part for the plug-in (a stand-in for the Rhino program), on the RhinoCommon stand-in.
 using System.Collections.Concurrent;
+using System.Globalization;
 using Microsoft.Web.WebView2.WinForms;
 using Rhino;
 using Rhino.Commands;
+using Rhino.Geometry;
 using Rhino.PlugIns;
 using Rhino.UI;
 
@@ -48,6 +50,7 @@ internal static class Program
         }) { IsBackground = true };
         reader.Start();
         Application.Run(window);
+        PlugIn.ShutdownAll();
         return 0;
     }
 
@@ -80,6 +83,14 @@ internal static class Program
                 case "save":
                     model.Write(document, argument);
                     RhinoApp.WriteLine($"Saved {argument}");
+                    break;
+                case "move":
+                    // Rhino's Move: "move NAME DX DY DZ" moves the named object.
+                    string[] words = argument.Split(' ');
+                    var offset = words.Skip(words.Length - 3).Select(word => double.Parse(word, CultureInfo.InvariantCulture)).ToArray();
+                    var moved = document.Objects.FirstOrDefault(obj => obj.Attributes.Name == string.Join(" ", words.Take(words.Length - 3)));
+                    RhinoApp.WriteLine(moved is not null && document.Objects.Transform(moved.Id, Transform.Translation(new Vector3d(offset[0], offset[1], offset[2])), true) != Guid.Empty
+                        ? $"Moved {moved.Attributes.Name}" : $"Nothing moved: {argument}");
                     break;
                 case "page":
                     // The page posts a message (JSON) to the plug-in in each web view.

@@ -13,7 +13,17 @@ public abstract class PlugIn
     public Guid Id => GetType().Assembly.GetCustomAttribute<GuidAttribute>() is { } id ? new Guid(id.Value) : Guid.Empty;
     public string Name => GetType().Assembly.GetName().Name;
 
+    private static readonly List<PlugIn> s_loaded = [];
+
     protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
+    protected virtual void OnShutdown() { }
+
+    /// <summary>Host side: the host is closing; each loaded plug-in shuts down.</summary>
+    public static void ShutdownAll()
+    {
+        foreach (var plugIn in s_loaded) plugIn.OnShutdown();
+        s_loaded.Clear();
+    }
 
     /// <summary>Loads a plug-in file as the host does: creates its PlugIn, finds its commands, then runs OnLoad.</summary>
     public static PlugIn Load(string path)
@@ -25,6 +35,7 @@ public abstract class PlugIn
         string message = string.Empty;
         if (plugIn.OnLoad(ref message) != LoadReturnCode.Success)
             throw new InvalidOperationException($"{plugIn.Name} did not load. {message}");
+        s_loaded.Add(plugIn);
         return plugIn;
     }
 }

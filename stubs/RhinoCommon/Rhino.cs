@@ -221,6 +221,7 @@ public sealed class RhinoDoc
         ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(this, old, replacement));
     internal void RaiseModify(RhinoObject obj, ObjectAttributes old, ObjectAttributes current) =>
         ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, obj, old, current));
+    internal void RaiseTransform() => AfterTransformObjects?.Invoke(this, new RhinoAfterTransformObjectsEventArgs());
     internal void RaiseLayer(int index) => LayerTableEvent?.Invoke(this, new LayerTableEventArgs(this, index));
     internal void RaiseMaterial(int index, MaterialTableEventType type) =>
         MaterialTableEvent?.Invoke(this, new MaterialTableEventArgs(this, index, type));

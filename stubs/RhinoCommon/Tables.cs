@@ -82,6 +82,15 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
     public bool Replace(Guid objectId, Mesh mesh) => ReplaceGeometry(objectId, mesh);
     public bool Replace(Guid objectId, Surface surface) => ReplaceGeometry(objectId, surface);
 
+    /// <summary>A transformed copy of the object's geometry replaces it, or is added beside it.</summary>
+    public Guid Transform(Guid objectId, Transform xform, bool deleteOriginal)
+    {
+        if (FindId(objectId) is not { } obj || obj.Geometry.Duplicate() is not { } geometry || !geometry.Transform(xform)) return Guid.Empty;
+        Guid id = deleteOriginal ? (ReplaceGeometry(objectId, geometry) ? objectId : Guid.Empty) : Add(geometry, obj.Attributes);
+        _document.RaiseTransform();
+        return id;
+    }
+
     /// <summary>The stand-in keeps no selection, so nothing is ever selected.</summary>
     public int UnselectAll() => 0;
 
