@@ -15,12 +15,13 @@ public interface IIfcExportService
     Task<ExportResult> ExportAsync(GeometrySnapshot snapshot, CancellationToken token);
 }
 
-/// <summary>Exports each snapshot to a freshly named file in the output directory.</summary>
+/// <summary>Exports each snapshot to a freshly named file in the output directory, which it creates when missing.</summary>
 public sealed class IfcExportService(IIfcWriter writer, string outputDirectory) : IIfcExportService
 {
     public Task<ExportResult> ExportAsync(GeometrySnapshot snapshot, CancellationToken token)
     {
         var path = ExportPathFactory.Create(outputDirectory);
+        System.IO.Directory.CreateDirectory(outputDirectory);
         return Task.Run(() => writer.Write(snapshot, path, token), token);
     }
 }
