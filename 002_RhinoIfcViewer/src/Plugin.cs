@@ -1,4 +1,7 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
+using BrasaVan.Integration.Upload;
+using Rhino;
 using Rhino.PlugIns;
 using Rhino.UI;
 
@@ -12,6 +15,11 @@ namespace RhinoIfcViewer;
 /// </summary>
 public sealed class Plugin : PlugIn
 {
+    private HeaderExportOperation? _operation;
+    private IfcPlatformUploader? _uploader;
+    private HostEventSubscriptions? _events;
+    private PlatformPanelContent? _content;
+
     public Plugin() => Instance = this;
 
     public static Plugin Instance { get; private set; } = null!;
@@ -19,6 +27,7 @@ public sealed class Plugin : PlugIn
     protected override LoadReturnCode OnLoad(ref string errorMessage)
     {
         Panels.RegisterPanel(this, typeof(ViewerPanel), "BrasaVan", SystemIcons.Application);
+        StartExport();
         return LoadReturnCode.Success;
     }
 
@@ -34,5 +43,54 @@ public sealed class Plugin : PlugIn
     /// <summary>
     /// Throws when the content cannot be created; the panel then shows its Retry view.
     /// </summary>
-    public Control CreatePanelContent() => new PlatformPanelContent(new Uri(BrasaVanConfig.PlatformUrl));
+    public Control CreatePanelContent()
+    {
+        var content = new PlatformPanelContent(new Uri(BrasaVanConfig.PlatformUrl), _operation!);
+        _content = content;
+        // A closed panel's session results go with it.
+        content.Disposed += (_, _) =>
+        {
+            if (_content == content) _content = null;
+            _operation?.ClearOwnedSessionResults();
+        };
+        return content;
+    }
+
+    protected override void OnShutdown()
+    {
+        _operation?.ClearOwnedSessionResults();
+        _operation?.Dispose();
+        _events?.Dispose();
+        _uploader?.Dispose();
+    }
+
+    /// <summary>
+    /// One revision state shared by the capture, the operation and the tracker. The export goes to
+    /// the open panel's page, or is uploaded and opened in its web view; each edit of the active
+    /// document after an export marks it changed.
+    /// </summary>
+    private void StartExport()
+    {
+        var revisions = new DocumentRevisionState();
+        var scheduler = new UiCaptureScheduler(action => RhinoApp.InvokeOnUiThread(action));
+        _uploader = PlatformUploadComposition.Create();
+        var operation = _operation = new HeaderExportOperation(
+            HeaderExportComposition.CreateService(revisions, scheduler), new HeaderActionState(), new HeaderStatusState(),
+            RhinoApp.WriteLine, _uploader,
+            (upload, isCurrent, token) => _content?.OpenUploadAsync(upload, isCurrent, token) ?? Task.FromResult(false),
+            () => _content?.UpdateHeader(),
+            Stopwatch.GetTimestamp, MonotonicClock.GetElapsedTime, revisions,
+            (result, stamp, isCurrent, token) => _content?.Bridge.DeliverAsync(result, stamp, isCurrent, token) ?? Task.FromResult(false));
+        _events = new HostEventSubscriptions(RhinoApp.WriteLine);
+        new RhinoDocumentRevisionTracker(serial => operation.MarkDocumentChanged(serial, _content?.Bridge.OwnsNativeRevision(serial) == true),
+            RhinoApp.WriteLine).Register(_events);
+        _events.Add(() => RhinoDoc.NewDocument += OnActiveDocument, () => RhinoDoc.NewDocument -= OnActiveDocument);
+        _events.Add(() => RhinoDoc.EndOpenDocument += OnActiveDocument, () => RhinoDoc.EndOpenDocument -= OnActiveDocument);
+        _events.Add(() => RhinoDoc.CloseDocument += OnActiveDocument, () => RhinoDoc.CloseDocument -= OnActiveDocument);
+        operation.ChangeDocument(RhinoDoc.ActiveDoc?.RuntimeSerialNumber);
+    }
+
+    /// <summary>The active document changes when one is created, opened or closed.</summary>
+    private void OnActiveDocument(object? sender, DocumentEventArgs e) =>
+        _operation?.ChangeDocument(RhinoDoc.ActiveDoc?.RuntimeSerialNumber);
 }

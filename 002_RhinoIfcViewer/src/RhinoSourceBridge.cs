@@ -64,7 +64,7 @@ internal sealed class RhinoSourceBridge : IDisposable
 
     /// <summary>
     /// The address must be absolute, with no user info or fragment. Loopback mode accepts only http
-    /// on localhost port 3000. Otherwise only https on the fixed host with its default port is
+    /// on localhost port 3000. Otherwise only https on the configured platform's host and port is
     /// accepted.
     /// </summary>
     internal static bool IsApplicationAddress(string? address, bool loopback) =>
@@ -73,7 +73,8 @@ internal sealed class RhinoSourceBridge : IDisposable
         uri.Fragment.Length == 0 &&
         (loopback
             ? uri is { Scheme: "http", Host: "localhost", Port: 3000 }
-            : uri is { Scheme: "https", Host: "app.designsuite.example", IsDefaultPort: true });
+            : uri.Scheme == "https" && Uri.Compare(uri, new Uri(BrasaVanConfig.PlatformUrl), UriComponents.SchemeAndServer,
+                UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0);
 
     /// <summary>
     /// Starting a navigation drops all source state and bumps the generation. The ready signal is
