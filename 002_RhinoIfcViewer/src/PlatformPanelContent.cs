@@ -48,7 +48,6 @@ internal sealed class PlatformPanelContent : UserControl
     }
 
     #region Page bridge, upload opening and header controller
-    private readonly PlatformNavigationPolicy _policy = new(BrasaVanConfig.ApprovedOrigins);
     private HeaderActionController _controller = null!;
     private RhinoSourceBridge? _bridge;
 
@@ -113,7 +112,7 @@ internal sealed class PlatformPanelContent : UserControl
         {
             return await UiDispatchOperation.DispatchAsync(Dispatch, () => isCurrent() && !IsDisposed, () =>
                 {
-                    if (!_policy.IsAllowedNavigation(address)) return false;
+                    if (!new PlatformNavigationPolicy(BrasaVanConfig.ApprovedOrigins).IsAllowedNavigation(address)) return false;
                     core.Navigate(address);
                     return true;
                 }, token)
