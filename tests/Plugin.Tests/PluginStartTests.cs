@@ -15,7 +15,7 @@ namespace Plugin.Tests;
 public sealed class PluginStartTests : IDisposable
 {
     private const string Platform = "http://127.0.0.1:9/";
-    private static readonly Lazy<PlugIn> Loaded = new(() => PlugIn.Load(
+    internal static readonly Lazy<PlugIn> Loaded = new(() => PlugIn.Load(
         typeof(PluginStartTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "PlugIn").Value!));
     private readonly Form _window = new();
     private readonly RhinoDoc _document;
