@@ -81,7 +81,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                     "ArchitecturalFloor" => ArchitecturalPanelRole.Floor,
                     "ArchitecturalCeiling" => ArchitecturalPanelRole.Ceiling,
                     "ArchitecturalRoof" => ArchitecturalPanelRole.Roof,
-                    "ArchitecturalRoofSlab" => ArchitecturalPanelRole.Slab,
+                    "ArchitecturalRoofSlab" => ArchitecturalPanelRole.RoofSlab,
                     "ArchitecturalRoofing" => ArchitecturalPanelRole.Roofing,
                     "ArchitecturalRamp" => ArchitecturalPanelRole.Ramp,
                     "ArchitecturalRampFlight" => ArchitecturalPanelRole.RampFlight,
@@ -452,7 +452,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                 }
 
                 // These deletions leave at most one panel key on the object, the one for its
-                // current category. Roof, Slab and Roofing share the roof key, and the three ramp
+                // current category. Roof, RoofSlab and Roofing share the roof key, and the three ramp
                 // roles share the ramp key. Walls, members and General clear all of them.
                 if (category != "ArchitecturalFloor")
                 {
@@ -465,7 +465,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                 }
 
                 if (panelRole is not (ArchitecturalPanelRole.Roof or
-                    ArchitecturalPanelRole.Slab or
+                    ArchitecturalPanelRole.RoofSlab or
                     ArchitecturalPanelRole.Roofing))
                 {
                     structure.DeleteUserString("BrasaVan.ArchitecturalRoof.v1");

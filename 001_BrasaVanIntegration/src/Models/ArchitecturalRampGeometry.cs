@@ -78,12 +78,12 @@ public sealed record ArchitecturalRampAssembly(
 /// <summary>Qualifies only explicit rectangular walking surfaces.</summary>
 public static class ArchitecturalRampGeometry
 {
-    /// <summary>Accepts an explicit four-edge sloped flight or a level landing.</summary>
+    /// <summary>Accepts an explicit four-edge sloped ramp or flight, or a level landing.</summary>
     public static bool Qualified(ArchitecturalPanelConstruction panel, double tolerance)
     {
         // Requires an upward normal and a horizontal local X axis, so any slope runs only along
         // local Y.
-        if (panel.Role is not (ArchitecturalPanelRole.RampFlight or ArchitecturalPanelRole.RampLanding) ||
+        if (panel.Role is not (ArchitecturalPanelRole.Ramp or ArchitecturalPanelRole.RampFlight or ArchitecturalPanelRole.RampLanding) ||
             panel.Holes.Count != 0 || panel.Outer.Count != 4 || panel.ReferenceFrame.ZAxis.Z <= 1e-6 ||
             Math.Abs(panel.ReferenceFrame.XAxis.Z) > 1e-8) return false;
         var width = panel.Outer.Max(p => p.X); var length = panel.Outer.Max(p => p.Y);
@@ -93,7 +93,8 @@ public static class ArchitecturalRampGeometry
         // or skewed vertex fails.
         if (new[] { new PlanarPoint(0, 0), new PlanarPoint(width, 0), new PlanarPoint(width, length), new PlanarPoint(0, length) }
             .Any(c => panel.Outer.Count(p => Math.Abs(p.X - c.X) <= tolerance && Math.Abs(p.Y - c.Y) <= tolerance) != 1)) return false;
-        // Landings must be level. Flights must rise along Y but stay short of vertical.
+        // Landings must be level. Flights and whole straight-run ramps must rise along Y but stay short
+        // of vertical.
         return panel.Role == ArchitecturalPanelRole.RampLanding
             ? Math.Abs(panel.ReferenceFrame.YAxis.Z) <= 1e-8
             : Math.Abs(panel.ReferenceFrame.YAxis.Z) > 1e-8 && Math.Abs(panel.ReferenceFrame.YAxis.Z) < 0.99999999;

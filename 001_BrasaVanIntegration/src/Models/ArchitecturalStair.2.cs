@@ -268,11 +268,11 @@ public sealed record ArchitecturalWallConstruction(
         Layers.SequenceEqual(other.Layers);
 
     /// <summary>
-    /// This and the other JsonIgnore members are never read from or written to JSON; they must be
-    /// set in code.
+    /// This and the other JsonIgnore members are written only when set, so a wall stored as JSON keeps
+    /// them.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore(Condition =
-        System.Text.Json.Serialization.JsonIgnoreCondition.Always)]
+        System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<ArchitecturalHostOpening>? Openings
     {
         get => _openings;
@@ -387,15 +387,15 @@ public sealed record ArchitecturalWallConstruction(
     }
 
     [System.Text.Json.Serialization.JsonIgnore(Condition =
-        System.Text.Json.Serialization.JsonIgnoreCondition.Always)]
+        System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public IReadOnlyList<ArchitecturalLayerFinish>? LayerFinishes { get; init; }
     [System.Text.Json.Serialization.JsonIgnore(Condition =
-        System.Text.Json.Serialization.JsonIgnoreCondition.Always)]
+        System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public SourceLevel? TopLevel { get; init; }
     [System.Text.Json.Serialization.JsonIgnore(Condition =
-        System.Text.Json.Serialization.JsonIgnoreCondition.Always)]
+        System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public Guid? TopStoreyId { get; init; }
     [System.Text.Json.Serialization.JsonIgnore(Condition =
-        System.Text.Json.Serialization.JsonIgnoreCondition.Always)]
+        System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public string? TypeName { get; init; }
 }
