@@ -8,14 +8,17 @@ namespace Rhino.Input;
 
 public enum GetResult { Nothing, Cancel, Object }
 
-/// <summary>Prompts answered from the host's command line: an empty line is Enter, "cancel" is Escape.</summary>
+/// <summary>
+/// Prompts answered from the host's command line: an empty line is Enter, "cancel" is Escape. Where a
+/// string or number prompt accepts nothing, Enter keeps the value it offers.
+/// </summary>
 public static class RhinoGet
 {
     public static Result GetString(string prompt, bool acceptNothing, ref string outputString)
     {
         var (result, line) = Read(prompt, acceptNothing);
         if (result == Result.Success) outputString = line;
-        return result;
+        return result == Result.Nothing ? Result.Success : result;
     }
 
     public static Result GetNumber(string prompt, bool acceptNothing, ref double outputNumber) =>
@@ -26,7 +29,7 @@ public static class RhinoGet
         while (true)
         {
             var (result, line) = Read(prompt, acceptNothing);
-            if (result != Result.Success) return result;
+            if (result != Result.Success) return result == Result.Nothing ? Result.Success : result;
             if (double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) && value >= lowerLimit && value <= upperLimit)
             {
                 outputNumber = value;

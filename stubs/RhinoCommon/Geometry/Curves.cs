@@ -103,8 +103,24 @@ public abstract class Curve : GeometryBase
     }
     public static bool GetDistancesBetweenCurves(Curve curveA, Curve curveB, double tolerance, out double maxDistance,
         out double maxDistanceParameterA, out double maxDistanceParameterB, out double minDistance,
-        out double minDistanceParameterA, out double minDistanceParameterB) =>
-        throw new NotImplementedException("[commands-1] Curve.GetDistancesBetweenCurves");
+        out double minDistanceParameterA, out double minDistanceParameterB)
+    {
+        // Sampled: each piece of A at its ends and seven points between, each to its nearest point on B.
+        (maxDistance, maxDistanceParameterA, maxDistanceParameterB) = (0d, 0d, 0d);
+        (minDistance, minDistanceParameterA, minDistanceParameterB) = (double.PositiveInfinity, 0d, 0d);
+        double offset = 0;
+        foreach (var part in curveA.Parts)
+        {
+            for (int i = 0; i <= 8; i++)
+            {
+                double a = offset + part.Len * i / 8, b = curveB.Closest(curveA.At(a)), distance = curveA.At(a).DistanceTo(curveB.At(b));
+                if (distance >= maxDistance) (maxDistance, maxDistanceParameterA, maxDistanceParameterB) = (distance, a, b);
+                if (distance < minDistance) (minDistance, minDistanceParameterA, minDistanceParameterB) = (distance, a, b);
+            }
+            offset += part.Len;
+        }
+        return curveA.IsValid && curveB.IsValid;
+    }
 }
 
 public class LineCurve : Curve
