@@ -9,7 +9,7 @@ namespace RhinoHost;
 
 /// <summary>
 /// The host's model file (JSON): units, tolerance, layers, materials, document strings and objects
-/// (boxes, extrusions of a closed profile, meshes), each with a name, layer, material and user strings.
+/// (boxes, less cut boxes, extrusions of a closed profile, meshes), each with a name, layer, material and user strings.
 /// </summary>
 internal sealed class ModelFile(string path)
 {
@@ -37,7 +37,7 @@ internal sealed class ModelFile(string path)
             }
             foreach (var pair in node["userStrings"]?.AsObject() ?? [])
                 attributes.SetUserString(pair.Key, (string?)pair.Value);
-            _objects[document.Objects.Add(Geometry(node), attributes)] = node;
+            _objects[document.Objects.Add(Geometry(node, document.ModelAbsoluteTolerance), attributes)] = node;
         }
     }
 
@@ -67,12 +67,14 @@ internal sealed class ModelFile(string path)
 
     private IEnumerable<JsonNode> Items(string name) => _root[name]?.AsArray().Select(node => node!) ?? [];
 
-    private static GeometryBase Geometry(JsonNode node)
+    private static GeometryBase Geometry(JsonNode node, double tolerance)
     {
         if (node["box"] is { } box)
         {
-            Point3d min = PointOf(box["min"]!), max = PointOf(box["max"]!);
-            return Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(min.X, max.X), new Interval(min.Y, max.Y), new Interval(min.Z, max.Z)));
+            // A box less the boxes under "cuts", as Rhino's BooleanDifference makes it (a wall with openings).
+            var cuts = node["cuts"]?.AsArray().Select(cut => BoxOf(cut!)).ToList();
+            return cuts is null ? BoxOf(box) : Brep.CreateBooleanDifference([BoxOf(box)], cuts, tolerance)?.Single()
+                ?? throw new InvalidDataException($"The cuts of '{node["name"]}' do not each run through a face of its box.");
         }
         if (node["extrusion"] is { } extrusion)
         {
@@ -88,6 +90,12 @@ internal sealed class ModelFile(string path)
         foreach (var face in node["mesh"]!["faces"]!.AsArray().Select(face => face!.AsArray().Select(i => (int)i!).ToArray()))
             _ = face.Length == 4 ? mesh.Faces.AddFace(face[0], face[1], face[2], face[3]) : mesh.Faces.AddFace(face[0], face[1], face[2]);
         return mesh;
+    }
+
+    private static Brep BoxOf(JsonNode box)
+    {
+        Point3d min = PointOf(box["min"]!), max = PointOf(box["max"]!);
+        return Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(min.X, max.X), new Interval(min.Y, max.Y), new Interval(min.Z, max.Z)))!;
     }
 
     private static Point3d PointOf(JsonNode node) => new((double)node[0]!, (double)node[1]!, (double)node[2]!);
