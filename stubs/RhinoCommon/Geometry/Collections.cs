@@ -34,9 +34,9 @@ public class BrepCurveList : BrepComponentList<Curve> { internal BrepCurveList(I
 
 public class NurbsSurfacePointList
 {
-    NurbsSurfacePointList() { }
-    public int CountU => throw new NotImplementedException("[reverse] NurbsSurfacePointList");
-    public int CountV => throw new NotImplementedException("[reverse] NurbsSurfacePointList");
+    internal NurbsSurfacePointList(int countU, int countV) { CountU = countU; CountV = countV; }
+    public int CountU { get; }
+    public int CountV { get; }
 }
 
 /// <summary>The mesh's vertices, held in double precision.</summary>

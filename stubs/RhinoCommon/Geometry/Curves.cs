@@ -45,6 +45,9 @@ public abstract class Curve : GeometryBase
     internal override void Grow(ref BoundingBox box, Transform xform) { foreach (var part in Parts) part.Grow(ref box, xform); }
     public override GeometryBase Duplicate() => new PolyCurve(Parts);
     public override bool Transform(Transform xform) => Parts.Aggregate(true, (ok, part) => part.Transform(xform) && ok);
+    /// <summary>Per piece: whether it is an arc, and its start, middle and end, which fix a line or an arc.</summary>
+    internal override IEnumerable<double> Shape() => new double[] { Parts.Count }.Concat(Parts.SelectMany(part =>
+        new[] { part is ArcCurve ? 1.0 : 0 }.Concat(Numbers(part.At(0), part.At(part.Len / 2), part.At(part.Len)))));
     public override bool IsValid => Parts.Count > 0 && Parts.All(part => part.Len > 0 && part.IsValid)
         && Parts.Zip(Parts.Skip(1), (a, b) => a.PointAtEnd.DistanceTo(b.PointAtStart) <= Gap).All(joined => joined);
     double Gap => 1e-9 * Math.Max(1, Len);

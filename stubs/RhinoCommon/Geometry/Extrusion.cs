@@ -82,6 +82,8 @@ public class Extrusion : Surface
         return Brep.Build(FaceSpec.Prism(face, z, D, IsSolid), 0);
     }
     internal override void Grow(ref BoundingBox box, Transform xform) => ToBrep(false).Grow(ref box, xform);
+    internal override IEnumerable<double> Shape() => Numbers(_start, _end, Point3d.Origin + _up).Append(_cap ? 1 : 0)
+        .Concat(_profiles.SelectMany(profile => profile.Shape()));
     public override GeometryBase Duplicate()
     {
         var copy = new Extrusion { _start = _start, _end = _end, _up = _up, _cap = _cap };

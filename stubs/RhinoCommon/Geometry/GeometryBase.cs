@@ -20,9 +20,14 @@ public abstract class GeometryBase : Rhino.Runtime.CommonObject
     public virtual GeometryBase Duplicate() => throw Component();
     public virtual bool Transform(Transform xform) => throw Component();
     static NotSupportedException Component() => new("A Brep component changes only through its Brep.");
+    /// <summary>Of one kind and described by the same numbers: true for a duplicate, false after any change.</summary>
     public static bool GeometryEquals(GeometryBase first, GeometryBase second) =>
-        throw new NotImplementedException("[reverse] GeometryBase.GeometryEquals");
-    public uint MemoryEstimate() => throw new NotImplementedException("[reverse] GeometryBase.MemoryEstimate");
+        first.GetType() == second.GetType() && first.Shape().SequenceEqual(second.Shape());
+    /// <summary>Eight bytes per number that describes the geometry.</summary>
+    public uint MemoryEstimate() => (uint)Math.Max(8, Shape().Count() * 8);
+    /// <summary>The numbers that fix the geometry, in a fixed order.</summary>
+    internal virtual IEnumerable<double> Shape() => throw Component();
+    internal static IEnumerable<double> Numbers(params Point3d[] points) => points.SelectMany(p => new[] { p.X, p.Y, p.Z });
 }
 
 /// <summary>Nothing attaches user data in this stand-in, so every list is empty.</summary>
@@ -44,9 +49,46 @@ public abstract class Surface : GeometryBase
     public virtual bool IsSolid => false;
     public Interval Domain(int direction) => direction == 0 ? new Interval(0, C.Len) : new Interval(0, 1);
     public Point3d PointAt(double u, double v) => C.At(u) + D * v;
-    public bool ClosestPoint(Point3d testPoint, out double u, out double v) =>
-        throw new NotImplementedException("[reverse] Surface.ClosestPoint");
-    public NurbsSurface? ToNurbsSurface() => throw new NotImplementedException("[reverse] Surface.ToNurbsSurface");
+    /// <summary>
+    /// The untrimmed surface's nearest point, piece by piece of C: the best of the piece's inner solution (exact for a line
+    /// piece, and for an arc swept along its axis) and the patch's four sides.
+    /// </summary>
+    public bool ClosestPoint(Point3d testPoint, out double u, out double v)
+    {
+        var c = C;
+        var d = D;
+        double dd = d * d, best = double.PositiveInfinity, offset = 0, bestU = 0, bestV = 0;
+        double Across(Point3d onCurve) => dd > 0 ? Math.Min(Math.Max((testPoint - onCurve) * d / dd, 0), 1) : 0;
+        void Consider(Curve part, double s, double t)
+        {
+            double distance = (part.At(s) + d * t).DistanceTo(testPoint);
+            if (distance < best) (best, bestU, bestV) = (distance, offset + s, t);
+        }
+        foreach (var part in c.Parts)
+        {
+            if (part is LineCurve line)
+            {
+                // Least squares for A + s·T + t·D = p; kept when it falls inside the patch.
+                var w = testPoint - line.A;
+                var along = (line.B - line.A).Unit;
+                double td = along * d, det = dd - td * td, s = (along * w * dd - td * (d * w)) / det, t = (d * w - td * (along * w)) / det;
+                if (det > 0 && s >= 0 && s <= line.Len && t >= 0 && t <= 1) Consider(part, s, t);
+            }
+            else
+            {
+                double s = part.Closest(testPoint - d * (dd > 0 ? (testPoint - part.PointAtStart) * d / dd : 0));
+                Consider(part, s, Across(part.At(s)));
+            }
+            Consider(part, part.Closest(testPoint), 0);
+            Consider(part, part.Closest(testPoint - d), 1);
+            Consider(part, 0, Across(part.PointAtStart));
+            Consider(part, part.Len, Across(part.PointAtEnd));
+            offset += part.Len;
+        }
+        (u, v) = (bestU, bestV);
+        return IsValid && best < double.PositiveInfinity;
+    }
+    public NurbsSurface? ToNurbsSurface() => new(C.DuplicateCurve(), D);
     public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
     /// <summary>For a straight C: the plane through the surface's start corner, its normal the face normal.</summary>
     public bool TryGetPlane(out Plane plane, double tolerance)
@@ -81,12 +123,20 @@ internal sealed class SweptSurface(Curve c, Vector3d d) : Surface
     public override GeometryBase Duplicate() => new SweptSurface(_c.DuplicateCurve(), _d);
     public override bool Transform(Transform xform) { _d = xform.Apply(_d); return _c.Transform(xform); }
     public override bool IsValid => _c.IsValid && _d.Length > 0;
+    internal override IEnumerable<double> Shape() => _c.Shape().Concat(new[] { _d.X, _d.Y, _d.Z });
 }
 
+/// <summary>The same swept shape held by its control points: two rows along D, of one point per line piece and two per arc piece, and one more.</summary>
 public class NurbsSurface : Surface
 {
-    NurbsSurface() { }
-    internal override Curve C => throw new NotImplementedException("[reverse] NurbsSurface");
-    internal override Vector3d D => throw new NotImplementedException("[reverse] NurbsSurface");
-    public NurbsSurfacePointList Points => throw new NotImplementedException("[reverse] NurbsSurface.Points");
+    readonly SweptSurface _shape;
+    internal NurbsSurface(Curve c, Vector3d d) => _shape = new SweptSurface(c, d);
+    internal override Curve C => _shape.C;
+    internal override Vector3d D => _shape.D;
+    public NurbsSurfacePointList Points => new(C.Parts.Sum(part => part is ArcCurve ? 2 : 1) + 1, 2);
+    internal override void Grow(ref BoundingBox box, Transform xform) => _shape.Grow(ref box, xform);
+    public override GeometryBase Duplicate() => new NurbsSurface(C.DuplicateCurve(), D);
+    public override bool Transform(Transform xform) => _shape.Transform(xform);
+    public override bool IsValid => _shape.IsValid;
+    internal override IEnumerable<double> Shape() => _shape.Shape();
 }

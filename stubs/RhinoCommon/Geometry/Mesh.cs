@@ -94,6 +94,8 @@ public class Mesh : GeometryBase
     public override bool IsValid => F.Count > 0 && V.All(p => p.IsFinite)
         && F.All(f => f.Corners.All(i => i >= 0 && i < V.Count) && f.Corners.Distinct().Count() == f.Corners.Length);
     internal override void Grow(ref BoundingBox box, Transform xform) { foreach (var p in V) box.Union(xform.Apply(p)); }
+    internal override IEnumerable<double> Shape() => new double[] { V.Count, F.Count, N.Count }.Concat(Numbers(V.ToArray()))
+        .Concat(F.SelectMany(f => new double[] { f.A, f.B, f.C, f.D })).Concat(N.SelectMany(n => new double[] { n.X, n.Y, n.Z }));
     public static Mesh? CreateFromClosedPolyline(Polyline polyline) =>
         throw new NotImplementedException("[reverse] Mesh.CreateFromClosedPolyline");
 }
