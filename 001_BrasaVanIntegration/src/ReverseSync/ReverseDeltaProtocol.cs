@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using BrasaVan.Integration.Compatibility;
@@ -24,6 +25,70 @@ namespace BrasaVan.Integration.ReverseSync
         /// Upper bound on typeGlobalIds in a semantic entry.
         /// </summary>
         public const int Occurrences = 1000;
+
+        /// <summary>
+        /// Reads a staged batch: strict UTF-8 JSON of at most BatchBytes,
+        /// {"version":1,"requestId","bindingId","hostStamp","throughRevision","occurrences":[…]}, where the
+        /// binding id and host stamp are the binding's and throughRevision is past its acknowledged revision.
+        /// Each occurrence is {"globalId","lane","impact":{"geometry","appearance"},"geometry","semantic",
+        /// "appearance"}: a bound GlobalId, once, under its bound lane, with geometry valid for that lane, a null
+        /// or valid semantic, and an appearance exactly when impact.appearance is set; its State is the whole
+        /// object. A batch without occurrences is metadata only. The batch carries the binding instance given.
+        /// </summary>
+        public static bool TryRead(byte[] utf8Json, ReverseBinding binding, out ReverseDeltaBatch batch)
+        {
+            batch = null;
+            if (utf8Json == null || utf8Json.Length > BatchBytes || binding?.Sources == null) return false;
+            try
+            {
+                string json = new UTF8Encoding(false, true).GetString(utf8Json);
+                using (JsonDocument document = JsonDocument.Parse(json, new JsonDocumentOptions { MaxDepth = 8 }))
+                {
+                    JsonElement root = document.RootElement;
+                    if (!Exact(root, "version,requestId,bindingId,hostStamp,throughRevision,occurrences")
+                        || !Integer(root, "version", 1, 1)
+                        || !Scalar(root, "requestId", "^[A-Za-z0-9-]{1,80}\\z")
+                        || !Matches(root, "bindingId", binding.BindingId)
+                        || !Matches(root, "hostStamp", binding.HostStamp)
+                        || !Integer(root, "throughRevision", binding.AcknowledgedRevision + 1)
+                        || root.GetProperty("occurrences").ValueKind != JsonValueKind.Array)
+                    {
+                        return false;
+                    }
+                    Dictionary<string, string> lanes = binding.Sources.ToDictionary(source => source.GlobalId, source => source.Lane, StringComparer.Ordinal);
+                    List<ReverseOccurrence> occurrences = new List<ReverseOccurrence>();
+                    HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
+                    foreach (JsonElement occurrence in root.GetProperty("occurrences").EnumerateArray())
+                    {
+                        if (!Exact(occurrence, "globalId,lane,impact,geometry,semantic,appearance")
+                            || !Scalar(occurrence, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")) return false;
+                        string globalId = occurrence.GetProperty("globalId").GetString();
+                        JsonElement impact = occurrence.GetProperty("impact");
+                        JsonElement semantic = occurrence.GetProperty("semantic");
+                        JsonElement appearance = occurrence.GetProperty("appearance");
+                        if (!seen.Add(globalId)
+                            || !lanes.TryGetValue(globalId, out string lane)
+                            || !Matches(occurrence, "lane", lane)
+                            || !Exact(impact, "geometry,appearance")
+                            || !Boolean(impact, "geometry")
+                            || !Boolean(impact, "appearance")
+                            || !Geometry(occurrence.GetProperty("geometry"), lane)
+                            || (semantic.ValueKind != JsonValueKind.Null && !Semantic(semantic))
+                            || !(impact.GetProperty("appearance").GetBoolean()
+                                ? Appearance(appearance)
+                                : appearance.ValueKind == JsonValueKind.Null)) return false;
+                        occurrences.Add(new ReverseOccurrence(globalId, occurrence.Clone()));
+                    }
+                    batch = new ReverseDeltaBatch(root.GetProperty("requestId").GetString(), binding,
+                        root.GetProperty("throughRevision").GetInt64(), occurrences.Count == 0, occurrences.AsReadOnly());
+                    return true;
+                }
+            }
+            catch (Exception exception) when (exception is JsonException or DecoderFallbackException or RegexMatchTimeoutException)
+            {
+                return false;
+            }
+        }
 
         internal static bool Exact(JsonElement value, string fields)
         {
@@ -104,7 +169,7 @@ namespace BrasaVan.Integration.ReverseSync
         private static bool Appearance(JsonElement value)
         {
             return Exact(value, "colorHex,transparency,materialName,materialClass")
-                && Scalar(value, "colorHex", "^#[a-fA-F0-9]{6}$")
+                && Scalar(value, "colorHex", "^#[a-fA-F0-9]{6}\\z")
                 && Finite(value.GetProperty("transparency"))
                 && value.GetProperty("transparency").GetDouble() >= 0
                 && value.GetProperty("transparency").GetDouble() <= 1
@@ -120,7 +185,7 @@ namespace BrasaVan.Integration.ReverseSync
                 && value.GetProperty("typeGlobalIds").ValueKind == JsonValueKind.Array
                 && value.GetProperty("typeGlobalIds").GetArrayLength() <= Occurrences
                 && value.GetProperty("typeGlobalIds").EnumerateArray().All(id => id.ValueKind == JsonValueKind.String
-                    && Regex.IsMatch(id.GetString(), "^[0-3][A-Za-z0-9_$]{21}$", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50)));
+                    && Regex.IsMatch(id.GetString(), "^[0-3][A-Za-z0-9_$]{21}\\z", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50)));
         }
 
         private static bool Geometry(JsonElement value, string lane)
@@ -153,7 +218,7 @@ namespace BrasaVan.Integration.ReverseSync
             if (lane != "prismatic") return false;
             if (!Exact(value, "kind,category,profile,origin,axes,sweepM")
                 || !Matches(value, "kind", "prismatic-v1")
-                || !Scalar(value, "category", "^Ifc(Wall|Column|Beam|Slab)$")
+                || !Scalar(value, "category", "^Ifc(Wall|Column|Beam|Slab)\\z")
                 || !Vector(value.GetProperty("origin"))
                 || !Finite(value.GetProperty("sweepM"))
                 || !(value.GetProperty("sweepM").GetDouble() > 0))
@@ -175,7 +240,8 @@ namespace BrasaVan.Integration.ReverseSync
             }
             JsonElement profile = value.GetProperty("profile");
             if (profile.ValueKind != JsonValueKind.Object
-                || !profile.TryGetProperty("kind", out JsonElement kind))
+                || !profile.TryGetProperty("kind", out JsonElement kind)
+                || kind.ValueKind != JsonValueKind.String)
             {
                 return false;
             }
@@ -274,7 +340,7 @@ namespace BrasaVan.Integration.ReverseSync
                     ? "globalId,widthM,heightM,sillM,centerM"
                     : "globalId,widthM,heightM,sillM")
                 && (!centres || Finite(opening.GetProperty("centerM")))
-                && Scalar(opening, "globalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                && Scalar(opening, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 && ReadIfcId(opening.GetProperty("globalId")) is var openingId
                 && openingId != Guid.Empty
                 && seen.Add(openingId)
@@ -296,8 +362,8 @@ namespace BrasaVan.Integration.ReverseSync
             }
             if (!Exact(value, contract)
                 || !Matches(value, "kind", "architectural-stair-part-v1")
-                || !Scalar(value, "assemblyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                || !Scalar(value, "assemblyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 || !Vector(value.GetProperty("origin"))
                 || !Vector(value.GetProperty("scale"))
                 || !Vector(value.GetProperty("shift"))
@@ -313,7 +379,7 @@ namespace BrasaVan.Integration.ReverseSync
             // integers from 2 to 513 and both sizes are positive. A mix of null and set values
             // fails. TryGetInt32 also rejects fractions such as 12.5.
             return counts.Concat(sizes).All(key => value.GetProperty(key).ValueKind == JsonValueKind.Null)
-                || counts.All(key => value.GetProperty(key).TryGetInt32(out int number) && number >= 2 && number <= 513)
+                || counts.All(key => value.GetProperty(key).ValueKind == JsonValueKind.Number && value.GetProperty(key).TryGetInt32(out int number) && number >= 2 && number <= 513)
                 && sizes.All(key => Positive(value.GetProperty(key)));
         }
 
@@ -329,10 +395,11 @@ namespace BrasaVan.Integration.ReverseSync
             if (!Exact(value, contract)
                 || !Matches(value, "kind", "architectural-door-v1")
                 || !Vector(value.GetProperty("origin"))
-                || !Scalar(value, "hostGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                || !Scalar(value, "hostGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 || !Positive(value.GetProperty("widthM"))
                 || !Positive(value.GetProperty("heightM"))
+                || value.GetProperty("operation").ValueKind != JsonValueKind.Number
                 || !value.GetProperty("operation").TryGetInt32(out int operation)
                 || operation < 0
                 || operation > 2)
@@ -350,7 +417,7 @@ namespace BrasaVan.Integration.ReverseSync
                 || roles.GetArrayLength() > 4
                 || !roles.EnumerateArray().All(role =>
                     Exact(role, "role,appearance,typeAppearance")
-                    && Scalar(role, "role", "^(Frame|Leaf|Glazing|Hardware)$")
+                    && Scalar(role, "role", "^(Frame|Leaf|Glazing|Hardware)\\z")
                     && names.Add(role.GetProperty("role").GetString())
                     && Appearance(role.GetProperty("appearance"))
                     && Appearance(role.GetProperty("typeAppearance")))
@@ -365,11 +432,12 @@ namespace BrasaVan.Integration.ReverseSync
                 && parts.GetArrayLength() <= 32
                 && parts.EnumerateArray().All(part =>
                 {
+                    if (part.ValueKind != JsonValueKind.Object) return false;
                     // Whether light is present is read before Exact, so the contract names it only
                     // when it was sent.
                     bool light = part.TryGetProperty("light", out JsonElement providedLight);
                     if (Exact(part, light ? "id,min,max,light" : "id,min,max")
-                        && Scalar(part, "id", "^[a-fA-F0-9-]{36}$"))
+                        && Scalar(part, "id", "^[a-fA-F0-9-]{36}\\z"))
                     {
                         JsonElement partId = part.GetProperty("id");
                         // The regex only limits the characters and length; the "D" parse enforces
@@ -419,8 +487,8 @@ namespace BrasaVan.Integration.ReverseSync
             if (!Exact(value, contract)
                 || !Matches(value, "kind", "architectural-window-v1")
                 || !Vector(value.GetProperty("origin"))
-                || !Scalar(value, "hostGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                || !Scalar(value, "hostGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                || !Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 || !Positive(value.GetProperty("widthM"))
                 || !Positive(value.GetProperty("heightM"))
                 || !Appearance(value.GetProperty("frame"))
@@ -438,7 +506,7 @@ namespace BrasaVan.Integration.ReverseSync
                 && parts.GetArrayLength() <= 32
                 && parts.EnumerateArray().All(part =>
                     Exact(part, "id,min,max")
-                    && Scalar(part, "id", "^[a-fA-F0-9-]{36}$")
+                    && Scalar(part, "id", "^[a-fA-F0-9-]{36}\\z")
                     && Guid.TryParseExact(part.GetProperty("id").GetString(), "D", out Guid id)
                     && id != Guid.Empty
                     && seen.Add(id)
@@ -470,10 +538,10 @@ namespace BrasaVan.Integration.ReverseSync
                 foreach (JsonElement assembly in assemblies.EnumerateArray())
                 {
                     if (!Exact(assembly, "globalId,typeGlobalId,origin,storeyGlobalId")
-                        || !Scalar(assembly, "globalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                        || !Scalar(assembly, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                         || !ids.Add(assembly.GetProperty("globalId").GetString())
-                        || !Scalar(assembly, "typeGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                        || !Scalar(assembly, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                        || !Scalar(assembly, "typeGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                        || !Scalar(assembly, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                         || !Vector(assembly.GetProperty("origin")))
                     {
                         return false;
@@ -484,7 +552,7 @@ namespace BrasaVan.Integration.ReverseSync
             return Exact(value, contract)
                 && Matches(value, "kind", "architectural-ramp-v1")
                 && Vector(value.GetProperty("origin"))
-                && Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$") && ValidLayers(value.GetProperty("layers"))
+                && Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z") && ValidLayers(value.GetProperty("layers"))
                 && Positive(value.GetProperty("widthM"));
         }
 
@@ -503,8 +571,8 @@ namespace BrasaVan.Integration.ReverseSync
                 // payload.
                 if (kind != "architectural-roof-v1"
                     || !Exact(assembly, "globalId,typeGlobalId")
-                    || !Scalar(assembly, "globalId", "^[0-3][A-Za-z0-9_$]{21}$")
-                    || !Scalar(assembly, "typeGlobalId", "^[0-3][A-Za-z0-9_$]{21}$"))
+                    || !Scalar(assembly, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
+                    || !Scalar(assembly, "typeGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z"))
                 {
                     return false;
                 }
@@ -517,7 +585,7 @@ namespace BrasaVan.Integration.ReverseSync
             return Exact(value, contract)
                 && Matches(value, "kind", kind)
                 && Vector(value.GetProperty("origin"))
-                && Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                && Scalar(value, "storeyGlobalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 && ValidLayers(value.GetProperty("layers"))
                 && (!value.TryGetProperty("layerFinishes", out JsonElement finishes)
                     || ValidLayerFinishes(finishes, value.GetProperty("layers").GetArrayLength()));
@@ -535,7 +603,7 @@ namespace BrasaVan.Integration.ReverseSync
                 && value.EnumerateArray().Any(finish => finish.ValueKind != JsonValueKind.Null)
                 && value.EnumerateArray().All(finish => finish.ValueKind == JsonValueKind.Null
                     || (Exact(finish, "colorHex,transparency")
-                        && Scalar(finish, "colorHex", "^#[a-fA-F0-9]{6}$")
+                        && Scalar(finish, "colorHex", "^#[a-fA-F0-9]{6}\\z")
                         && Finite(finish.GetProperty("transparency"))
                         && finish.GetProperty("transparency").GetDouble() >= 0
                         && finish.GetProperty("transparency").GetDouble() <= 1));
@@ -567,7 +635,7 @@ namespace BrasaVan.Integration.ReverseSync
             // The id must decode to a GUID that is not empty. The name must be 1 to 128 characters
             // and not all whitespace.
             if (!Exact(value, "globalId,name")
-                || !Scalar(value, "globalId", "^[0-3][A-Za-z0-9_$]{21}$")
+                || !Scalar(value, "globalId", "^[0-3][A-Za-z0-9_$]{21}\\z")
                 || ReadTypeId(value) == Guid.Empty)
             {
                 return false;
