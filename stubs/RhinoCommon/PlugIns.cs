@@ -15,12 +15,9 @@ public abstract class PlugIn
 
     protected virtual LoadReturnCode OnLoad(ref string errorMessage) => LoadReturnCode.Success;
 
-    private static readonly Dictionary<string, PlugIn> s_loaded = [];
-
-    /// <summary>Loads a plug-in file as the host does, once: creates its PlugIn, finds its commands, then runs OnLoad.</summary>
+    /// <summary>Loads a plug-in file as the host does: creates its PlugIn, finds its commands, then runs OnLoad.</summary>
     public static PlugIn Load(string path)
     {
-        if (s_loaded.TryGetValue(Path.GetFullPath(path), out var loaded)) return loaded;
         var types = Assembly.LoadFrom(path).GetTypes().Where(type => !type.IsAbstract).ToArray();
         var plugIn = (PlugIn)Activator.CreateInstance(types.Single(typeof(PlugIn).IsAssignableFrom), true);
         foreach (var type in types.Where(typeof(Command).IsAssignableFrom))
@@ -28,6 +25,6 @@ public abstract class PlugIn
         string message = string.Empty;
         if (plugIn.OnLoad(ref message) != LoadReturnCode.Success)
             throw new InvalidOperationException($"{plugIn.Name} did not load. {message}");
-        return s_loaded[Path.GetFullPath(path)] = plugIn;
+        return plugIn;
     }
 }

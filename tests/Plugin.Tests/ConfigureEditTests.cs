@@ -20,7 +20,9 @@ public abstract class CommandHost : IDisposable
 
     protected CommandHost()
     {
-        PlugIn.Load(typeof(CommandHost).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "PlugIn").Value!);
+        // Loaded once, as Rhino loads a plug-in.
+        if (Command.Find("OptIfcConfigureEdit") is null)
+            PlugIn.Load(typeof(CommandHost).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "PlugIn").Value!);
         Document.Layers.Add(new Layer());
     }
 
