@@ -92,6 +92,7 @@ public sealed class CoreWebView2
     public string Source { get; private set; } = "about:blank";
     public string DocumentTitle { get; private set; } = string.Empty;
     internal Action? Changed;
+    internal Action<Action> Dispatch = action => action();
 
     public void Navigate(string uri)
     {
@@ -130,6 +131,12 @@ public sealed class CoreWebView2
         if (!args.Handled && args.NewWindow is null) Console.WriteLine($"web view: new window to {uri} refused");
     }
 
+    /// <summary>Host side: the browser process fails.</summary>
+    public void FailProcess() => ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs());
+
+    /// <summary>Host side: the page asks to close its window (window.close()).</summary>
+    public void RequestClose() => WindowCloseRequested?.Invoke(this, EventArgs.Empty);
+
     private async Task LoadAsync(string uri, ulong id)
     {
         bool success = true;
@@ -149,9 +156,13 @@ public sealed class CoreWebView2
                 title = exception.GetBaseException().Message;
             }
         }
-        if (id != _lastNavigation) return;
-        DocumentTitle = title;
-        Changed?.Invoke();
-        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(id, success));
+        // Events come on the control's thread, as the browser raises them.
+        Dispatch(() =>
+        {
+            if (id != _lastNavigation) return;
+            DocumentTitle = title;
+            Changed?.Invoke();
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(id, success));
+        });
     }
 }

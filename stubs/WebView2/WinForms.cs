@@ -37,11 +37,11 @@ public class WebView2 : Control
     {
         if (CoreWebView2 is not null) return CoreWebView2;
         var core = new CoreWebView2();
-        core.Changed = () =>
+        core.Changed = () => _text.Text = core.Source + (core.DocumentTitle.Length > 0 ? Environment.NewLine + core.DocumentTitle : string.Empty);
+        core.Dispatch = action =>
         {
-            string text = core.Source + (core.DocumentTitle.Length > 0 ? Environment.NewLine + core.DocumentTitle : string.Empty);
-            if (IsHandleCreated && InvokeRequired) BeginInvoke(new Action(() => _text.Text = text));
-            else _text.Text = text;
+            if (IsHandleCreated && InvokeRequired) BeginInvoke(action);
+            else action();
         };
         CoreWebView2 = core;
         return core;
