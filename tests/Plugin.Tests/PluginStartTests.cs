@@ -14,8 +14,8 @@ namespace Plugin.Tests;
 /// </summary>
 public sealed class PluginStartTests : IDisposable
 {
-    private const string Platform = "http://127.0.0.1:9/";
-    private static readonly Lazy<PlugIn> Loaded = new(() => PlugIn.Load(
+    private const string Platform = "https://127.0.0.1:9/";
+    internal static readonly Lazy<PlugIn> Loaded = new(() => PlugIn.Load(
         typeof(PluginStartTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "PlugIn").Value!));
     private readonly Form _window = new();
     private readonly RhinoDoc _document;
@@ -67,13 +67,13 @@ public sealed class PluginStartTests : IDisposable
         Environment.SetEnvironmentVariable("BRASAVAN_PLATFORM_URL", null);
     }
 
-    private static Control OpenPanel()
+    internal static Control OpenPanel()
     {
         var panel = Assert.Single(Panels.Area.SelectedTab!.Controls.Cast<Control>());
         Assert.Equal("ViewerPanel", panel.GetType().Name);
         return panel;
     }
 
-    private static IEnumerable<Control> Descendants(Control parent) =>
+    internal static IEnumerable<Control> Descendants(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child))).ToArray();
 }
