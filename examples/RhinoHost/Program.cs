@@ -1,5 +1,6 @@
 // Example host: does Rhino's part for the plug-in (a stand-in for the Rhino program), on the RhinoCommon stand-in.
 using System.Collections.Concurrent;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Rhino;
 using Rhino.Commands;
@@ -83,10 +84,20 @@ internal static class Program
                     break;
                 case "page":
                     // The page posts a message (JSON) to the plug-in in each web view.
-                    foreach (var view in WebViews(window)) view.CoreWebView2?.ReceiveFromPage(argument);
+                    foreach (var browser in Browsers()) browser.ReceiveFromPage(argument);
                     break;
                 case "popup":
-                    foreach (var view in WebViews(window)) view.CoreWebView2?.RequestNewWindow(argument, true);
+                    foreach (var browser in PlatformBrowsers()) browser.RequestNewWindow(argument, true);
+                    break;
+                case "navigate":
+                    foreach (var browser in PlatformBrowsers()) browser.Navigate(argument);
+                    break;
+                case "close":
+                    // Each page asks to close its window (window.close()).
+                    foreach (var browser in Browsers()) browser.RequestClose();
+                    break;
+                case "crash":
+                    foreach (var browser in PlatformBrowsers()) browser.FailProcess();
                     break;
                 default:
                     var command = Command.Find(parts[0]);
@@ -96,6 +107,13 @@ internal static class Program
             }
         }
     }
+
+    /// <summary>The browsers of every open window: the main one, the expanded view, pop-ups.</summary>
+    private static IEnumerable<CoreWebView2> Browsers() =>
+        Application.OpenForms.Cast<Form>().SelectMany(WebViews).Select(view => view.CoreWebView2).OfType<CoreWebView2>().ToArray();
+
+    /// <summary>The platform's browser: the one that takes page messages (a sign-in pop-up does not).</summary>
+    private static IEnumerable<CoreWebView2> PlatformBrowsers() => Browsers().Where(browser => browser.Settings.IsWebMessageEnabled);
 
     private static IEnumerable<WebView2> WebViews(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => child is WebView2 view ? [view] : WebViews(child)).ToArray();
