@@ -8,9 +8,6 @@ using Rhino.Geometry;
 using Rhino.PlugIns;
 using Xunit;
 
-// The host's command line, console and active document are shared by every test.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Plugin.Tests;
 
 /// <summary>A document of the loaded plug-in's host, and its commands run with typed answers.</summary>
