@@ -7,11 +7,28 @@ namespace RhinoIfcViewer;
 
 /// <summary>
 /// The panel's content: the header bar with the action button above the platform's web view.
+/// Every browser event is checked against the attempt that subscribed it, so events of a browser
+/// that failed and was replaced change nothing.
 /// </summary>
 internal sealed class PlatformPanelContent : UserControl
 {
     private static readonly Color HeaderColor = Color.FromArgb(243, 244, 246);
     private readonly ToolTip _toolTip = new();
+    private readonly BrowserLifecycleState _lifecycle = new();
+    private readonly PlatformNavigationPolicy _policy = new(BrasaVanConfig.ApprovedOrigins);
+    private readonly FlowLayoutPanel _noticeBar = new() { Dock = DockStyle.Top, AutoSize = true, Visible = false, BackColor = Color.FromArgb(255, 243, 205) };
+    private readonly Label _noticeText = new() { AutoSize = true, Margin = new Padding(6), UseMnemonic = false };
+    private readonly Button _tryAgainButton = new() { Text = "Try again", AutoSize = true };
+    private readonly Button _expandButton = new() { AutoSize = true };
+    private AuthenticationPopupCoordinator _popups = null!;
+    private SlowLoadNotification _slowLoad = null!;
+    private ExpandedPlatformWindow? _expandedWindow;
+    private PanelPresentationMode _mode = PanelPresentationMode.Panel;
+    private Uri _platformAddress = null!;
+    private long _attempt;
+
+    /// <summary>The slow-load notice's delay; tests shorten it.</summary>
+    internal static Func<TimeSpan, CancellationToken, Task> SlowLoadDelay = Task.Delay;
 
     internal PlatformPanelContent(Uri platformAddress, HeaderExportOperation operation)
     {
@@ -30,11 +47,12 @@ internal sealed class PlatformPanelContent : UserControl
         AddHeaderController(header, operation);
         // The web view is added first so that the header docks above it.
         Controls.Add(WebView);
+        Controls.Add(_noticeBar);
         Controls.Add(header);
-        _ = StartAsync(platformAddress);
+        JoinBrowser(header, platformAddress);
     }
 
-    internal WebView2 WebView { get; }
+    internal WebView2 WebView { get; private set; }
     internal HeaderActionButton ActionButton { get; }
 
     protected override void Dispose(bool disposing)
@@ -42,9 +60,152 @@ internal sealed class PlatformPanelContent : UserControl
         if (disposing)
         {
             _toolTip.Dispose();
+            DisposeBrowser();
             _bridge?.Dispose();
         }
         base.Dispose(disposing);
+    }
+
+    private void JoinBrowser(Control header, Uri platformAddress)
+    {
+        header.Controls.Add(_expandButton);
+        _platformAddress = platformAddress;
+        _popups = new AuthenticationPopupCoordinator(this, _policy);
+        _slowLoad = new SlowLoadNotification(SlowLoadDelay, action => BeginInvoke(action));
+        _noticeBar.Controls.Add(_noticeText);
+        _noticeBar.Controls.Add(_tryAgainButton);
+        _tryAgainButton.Click += (_, _) => _ = StartBrowserAsync();
+        _expandButton.Click += (_, _) => ToggleExpanded();
+        ShowMode(PanelPresentationMode.Panel);
+        _ = StartBrowserAsync();
+    }
+
+    /// <summary>
+    /// Starts an attempt: a new browser (a failed one is not reused) with the profile folder,
+    /// navigated to the platform. Failures are reported in the panel, never thrown.
+    /// </summary>
+    private async Task StartBrowserAsync()
+    {
+        if (!_lifecycle.TryBeginInitialization(out long attempt)) return;
+        _attempt = attempt;
+        _noticeBar.Visible = false;
+        if (WebView.CoreWebView2 is not null) ReplaceWebView();
+        try
+        {
+            string profile = BrowserProfilePath.Build(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+            var environment = await CoreWebView2Environment.CreateAsync(null, profile);
+            await WebView.EnsureCoreWebView2Async(environment);
+            if (!_lifecycle.TryMarkInitialized(attempt)) return;
+            var core = WebView.CoreWebView2!;
+            core.NavigationStarting += (_, e) => { if (OnNavigationStarting(attempt, e)) Bridge.NavigationStarting(core, e.NavigationId); };
+            core.NavigationCompleted += (_, e) => BrowserNavigationCompletion.TryApply(_lifecycle, attempt, e.NavigationId, e.IsSuccess, () =>
+            {
+                OnNavigationCompleted();
+                Bridge.NavigationCompleted(core, e.NavigationId, core.Source, e.IsSuccess);
+            });
+            core.SourceChanged += (_, e) => { if (attempt == _attempt) Bridge.SourceAddressChanged(core, core.Source, e.IsNewDocument); };
+            core.WebMessageReceived += (_, e) => { if (attempt == _attempt) _ = Bridge.ReceiveAsync(core, e.Source, core.Source, e.WebMessageAsJson); };
+            core.NewWindowRequested += (_, e) => _ = _popups.HandleNewWindowRequestedAsync(e, environment, core.Source);
+            core.ProcessFailed += (_, _) => OnBrowserFailed(attempt, "The BrasaVan platform view stopped working.");
+            core.Navigate(_platformAddress.AbsoluteUri);
+        }
+        catch (Exception)
+        {
+            OnBrowserFailed(attempt, "The BrasaVan platform view could not start.");
+        }
+    }
+
+    /// <summary>True when the navigation goes ahead as the current attempt's.</summary>
+    private bool OnNavigationStarting(long attempt, CoreWebView2NavigationStartingEventArgs e)
+    {
+        // Only the platform and its sign-in origins are shown; any other address is refused.
+        if (!_policy.IsAllowedNavigation(e.Uri))
+        {
+            e.Cancel = true;
+            return false;
+        }
+        if (!_lifecycle.TryBeginNavigation(attempt, e.NavigationId)) return false;
+        _slowLoad.Start(
+            () => attempt == _attempt && _lifecycle.State == BrowserState.Loading,
+            () => ShowNotice("The BrasaVan platform is slow to load. It appears here as soon as it responds.", false));
+        return true;
+    }
+
+    private void OnNavigationCompleted()
+    {
+        _slowLoad.Cancel();
+        _noticeBar.Visible = false;
+    }
+
+    private void OnBrowserFailed(long attempt, string message)
+    {
+        if (!_lifecycle.TryFail(attempt)) return;
+        _slowLoad.Cancel();
+        ShowNotice(message, true);
+    }
+
+    private void ShowNotice(string message, bool offerRetry)
+    {
+        _noticeText.Text = message;
+        _tryAgainButton.Visible = offerRetry;
+        _noticeBar.Visible = true;
+    }
+
+    /// <summary>The new web view takes the failed one's place, in the panel or the expanded window.</summary>
+    private void ReplaceWebView()
+    {
+        var failed = WebView;
+        WebView = new WebView2 { Dock = DockStyle.Fill };
+        Host(failed.Parent ?? this);
+        failed.Dispose();
+    }
+
+    private void Host(Control parent)
+    {
+        parent.Controls.Add(WebView);
+        // Docked last, so that it fills what the header and the notice leave.
+        parent.Controls.SetChildIndex(WebView, 0);
+    }
+
+    private void ToggleExpanded()
+    {
+        if (_mode == PanelPresentationMode.Expanded)
+        {
+            _expandedWindow?.Close();
+            return;
+        }
+        _expandedWindow = new ExpandedPlatformWindow();
+        _expandedWindow.FormClosed += OnExpandedWindowClosed;
+        Host(_expandedWindow);
+        ShowMode(PanelPresentationMode.Expanded);
+        _expandedWindow.ShowExpanded(this);
+    }
+
+    private void OnExpandedWindowClosed(object? sender, FormClosedEventArgs e)
+    {
+        _expandedWindow = null;
+        Host(this);
+        ShowMode(PanelPresentationMode.Panel);
+    }
+
+    private void ShowMode(PanelPresentationMode mode)
+    {
+        _mode = mode;
+        _expandButton.Text = mode == PanelPresentationMode.Expanded ? "Back to panel" : "Expand";
+    }
+
+    private void DisposeBrowser()
+    {
+        _mode = PanelPresentationMode.Disposed;
+        _popups.Dispose();
+        _slowLoad.Dispose();
+        _lifecycle.Dispose();
+        if (_expandedWindow is not null)
+        {
+            _expandedWindow.FormClosed -= OnExpandedWindowClosed;
+            _expandedWindow.Dispose();
+        }
+        WebView.Dispose();
     }
 
     #region Page bridge, upload opening and header controller
@@ -65,18 +226,6 @@ internal sealed class PlatformPanelContent : UserControl
         header.SetFlowBreak(upload, true);
         header.Resize += (_, _) => status.MaximumSize = new Size(Math.Max(header.ClientSize.Width - 24, 0), 0);
         _controller = new HeaderActionController(operation, ActionButton, upload, status);
-    }
-
-    /// <summary>The browser starts, the bridge follows its navigations and messages, then it opens the platform.</summary>
-    private async Task StartAsync(Uri platformAddress)
-    {
-        await WebView.EnsureCoreWebView2Async();
-        var core = WebView.CoreWebView2!;
-        core.NavigationStarting += (_, e) => { if (!e.Cancel) Bridge.NavigationStarting(core, e.NavigationId); };
-        core.NavigationCompleted += (_, e) => Bridge.NavigationCompleted(core, e.NavigationId, core.Source, e.IsSuccess);
-        core.SourceChanged += (_, e) => Bridge.SourceAddressChanged(core, core.Source, e.IsNewDocument);
-        core.WebMessageReceived += (_, e) => _ = Bridge.ReceiveAsync(core, e.Source, core.Source, e.WebMessageAsJson);
-        WebView.Source = platformAddress;
     }
 
     private Task<bool> PostToPageAsync(string json, Func<bool> isCurrent, CancellationToken token) =>
@@ -112,7 +261,7 @@ internal sealed class PlatformPanelContent : UserControl
         {
             return await UiDispatchOperation.DispatchAsync(Dispatch, () => isCurrent() && !IsDisposed, () =>
                 {
-                    if (!new PlatformNavigationPolicy(BrasaVanConfig.ApprovedOrigins).IsAllowedNavigation(address)) return false;
+                    if (!_policy.IsAllowedNavigation(address)) return false;
                     core.Navigate(address);
                     return true;
                 }, token)

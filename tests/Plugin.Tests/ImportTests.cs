@@ -14,9 +14,6 @@ using Rhino.Geometry;
 using Rhino.UI;
 using Xunit;
 
-// The plug-in, its panel and Rhino's documents are one per process, as in Rhino.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Plugin.Tests;
 
 /// <summary>
@@ -39,7 +36,7 @@ public sealed class ImportTests : IDisposable
 
     static ImportTests() => AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (s_platform is { HasExited: false }) s_platform.Kill(); };
 
-    /// <summary>The plug-in reads the platform's address when it loads, whichever test loads it first.</summary>
+    /// <summary>The plug-in's uploader takes the platform's address when the plug-in loads, which each test class does before it changes the setting.</summary>
     [ModuleInitializer]
     internal static void PointThePlugInAtThePlatform() => Environment.SetEnvironmentVariable("BRASAVAN_PLATFORM_URL", PlatformUrl);
 
@@ -207,7 +204,7 @@ public sealed class ImportTests : IDisposable
     private WebView2 View => Descendants(_panel).OfType<WebView2>().Single();
     private Button Action => Descendants(_panel).OfType<Button>().Single(button => button.GetType().Name == "HeaderActionButton");
     private Button Upload => Descendants(_panel).OfType<Button>().Single(button => button.Text == "Upload & Open");
-    private string Status => Descendants(_panel).OfType<Label>().Single(label => label.Parent is FlowLayoutPanel).Text;
+    private string Status => Descendants(_panel).OfType<Label>().Single(label => label.Parent == Action.Parent).Text;
 
     private static IEnumerable<Control> Descendants(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Descendants(child))).ToArray();

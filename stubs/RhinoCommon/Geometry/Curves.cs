@@ -45,6 +45,9 @@ public abstract class Curve : GeometryBase
     internal override void Grow(ref BoundingBox box, Transform xform) { foreach (var part in Parts) part.Grow(ref box, xform); }
     public override GeometryBase Duplicate() => new PolyCurve(Parts);
     public override bool Transform(Transform xform) => Parts.Aggregate(true, (ok, part) => part.Transform(xform) && ok);
+    /// <summary>Per piece: whether it is an arc, and its start, middle and end, which fix a line or an arc.</summary>
+    internal override IEnumerable<double> Shape() => new double[] { Parts.Count }.Concat(Parts.SelectMany(part =>
+        new[] { part is ArcCurve ? 1.0 : 0 }.Concat(Numbers(part.At(0), part.At(part.Len / 2), part.At(part.Len)))));
     public override bool IsValid => Parts.Count > 0 && Parts.All(part => part.Len > 0 && part.IsValid)
         && Parts.Zip(Parts.Skip(1), (a, b) => a.PointAtEnd.DistanceTo(b.PointAtStart) <= Gap).All(joined => joined);
     double Gap => 1e-9 * Math.Max(1, Len);
@@ -103,8 +106,24 @@ public abstract class Curve : GeometryBase
     }
     public static bool GetDistancesBetweenCurves(Curve curveA, Curve curveB, double tolerance, out double maxDistance,
         out double maxDistanceParameterA, out double maxDistanceParameterB, out double minDistance,
-        out double minDistanceParameterA, out double minDistanceParameterB) =>
-        throw new NotImplementedException("[commands-1] Curve.GetDistancesBetweenCurves");
+        out double minDistanceParameterA, out double minDistanceParameterB)
+    {
+        // Sampled: each piece of A at its ends and seven points between, each to its nearest point on B.
+        (maxDistance, maxDistanceParameterA, maxDistanceParameterB) = (0d, 0d, 0d);
+        (minDistance, minDistanceParameterA, minDistanceParameterB) = (double.PositiveInfinity, 0d, 0d);
+        double offset = 0;
+        foreach (var part in curveA.Parts)
+        {
+            for (int i = 0; i <= 8; i++)
+            {
+                double a = offset + part.Len * i / 8, b = curveB.Closest(curveA.At(a)), distance = curveA.At(a).DistanceTo(curveB.At(b));
+                if (distance >= maxDistance) (maxDistance, maxDistanceParameterA, maxDistanceParameterB) = (distance, a, b);
+                if (distance < minDistance) (minDistance, minDistanceParameterA, minDistanceParameterB) = (distance, a, b);
+            }
+            offset += part.Len;
+        }
+        return curveA.IsValid && curveB.IsValid;
+    }
 }
 
 public class LineCurve : Curve
