@@ -25,10 +25,15 @@ public abstract class PlugIn
         s_loaded.Clear();
     }
 
-    /// <summary>Loads a plug-in file as the host does: creates its PlugIn, finds its commands, then runs OnLoad.</summary>
+    /// <summary>
+    /// Loads a plug-in file as the host does: creates its PlugIn, finds its commands, then runs OnLoad.
+    /// A file already loaded gives its plug-in again.
+    /// </summary>
     public static PlugIn Load(string path)
     {
-        var types = Assembly.LoadFrom(path).GetTypes().Where(type => !type.IsAbstract).ToArray();
+        var assembly = Assembly.LoadFrom(path);
+        if (s_loaded.Find(loaded => loaded.GetType().Assembly == assembly) is { } known) return known;
+        var types = assembly.GetTypes().Where(type => !type.IsAbstract).ToArray();
         var plugIn = (PlugIn)Activator.CreateInstance(types.Single(typeof(PlugIn).IsAssignableFrom), true);
         foreach (var type in types.Where(typeof(Command).IsAssignableFrom))
             Command.Load((Command)Activator.CreateInstance(type, true));
