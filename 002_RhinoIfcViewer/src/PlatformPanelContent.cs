@@ -222,9 +222,9 @@ internal sealed class PlatformPanelContent : UserControl
         _toolTip.SetToolTip(upload, "Upload the latest exported IFC file to BrasaVan and open it here.");
         header.Controls.Add(upload);
         header.Controls.Add(status);
-        // The status line runs below the buttons and wraps at the header's width.
-        header.SetFlowBreak(upload, true);
-        header.Resize += (_, _) => status.MaximumSize = new Size(Math.Max(header.ClientSize.Width - 24, 0), 0);
+        // The status line stays last, a row of its own below the buttons as wide as the header, wrapping there.
+        header.ControlAdded += (_, _) => header.Controls.SetChildIndex(status, header.Controls.Count - 1);
+        header.Resize += (_, _) => status.MinimumSize = status.MaximumSize = new Size(Math.Max(header.ClientSize.Width - 24, 0), 0);
         _controller = new HeaderActionController(operation, ActionButton, upload, status);
     }
 
