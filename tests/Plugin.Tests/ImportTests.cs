@@ -20,12 +20,11 @@ namespace Plugin.Tests;
 /// Import IFC and Upload &amp; Open as a user runs them: the panel's buttons, the page's messages
 /// through the web view, and the platform stand-in serving HTTPS on this machine.
 /// </summary>
-public sealed class ImportTests : IDisposable
+public sealed class ImportTests : IClassFixture<ImportTests.Platform>, IDisposable
 {
     private const string Token = "import-tests";
     internal static readonly string PlatformUrl = $"https://127.0.0.1:{FreePort()}/";
-    private static Process? s_platform;
-    private static int s_expires;
+    private readonly Platform _platform;
     private Form _window = null!;
     private readonly StringWriter _console = new();
     private readonly TextWriter _output = Console.Out;
@@ -34,14 +33,13 @@ public sealed class ImportTests : IDisposable
     private Control _panel = null!;
     private string _channel = string.Empty;
 
-    static ImportTests() => AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (s_platform is { HasExited: false }) s_platform.Kill(); };
-
     /// <summary>The plug-in's uploader takes the platform's address when the plug-in loads, which each test class does before it changes the setting.</summary>
     [ModuleInitializer]
     internal static void PointThePlugInAtThePlatform() => Environment.SetEnvironmentVariable("BRASAVAN_PLATFORM_URL", PlatformUrl);
 
-    public ImportTests()
+    public ImportTests(Platform platform)
     {
+        _platform = platform;
         Environment.SetEnvironmentVariable("BRASAVAN_PLATFORM_URL", PlatformUrl);
         Environment.SetEnvironmentVariable("BRASAVAN_IFC_INGEST_TOKEN", Token);
         Console.SetOut(TextWriter.Synchronized(_console));
@@ -54,7 +52,7 @@ public sealed class ImportTests : IDisposable
     /// </summary>
     private void Open(int linkSeconds = 600)
     {
-        StartPlatform(linkSeconds);
+        _platform.Start(linkSeconds);
         _window = new Form();
         _window.Controls.Add(Panels.Area);
         _window.Show();
@@ -240,23 +238,37 @@ public sealed class ImportTests : IDisposable
         return port;
     }
 
-    /// <summary>Starts the platform stand-in (stubs/Platform) on the plug-in's address, its links living that many seconds.</summary>
-    private static void StartPlatform(int linkSeconds)
+    /// <summary>The platform stand-in (stubs/Platform) on the plug-in's address while this class's tests run.</summary>
+    public sealed class Platform : IDisposable
     {
-        if (s_platform is { HasExited: false } && s_expires == linkSeconds) return;
-        if (s_platform is { HasExited: false }) { s_platform.Kill(); s_platform.WaitForExit(); }
-        string dll = typeof(ImportTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Platform").Value!;
-        int port = new Uri(PlatformUrl).Port;
-        s_platform = Process.Start(new ProcessStartInfo("dotnet",
-            $"\"{dll}\" --port {port} --token {Token} --expires {linkSeconds} --storage \"{Path.Combine(Path.GetTempPath(), "brasavan-import-tests")}\"")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        s_platform.BeginOutputReadLine();
-        s_platform.BeginErrorReadLine();
-        s_expires = linkSeconds;
-        Until(() =>
+        private Process? _process;
+        private int _linkSeconds;
+
+        /// <summary>Its upload links live that many seconds.</summary>
+        internal void Start(int linkSeconds)
         {
-            try { using var client = new TcpClient("127.0.0.1", port); return true; }
-            catch (SocketException) { return false; }
-        }, "the platform stand-in");
+            if (_process is { HasExited: false } && _linkSeconds == linkSeconds) return;
+            Dispose();
+            string dll = typeof(ImportTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Platform").Value!;
+            int port = new Uri(PlatformUrl).Port;
+            _process = Process.Start(new ProcessStartInfo("dotnet",
+                $"\"{dll}\" --port {port} --token {Token} --expires {linkSeconds} --storage \"{Path.Combine(Path.GetTempPath(), "brasavan-import-tests")}\"")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            _linkSeconds = linkSeconds;
+            Until(() =>
+            {
+                try { using var client = new TcpClient("127.0.0.1", port); return true; }
+                catch (SocketException) { return false; }
+            }, "the platform stand-in");
+        }
+
+        public void Dispose()
+        {
+            if (_process is not { HasExited: false }) return;
+            _process.Kill();
+            _process.WaitForExit();
+        }
     }
 }
