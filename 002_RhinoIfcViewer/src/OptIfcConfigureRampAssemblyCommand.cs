@@ -50,7 +50,7 @@ public sealed class OptIfcConfigureRampAssemblyCommand : Command
         try
         {
             var assemblies = RhinoRampAssemblySettings
-                .Read(doc.Strings.GetValue(RhinoEditableStorageSchema.RampAssemblies))
+                .Read(doc.Strings.GetValue(RhinoRampAssemblySettings.Key))
                 .ToList();
             // Names match ignoring case. If two stored entries match the same name,
             // SingleOrDefault throws InvalidOperationException, which the catch below reports.
@@ -81,10 +81,11 @@ public sealed class OptIfcConfigureRampAssemblyCommand : Command
 
                 var selected = getter.Objects();
                 var ids = new System.Collections.Generic.List<System.Guid>(selected.Length);
+                var roles = new System.Collections.Generic.HashSet<ArchitecturalPanelRole>();
                 ArchitecturalRampAssembly replacement;
+                ArchitecturalPanelConstruction? first = null;
                 try
                 {
-                    ArchitecturalRampAssemblyPart? first = null;
                     foreach (var reference in selected)
                     {
                         var target = reference.Object();
@@ -93,8 +94,8 @@ public sealed class OptIfcConfigureRampAssemblyCommand : Command
                             || target.IsReference
                             || target.IsInstanceDefinitionGeometry
                             ? null
-                            : RhinoEditableSourceReader.Read(target, doc, true).RampAssemblyPart;
-                        if (part == null)
+                            : RhinoEditableSourceReader.Read(target, doc, true).RampConstruction;
+                        if (part?.Role is not (ArchitecturalPanelRole.RampFlight or ArchitecturalPanelRole.RampLanding))
                         {
                             RhinoApp.WriteLine("Choose only supported ramp landing and flight slabs configured with OptIfcConfigureEdit.");
                             return Result.Cancel;
@@ -102,12 +103,13 @@ public sealed class OptIfcConfigureRampAssemblyCommand : Command
                         // Each part is compared with the first, so both parts end up sharing one
                         // Level and StoreyId.
                         if (first != null
-                            && (first.Value.Level != part.Value.Level || first.Value.StoreyId != part.Value.StoreyId))
+                            && (first.Level != part.Level || first.StoreyId != part.StoreyId))
                         {
                             RhinoApp.WriteLine("A ramp assembly must share one authored storey for both path parts.");
                             return Result.Cancel;
                         }
 
+                        roles.Add(part.Role);
                         first ??= part;
                         // target is non-null here because a null object yields a null part and
                         // returns above.
@@ -125,13 +127,18 @@ public sealed class OptIfcConfigureRampAssemblyCommand : Command
                 }
 
                 // Replacing an entry keeps its Id and TypeId, so the assembly keeps its identity.
-                // Only a new name gets fresh GUIDs.
+                // Only a new name gets fresh GUIDs. The frame keeps the world axes at the first
+                // part's reference origin, as ArchitecturalRampAssembly.Paths requires.
                 replacement = new ArchitecturalRampAssembly(
                     existing?.Id ?? System.Guid.NewGuid(),
                     existing?.TypeId ?? System.Guid.NewGuid(),
                     name,
-                    ids);
-                if (!replacement.IsValid()
+                    ids,
+                    [],
+                    new SourceFrame(first!.ReferenceFrame.OriginMetres, new(1, 0, 0), new(0, 1, 0), new(0, 0, 1)),
+                    first.StoreyId,
+                    first.Level);
+                if (roles.Count != 2
                     || assemblies.SelectMany(assembly => assembly.PanelIds).Intersect(ids).Any())
                 {
                     RhinoApp.WriteLine("Choose exactly one landing and one flight that are not members of any other assembly.");
@@ -139,6 +146,9 @@ public sealed class OptIfcConfigureRampAssemblyCommand : Command
                 }
 
                 assemblies.Add(replacement);
+                // Paths validates the record and the whole registry; it throws what the catch
+                // below reports.
+                ArchitecturalRampAssembly.Paths(assemblies);
             }
             else if (existing == null)
             {
@@ -155,7 +165,7 @@ public sealed class OptIfcConfigureRampAssemblyCommand : Command
                 return Result.Cancel;
             }
 
-            doc.Strings.SetString(RhinoEditableStorageSchema.RampAssemblies, serialized);
+            doc.Strings.SetString(RhinoRampAssemblySettings.Key, serialized);
             RhinoApp.WriteLine("Ramp assembly configuration saved. Import IFC again to capture the document.");
             return Result.Success;
         }

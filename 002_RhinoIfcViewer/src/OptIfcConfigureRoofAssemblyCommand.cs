@@ -93,10 +93,10 @@ public sealed class OptIfcConfigureRoofAssemblyCommand : Command
                         }
 
                         var construction = RhinoEditableSourceReader.Read(candidate, doc, true).RoofConstruction;
-                        // Only panels configured with the Roof or RoofCover role qualify. Any
+                        // Only panels configured with the RoofSlab or Roofing role qualify. Any
                         // other configured role is rejected with the same message.
                         if (construction == null
-                            || construction.Role is not (ArchitecturalPanelRole.Roof or ArchitecturalPanelRole.RoofCover))
+                            || construction.Role is not (ArchitecturalPanelRole.RoofSlab or ArchitecturalPanelRole.Roofing))
                         {
                             RhinoApp.WriteLine("Choose supported roof slabs and roofing coverings configured with OptIfcConfigureEdit.");
                             return Result.Cancel;

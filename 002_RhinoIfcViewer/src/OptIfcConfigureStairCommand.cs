@@ -28,23 +28,23 @@ public sealed class OptIfcConfigureStairCommand : Command
             var raw = doc.Strings.GetValue("BrasaVan.Stairs.v1");
             var read = RhinoStairSettings.Read(raw).ToList();
             var known = read.Select(stair => RhinoStairSettings.ReadEffectiveMetadata(doc, stair, true)).ToArray();
-            var knownLevels = RhinoArchitecturalStoreys.Read(doc, levels: known.SelectMany(stair => stair.Levels));
+            var knownLevels = RhinoArchitecturalStoreys.Read(doc, stairLevels: known.SelectMany(stair => stair.Levels));
             // SingleOrDefault throws if two saved stairs already share this name. That exception
             // is reported by the InvalidOperationException handler below.
             ArchitecturalStair? previous = known.SingleOrDefault(stair => stair.Name == name);
 
             var parts = new List<(RhinoObject Object, ArchitecturalStairRole Role)>();
-            foreach (var role in new[] { ArchitecturalStairRole.Treads, ArchitecturalStairRole.Intermediate, ArchitecturalStairRole.Landings })
+            foreach (var role in new[] { ArchitecturalStairRole.Flight, ArchitecturalStairRole.Stringer, ArchitecturalStairRole.Landing })
             {
                 using var select = new GetObject();
-                select.SetCommandPrompt(role == ArchitecturalStairRole.Treads
+                select.SetCommandPrompt(role == ArchitecturalStairRole.Flight
                     ? "Select one or two existing flight bodies"
                     : $"Select existing {role} bodies, or Enter for none");
                 select.GeometryFilter = ObjectType.Brep | ObjectType.Mesh | ObjectType.Extrusion;
                 select.SubObjectSelect = false;
-                select.AcceptNothing(role != ArchitecturalStairRole.Treads);
+                select.AcceptNothing(role != ArchitecturalStairRole.Flight);
                 // Flights take one or two bodies. The other roles take up to 128, or none.
-                select.GetMultiple(role == ArchitecturalStairRole.Treads ? 1 : 0, role == ArchitecturalStairRole.Treads ? 2 : 128);
+                select.GetMultiple(role == ArchitecturalStairRole.Flight ? 1 : 0, role == ArchitecturalStairRole.Flight ? 2 : 128);
                 if (select.CommandResult() is not (Result.Success or Result.Nothing))
                     return select.CommandResult();
                 foreach (var reference in select.Objects())
@@ -139,7 +139,7 @@ public sealed class OptIfcConfigureStairCommand : Command
                 {
                     var mesh = meshes[index]; var role = parts[index].Role;
                     int? treads = null, risers = null; double? riser = null, tread = null;
-                    if (role == ArchitecturalStairRole.Treads)
+                    if (role == ArchitecturalStairRole.Flight)
                     {
                         var measured = ArchitecturalStairGeometry.Measure(mesh.VerticesMetres, mesh.Triangles)
                             ?? throw new InvalidOperationException("A flight has ambiguous walking surfaces.");

@@ -79,8 +79,10 @@ internal sealed class ModelFile(string path)
         }
         if (node["extrusion"] is { } extrusion)
         {
-            // The profile's 2-D points lie in the XY plane at the origin; the prism rises along Z.
-            var plane = new Plane(PointOf(extrusion["origin"]!), new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
+            // The profile's 2-D points lie in the XY plane at the origin (world axes unless xAxis and yAxis
+            // are given); the prism rises along the plane's Z.
+            Vector3d Axis(string name, Vector3d world) => extrusion[name] is { } axis ? PointOf(axis) - Point3d.Origin : world;
+            var plane = new Plane(PointOf(extrusion["origin"]!), Axis("xAxis", new Vector3d(1, 0, 0)), Axis("yAxis", new Vector3d(0, 1, 0)));
             var points = extrusion["profile"]!.AsArray().Select(p => plane.PointAt((double)p![0]!, (double)p[1]!)).ToList();
             points.Add(points[0]);
             return Extrusion.Create(new PolylineCurve(points), plane, (double)extrusion["height"]!, true)

@@ -100,12 +100,20 @@ public static class RhinoGet
         }
     }
 
-    /// <summary>The active document's live object of that name or id which passes the filter.</summary>
+    /// <summary>
+    /// The active document's live object of that name or id which passes the filter; an extrusion also
+    /// passes as the polysurface (capped) or surface it is.
+    /// </summary>
     internal static RhinoObject? Pick(string nameOrId, ObjectType filter)
     {
         bool isId = Guid.TryParse(nameOrId, out Guid id);
         var picked = RhinoDoc.ActiveDoc?.Objects.FirstOrDefault(obj =>
-            (isId ? obj.Id == id : obj.Attributes.Name == nameOrId) && (obj.ObjectType & filter) != 0);
+            (isId ? obj.Id == id : obj.Attributes.Name == nameOrId) && ((obj.ObjectType | obj.Geometry switch
+            {
+                Extrusion { IsSolid: true } => ObjectType.Brep | ObjectType.PolysrfFilter,
+                Extrusion => ObjectType.Surface,
+                _ => ObjectType.None
+            }) & filter) != 0);
         if (picked is null) RhinoApp.WriteLine($"No selectable object named '{nameOrId}'.");
         return picked;
     }
