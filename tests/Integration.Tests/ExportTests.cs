@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Integration.Tests;
 
-public class ExportTests : IDisposable
+public partial class ExportTests : IDisposable
 {
     private static readonly SourceFrame Origin = Frame(0, 0, 0);
     private static readonly SourceAppearance Grey = new(128, 128, 128, 0, "Concrete", "Concrete", "Rhino");
