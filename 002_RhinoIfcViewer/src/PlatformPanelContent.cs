@@ -1,3 +1,4 @@
+using BrasaVan.Integration.Models;
 using BrasaVan.Integration.Upload;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -30,8 +31,9 @@ internal sealed class PlatformPanelContent : UserControl
     /// <summary>The slow-load notice's delay; tests shorten it.</summary>
     internal static Func<TimeSpan, CancellationToken, Task> SlowLoadDelay = Task.Delay;
 
-    internal PlatformPanelContent(Uri platformAddress, HeaderExportOperation operation)
+    internal PlatformPanelContent(Uri platformAddress, HeaderExportOperation operation, DocumentRevisionState revisions)
     {
+        _revisions = revisions;
         WebView = new WebView2 { Dock = DockStyle.Fill };
         var header = new FlowLayoutPanel
         {
@@ -212,8 +214,18 @@ internal sealed class PlatformPanelContent : UserControl
     private HeaderActionController _controller = null!;
     private RhinoSourceBridge? _bridge;
 
-    /// <summary>Streams exports to the platform page once it says it is ready.</summary>
-    internal RhinoSourceBridge Bridge => _bridge ??= new(PostToPageAsync);
+    private readonly DocumentRevisionState _revisions;
+
+    /// <summary>
+    /// Streams exports to the platform page once it says it is ready, and writes the page's edits
+    /// back through a writer made on the UI thread for the exported document.
+    /// </summary>
+    internal RhinoSourceBridge Bridge => _bridge ??= new(PostToPageAsync, (receipt, stamp, context) =>
+        InvokeRequired ? (INativeReverseBinding)Invoke(new Func<INativeReverseBinding>(() => Writer(receipt, stamp, context))) : Writer(receipt, stamp, context));
+
+    private INativeReverseBinding Writer(ExportIdentityReceipt receipt, ExportRevisionStamp stamp, Func<bool> context) =>
+        RhinoDoc.FromRuntimeSerialNumber(stamp.DocumentSerial) is { } document
+            ? new RhinoObjectDeltaWriter(document, receipt, stamp, _revisions, context) : null!;
 
     private void AddHeaderController(FlowLayoutPanel header, HeaderExportOperation operation)
     {

@@ -19,6 +19,7 @@ public sealed class Plugin : PlugIn
     private IfcPlatformUploader? _uploader;
     private HostEventSubscriptions? _events;
     private PlatformPanelContent? _content;
+    private DocumentRevisionState? _revisions;
 
     public Plugin() => Instance = this;
 
@@ -45,7 +46,7 @@ public sealed class Plugin : PlugIn
     /// </summary>
     public Control CreatePanelContent()
     {
-        var content = new PlatformPanelContent(new Uri(BrasaVanConfig.PlatformUrl), _operation!);
+        var content = new PlatformPanelContent(new Uri(BrasaVanConfig.PlatformUrl), _operation!, _revisions!);
         _content = content;
         // A closed panel's session results go with it.
         content.Disposed += (_, _) =>
@@ -65,13 +66,13 @@ public sealed class Plugin : PlugIn
     }
 
     /// <summary>
-    /// One revision state shared by the capture, the operation and the tracker. The export goes to
+    /// One revision state shared by the capture, the operation, the tracker and the panel's reverse writer. The export goes to
     /// the open panel's page, or is uploaded and opened in its web view; each edit of the active
     /// document after an export marks it changed.
     /// </summary>
     private void StartExport()
     {
-        var revisions = new DocumentRevisionState();
+        var revisions = _revisions = new DocumentRevisionState();
         var scheduler = new UiCaptureScheduler(action => RhinoApp.InvokeOnUiThread(action));
         _uploader = PlatformUploadComposition.Create();
         var operation = _operation = new HeaderExportOperation(

@@ -1,4 +1,3 @@
-using Rhino.Collections;
 using Rhino.Geometry;
 using Rhino.Runtime;
 using BrasaVan.Integration.Compatibility;
@@ -94,7 +93,7 @@ internal static class RhinoGeometryAdapter
                 var expected = sourceDescriptor.PanelConstruction;
                 if (expected is null || expected.Role != panelState.Construction.Role ||
                     expected.OwnerId != panelState.Construction.OwnerId ||
-                    sourceDescriptor.Kind is not (SourceGeometryKind.Brep or SourceGeometryKind.Prism))
+                    sourceDescriptor.Kind is not (SourceGeometryKind.Brep or SourceGeometryKind.Extrusion))
                     return Failed(NativeCandidateFailure.InvalidState);
                 // A null rebuild is turned into an exception so it is never captured as geometry.
                 if (!budget.TryCapture(() =>
@@ -195,9 +194,9 @@ internal static class RhinoGeometryAdapter
     internal static SourceGeometryKind? Kind(GeometryBase geometry) => geometry switch
     {
         Mesh => SourceGeometryKind.Mesh,
-        Extrusion => SourceGeometryKind.Prism,
+        Extrusion => SourceGeometryKind.Extrusion,
         Brep => SourceGeometryKind.Brep,
-        Surface => SourceGeometryKind.NurbsSurface,
+        Surface => SourceGeometryKind.Surface,
         _ => null,
     };
 
@@ -443,7 +442,7 @@ internal static class RhinoGeometryAdapter
 
     /// <summary>
     /// The placement axes must be exactly equal, with no tolerance, while the origin may move.
-    /// Columns and beams are accepted only with a rectangular hollow profile.
+    /// Columns and beams are accepted only with a rectangular profile.
     /// </summary>
     private static bool ValidRecipe(AnalyticMember source, AnalyticMember target, double scale, double tolerance) =>
         target.Profile is { } profile &&
@@ -456,7 +455,7 @@ internal static class RhinoGeometryAdapter
         RhinoEditableSourceReader.ValidProfile(profile, tolerance) &&
         NumericCompatibility.IsFinite(target.SweepMetres) && target.SweepMetres > tolerance &&
         (target.Category is not (MemberCategory.Column or MemberCategory.Beam) ||
-         target.Profile.Family == ProfileFamily.RectangularHollow);
+         target.Profile.Family == ProfileFamily.Rectangle);
 
     private static Extrusion BuildPrism(AnalyticMember target, double scale, double tolerance)
     {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Rhino;
+using Rhino.DocObjects;
 using Rhino.Geometry;
 using BrasaVan.Integration;
 using BrasaVan.Integration.Models;
@@ -239,11 +240,11 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
     {
         foreach (var source in _windows.Values)
         {
-            RegisterFillCuts(source.Window.Id, false, source.WindowSource.Cuts);
+            AddCuts(source.Window.Id, false, source.WindowSource.Cuts);
         }
         foreach (var source in _doors.Values)
         {
-            RegisterFillCuts(source.Door.Id, true, source.DoorSource.Cuts);
+            AddCuts(source.Door.Id, true, source.DoorSource.Cuts);
         }
     }
 
@@ -361,7 +362,29 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
 
         // Both checks see the proposed openings. Doors are skipped if the windows already fail.
         return OwnsCompleteWindows(rows, CutOpening) && OwnsCompleteDoors(rows, CutOpening);
+
+        // The opening as it stands in its live host wall, read once per opening.
+        FillCutLocation? LocateFillCutOpening(Guid openingId)
+        {
+            if (liveCuts.TryGetValue(openingId, out var cached)) return cached;
+            if (!_fillCutHosts.TryGetValue(openingId, out var hostId) || _document.Objects.FindId(hostId) is not RhinoObject host ||
+                WallConstruction(host.Attributes)?.Openings?.FirstOrDefault(opening => opening.Id == openingId) is not { } opening ||
+                RhinoEditableSourceReader.Read(host, _document, false).Member is not { } member) return null;
+            return liveCuts[openingId] = new FillCutLocation(hostId, opening, member);
+        }
+
+        // The opening as this batch leaves it: a changed wall's proposal, else the live one unless its wall changed.
+        FillCutLocation? CutOpening(Guid openingId) =>
+            proposedCuts.TryGetValue(openingId, out var proposed) ? proposed
+            : _fillCutHosts.TryGetValue(openingId, out var hostId) && changedWalls.Contains(hostId) ? null
+            : LocateFillCutOpening(openingId);
     }
+
+    private static bool Editable(RhinoObject obj) => RhinoWindowSettings.IsOwned(obj);
+
+    private bool WallAttributesMatch(Guid id, ObjectAttributes before) =>
+        _descriptors.TryGetValue(id, out var descriptor) && descriptor.WallConstruction is { } expected &&
+        WallConstruction(before) is { } stored && JsonSerializer.Serialize(stored) == JsonSerializer.Serialize(expected);
 
     internal (long Bytes, long Peak, int Objects, double LongestMutationMs, double LongestPreparationMs) Metrics =>
         (_budget.Bytes, _budget.PeakBytes, _budget.Objects, _longestMutationMs, _longestPreparationMs);

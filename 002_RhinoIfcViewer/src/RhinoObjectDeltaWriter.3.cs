@@ -3,7 +3,6 @@ using BrasaVan.Integration.Compatibility;
 using BrasaVan.Integration.Models;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Runtime;
 using System.Diagnostics;
@@ -16,8 +15,8 @@ internal sealed partial class RhinoObjectDeltaWriter :
     INativeReverseBinding,
     IDisposable
 {
-    private readonly Dictionary<Guid, (ArchitecturalDoor Definition, JsonElement State)> _doorUpdates = [];
-    private readonly Dictionary<Guid, (ArchitecturalWindow Definition, JsonElement State)> _windowUpdates = [];
+    private readonly Dictionary<Guid, (ArchitecturalDoor Door, JsonElement Proof)> _doorUpdates = [];
+    private readonly Dictionary<Guid, (ArchitecturalWindow Window, JsonElement Recipe)> _windowUpdates = [];
     private readonly Dictionary<Guid, FillCutOwner> _fillCutOwners = [];
     private readonly Dictionary<Guid, Guid> _fillCutHosts = [];
     private readonly Dictionary<Guid, Guid> _pendingFillCutHosts = [];
@@ -26,14 +25,14 @@ internal sealed partial class RhinoObjectDeltaWriter :
     /// The snapshot budget caps retained geometry at 128 × 1024 × 1024 = 134,217,728 bytes, 4096
     /// items, 100,000 faces and 2,000,000 vertices.
     /// </summary>
-    private readonly NativeGeometryBudget _budget = new(MaximumBytes: 128L * 1024 * 1024, MaximumItems: 4096, MaximumFaces: 100_000, MaximumVertices: 2_000_000);
+    private readonly NativeGeometryBudget _budget = new(maxBytes: 128L * 1024 * 1024, maxObjects: 4096, maxFaces: 100_000, maxVertices: 2_000_000);
     private readonly HostEventSubscriptions _events = new(null);
     private readonly HashSet<Guid> _recoveryTargets = [], _recoveryAttributes = [];
     private readonly HashSet<int> _recoveryMaterials = [];
     private readonly Dictionary<string, int> _recoveryEvents = new(StringComparer.Ordinal);
     private readonly Dictionary<Guid, EditableSource> _descriptors = [];
     private readonly Dictionary<Guid, ArchitecturalStair> _currentStairs = [];
-    private readonly Dictionary<Guid, (Guid OwnerId, ArchitecturalStairPart Definition, SourceFrame Frame, Guid GuideId)> _stairUpdates = [];
+    private readonly Dictionary<Guid, (Guid AssemblyId, ArchitecturalStairPart Part, SourceFrame Frame, Guid EditStoreyId)> _stairUpdates = [];
     private readonly Dictionary<Guid, ArchitecturalStairPart> _stairTypeState = [];
     private readonly Dictionary<Guid, HashSet<Guid>> _stairTypeMembers = [];
 

@@ -123,7 +123,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
     }
     bool OwnsCompleteRoofs(IReadOnlyList<Prepared> rows)
     {
-        var messageRows = rows.Where(row => row.Target is ArchitecturalPanelTarget { Construction.Role: ArchitecturalPanelRole.Roof or ArchitecturalPanelRole.RoofCrease or ArchitecturalPanelRole.RoofParapet }).ToArray();
+        var messageRows = rows.Where(row => row.Target is ArchitecturalPanelTarget { Construction.Role: ArchitecturalPanelRole.Roof or ArchitecturalPanelRole.RoofSlab or ArchitecturalPanelRole.Roofing }).ToArray();
         if (messageRows.Length == 0) return true;
         // ToDictionary throws if one panel id appears in two assemblies.
         var expected = RhinoRoofAssemblySettings.Read(_document.Strings.GetValue("BrasaVan.RoofAssemblies.v1"))

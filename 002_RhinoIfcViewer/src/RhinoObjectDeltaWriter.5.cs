@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.Display;
 using BrasaVan.Integration.Compatibility;
 using BrasaVan.Integration.Models;
 using BrasaVan.Integration.ReverseSync;
@@ -93,9 +92,9 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
         var profile = new SourceProfile(profileKind switch
         {
             "rectangle" => ProfileFamily.Rectangle,
-            "i-shape" => ProfileFamily.IShape,
-            "u-channel" => ProfileFamily.UChannel,
-            _ => ProfileFamily.CChannel
+            "i-shape" => ProfileFamily.I,
+            "u-channel" => ProfileFamily.U,
+            _ => ProfileFamily.C
         }, Number("widthM"), Number("depthM"), Number(profileKind == "c-channel" ? "wallThicknessM" : "webThicknessM"),
         Number("flangeThicknessM"), Number("filletRadiusM"), Number("lipLengthM"));
         // A C channel must satisfy outer fillet = inner fillet + wall thickness within the source

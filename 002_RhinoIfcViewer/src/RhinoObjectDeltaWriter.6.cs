@@ -77,7 +77,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
     private bool OwnsCompleteRamps(IReadOnlyList<Prepared> rows)
     {
         Prepared[] ramps = rows.Where(row => row.Target is ArchitecturalPanelTarget
-            { Construction.Role: ArchitecturalPanelRole.RampPlatform or ArchitecturalPanelRole.RampLanding or ArchitecturalPanelRole.RampLink }).ToArray();
+            { Construction.Role: ArchitecturalPanelRole.RampFlight or ArchitecturalPanelRole.RampLanding or ArchitecturalPanelRole.Ramp }).ToArray();
         // With no ramp rows there is nothing to verify.
         if (ramps.Length == 0) return true;
         string? value = _document.Strings.GetValue("BrasaVan.RampAssemblies.v1");
@@ -187,7 +187,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                 tops.Add(path.Key, value);
             }
             foreach (ArchitecturalPanelConstruction platform in tops.Values.Where(panel =>
-                         panel.Role is ArchitecturalPanelRole.RampPlatform or ArchitecturalPanelRole.RampLink))
+                         panel.Role is ArchitecturalPanelRole.RampFlight or ArchitecturalPanelRole.Ramp))
             {
                 foreach (ArchitecturalPanelConstruction landing in tops.Values.Where(panel =>
                              panel.Role == ArchitecturalPanelRole.RampLanding))

@@ -40,6 +40,12 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
         var shift=Vector(geometry.GetProperty("shift"));
         var assemblyFrame=stair.Assembly.Frame with{OriginMetres=Vector(
             geometry.GetProperty("origin"))};
+        // World metres into the recorded assembly's comb frame: across, along, height above its base.
+        Vertex3 MapPoint(Vertex3 p){
+            var frame=stair.Assembly.Frame;
+            var o=Subtract(p,frame.OriginMetres);
+            return new(Dot(o,frame.XAxis),Dot(o,frame.YAxis),o.Z);
+        }
         var part=ArchitecturalStairState.ReceiptType(currentPart,stair.Part) with{
             ReferenceMin=MapPoint(stair.Geometry.Min),ReferenceMax=MapPoint(stair.Geometry.Max),
             TypeAppearance=WindowTypeAppearance(geometry.GetProperty("typeAppearance"),
@@ -79,7 +85,7 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
         try{
             candidate=RhinoGeometryAdapter.PrepareCandidate(originGeometry,origin,target,
                 _scale,_tolerance*_scale,_budget).Candidate;
-            if(candidate is null||!_budget.TryCapture(()=>candidate.Geometry,
+            if(candidate is null||!_budget.TryCapture(()=>obj.Geometry.Duplicate(),
                 RhinoGeometryAdapter.Measure(obj.Geometry),RhinoGeometryAdapter.Measure,
                 out replacement))return null;
             attributes=obj.Attributes.Duplicate();var json=RhinoEditableSourceReader.AttributesJson(attributes);
@@ -87,7 +93,7 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
             if(json.Length>65536)return null;
             var semanticState=new
             {
-                geometry=geometry.GetProperty("appearance"),
+                appearance=geometry.GetProperty("appearance"),
                 semantic=state.GetProperty("semantic")
             };
             // The element is cloned so it stays valid after the document is disposed.
@@ -241,13 +247,13 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
         if(!_panelStoreys.TryGetValue(storeyId,out var edit)||
             !_mapping.Values.Any(item=>item.SourceId==hostId&&item.Lane=="ArchitecturalWall"))
             return null;
-        var proposed=current with{HostId=hostId};
-        proposed.TypeFrameAppearance=WindowTypeAppearance(
+        var proposed=current with{HostId=hostId,
+        TypeFrameAppearance=WindowTypeAppearance(
             geometry.GetProperty("typeFrame"),current.TypeFrameAppearance??
-            seed.Parts.First(part=>part.Role=="Frame").Appearance);
-        proposed.TypeGlazingAppearance=WindowTypeAppearance(
+            seed.Parts.First(part=>part.Role=="Frame").Appearance),
+        TypeGlazingAppearance=WindowTypeAppearance(
             geometry.GetProperty("typeGlazing"),current.TypeGlazingAppearance??
-            seed.Parts.First(part=>part.Role=="Glazing").Appearance);
+            seed.Parts.First(part=>part.Role=="Glazing").Appearance)};
         if(geometry.TryGetProperty("type",out var type))
             proposed=proposed with{TypeId=ReverseDeltaProtocol.ReadTypeId(type),
                 TypeName=type.GetProperty("name").GetString()};

@@ -2,7 +2,6 @@ using BrasaVan.Integration.Models;
 using BrasaVan.Integration.ReverseSync;
 using Rhino;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using System;
 using System.Collections.Concurrent;
@@ -239,9 +238,4 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
     }
 
     private sealed partial record FillCutOwner(Guid FillId, bool Door, ArchitecturalFillCutSource Source);
-
-    /// <summary>
-    /// A missing property reads as 0.
-    /// </summary>
-    private static double Optional(string name, ref Recipe recipe) => recipe.P.TryGetProperty(name, out var value) ? value.GetDouble() : 0;
 }

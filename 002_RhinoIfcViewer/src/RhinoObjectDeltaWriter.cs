@@ -36,7 +36,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
    private readonly Dictionary<Guid, ArchitecturalRoofAssembly> _roofOwners;
    private readonly HashSet<Guid> _protectedOpeningIds;
    private readonly HashSet<Guid> _reservedIds;
-   private readonly NativeBaselineOwner<GeometryBase> _originals = new();
+   private readonly NativeBaselineOwner<GeometryBase> _originals;
    private ExportRevisionStamp _stamp;
    private bool _disposed, _active, _foreign, _closingRecord, _clearingRecoveryRedo;
    private string? _action;
@@ -236,11 +236,11 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                var roleState = roles[part.Role];
                using var document = JsonDocument.Parse(JsonSerializer.Serialize(new
                {
-                  globalId = roleState,
+                  appearance = roleState,
                   semantic = part.Id == owner ? row.State.GetProperty("semantic") : (JsonElement?)null
                }));
                var candidateValue = new Prepared(part.Id, document.RootElement.Clone(), owned, captured, attributes,
-                  candidate, target, RhinoEditableSourceReader.ReadAppearance(obj, _document));
+                  candidate, target, RhinoEditableSourceReader.ReadAppearance(obj, _document, ComponentIndex.Unset));
                if (part.Id == owner)
                {
                   candidateValue.WindowSettings = windowSettings;

@@ -96,8 +96,25 @@ public class Mesh : GeometryBase
     internal override void Grow(ref BoundingBox box, Transform xform) { foreach (var p in V) box.Union(xform.Apply(p)); }
     internal override IEnumerable<double> Shape() => new double[] { V.Count, F.Count, N.Count }.Concat(Numbers(V.ToArray()))
         .Concat(F.SelectMany(f => new double[] { f.A, f.B, f.C, f.D })).Concat(N.SelectMany(n => new double[] { n.X, n.Y, n.Z }));
-    public static Mesh? CreateFromClosedPolyline(Polyline polyline) =>
-        throw new NotImplementedException("[reverse] Mesh.CreateFromClosedPolyline");
+    /// <summary>
+    /// The polygon's inside cut into triangles that face the way its points turn (its Newell normal), one
+    /// vertex a corner; null when it is not closed or encloses no area.
+    /// </summary>
+    public static Mesh? CreateFromClosedPolyline(Polyline polyline)
+    {
+        if (!polyline.IsClosed) return null;
+        var points = polyline.Take(polyline.Count - 1).ToList();
+        var normal = new Vector3d(0, 0, 0);
+        for (int i = 1; i + 1 < points.Count; i++) normal += Vector3d.CrossProduct(points[i] - points[0], points[i + 1] - points[0]);
+        if (!normal.Unitize()) return null;
+        var x = points.Select(p => p - points[0]).First(v => v.Length > 0);
+        var plane = new Plane(points[0], x, Vector3d.CrossProduct(normal, x));
+        var mesh = new Mesh();
+        foreach (var p in points) mesh.Vertices.Add(p);
+        var flat = points.Select(p => { plane.RemapToPlaneSpace(p, out var q); return (q.X, q.Y); }).ToList();
+        foreach (var (a, b, d) in Triangulate(flat, new List<List<int>> { Enumerable.Range(0, points.Count).ToList() })) mesh.Faces.AddFace(a, b, d);
+        return mesh;
+    }
 
     /// <summary>
     /// One mesh per face, its vertices on the face's boundary: the loops are laid flat (a planar face in its
