@@ -20,7 +20,7 @@ namespace Plugin.Tests;
 /// Import IFC and Upload &amp; Open as a user runs them: the panel's buttons, the page's messages
 /// through the web view, and the platform stand-in serving HTTPS on this machine.
 /// </summary>
-public sealed class ImportTests : IClassFixture<ImportTests.Platform>, IDisposable
+public sealed partial class ImportTests : IClassFixture<ImportTests.Platform>, IDisposable
 {
     private const string Token = "import-tests";
     internal static readonly string PlatformUrl = $"https://127.0.0.1:{FreePort()}/";
@@ -50,7 +50,7 @@ public sealed class ImportTests : IClassFixture<ImportTests.Platform>, IDisposab
     /// A document with a box wall and a mesh, and the panel open on the platform's home page. Each
     /// test calls it first, so that the window's messages run on the test's own thread.
     /// </summary>
-    private void Open(int linkSeconds = 600)
+    private void Open(int linkSeconds = 600, Action? model = null)
     {
         _platform.Start(linkSeconds);
         _window = new Form();
@@ -60,15 +60,21 @@ public sealed class ImportTests : IClassFixture<ImportTests.Platform>, IDisposab
         RhinoApp.MainWindow = _window;
         _document = new RhinoDoc();
         _document.Layers.Add(new Layer());
+        if (model is not null) model();
+        else AddWallAndRoof();
+        Assert.Equal(Result.Success, Command.Find("optIfcViewer")!.Run(_document));
+        _panel = Panels.Area.SelectedTab!.Controls[0];
+        Until(() => View.CoreWebView2?.DocumentTitle == "BrasaVan platform", "the platform's home page");
+    }
+
+    private void AddWallAndRoof()
+    {
         _document.Objects.Add(Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(0, 4), new Interval(0, 0.2), new Interval(0, 3)))!,
             new ObjectAttributes { Name = "Wall" });
         var roof = new Mesh();
         foreach (var (x, y) in new[] { (0, 0), (4, 0), (4, 3), (0, 3) }) roof.Vertices.Add(x, y, 3);
         roof.Faces.AddFace(0, 1, 2, 3);
         _document.Objects.Add(roof, new ObjectAttributes { Name = "Roof" });
-        Assert.Equal(Result.Success, Command.Find("optIfcViewer")!.Run(_document));
-        _panel = Panels.Area.SelectedTab!.Controls[0];
-        Until(() => View.CoreWebView2?.DocumentTitle == "BrasaVan platform", "the platform's home page");
     }
 
     [Fact]

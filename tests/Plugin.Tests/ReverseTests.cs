@@ -1,0 +1,110 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Rhino;
+using Rhino.Commands;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+
+namespace Plugin.Tests;
+
+/// <summary>
+/// Reverse sync as the page drives it through the panel's web view: after the export is delivered,
+/// the page binds to it, stages a batch of edits and applies it to the Rhino objects.
+/// </summary>
+public sealed partial class ImportTests
+{
+    private string _session = "session-1", _bindingId = "", _hostStamp = "";
+    private readonly Dictionary<string, string> _lanes = [];
+
+    [Fact]
+    public void ABoundEditIsAppliedToTheRhinoObjectsAndUndone()
+    {
+        Open(model: AnalyticWall);
+        ImportAndDeliver(out _, out _);
+        Bind();
+        var wall = _document.Objects.First(obj => obj.Attributes.Name == "Wall");
+
+        var result = Apply("r1", Batch("r1", WallEdit(5)));
+
+        Assert.Equal("applied", result.GetProperty("status").GetString());
+        Assert.Equal([Wall], result.GetProperty("appliedGlobalIds").EnumerateArray().Select(id => id.GetString()));
+        Assert.Equal(5, Length(wall.Id), 6);
+        Assert.Equal("Opened in the BrasaVan panel.", Status);
+        Assert.True(_document.Undo());
+        Assert.Equal(4, Length(wall.Id), 6);
+    }
+
+    /// <summary>A 4 × 0.2 × 3 m box stored as an analytic wall.</summary>
+    private void AnalyticWall()
+    {
+        _document.Objects.Add(Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(0, 4), new Interval(0, 0.2), new Interval(0, 3)))!,
+            new ObjectAttributes { Name = "Wall" });
+        var answers = new Queue<string>("Wall|Wall|2,0.1,0|Rectangle|4|0.2|3|Ground|0|".Split('|'));
+        RhinoApp.CommandLine = () => answers.Count > 0 ? answers.Dequeue() : null;
+        Assert.Equal(Result.Success, Command.Find("OptIfcConfigureEdit")!.Run(_document));
+    }
+
+    private double Length(Guid id) => _document.Objects.FindId(id)!.Geometry.GetBoundingBox(true) is var box ? box.Max.X - box.Min.X : 0;
+
+    private string Wall => _lanes.Single(lane => lane.Value == "prismatic").Key;
+
+    /// <summary>The page asks to bind with every capability, and takes the bound sources chunk by chunk.</summary>
+    private void Bind()
+    {
+        var begin = Posted("source-begin");
+        var source = new Dictionary<string, object?>
+        {
+            ["exportId"] = begin.GetProperty("exportId").GetString(), ["sourceDigest"] = begin.GetProperty("sourceDigest").GetString(),
+            ["sourceGeneration"] = 1, ["sessionId"] = _session
+        };
+        foreach (var kind in new[] { "wall", "wall-opening", "window", "door", "floor", "ceiling", "roof", "ramp", "stair" })
+            Page(kind + "-capability", new(source));
+        Page("bind-request", new(source));
+        var bind = Posted("bind-begin");
+        _bindingId = bind.GetProperty("bindingId").GetString()!;
+        _hostStamp = bind.GetProperty("hostStamp").GetString()!;
+        for (int index = 0; index < bind.GetProperty("chunkCount").GetInt32(); index++)
+        {
+            foreach (var row in Posted("bind-chunk", index).GetProperty("sources").EnumerateArray())
+                _lanes[row.GetProperty("GlobalId").GetString()!] = row.GetProperty("Lane").GetString()!;
+            Page("bind-ack", new() { ["bindingId"] = _bindingId, ["index"] = index });
+        }
+        Posted("bind-end");
+        Page("bind-accepted", new() { ["bindingId"] = _bindingId, ["sessionId"] = _session });
+    }
+
+    private string Batch(string request, params string[] occurrences) =>
+        $$"""{"version":1,"requestId":"{{request}}","bindingId":"{{_bindingId}}","hostStamp":"{{_hostStamp}}","throughRevision":1,"occurrences":[{{string.Join(",", occurrences)}}]}""";
+
+    private string WallEdit(double length) =>
+        $$"""{"globalId":"{{Wall}}","lane":"prismatic","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"prismatic-v1","category":"IfcWall","profile":{"kind":"rectangle","widthM":{{length}},"depthM":0.2},"origin":[2,0.1,0],"axes":[[1,0,0],[0,1,0],[0,0,1]],"sweepM":3},"semantic":null,"appearance":null}""";
+
+    /// <summary>The batch staged in one chunk (under the given digest), then applied: the reply to the apply.</summary>
+    private JsonElement Apply(string request, string batch, string? digest = null)
+    {
+        var bytes = Encoding.UTF8.GetBytes(batch);
+        using var sha = SHA256.Create();
+        digest ??= string.Concat(sha.ComputeHash(bytes).Select(b => b.ToString("x2")));
+        var head = new Dictionary<string, object?> { ["requestId"] = request, ["payloadDigest"] = digest };
+        Page("reverse-begin", new(head) { ["byteLength"] = bytes.Length, ["chunkCount"] = 1 });
+        Page("reverse-chunk", new(head) { ["index"] = 0, ["data"] = Convert.ToBase64String(bytes) });
+        Page("reverse-end", new(head));
+        Page("reverse-apply", new(head));
+        var reply = Reply(request);
+        return reply.GetProperty("kind").GetString() == "reverse-result" ? reply.GetProperty("result") : reply;
+    }
+
+    /// <summary>The last reply to the last of the request's messages.</summary>
+    private JsonElement Reply(string request)
+    {
+        JsonElement? found = null;
+        Until(() => (found = _console.ToString().Split('\n').Where(line => line.StartsWith("web view -> page: "))
+            .Select(line => JsonDocument.Parse(line.Substring(18)).RootElement)
+            .LastOrDefault(message => message.GetProperty("kind").GetString() is "reverse-result" or "reverse-rejected" &&
+                (message.TryGetProperty("requestId", out var id) ? id : message.GetProperty("result").GetProperty("requestId")).GetString() == request)
+            is { ValueKind: JsonValueKind.Object } m ? m : null) is not null, "the reply to " + request);
+        return found!.Value;
+    }
+}
