@@ -36,6 +36,30 @@ public sealed partial class ImportTests
         Assert.Equal(4, Length(wall.Id), 6);
     }
 
+    /// <summary>
+    /// Refused, the object left as it was: a batch whose bytes do not match its digest, one against the
+    /// binding that an applied batch has since moved on, and one whose object the user edited after it
+    /// was staged (the export is then no longer current).
+    /// </summary>
+    [Theory]
+    [InlineData("digest", 4, "RHINO_INVALID_STAGE")]
+    [InlineData("stale", 5, "RHINO_INVALID_STAGE")]
+    [InlineData("foreign", 4, "RHINO_NOT_BOUND")]
+    public void AnEditThatNoLongerMatchesIsRefused(string fault, double length, string code)
+    {
+        Open(model: AnalyticWall);
+        ImportAndDeliver(out _, out _);
+        Bind();
+        var wall = _document.Objects.First(obj => obj.Attributes.Name == "Wall").Id;
+        if (fault == "stale") Apply("r0", Batch("r0", WallEdit(5)));
+
+        var result = Apply("r1", Batch("r1", WallEdit(6)), fault == "digest" ? new string('0', 64) : null,
+            () => { if (fault == "foreign") _document.Objects.Transform(wall, Transform.Translation(new Vector3d(0, 1, 0)), true); });
+
+        Assert.Equal(code, result.GetProperty("code").GetString());
+        Assert.Equal(length, Length(wall), 6);
+    }
+
     /// <summary>A 4 × 0.2 × 3 m box stored as an analytic wall.</summary>
     private void AnalyticWall()
     {
@@ -81,8 +105,8 @@ public sealed partial class ImportTests
     private string WallEdit(double length) =>
         $$"""{"globalId":"{{Wall}}","lane":"prismatic","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"prismatic-v1","category":"IfcWall","profile":{"kind":"rectangle","widthM":{{length}},"depthM":0.2},"origin":[2,0.1,0],"axes":[[1,0,0],[0,1,0],[0,0,1]],"sweepM":3},"semantic":null,"appearance":null}""";
 
-    /// <summary>The batch staged in one chunk (under the given digest), then applied: the reply to the apply.</summary>
-    private JsonElement Apply(string request, string batch, string? digest = null)
+    /// <summary>The batch staged in one chunk (under the given digest), then applied: the result, or the refusal of a stage.</summary>
+    private JsonElement Apply(string request, string batch, string? digest = null, Action? staged = null)
     {
         var bytes = Encoding.UTF8.GetBytes(batch);
         using var sha = SHA256.Create();
@@ -91,6 +115,7 @@ public sealed partial class ImportTests
         Page("reverse-begin", new(head) { ["byteLength"] = bytes.Length, ["chunkCount"] = 1 });
         Page("reverse-chunk", new(head) { ["index"] = 0, ["data"] = Convert.ToBase64String(bytes) });
         Page("reverse-end", new(head));
+        staged?.Invoke();
         Page("reverse-apply", new(head));
         var reply = Reply(request);
         return reply.GetProperty("kind").GetString() == "reverse-result" ? reply.GetProperty("result") : reply;
