@@ -61,7 +61,7 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
             if(!Near(riser,run.RiserM*scale.Z)||!Near(tread,run.TreadM*scale.Y))return null;
             part=part with{RiserM=riser,TreadM=tread,
                 Walking=TransformRun(run,scale,shift)};
-        }else if(new[]{"risers","treads","riserM","treadM"}.Any(name=>geometry.TryGetProperty(name,out _)))return null;
+        }else if(new[]{"risers","treads","riserM","treadM"}.Any(name=>geometry.GetProperty(name).ValueKind!=JsonValueKind.Null))return null;
         if(geometry.TryGetProperty("type",out var type))
             part=part with{TypeId=ReverseDeltaProtocol.ReadTypeId(type),
                 TypeName=type.GetProperty("name").GetString()};

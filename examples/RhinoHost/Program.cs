@@ -93,6 +93,10 @@ internal static class Program
                     RhinoApp.WriteLine(moved is not null && document.Objects.Transform(moved.Id, Transform.Translation(new Vector3d(offset[0], offset[1], offset[2])), true) != Guid.Empty
                         ? $"Moved {moved.Attributes.Name}" : $"Nothing moved: {argument}");
                     break;
+                case "undo":
+                    // Rhino's Undo: reverts the last undo record, such as a reverse write of the page's edits.
+                    RhinoApp.WriteLine(document.Undo() ? "Undone" : "Nothing to undo");
+                    break;
                 case "page":
                     // The page posts a message (JSON) to the plug-in in each web view.
                     foreach (var browser in Browsers()) browser.ReceiveFromPage(argument);
