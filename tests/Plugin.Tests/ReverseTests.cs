@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using BrasaVan.Integration.Models;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -60,14 +62,59 @@ public sealed partial class ImportTests
         Assert.Equal(length, Length(wall), 6);
     }
 
+    /// <summary>A stair moved 1 m along X, its flight and its landing together, then undone.</summary>
+    [Fact]
+    public void AStairEditIsAppliedAndUndone()
+    {
+        Open(model: Stair);
+        var path = ImportAndDeliver(out _, out _);
+        Bind();
+        var ifc = File.ReadAllText(path);
+        string Id(string entity) => Regex.Match(ifc, entity + @"\('([^']{22})'").Groups[1].Value;
+        var origin = JsonSerializer.Deserialize<ArchitecturalStair[]>(_document.Strings.GetValue("BrasaVan.Stairs.v1")!)![0].Frame.OriginMetres;
+        var look = """{"colorHex":"#000000","transparency":0,"materialName":"","materialClass":null}""";
+        string Edit(string id, string run) =>
+            $$"""{"globalId":"{{id}}","lane":"architectural-stair-part","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-stair-part-v1","assemblyGlobalId":"{{Id("IFCSTAIR")}}","storeyGlobalId":"{{Id("IFCBUILDINGSTOREY")}}","origin":[{{origin.X + 1}},{{origin.Y}},{{origin.Z}}],"scale":[1,1,1],"shift":[0,0,0],{{run}},"appearance":{{look}},"typeAppearance":{{look}}},"semantic":null,"appearance":null}""";
+        var flight = Id("IFCSTAIRFLIGHT");
+        var landing = _lanes.Keys.Single(id => id != flight);
+
+        var result = Apply("r1", Batch("r1", Edit(flight, "\"risers\":5,\"treads\":4,\"riserM\":0.2,\"treadM\":0.3"),
+            Edit(landing, "\"risers\":null,\"treads\":null,\"riserM\":null,\"treadM\":null")));
+
+        Assert.Equal("applied", result.GetProperty("status").GetString());
+        Assert.Equal([1.0, 1.0], new[] { "Flight", "Landing" }.Select(name => MinX(name)));
+        Assert.True(_document.Undo());
+        Assert.Equal([0.0, 0.0], new[] { "Flight", "Landing" }.Select(name => MinX(name)));
+    }
+
+    private double MinX(string name) => Math.Round(_document.Objects.First(obj => obj.Attributes.Name == name).Geometry.GetBoundingBox(true).Min.X, 6);
+
+    /// <summary>Four 0.2 × 0.3 m steps rising along Y, 1.2 m wide, and a landing, stored as a stair.</summary>
+    private void Stair()
+    {
+        var section = new Plane(Point3d.Origin, new Vector3d(0, 1, 0), new Vector3d(0, 0, 1));
+        double[] steps = [0, 0, 0, 0.2, 0.3, 0.2, 0.3, 0.4, 0.6, 0.4, 0.6, 0.6, 0.9, 0.6, 0.9, 0.8, 1.2, 0.8, 1.2, 0, 0, 0];
+        var outline = new PolylineCurve(Enumerable.Range(0, steps.Length / 2).Select(i => section.PointAt(steps[2 * i], steps[2 * i + 1])));
+        _document.Objects.Add(Extrusion.Create(outline, section, 1.2, true)!, new ObjectAttributes { Name = "Flight" });
+        _document.Objects.Add(Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(0, 1.2), new Interval(1.2, 2.4), new Interval(0.8, 1)))!,
+            new ObjectAttributes { Name = "Landing" });
+        Run("OptIfcConfigureStair", "Main stair|Flight|||Landing||Ground|0|||5");
+    }
+
     /// <summary>A 4 × 0.2 × 3 m box stored as an analytic wall.</summary>
     private void AnalyticWall()
     {
         _document.Objects.Add(Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(0, 4), new Interval(0, 0.2), new Interval(0, 3)))!,
             new ObjectAttributes { Name = "Wall" });
-        var answers = new Queue<string>("Wall|Wall|2,0.1,0|Rectangle|4|0.2|3|Ground|0|".Split('|'));
-        RhinoApp.CommandLine = () => answers.Count > 0 ? answers.Dequeue() : null;
-        Assert.Equal(Result.Success, Command.Find("OptIfcConfigureEdit")!.Run(_document));
+        Run("OptIfcConfigureEdit", "Wall|Wall|2,0.1,0|Rectangle|4|0.2|3|Ground|0|");
+    }
+
+    /// <summary>Runs the command, each prompt taking the next of the answers ("" is Enter).</summary>
+    private void Run(string command, string answers)
+    {
+        var lines = new Queue<string>(answers.Split('|'));
+        RhinoApp.CommandLine = () => lines.Count > 0 ? lines.Dequeue() : null;
+        Assert.Equal(Result.Success, Command.Find(command)!.Run(_document));
     }
 
     private double Length(Guid id) => _document.Objects.FindId(id)!.Geometry.GetBoundingBox(true) is var box ? box.Max.X - box.Min.X : 0;
