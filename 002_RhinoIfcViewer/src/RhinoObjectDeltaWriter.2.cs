@@ -152,10 +152,9 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                         .OrderBy(part => part.GetProperty("min")[0].GetDouble()).ToArray();
                     depth = leaves[0].GetProperty("max")[1].GetDouble()
                         - leaves[0].GetProperty("min")[1].GetDouble();
-                    // Panel index 0 is rejected. A pair of leaves may overlap by at most the
-                    // tolerance and must share the same front face.
-                    if (leaves.Any(part => part.GetProperty("panelIndex").GetInt32() == 0)
-                        || (leaves.Length == 2
+                    // A pair of leaves may overlap by at most the tolerance and must share the
+                    // same front face.
+                    if ((leaves.Length == 2
                         && ((leaves[0].GetProperty("max")[0].GetDouble()
                         > leaves[1].GetProperty("min")[0].GetDouble()
                         + source.ToleranceMetres)

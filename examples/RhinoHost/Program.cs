@@ -94,8 +94,9 @@ internal static class Program
                         ? $"Moved {moved.Attributes.Name}" : $"Nothing moved: {argument}");
                     break;
                 case "undo":
-                    // Rhino's Undo: reverts the last undo record, such as a reverse write of the page's edits.
-                    RhinoApp.WriteLine(document.Undo() ? "Undone" : "Nothing to undo");
+                    // Rhino's Undo: reverts the last undo record, such as a reverse write of the page's edits, and ends the
+                    // record the undo opened as the command ends, so that later writes can open theirs.
+                    RhinoApp.WriteLine(document.Undo() && document.EndUndoRecord(document.CurrentUndoRecordSerialNumber) ? "Undone" : "Nothing to undo");
                     break;
                 case "page":
                     // The page posts a message (JSON) to the plug-in in each web view.

@@ -50,7 +50,7 @@ public abstract class CommandHost : IDisposable
     }
 
     /// <summary>A 4 × 0.2 × 3 m wall along X, less its openings as a user cuts them: outlines on the wall face run through it.</summary>
-    protected static Brep Wall(params (double Left, double Sill, double Width, double Spring, double Rise)[] openings)
+    internal static Brep Wall(params (double Left, double Sill, double Width, double Spring, double Rise)[] openings)
     {
         var cutters = openings.Select(o =>
         {
@@ -67,7 +67,7 @@ public abstract class CommandHost : IDisposable
     }
 
     /// <summary>Answers that configure a wall of <see cref="Wall"/> with openings given as "name|centre|sill|width|height|rise|cut".</summary>
-    protected static string[] WallAnswers(params string[] openings) =>
+    internal static string[] WallAnswers(params string[] openings) =>
         ["Wall A", "ArchitecturalWallWithOpenings", "2,0.1,0", "Rectangle|4|0.2|3", "Ground|0", "1|Concrete|0.2", "", "", openings.Length.ToString(), .. openings, ""];
 }
 

@@ -20,22 +20,49 @@ public sealed partial class ImportTests
     private string _session = "session-1", _bindingId = "", _hostStamp = "";
     private readonly Dictionary<string, string> _lanes = [];
 
+    /// <summary>
+    /// The analytic wall made 5 m long, and the window moved 0.5 m back along its host wall with the wall's cut, in one batch;
+    /// the window's parts keep their bounds in its placement (the opening's left edge at the sill, 2.4, 0.1, 0.9).
+    /// </summary>
     [Fact]
     public void ABoundEditIsAppliedToTheRhinoObjectsAndUndone()
     {
-        Open(model: AnalyticWall);
-        ImportAndDeliver(out _, out _);
+        Open(model: WallWithWindow);
+        var ifc = File.ReadAllText(ImportAndDeliver(out _, out _));
         Bind();
         var wall = _document.Objects.First(obj => obj.Attributes.Name == "Wall");
+        string Id(string entity) => Regex.Match(ifc, entity + @"\('([^']{22})'").Groups[1].Value;
+        string Lane(string lane) => _lanes.Single(row => row.Value == lane).Key;
+        var look = """{"colorHex":"#000000","transparency":0,"materialName":"","materialClass":null}""";
+        var parts = string.Join(",", new[] { "Window frame", "Window pane" }.Select(name => _document.Objects.First(obj => obj.Attributes.Name == name))
+            .Select(part => part.Geometry.GetBoundingBox(true) is var box ? $$"""{"id":"{{part.Id:D}}","min":{{Local(box.Min)}},"max":{{Local(box.Max)}}}""" : ""));
+        var cut = $$""" "globalId":"{{Id("IFCOPENINGELEMENT")}}","widthM":1.2,"heightM":1.2,"sillM":0.9""";
+        var window = $$"""{"globalId":"{{Lane("architectural-window")}}","lane":"architectural-window","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-window-v1","origin":[1.9,0.1,0.9],"hostGlobalId":"{{Lane("architectural-window-wall")}}","storeyGlobalId":"{{Id("IFCBUILDINGSTOREY")}}","widthM":1.2,"heightM":1.2,"parts":[{{parts}}],"frame":{{look}},"glazing":{{look}},"typeFrame":{{look}},"typeGlazing":{{look}}},"semantic":null,"appearance":null}""";
+        var host = $$"""{"globalId":"{{Lane("architectural-window-wall")}}","lane":"architectural-window-wall","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-window-wall-v1","origin":[2,0.1,0],"lengthM":4,"heightM":3,"layers":[{"materialName":"Concrete","thicknessM":0.2}],"openings":[{{{cut}}}],"windowCuts":[{{{cut}},"centerM":0.5}]},"semantic":null,"appearance":null}""";
 
-        var result = Apply("r1", Batch("r1", WallEdit(5)));
+        var result = Apply("r1", Batch("r1", WallEdit(5), window, host));
 
         Assert.Equal("applied", result.GetProperty("status").GetString());
-        Assert.Equal([Wall], result.GetProperty("appliedGlobalIds").EnumerateArray().Select(id => id.GetString()));
-        Assert.Equal(5, Length(wall.Id), 6);
+        Assert.Equal([Wall, Lane("architectural-window"), Lane("architectural-window-wall")], result.GetProperty("appliedGlobalIds").EnumerateArray().Select(id => id.GetString()));
+        Assert.Equal((5, 1.9), (Math.Round(Length(wall.Id), 6), MinX("Window frame")));
         Assert.Equal("Opened in the BrasaVan panel.", Status);
         Assert.True(_document.Undo());
-        Assert.Equal(4, Length(wall.Id), 6);
+        Assert.Equal((4, 2.4), (Math.Round(Length(wall.Id), 6), MinX("Window frame")));
+    }
+
+    private static string Local(Point3d point) => $"[{point.X - 2.4},{point.Y - 0.1},{point.Z - 0.9}]";
+
+    /// <summary>The analytic wall, and a wall of the same size with a 1.2 m square window cut 0.9 m above its base, filled by a frame and a pane.</summary>
+    private void WallWithWindow()
+    {
+        AnalyticWall();
+        _document.Objects.Add(CommandHost.Wall((2.4, 0.9, 1.2, 2.1, 0)), new ObjectAttributes { Name = "Wall A" });
+        _document.Objects.Add(Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(2.4, 3.6), new Interval(0.05, 0.15), new Interval(0.9, 2.1)))!,
+            new ObjectAttributes { Name = "Window frame" });
+        _document.Objects.Add(Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(2.45, 3.55), new Interval(0.09, 0.11), new Interval(0.95, 2.05)))!,
+            new ObjectAttributes { Name = "Window pane" });
+        Run("OptIfcConfigureEdit", string.Join("|", CommandHost.WallAnswers("Window 1|1|0.9|1.2|1.2|0|")));
+        Run("OptIfcConfigureWindow", "Set|Window frame||||Wall A|Window 1||Window pane|");
     }
 
     /// <summary>
