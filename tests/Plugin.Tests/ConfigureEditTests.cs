@@ -43,7 +43,7 @@ public abstract class CommandHost : IDisposable
     protected string? Stored(string name, string key) =>
         Document.Objects.Single(obj => obj.Attributes.Name == name).Attributes.GetUserString(key);
 
-    protected static Brep Box(string corners, Plane? plane = null)
+    internal static Brep Box(string corners, Plane? plane = null)
     {
         var c = corners.Split(',').Select(double.Parse).ToArray();
         return Brep.CreateFromBox(new Box(plane ?? Plane.WorldXY, new Interval(c[0], c[3]), new Interval(c[1], c[4]), new Interval(c[2], c[5])))!;

@@ -31,16 +31,10 @@ public sealed partial class ImportTests
         var ifc = File.ReadAllText(ImportAndDeliver(out _, out _));
         Bind();
         var wall = _document.Objects.First(obj => obj.Attributes.Name == "Wall");
-        string Id(string entity) => Regex.Match(ifc, entity + @"\('([^']{22})'").Groups[1].Value;
-        string Lane(string lane) => _lanes.Single(row => row.Value == lane).Key;
-        var look = """{"colorHex":"#000000","transparency":0,"materialName":"","materialClass":null}""";
-        var parts = string.Join(",", new[] { "Window frame", "Window pane" }.Select(name => _document.Objects.First(obj => obj.Attributes.Name == name))
-            .Select(part => part.Geometry.GetBoundingBox(true) is var box ? $$"""{"id":"{{part.Id:D}}","min":{{Local(box.Min)}},"max":{{Local(box.Max)}}}""" : ""));
-        var cut = $$""" "globalId":"{{Id("IFCOPENINGELEMENT")}}","widthM":1.2,"heightM":1.2,"sillM":0.9""";
-        var window = $$"""{"globalId":"{{Lane("architectural-window")}}","lane":"architectural-window","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-window-v1","origin":[1.9,0.1,0.9],"hostGlobalId":"{{Lane("architectural-window-wall")}}","storeyGlobalId":"{{Id("IFCBUILDINGSTOREY")}}","widthM":1.2,"heightM":1.2,"parts":[{{parts}}],"frame":{{look}},"glazing":{{look}},"typeFrame":{{look}},"typeGlazing":{{look}}},"semantic":null,"appearance":null}""";
-        var host = $$"""{"globalId":"{{Lane("architectural-window-wall")}}","lane":"architectural-window-wall","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-window-wall-v1","origin":[2,0.1,0],"lengthM":4,"heightM":3,"layers":[{"materialName":"Concrete","thicknessM":0.2}],"openings":[{{{cut}}}],"windowCuts":[{{{cut}},"centerM":0.5}]},"semantic":null,"appearance":null}""";
+        var window = FillMove(ifc, "window", "window", new(2.4, 0.1, 0.9), new(1.9, 0.1, 0.9), 1.2, 1.2, 0.5,
+            $"\"frame\":{Look},\"glazing\":{Look},\"typeFrame\":{Look},\"typeGlazing\":{Look}", "Window frame", "Window pane");
 
-        var result = Apply("r1", Batch("r1", WallEdit(5), window, host));
+        var result = Apply("r1", Batch("r1", [WallEdit(5), .. window]));
 
         Assert.Equal("applied", result.GetProperty("status").GetString());
         Assert.Equal([Wall, Lane("architectural-window"), Lane("architectural-window-wall")], result.GetProperty("appliedGlobalIds").EnumerateArray().Select(id => id.GetString()));
@@ -50,19 +44,62 @@ public sealed partial class ImportTests
         Assert.Equal((4, 2.4), (Math.Round(Length(wall.Id), 6), MinX("Window frame")));
     }
 
-    private static string Local(Point3d point) => $"[{point.X - 2.4},{point.Y - 0.1},{point.Z - 0.9}]";
+    /// <summary>A door moved 0.5 m along its wall with the wall's cut, its type checked from what the page sends, then undone.</summary>
+    [Fact]
+    public void ADoorMoveIsAppliedAndUndone()
+    {
+        Open(model: () => FilledWall((0.3, -0.01, 0.9, 2.1, 0), "Door 1|-1.25|0|0.9|2.1|0|", "OptIfcConfigureDoor", "Set|Door frame||||Wall A|Door 1||Door leaf|||",
+            ("Door frame", "0.3,0.05,0,1.2,0.15,2.1"), ("Door leaf", "0.35,0.08,0,1.15,0.12,2.05")));
+        var ifc = File.ReadAllText(ImportAndDeliver(out _, out _));
+        Bind();
+        var operation = (int)JsonSerializer.Deserialize<ArchitecturalDoor[]>(_document.Strings.GetValue("BrasaVan.Doors.v1")!)![0].Operation;
+        var roles = string.Join(",", new[] { "Frame", "Leaf" }.Select(role => $$"""{"role":"{{role}}","appearance":{{Look}},"typeAppearance":{{Look}}}"""));
+
+        var result = Apply("r1", Batch("r1", FillMove(ifc, "door", "fill", new(0.3, 0.1, 0), new(0.8, 0.1, 0), 0.9, 2.1, -0.75,
+            $"\"roles\":[{roles}],\"operation\":{operation}", "Door frame", "Door leaf")));
+
+        Assert.Equal("applied", result.GetProperty("status").GetString());
+        Assert.Equal(0.8, MinX("Door frame"));
+        Assert.True(_document.Undo());
+        Assert.Equal(0.3, MinX("Door frame"));
+    }
+
+    private const string Look = """{"colorHex":"#000000","transparency":0,"materialName":"","materialClass":null}""";
+
+    private string Lane(string lane) => _lanes.Single(row => row.Value == lane).Key;
+
+    /// <summary>
+    /// A window or door moved from one placement origin (the opening's left edge at the sill) to another, and its host wall's cut
+    /// with it, as the page stages them: the parts keep their bounds in the placement, the wall its other values.
+    /// </summary>
+    private string[] FillMove(string ifc, string kind, string cuts, Point3d from, Point3d to, double width, double height, double centre, string fields, params string[] names)
+    {
+        string Id(string entity) => Regex.Match(ifc, entity + @"\('([^']{22})'").Groups[1].Value;
+        static string Point(Point3d p, Point3d o = default) => $"[{p.X - o.X},{p.Y - o.Y},{p.Z - o.Z}]";
+        var parts = string.Join(",", names.Select(name => _document.Objects.First(obj => obj.Attributes.Name == name)).Select(part =>
+            part.Geometry.GetBoundingBox(true) is var box ? $$"""{"id":"{{part.Id:D}}","min":{{Point(box.Min, from)}},"max":{{Point(box.Max, from)}}}""" : ""));
+        var cut = $$""" "globalId":"{{Id("IFCOPENINGELEMENT")}}","widthM":{{width}},"heightM":{{height}},"sillM":{{from.Z}}""";
+        var host = Lane($"architectural-{cuts}-wall");
+        return [
+            $$"""{"globalId":"{{Lane("architectural-" + kind)}}","lane":"architectural-{{kind}}","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-{{kind}}-v1","origin":{{Point(to)}},"hostGlobalId":"{{host}}","storeyGlobalId":"{{Id("IFCBUILDINGSTOREY")}}","widthM":{{width}},"heightM":{{height}},"parts":[{{parts}}],{{fields}}},"semantic":null,"appearance":null}""",
+            $$"""{"globalId":"{{host}}","lane":"architectural-{{cuts}}-wall","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-{{cuts}}-wall-v1","origin":[2,0.1,0],"lengthM":4,"heightM":3,"layers":[{"materialName":"Concrete","thicknessM":0.2}],"openings":[{{{cut}}}],"{{cuts}}Cuts":[{{{cut}},"centerM":{{centre}}}]},"semantic":null,"appearance":null}"""];
+    }
 
     /// <summary>The analytic wall, and a wall of the same size with a 1.2 m square window cut 0.9 m above its base, filled by a frame and a pane.</summary>
     private void WallWithWindow()
     {
         AnalyticWall();
-        _document.Objects.Add(CommandHost.Wall((2.4, 0.9, 1.2, 2.1, 0)), new ObjectAttributes { Name = "Wall A" });
-        _document.Objects.Add(Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(2.4, 3.6), new Interval(0.05, 0.15), new Interval(0.9, 2.1)))!,
-            new ObjectAttributes { Name = "Window frame" });
-        _document.Objects.Add(Brep.CreateFromBox(new Box(Plane.WorldXY, new Interval(2.45, 3.55), new Interval(0.09, 0.11), new Interval(0.95, 2.05)))!,
-            new ObjectAttributes { Name = "Window pane" });
-        Run("OptIfcConfigureEdit", string.Join("|", CommandHost.WallAnswers("Window 1|1|0.9|1.2|1.2|0|")));
-        Run("OptIfcConfigureWindow", "Set|Window frame||||Wall A|Window 1||Window pane|");
+        FilledWall((2.4, 0.9, 1.2, 2.1, 0), "Window 1|1|0.9|1.2|1.2|0|", "OptIfcConfigureWindow", "Set|Window frame||||Wall A|Window 1||Window pane|",
+            ("Window frame", "2.4,0.05,0.9,3.6,0.15,2.1"), ("Window pane", "2.45,0.09,0.95,3.55,0.11,2.05"));
+    }
+
+    /// <summary>Wall A with its one cut configured as an opening, and the boxes that fill it set in it by the command.</summary>
+    private void FilledWall((double, double, double, double, double) cut, string opening, string command, string answers, params (string Name, string Box)[] parts)
+    {
+        _document.Objects.Add(CommandHost.Wall(cut), new ObjectAttributes { Name = "Wall A" });
+        foreach (var part in parts) _document.Objects.Add(CommandHost.Box(part.Box), new ObjectAttributes { Name = part.Name });
+        Run("OptIfcConfigureEdit", string.Join("|", CommandHost.WallAnswers(opening)));
+        Run(command, answers);
     }
 
     /// <summary>
