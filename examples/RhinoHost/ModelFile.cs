@@ -44,7 +44,7 @@ internal sealed class ModelFile(string path)
 
     /// <summary>
     /// Writes the document back: its strings and each object's name, layer, material and user
-    /// strings; geometry as it was read.
+    /// strings; geometry as it was read, with the bounding box it has now.
     /// </summary>
     internal void Write(RhinoDoc document, string target)
     {
@@ -59,6 +59,8 @@ internal sealed class ModelFile(string path)
             node["material"] = attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject && attributes.MaterialIndex >= 0 ? document.Materials[attributes.MaterialIndex].Name : null;
             var strings = attributes.GetUserStrings();
             node["userStrings"] = new JsonObject(strings.AllKeys.Select(key => new KeyValuePair<string, JsonNode?>(key!, strings[key!])));
+            var bounds = obj.Geometry.GetBoundingBox(true);
+            node["boundingBox"] = new JsonObject { ["min"] = new JsonArray(bounds.Min.X, bounds.Min.Y, bounds.Min.Z), ["max"] = new JsonArray(bounds.Max.X, bounds.Max.Y, bounds.Max.Z) };
             node.Parent?.AsArray().Remove(node);
             objects.Add(node);
         }
