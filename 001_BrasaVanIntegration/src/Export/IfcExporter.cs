@@ -38,8 +38,8 @@ public sealed class IfcExporter : IIfcWriter
         if (typeIds.Distinct().Any(id => !reserved.Add(id))) throw new InvalidOperationException("A wall or panel type identity collides with an exported object.");
         var roofOwners = ArchitecturalRoofAssemblyIfcWriter.Validate(snapshot.RoofAssemblies, objects, reserved);
         var windows = ArchitecturalWindowBinding.Resolve(snapshot.Windows, objects, roofOwners, reserved);
-        var doors = ArchitecturalDoorBinding.Resolve(snapshot.Doors, objects, roofOwners, reserved,
-            new HashSet<Guid>(windows.Values.SelectMany(window => window.Parts.Select(part => part.Id))),
+        var windowParts = new HashSet<Guid>(windows.Values.SelectMany(window => window.Parts.Select(part => part.Id)));
+        var doors = ArchitecturalDoorBinding.Resolve(snapshot.Doors, objects, roofOwners, reserved, windowParts,
             new HashSet<Guid>(snapshot.Windows.Select(window => window.OpeningId)));
         var stairs = ArchitecturalStairBinding.Resolve(snapshot, objects, reserved);
         var ramps = ArchitecturalRampAssembly.Paths(snapshot.RampAssemblies);
@@ -48,7 +48,7 @@ public sealed class IfcExporter : IIfcWriter
             throw new InvalidOperationException("A ramp assembly collides with another identity or owns a missing or non-ramp panel.");
         var cuts = ArchitecturalOpeningOwnership.FillCuts(snapshot, cancellationToken);
         // Windows, doors and stair parts are written with their assemblies; window and door parts inside their fill.
-        var assembled = new HashSet<Guid>(windows.Values.SelectMany(window => window.Parts.Select(part => part.Id))
+        var assembled = new HashSet<Guid>(windowParts
             .Concat(doors.Values.SelectMany(door => door.Parts.Select(part => part.Id))).Concat(windows.Keys).Concat(doors.Keys).Concat(stairs.Keys));
         var standalone = snapshot.Objects.Where(mesh => !assembled.Contains(mesh.SourceId)).ToArray();
 
