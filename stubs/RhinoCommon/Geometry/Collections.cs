@@ -123,8 +123,10 @@ public class MeshVertexNormalList
     {
         var sums = new Vector3d[_mesh.V.Count];
         foreach (var face in _mesh.F)
-            foreach (int i in face.IsQuad ? new[] { face.A, face.B, face.C, face.D } : new[] { face.A, face.B, face.C })
-                sums[i] += _mesh.AreaVector(face);
+        {
+            var area = _mesh.AreaVector(face);
+            foreach (int i in face.Corners) sums[i] += area;
+        }
         _mesh.N.Clear();
         _mesh.N.AddRange(sums.Select(s => Mesh.Single(s.Unit)));
         return _mesh.V.Count > 0;
