@@ -113,7 +113,6 @@ public sealed class CoreWebView2
     }
 
     public void PostWebMessageAsJson(string webMessageAsJson) => Console.WriteLine($"web view -> page: {webMessageAsJson}");
-    public void PostWebMessageAsString(string webMessageAsString) => Console.WriteLine($"web view -> page: {webMessageAsString}");
 
     /// <summary>Host side: the page posts a message (JSON text) to the plug-in.</summary>
     public void ReceiveFromPage(string json)
