@@ -68,20 +68,22 @@ public sealed partial class ImportTests
 
     private string Lane(string lane) => _lanes.Single(row => row.Value == lane).Key;
 
+    /// <summary>The GlobalId of the file's first entity of that kind.</summary>
+    private static string Id(string ifc, string entity) => Regex.Match(ifc, entity + @"\('([^']{22})'").Groups[1].Value;
+
     /// <summary>
     /// A window or door moved from one placement origin (the opening's left edge at the sill) to another, and its host wall's cut
     /// with it, as the page stages them: the parts keep their bounds in the placement, the wall its other values.
     /// </summary>
     private string[] FillMove(string ifc, string kind, string cuts, Point3d from, Point3d to, double width, double height, double centre, string fields, params string[] names)
     {
-        string Id(string entity) => Regex.Match(ifc, entity + @"\('([^']{22})'").Groups[1].Value;
         static string Point(Point3d p, Point3d o = default) => $"[{p.X - o.X},{p.Y - o.Y},{p.Z - o.Z}]";
         var parts = string.Join(",", names.Select(name => _document.Objects.First(obj => obj.Attributes.Name == name)).Select(part =>
             part.Geometry.GetBoundingBox(true) is var box ? $$"""{"id":"{{part.Id:D}}","min":{{Point(box.Min, from)}},"max":{{Point(box.Max, from)}}}""" : ""));
-        var cut = $$""" "globalId":"{{Id("IFCOPENINGELEMENT")}}","widthM":{{width}},"heightM":{{height}},"sillM":{{from.Z}}""";
+        var cut = $$""" "globalId":"{{Id(ifc, "IFCOPENINGELEMENT")}}","widthM":{{width}},"heightM":{{height}},"sillM":{{from.Z}}""";
         var host = Lane($"architectural-{cuts}-wall");
         return [
-            $$"""{"globalId":"{{Lane("architectural-" + kind)}}","lane":"architectural-{{kind}}","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-{{kind}}-v1","origin":{{Point(to)}},"hostGlobalId":"{{host}}","storeyGlobalId":"{{Id("IFCBUILDINGSTOREY")}}","widthM":{{width}},"heightM":{{height}},"parts":[{{parts}}],{{fields}}},"semantic":null,"appearance":null}""",
+            $$"""{"globalId":"{{Lane("architectural-" + kind)}}","lane":"architectural-{{kind}}","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-{{kind}}-v1","origin":{{Point(to)}},"hostGlobalId":"{{host}}","storeyGlobalId":"{{Id(ifc, "IFCBUILDINGSTOREY")}}","widthM":{{width}},"heightM":{{height}},"parts":[{{parts}}],{{fields}}},"semantic":null,"appearance":null}""",
             $$"""{"globalId":"{{host}}","lane":"architectural-{{cuts}}-wall","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-{{cuts}}-wall-v1","origin":[2,0.1,0],"lengthM":4,"heightM":3,"layers":[{"materialName":"Concrete","thicknessM":0.2}],"openings":[{{{cut}}}],"{{cuts}}Cuts":[{{{cut}},"centerM":{{centre}}}]},"semantic":null,"appearance":null}"""];
     }
 
@@ -134,12 +136,10 @@ public sealed partial class ImportTests
         var path = ImportAndDeliver(out _, out _);
         Bind();
         var ifc = File.ReadAllText(path);
-        string Id(string entity) => Regex.Match(ifc, entity + @"\('([^']{22})'").Groups[1].Value;
         var origin = JsonSerializer.Deserialize<ArchitecturalStair[]>(_document.Strings.GetValue("BrasaVan.Stairs.v1")!)![0].Frame.OriginMetres;
-        var look = """{"colorHex":"#000000","transparency":0,"materialName":"","materialClass":null}""";
         string Edit(string id, string run) =>
-            $$"""{"globalId":"{{id}}","lane":"architectural-stair-part","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-stair-part-v1","assemblyGlobalId":"{{Id("IFCSTAIR")}}","storeyGlobalId":"{{Id("IFCBUILDINGSTOREY")}}","origin":[{{origin.X + 1}},{{origin.Y}},{{origin.Z}}],"scale":[1,1,1],"shift":[0,0,0],{{run}},"appearance":{{look}},"typeAppearance":{{look}}},"semantic":null,"appearance":null}""";
-        var flight = Id("IFCSTAIRFLIGHT");
+            $$"""{"globalId":"{{id}}","lane":"architectural-stair-part","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-stair-part-v1","assemblyGlobalId":"{{Id(ifc, "IFCSTAIR")}}","storeyGlobalId":"{{Id(ifc, "IFCBUILDINGSTOREY")}}","origin":[{{origin.X + 1}},{{origin.Y}},{{origin.Z}}],"scale":[1,1,1],"shift":[0,0,0],{{run}},"appearance":{{Look}},"typeAppearance":{{Look}}},"semantic":null,"appearance":null}""";
+        var flight = Id(ifc, "IFCSTAIRFLIGHT");
         var landing = _lanes.Keys.Single(id => id != flight);
 
         var result = Apply("r1", Batch("r1", Edit(flight, "\"risers\":5,\"treads\":4,\"riserM\":0.2,\"treadM\":0.3"),
