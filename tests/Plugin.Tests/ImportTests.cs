@@ -195,13 +195,16 @@ public sealed partial class ImportTests : IClassFixture<ImportTests.Platform>, I
     }
 
     /// <summary>The message of that kind (and chunk index) that the plug-in posted to the page, once posted.</summary>
-    private JsonElement Posted(string kind, int index = -1)
+    private JsonElement Posted(string kind, int index = -1) =>
+        Posted(message => message.GetProperty("kind").GetString() == kind && (index < 0 || message.GetProperty("index").GetInt32() == index), kind);
+
+    /// <summary>The last message that the plug-in posted to the page and that matches, once posted.</summary>
+    private JsonElement Posted(Func<JsonElement, bool> match, string what)
     {
         JsonElement? found = null;
         Until(() => (found = _console.ToString().Split('\n').Where(line => line.StartsWith("web view -> page: "))
             .Select(line => JsonDocument.Parse(line.Substring(18)).RootElement)
-            .LastOrDefault(message => message.GetProperty("kind").GetString() == kind &&
-                (index < 0 || message.GetProperty("index").GetInt32() == index)) is { ValueKind: JsonValueKind.Object } m ? m : null) is not null, kind);
+            .LastOrDefault(match) is { ValueKind: JsonValueKind.Object } m ? m : null) is not null, what);
         return found!.Value;
     }
 

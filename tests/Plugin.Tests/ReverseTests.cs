@@ -233,14 +233,8 @@ public sealed partial class ImportTests
     }
 
     /// <summary>The last reply to the last of the request's messages.</summary>
-    private JsonElement Reply(string request)
-    {
-        JsonElement? found = null;
-        Until(() => (found = _console.ToString().Split('\n').Where(line => line.StartsWith("web view -> page: "))
-            .Select(line => JsonDocument.Parse(line.Substring(18)).RootElement)
-            .LastOrDefault(message => message.GetProperty("kind").GetString() is "reverse-result" or "reverse-rejected" &&
-                (message.TryGetProperty("requestId", out var id) ? id : message.GetProperty("result").GetProperty("requestId")).GetString() == request)
-            is { ValueKind: JsonValueKind.Object } m ? m : null) is not null, "the reply to " + request);
-        return found!.Value;
-    }
+    private JsonElement Reply(string request) =>
+        Posted(message => message.GetProperty("kind").GetString() is "reverse-result" or "reverse-rejected" &&
+            (message.TryGetProperty("requestId", out var id) ? id : message.GetProperty("result").GetProperty("requestId")).GetString() == request,
+            "the reply to " + request);
 }
