@@ -88,9 +88,10 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
             result.Add(value);
         }
         // Closure rule: no fill-owned opening of this wall may be dropped, and every fill cut of
-        // the requested kind (door or window) must appear exactly once among the results.
+        // the lane (each fill on a fill wall, each window on a window wall) must appear exactly
+        // once among the results.
         if (walls.Keys.Except(result.Select(cut => cut.Id)).Any(id => _fillCutOwners.ContainsKey(id)) ||
-            cuts.Count != result.Count(cut => _fillCutOwners.TryGetValue(cut.Id, out var owner) && owner.Door == doors))
+            cuts.Count != result.Count(cut => _fillCutOwners.TryGetValue(cut.Id, out var owner) && (doors || !owner.Door)))
             throw new InvalidOperationException("The native wall opening ownership closure is incomplete.");
         // Null rather than an empty list signals that the wall keeps no openings.
         return result.Count != 0 ? Array.AsReadOnly(result.ToArray()) : null;

@@ -32,7 +32,7 @@ public sealed partial class ImportTests
         Bind();
         var wall = _document.Objects.First(obj => obj.Attributes.Name == "Wall");
         var window = FillMove(ifc, "window", "window", new(2.4, 0.1, 0.9), new(1.9, 0.1, 0.9), 1.2, 1.2, 0.5,
-            $"\"frame\":{Look},\"glazing\":{Look},\"typeFrame\":{Look},\"typeGlazing\":{Look}", "Window frame", "Window pane");
+            $"\"frame\":{Look},\"glazing\":{Look},\"typeFrame\":{Look},\"typeGlazing\":{Look}", ["Window frame", "Window pane"]);
 
         var result = Apply("r1", Batch("r1", [WallEdit(5), .. window]));
 
@@ -44,19 +44,27 @@ public sealed partial class ImportTests
         Assert.Equal((4, 2.4), (Math.Round(Length(wall.Id), 6), MinX("Window frame")));
     }
 
-    /// <summary>A door moved 0.5 m along its wall with the wall's cut, its type checked from what the page sends, then undone.</summary>
+    /// <summary>
+    /// A door moved 0.5 m along its wall with the wall's cut, its type checked from what the page sends, then undone;
+    /// the wall's window stays, its cut listed beside the door's.
+    /// </summary>
     [Fact]
     public void ADoorMoveIsAppliedAndUndone()
     {
-        Open(model: () => FilledWall((0.3, -0.01, 0.9, 2.1, 0), "Door 1|-1.25|0|0.9|2.1|0|", "OptIfcConfigureDoor", "Set|Door frame||||Wall A|Door 1||Door leaf|||",
-            ("Door frame", "0.3,0.05,0,1.2,0.15,2.1"), ("Door leaf", "0.35,0.08,0,1.15,0.12,2.05")));
+        Open(model: () =>
+        {
+            FilledWall([(0.3, -0.01, 0.9, 2.1, 0), (2.4, 0.9, 1.2, 2.1, 0)], ["Door 1|-1.25|0|0.9|2.1|0|", "Window 1|1|0.9|1.2|1.2|0|"], "OptIfcConfigureDoor",
+                "Set|Door frame||||Wall A|Door 1||Door leaf|||", ("Door frame", "0.3,0.05,0,1.2,0.15,2.1"), ("Door leaf", "0.35,0.08,0,1.15,0.12,2.05"));
+            SetFill("OptIfcConfigureWindow", "Set|Window frame||||Wall A|Window 1||Window pane|",
+                ("Window frame", "2.4,0.05,0.9,3.6,0.15,2.1"), ("Window pane", "2.45,0.09,0.95,3.55,0.11,2.05"));
+        });
         var ifc = File.ReadAllText(ImportAndDeliver(out _, out _));
         Bind();
         var operation = (int)JsonSerializer.Deserialize<ArchitecturalDoor[]>(_document.Strings.GetValue("BrasaVan.Doors.v1")!)![0].Operation;
         var roles = string.Join(",", new[] { "Frame", "Leaf" }.Select(role => $$"""{"role":"{{role}}","appearance":{{Look}},"typeAppearance":{{Look}}}"""));
 
         var result = Apply("r1", Batch("r1", FillMove(ifc, "door", "fill", new(0.3, 0.1, 0), new(0.8, 0.1, 0), 0.9, 2.1, -0.75,
-            $"\"roles\":[{roles}],\"operation\":{operation}", "Door frame", "Door leaf")));
+            $"\"roles\":[{roles}],\"operation\":{operation}", ["Door frame", "Door leaf"], (Cut(ifc, "Window 1", 1.2, 1.2, 0.9), 1))));
 
         Assert.Equal("applied", result.GetProperty("status").GetString());
         Assert.Equal(0.8, MinX("Door frame"));
@@ -71,36 +79,50 @@ public sealed partial class ImportTests
     /// <summary>The GlobalId of the file's first entity of that kind.</summary>
     private static string Id(string ifc, string entity) => Regex.Match(ifc, entity + @"\('([^']{22})'").Groups[1].Value;
 
+    /// <summary>The wall's cut named so, as the page lists it among the wall's openings.</summary>
+    private static string Cut(string ifc, string opening, double width, double height, double sill) =>
+        $$""" "globalId":"{{Regex.Match(ifc, @"IFCOPENINGELEMENT\('([^']{22})',[^,]*,'" + opening + "'").Groups[1].Value}}","widthM":{{width}},"heightM":{{height}},"sillM":{{sill}}""";
+
     /// <summary>
     /// A window or door moved from one placement origin (the opening's left edge at the sill) to another, and its host wall's cut
-    /// with it, as the page stages them: the parts keep their bounds in the placement, the wall its other values.
+    /// with it, as the page stages them: the parts keep their bounds in the placement, the wall its other values and the
+    /// cuts of its other fills, kept where they are.
     /// </summary>
-    private string[] FillMove(string ifc, string kind, string cuts, Point3d from, Point3d to, double width, double height, double centre, string fields, params string[] names)
+    private string[] FillMove(string ifc, string kind, string cuts, Point3d from, Point3d to, double width, double height, double centre, string fields,
+        string[] names, params (string Cut, double Centre)[] kept)
     {
         static string Point(Point3d p, Point3d o = default) => $"[{p.X - o.X},{p.Y - o.Y},{p.Z - o.Z}]";
         var parts = string.Join(",", names.Select(name => _document.Objects.First(obj => obj.Attributes.Name == name)).Select(part =>
             part.Geometry.GetBoundingBox(true) is var box ? $$"""{"id":"{{part.Id:D}}","min":{{Point(box.Min, from)}},"max":{{Point(box.Max, from)}}}""" : ""));
-        var cut = $$""" "globalId":"{{Id(ifc, "IFCOPENINGELEMENT")}}","widthM":{{width}},"heightM":{{height}},"sillM":{{from.Z}}""";
+        var cut = Cut(ifc, kind == "door" ? "Door 1" : "Window 1", width, height, from.Z);
+        var openings = string.Join(",", kept.Select(other => "{" + other.Cut + "}").Prepend("{" + cut + "}"));
+        var fills = string.Join(",", kept.Select(other => $"{{{other.Cut},\"centerM\":{other.Centre}}}").Prepend($"{{{cut},\"centerM\":{centre}}}"));
         var host = Lane($"architectural-{cuts}-wall");
         return [
             $$"""{"globalId":"{{Lane("architectural-" + kind)}}","lane":"architectural-{{kind}}","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-{{kind}}-v1","origin":{{Point(to)}},"hostGlobalId":"{{host}}","storeyGlobalId":"{{Id(ifc, "IFCBUILDINGSTOREY")}}","widthM":{{width}},"heightM":{{height}},"parts":[{{parts}}],{{fields}}},"semantic":null,"appearance":null}""",
-            $$"""{"globalId":"{{host}}","lane":"architectural-{{cuts}}-wall","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-{{cuts}}-wall-v1","origin":[2,0.1,0],"lengthM":4,"heightM":3,"layers":[{"materialName":"Concrete","thicknessM":0.2}],"openings":[{{{cut}}}],"{{cuts}}Cuts":[{{{cut}},"centerM":{{centre}}}]},"semantic":null,"appearance":null}"""];
+            $$"""{"globalId":"{{host}}","lane":"architectural-{{cuts}}-wall","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-{{cuts}}-wall-v1","origin":[2,0.1,0],"lengthM":4,"heightM":3,"layers":[{"materialName":"Concrete","thicknessM":0.2}],"openings":[{{openings}}],"{{cuts}}Cuts":[{{fills}}]},"semantic":null,"appearance":null}"""];
     }
 
     /// <summary>The analytic wall, and a wall of the same size with a 1.2 m square window cut 0.9 m above its base, filled by a frame and a pane.</summary>
     private void WallWithWindow()
     {
         AnalyticWall();
-        FilledWall((2.4, 0.9, 1.2, 2.1, 0), "Window 1|1|0.9|1.2|1.2|0|", "OptIfcConfigureWindow", "Set|Window frame||||Wall A|Window 1||Window pane|",
+        FilledWall([(2.4, 0.9, 1.2, 2.1, 0)], ["Window 1|1|0.9|1.2|1.2|0|"], "OptIfcConfigureWindow", "Set|Window frame||||Wall A|Window 1||Window pane|",
             ("Window frame", "2.4,0.05,0.9,3.6,0.15,2.1"), ("Window pane", "2.45,0.09,0.95,3.55,0.11,2.05"));
     }
 
-    /// <summary>Wall A with its one cut configured as an opening, and the boxes that fill it set in it by the command.</summary>
-    private void FilledWall((double, double, double, double, double) cut, string opening, string command, string answers, params (string Name, string Box)[] parts)
+    /// <summary>Wall A with its cuts configured as openings, and the boxes that fill the first set in it by the command.</summary>
+    private void FilledWall((double, double, double, double, double)[] cuts, string[] openings, string command, string answers, params (string Name, string Box)[] parts)
     {
-        _document.Objects.Add(CommandHost.Wall(cut), new ObjectAttributes { Name = "Wall A" });
+        _document.Objects.Add(CommandHost.Wall(cuts), new ObjectAttributes { Name = "Wall A" });
+        Run("OptIfcConfigureEdit", string.Join("|", CommandHost.WallAnswers(openings)));
+        SetFill(command, answers, parts);
+    }
+
+    /// <summary>The boxes of a fill added, and set in their opening by the command.</summary>
+    private void SetFill(string command, string answers, params (string Name, string Box)[] parts)
+    {
         foreach (var part in parts) _document.Objects.Add(CommandHost.Box(part.Box), new ObjectAttributes { Name = part.Name });
-        Run("OptIfcConfigureEdit", string.Join("|", CommandHost.WallAnswers(opening)));
         Run(command, answers);
     }
 
