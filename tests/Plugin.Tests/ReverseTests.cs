@@ -94,9 +94,9 @@ public sealed partial class ImportTests
         static string Point(Point3d p, Point3d o = default) => $"[{p.X - o.X},{p.Y - o.Y},{p.Z - o.Z}]";
         var parts = string.Join(",", names.Select(name => _document.Objects.First(obj => obj.Attributes.Name == name)).Select(part =>
             part.Geometry.GetBoundingBox(true) is var box ? $$"""{"id":"{{part.Id:D}}","min":{{Point(box.Min, from)}},"max":{{Point(box.Max, from)}}}""" : ""));
-        var cut = Cut(ifc, kind == "door" ? "Door 1" : "Window 1", width, height, from.Z);
-        var openings = string.Join(",", kept.Select(other => "{" + other.Cut + "}").Prepend("{" + cut + "}"));
-        var fills = string.Join(",", kept.Select(other => $"{{{other.Cut},\"centerM\":{other.Centre}}}").Prepend($"{{{cut},\"centerM\":{centre}}}"));
+        (string Cut, double Centre)[] all = [(Cut(ifc, kind == "door" ? "Door 1" : "Window 1", width, height, from.Z), centre), .. kept];
+        var openings = string.Join(",", all.Select(cut => $"{{{cut.Cut}}}"));
+        var fills = string.Join(",", all.Select(cut => $"{{{cut.Cut},\"centerM\":{cut.Centre}}}"));
         var host = Lane($"architectural-{cuts}-wall");
         return [
             $$"""{"globalId":"{{Lane("architectural-" + kind)}}","lane":"architectural-{{kind}}","impact":{"geometry":true,"appearance":false},"geometry":{"kind":"architectural-{{kind}}-v1","origin":{{Point(to)}},"hostGlobalId":"{{host}}","storeyGlobalId":"{{Id(ifc, "IFCBUILDINGSTOREY")}}","widthM":{{width}},"heightM":{{height}},"parts":[{{parts}}],{{fields}}},"semantic":null,"appearance":null}""",
