@@ -554,6 +554,11 @@ internal sealed class HeaderExportOperation : IDisposable
                         () => IsRetainedSourceCurrent(exportResult, operationRevision),
                         lifetime.Token);
                 }
+                catch (Exception)
+                {
+                    // A delivery that throws did not open the file.
+                    delivered = false;
+                }
                 finally
                 {
                     lock (_syncRoot)

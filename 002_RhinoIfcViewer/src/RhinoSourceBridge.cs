@@ -321,7 +321,9 @@ internal sealed class RhinoSourceBridge : IDisposable
         catch (Exception exception) when (exception is OperationCanceledException or IOException or
             UnauthorizedAccessException or InvalidOperationException)
         {
-            Invalidate();
+            // Dispose has already invalidated the bridge and released its lifetime.
+            if (!_disposed)
+                Invalidate();
             return false;
         }
         finally { _sending = false; }

@@ -319,8 +319,6 @@ namespace RhinoIfcViewer
         {
             return string.Equals(expected.Name, actual.Name, StringComparison.OrdinalIgnoreCase) &&
                 (!compareVersion || expected.Version == actual.Version) &&
-                (expected.Flags & AssemblyNameFlags.PublicKey) ==
-                (actual.Flags & AssemblyNameFlags.PublicKey) &&
                 expected.ContentType == actual.ContentType &&
                 string.Equals(expected.CultureName ?? "", actual.CultureName ?? "", StringComparison.OrdinalIgnoreCase) &&
                 (expected.GetPublicKeyToken() ?? Array.Empty<byte>()).SequenceEqual(actual.GetPublicKeyToken() ?? Array.Empty<byte>());

@@ -115,6 +115,18 @@ public sealed partial class ImportTests : IClassFixture<ImportTests.Platform>, I
         Assert.False(Upload.Enabled);
     }
 
+    /// <summary>The panel's page bridge ends while the delivery waits for the page: the status says the file was not taken.</summary>
+    [Fact]
+    public void ADeliveryEndedWhileItWaitsIsShownAsNotTaken()
+    {
+        Open();
+        Action.PerformClick();
+        Until(() => Status.StartsWith("Opening the exported IFC"), "the delivery");
+        var content = _panel.Controls[0];
+        ((IDisposable)content.GetType().GetProperty("Bridge", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(content)!).Dispose();
+        Until(() => Status == "The BrasaVan panel did not take the IFC file. Use Refresh to send it again.", "the failed delivery");
+    }
+
     [Theory]
     [InlineData(false, "No active Rhino document.")]
     [InlineData(true, "Nothing to export.")]
