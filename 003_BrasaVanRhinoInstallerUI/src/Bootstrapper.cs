@@ -214,9 +214,9 @@ namespace BrasaVan.Rhino.Installer.UI
         private sealed class InlineDispatcher :
             IInstallerDispatcher
         {
-            public Task InvokeAsync(Action action, CancellationToken c)
+            public Task InvokeAsync(Action action, CancellationToken cancellation)
             {
-                c.ThrowIfCancellationRequested();
+                cancellation.ThrowIfCancellationRequested();
                 action();
                 return Task.CompletedTask;
             }
