@@ -54,7 +54,7 @@ namespace BrasaVan.Rhino.Installer.UI.Services
                 {
                     throw new InstallerFailure(InstallerDiagnostic.InvalidArguments);
                 }
-                result.Majors = Array.AsReadOnly(parts.Select(v => (int)(v[0] - '0')).ToArray());
+                result.Majors = Array.AsReadOnly(parts.Select(v => v[0] - '0').ToArray());
             }
             return result;
         }
