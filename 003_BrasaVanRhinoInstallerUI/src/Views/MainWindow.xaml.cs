@@ -113,7 +113,7 @@ namespace BrasaVan.Rhino.Installer.UI.Views
             // CancelCommand is also CloseCommand: on the Finish page it leaves the wizard.
             BtnCancel.Content = page == InstallerPage.Finish ? "Close" : "Cancel";
             // Exactly one sidebar step, the current page, is highlighted.
-            foreach (var (value, dot, label) in new (InstallerPage Page, Ellipse Dot, TextBlock Label)[]
+            foreach (var (step, dot, label) in new (InstallerPage Page, Ellipse Dot, TextBlock Label)[]
             {
                 (InstallerPage.Welcome, DotWelcome, LblWelcome),
                 (InstallerPage.License, DotLicense, LblLicense),
@@ -122,8 +122,8 @@ namespace BrasaVan.Rhino.Installer.UI.Views
                 (InstallerPage.Finish, DotFinish, LblFinish),
             })
             {
-                dot.Fill = (Brush)FindResource(value == page ? "BluePrimaryBrush" : "TextOnDarkMutedBrush");
-                label.Style = (Style)FindResource(value == page ? "StepLabelActive" : "StepLabel");
+                dot.Fill = (Brush)FindResource(step == page ? "BluePrimaryBrush" : "TextOnDarkMutedBrush");
+                label.Style = (Style)FindResource(step == page ? "StepLabelActive" : "StepLabel");
             }
         }
 
