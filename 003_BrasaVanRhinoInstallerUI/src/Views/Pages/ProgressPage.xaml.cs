@@ -1,7 +1,6 @@
 namespace BrasaVan.Rhino.Installer.UI.Views.Pages
 {
     using System.Windows.Controls;
-    using BrasaVan.Rhino.Installer.UI.Services;
     using BrasaVan.Rhino.Installer.UI.ViewModels;
 
     public partial class ProgressPage : UserControl
