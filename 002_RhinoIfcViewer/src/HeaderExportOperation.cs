@@ -10,7 +10,7 @@ using BrasaVan.Integration.Upload;
 
 namespace RhinoIfcViewer;
 
-/// <summary>Coordinates header export (ADR-005) and upload (ADR-012) attempts from the viewer UI, exposing typed run state and a frozen outcome notice (ADR-007).</summary>
+/// <summary>Coordinates header export and upload attempts from the viewer UI, exposing typed run state and a frozen outcome notice.</summary>
 #pragma warning disable MA0048
 internal sealed class HeaderExportOperation : IDisposable
 #pragma warning restore MA0048
@@ -1006,7 +1006,7 @@ private void NotifyStateChanged()
         catch { }
     }
 
-    /// <summary>True while an upload attempt is in flight. Reads the owner lock so the panel (running on the UI thread) and the background upload task observe a stable value (ADR-005/ADR-012).</summary>
+    /// <summary>True while an upload attempt is in flight. Reads the owner lock so the panel (running on the UI thread) and the background upload task observe a stable value.</summary>
     public bool IsUploading
     {
         get
