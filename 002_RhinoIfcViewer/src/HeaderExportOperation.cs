@@ -11,9 +11,7 @@ using BrasaVan.Integration.Upload;
 namespace RhinoIfcViewer;
 
 /// <summary>Coordinates header export and upload attempts from the viewer UI, exposing typed run state and a frozen outcome notice.</summary>
-#pragma warning disable MA0048
 internal sealed class HeaderExportOperation : IDisposable
-#pragma warning restore MA0048
 {
     /// <summary>Maximum number of physically unreleased owned snapshots retained at once.</summary>
     private const int MaxCleanupSlots = 16;
