@@ -1048,7 +1048,7 @@ private void NotifyStateChanged()
         // probe then yields false.
         get
         {
-            BrasaVan.Integration.Models.ExportResult? result;
+            ExportResult? result;
             uint docSerial;
             long opGeneration;
             ExportRevisionStamp operationRevision;
