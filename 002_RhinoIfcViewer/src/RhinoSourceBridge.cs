@@ -269,7 +269,7 @@ internal sealed class RhinoSourceBridge : IDisposable
             using var stream = new FileStream(
                 result.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 131072, useAsync: true);
             // Empty files and files over 100000000 bytes are refused.
-            if (stream.Length is <= 0 or > 100000000)
+            if (stream.Length is <= 0 or > ReverseSyncProtocol.SourceBytes)
                 return false;
             var digest = await CryptographyCompatibility.Sha256HexAsync(stream, token);
             if (digest != receipt.ExportedByteSha256 || !current())
@@ -287,7 +287,7 @@ internal sealed class RhinoSourceBridge : IDisposable
             // This rounds the chunk count up. A file of 300000 bytes gives (300000 + 131071) /
             // 131072 = 3 chunks of 131072, 131072 and 37856 bytes. The 100000000-byte cap limits
             // this to 763 chunks.
-            var count = (int)((stream.Length + 131071) / 131072);
+            var count = (int)((stream.Length + ReverseSyncProtocol.ChunkBytes - 1) / ReverseSyncProtocol.ChunkBytes);
             if (!await PostAsync(new() {
                 ["kind"] = "source-begin", ["transferId"] = transfer,
                 ["exportId"] = receipt.ExportId.ToString("D"),
@@ -295,7 +295,7 @@ internal sealed class RhinoSourceBridge : IDisposable
                 ["chunkCount"] = count, ["sourceDigest"] = digest
             }, token, requireSource: true))
                 return false;
-            var buffer = new byte[131072];
+            var buffer = new byte[ReverseSyncProtocol.ChunkBytes];
             for (var index = 0; index < count; index++)
             {
                 var length = (int)Math.Min(buffer.Length, stream.Length - stream.Position);
@@ -382,7 +382,7 @@ internal sealed class RhinoSourceBridge : IDisposable
                 .ToArray();
             // An empty set, more than 100000 sources, or any GlobalId repeated under ordinal
             // comparison ends the bind without posting anything.
-            if (sources.Length == 0 || sources.Length > 100000 ||
+            if (sources.Length == 0 || sources.Length > ReverseSyncProtocol.BindingSources ||
                 sources.Select(value => value.GlobalId).Distinct(StringComparer.Ordinal).Count() != sources.Length)
                 return;
             _session = session;
@@ -407,7 +407,7 @@ internal sealed class RhinoSourceBridge : IDisposable
             }
             // Sources go 128 to a chunk, so 300 sources give 3 chunks and the 100000-source cap
             // gives 782.
-            var count = (sources.Length + 127) / 128;
+            var count = (sources.Length + ReverseSyncProtocol.BindingChunkSources - 1) / ReverseSyncProtocol.BindingChunkSources;
             if (!await PostAsync(new()
             {
                 ["kind"] = "bind-begin", ["bindingId"] = id,
@@ -420,7 +420,7 @@ internal sealed class RhinoSourceBridge : IDisposable
             for (var index = 0; index < count; index++)
             {
                 var expected = index;
-                var chunk = sources.Skip(index * 128).Take(128)
+                var chunk = sources.Skip(index * ReverseSyncProtocol.BindingChunkSources).Take(ReverseSyncProtocol.BindingChunkSources)
                     .Select(value => new { value.GlobalId, value.Lane, value.SourceDescriptorDigest })
                     .ToArray();
                 await ExchangeAsync(new()
@@ -662,7 +662,7 @@ internal sealed class RhinoSourceBridge : IDisposable
         // A full 131072-byte chunk becomes 174764 base64 characters, so it fits under this cap
         // together with the envelope. An oversized payload is not sent, and the call returns
         // false.
-        if (Encoding.UTF8.GetByteCount(json) > 262144)
+        if (Encoding.UTF8.GetByteCount(json) > ReverseSyncProtocol.MessageBytes)
             return false;
         try
         {
