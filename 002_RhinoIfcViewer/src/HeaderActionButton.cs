@@ -161,7 +161,7 @@ internal sealed class HeaderActionButton : Button
     {
         float scale = DeviceDpi / 96f;
         int paddingOffset = (int)Math.Round(LogicalHorizontalPadding * scale);
-        int radiusOffset = (int)Math.Ceiling(LogicalBorderWidth * scale);
+        int borderOffset = (int)Math.Ceiling(LogicalBorderWidth * scale);
 
         using Graphics g = CreateGraphics();
 
@@ -201,7 +201,7 @@ internal sealed class HeaderActionButton : Button
             importSize.Height,
             Math.Max(exportingSize.Height, Math.Max(uploadingSize.Height, refreshSize.Height)));
 
-        int width = maxWidth + (2 * (paddingOffset + radiusOffset));
+        int width = maxWidth + (2 * (paddingOffset + borderOffset));
         int physicalHeight = Math.Max(
             (int)Math.Round(LogicalHeight * scale),
             maxHeight + (int)Math.Round(4 * scale));
