@@ -234,11 +234,11 @@ internal sealed class HeaderActionButton : Button
         float borderWidth = Math.Max(1f, LogicalBorderWidth * scale);
         // The pen straddles the path, so the shape is inset by half the border width to keep the
         // stroke inside the control.
-        float inflate = borderWidth / 2f;
+        float inset = borderWidth / 2f;
 
         RectangleF rect = new RectangleF(
-            inflate,
-            inflate,
+            inset,
+            inset,
             Width - borderWidth,
             Height - borderWidth);
 
