@@ -161,7 +161,7 @@ internal sealed class HeaderActionButton : Button
     {
         float scale = DeviceDpi / 96f;
         int paddingOffset = (int)Math.Round(LogicalHorizontalPadding * scale);
-        int radiusOffset = (int)Math.Ceiling(LogicalBorderWidth * scale);
+        int borderOffset = (int)Math.Ceiling(LogicalBorderWidth * scale);
 
         using Graphics g = CreateGraphics();
 
@@ -201,7 +201,7 @@ internal sealed class HeaderActionButton : Button
             importSize.Height,
             Math.Max(exportingSize.Height, Math.Max(uploadingSize.Height, refreshSize.Height)));
 
-        int width = maxWidth + (2 * (paddingOffset + radiusOffset));
+        int width = maxWidth + (2 * (paddingOffset + borderOffset));
         int physicalHeight = Math.Max(
             (int)Math.Round(LogicalHeight * scale),
             maxHeight + (int)Math.Round(4 * scale));
@@ -234,11 +234,11 @@ internal sealed class HeaderActionButton : Button
         float borderWidth = Math.Max(1f, LogicalBorderWidth * scale);
         // The pen straddles the path, so the shape is inset by half the border width to keep the
         // stroke inside the control.
-        float inflate = borderWidth / 2f;
+        float inset = borderWidth / 2f;
 
         RectangleF rect = new RectangleF(
-            inflate,
-            inflate,
+            inset,
+            inset,
             Width - borderWidth,
             Height - borderWidth);
 

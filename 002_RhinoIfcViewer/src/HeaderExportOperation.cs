@@ -10,10 +10,8 @@ using BrasaVan.Integration.Upload;
 
 namespace RhinoIfcViewer;
 
-/// <summary>Coordinates header export (ADR-005) and upload (ADR-012) attempts from the viewer UI, exposing typed run state and a frozen outcome notice (ADR-007).</summary>
-#pragma warning disable MA0048
+/// <summary>Coordinates header export and upload attempts from the viewer UI, exposing typed run state and a frozen outcome notice.</summary>
 internal sealed class HeaderExportOperation : IDisposable
-#pragma warning restore MA0048
 {
     /// <summary>Maximum number of physically unreleased owned snapshots retained at once.</summary>
     private const int MaxCleanupSlots = 16;
@@ -1006,7 +1004,7 @@ private void NotifyStateChanged()
         catch { }
     }
 
-    /// <summary>True while an upload attempt is in flight. Reads the owner lock so the panel (running on the UI thread) and the background upload task observe a stable value (ADR-005/ADR-012).</summary>
+    /// <summary>True while an upload attempt is in flight. Reads the owner lock so the panel (running on the UI thread) and the background upload task observe a stable value.</summary>
     public bool IsUploading
     {
         get
@@ -1050,7 +1048,7 @@ private void NotifyStateChanged()
         // probe then yields false.
         get
         {
-            BrasaVan.Integration.Models.ExportResult? result;
+            ExportResult? result;
             uint docSerial;
             long opGeneration;
             ExportRevisionStamp operationRevision;
