@@ -19,7 +19,7 @@ internal sealed record ArchitecturalDoorBinding(
         HashSet<Guid> reserved, HashSet<Guid> usedParts, HashSet<Guid> openingIds)
     {
         // Hard cap on how many doors are resolved in one call.
-        if (doors.Count > 256) throw new InvalidOperationException("Too many authored doors.");
+        if (doors.Count > ArchitecturalDoor.MaximumDoors) throw new InvalidOperationException("Too many authored doors.");
         var result = new Dictionary<Guid, ArchitecturalDoorBinding>();
         var types = new Dictionary<Guid, ArchitecturalDoorBinding>();
         foreach (var door in doors)

@@ -25,7 +25,7 @@ return RetainedLevels.All(entry=>entry is not null&&ValidLevel(entry.Level)&&ids
 }
 internal static class PlanarProfile
 {internal static bool Valid(IReadOnlyList<PlanarPoint> outer,IReadOnlyList<IReadOnlyList<PlanarPoint>> holes,double tolerance)
-{const int maximum=1024;if(outer is null||holes is null||outer.Count>maximum||holes.Count>maximum/3)return false;int vertices=outer.Count;
+{const int maximum=ArchitecturalPanelConstruction.MaximumProfileVertices;if(outer is null||holes is null||outer.Count>maximum||holes.Count>maximum/3)return false;int vertices=outer.Count;
 foreach(var hole in holes){if(hole is null||hole.Count>maximum-vertices)return false;vertices+=hole.Count;}
 if(!Simple(outer,true,tolerance))return false;
 // Simple guarantees hole[0] exists. One inside vertex plus no edge crossings puts the whole hole

@@ -10,7 +10,7 @@ internal sealed record ArchitecturalStairBinding(ArchitecturalStair Assembly, Ar
   internal static IReadOnlyDictionary<Guid, ArchitecturalStairBinding> Resolve(GeometrySnapshot snapshot, IReadOnlyDictionary<Guid, MeshObject> objects,
     HashSet<Guid> reserved)
   {
-    if (snapshot.Stairs.Count > 128) throw new InvalidOperationException("Too many native stair assemblies.");
+    if (snapshot.Stairs.Count > ArchitecturalStair.MaximumStairs) throw new InvalidOperationException("Too many native stair assemblies.");
     var result = new Dictionary<Guid, ArchitecturalStairBinding>();
     // Parts already claimed by windows, doors or roofs cannot also be stair parts.
     var ownedParts = new HashSet<Guid>(
@@ -37,7 +37,7 @@ internal sealed record ArchitecturalStairBinding(ArchitecturalStair Assembly, Ar
         var actual = ArchitecturalFillPartSource.Capture(body);
         // The floor of 0.0001 m keeps a zero or negative source tolerance from rejecting exact
         // matches.
-        var tolerance = Math.Max(source.ToleranceMetres, 0.0001);
+        var tolerance = Math.Max(source.ToleranceMetres, ArchitecturalStairGeometry.Tolerance);
         if (!Near(actual.Min, part.ReferenceMin, tolerance) || !Near(actual.Max, part.ReferenceMax, tolerance))
           throw new InvalidOperationException("Stair geometry changed outside its captured ownership. Reconfigure the stair.");
         ArchitecturalStairRun? run = null;
@@ -66,7 +66,7 @@ internal sealed record ArchitecturalStairBinding(ArchitecturalStair Assembly, Ar
       // A dot product of -1 means the two runs point in opposite directions. Only exactly two
       // flights are checked, and stairs with other flight counts pass unchecked.
       if (flights.Count == 2 && (Math.Abs(ArchitecturalStairGeometry.Dot(flights[0].Longitudinal, flights[1].Longitudinal) + 1d) > 1e-8 ||
-        Math.Abs((flights[0].High - flights[0].Low) - (flights[1].High - flights[1].Low)) > 0.0001))
+        Math.Abs((flights[0].High - flights[0].Low) - (flights[1].High - flights[1].Low)) > ArchitecturalStairGeometry.Tolerance))
         throw new InvalidOperationException("A two-flight stair needs parallel returning runs of equal width.");
     }
     return result;

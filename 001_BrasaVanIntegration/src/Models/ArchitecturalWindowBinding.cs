@@ -17,7 +17,7 @@ internal sealed record ArchitecturalWindowBinding(
         IReadOnlyDictionary<Guid,ArchitecturalRoofAssembly>? roofOwners,
         HashSet<Guid> reserved)
     {
-        if(windows.Count>256)throw new InvalidOperationException("Too many authored windows.");
+        if(windows.Count>ArchitecturalWindow.MaximumWindows)throw new InvalidOperationException("Too many authored windows.");
         var byOpening=new Dictionary<Guid,ArchitecturalWindowBinding>();
         var byType=new Dictionary<Guid,ArchitecturalWindowBinding>();
         var openings=new HashSet<Guid>();

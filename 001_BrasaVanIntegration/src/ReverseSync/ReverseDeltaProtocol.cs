@@ -429,7 +429,7 @@ namespace BrasaVan.Integration.ReverseSync
             // Between 1 and 32 parts; each part's max must exceed its min on all three axes.
             return parts.ValueKind == JsonValueKind.Array
                 && parts.GetArrayLength() > 0
-                && parts.GetArrayLength() <= 32
+                && parts.GetArrayLength() <= ArchitecturalDoor.MaximumParts
                 && parts.EnumerateArray().All(part =>
                 {
                     if (part.ValueKind != JsonValueKind.Object) return false;
@@ -503,7 +503,7 @@ namespace BrasaVan.Integration.ReverseSync
             // Same part rules as doors, but without an optional light.
             return parts.ValueKind == JsonValueKind.Array
                 && parts.GetArrayLength() > 0
-                && parts.GetArrayLength() <= 32
+                && parts.GetArrayLength() <= ArchitecturalWindow.MaximumParts
                 && parts.EnumerateArray().All(part =>
                     Exact(part, "id,min,max")
                     && Scalar(part, "id", "^[a-fA-F0-9-]{36}\\z")

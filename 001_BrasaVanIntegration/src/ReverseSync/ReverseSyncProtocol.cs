@@ -156,7 +156,7 @@ public static class ReverseSyncProtocol
             }
             // chunkCount must equal ceil(byteLength/ChunkBytes). For example, 131073 bytes needs 2
             // chunks, and the 8 MiB ceiling needs exactly 64.
-            if(kind=="reverse-begin"&&(!Integer(root,"byteLength",1,8*1024*1024)
+            if(kind=="reverse-begin"&&(!Integer(root,"byteLength",1,ReverseDeltaProtocol.BatchBytes)
                 ||!Integer(root,"chunkCount",1,64)
                 ||root.GetProperty("chunkCount").GetInt64()!=(root.GetProperty("byteLength").GetInt64()+
                     ChunkBytes-1)/ChunkBytes))return false;

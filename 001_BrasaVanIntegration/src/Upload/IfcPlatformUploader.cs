@@ -410,7 +410,7 @@ namespace BrasaVan.Integration.Upload
                             // bounds.
                             if (response.Content.Headers.ContentLength is { } contentLength)
                             {
-                                if (contentLength > 16384 || contentLength == 0)
+                                if (contentLength > IfcUploadPolicy.MaxResponseBytes || contentLength == 0)
                                 {
                                     throw new IfcUploadException(
                                         IfcUploadFailureKind.InvalidResponse,
@@ -452,7 +452,7 @@ namespace BrasaVan.Integration.Upload
                             // The buffer is one byte larger than the 16384-byte limit, so an
                             // oversized body is detected without reading the rest: 16385 bytes
                             // read means too large.
-                            var buffer = new byte[16384 + 1];
+                            var buffer = new byte[IfcUploadPolicy.MaxResponseBytes + 1];
                             var totalBytesRead = 0;
                             try
                             {
@@ -494,7 +494,7 @@ namespace BrasaVan.Integration.Upload
 
                             // Repeats the bounds on the bytes actually received, since
                             // Content-Length may be absent. Anything from 1 to 16384 bytes passes.
-                            if (totalBytesRead == 0 || totalBytesRead > 16384)
+                            if (totalBytesRead == 0 || totalBytesRead > IfcUploadPolicy.MaxResponseBytes)
                             {
                                 throw new IfcUploadException(
                                     IfcUploadFailureKind.InvalidResponse,
