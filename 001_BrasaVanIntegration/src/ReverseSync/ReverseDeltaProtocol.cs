@@ -18,7 +18,7 @@ namespace BrasaVan.Integration.ReverseSync
         /// </summary>
         public const int BatchBytes = 8388608;
         /// <summary>
-        /// Upper bound on openings, cuts and layers per element.
+        /// Most chunks one batch arrives in: BatchBytes / ReverseSyncProtocol.ChunkBytes.
         /// </summary>
         public const int Chunks = 64;
         /// <summary>
@@ -323,11 +323,11 @@ namespace BrasaVan.Integration.ReverseSync
 
         private static bool ValidOpenings(JsonElement openings, bool allowEmpty = false, bool centres = false)
         {
-            // No more than Chunks (64) entries. An empty array is allowed only when the caller
+            // No more than MaximumOpenings (64) entries. An empty array is allowed only when the caller
             // says so. Cuts also carry centerM, which may be any finite value; sill must be zero
             // or more.
             if (openings.ValueKind != JsonValueKind.Array
-                || openings.GetArrayLength() > Chunks
+                || openings.GetArrayLength() > ArchitecturalWallConstruction.MaximumOpenings
                 || (!allowEmpty && openings.GetArrayLength() == 0))
             {
                 return false;
@@ -617,7 +617,7 @@ namespace BrasaVan.Integration.ReverseSync
         {
             return layers.ValueKind == JsonValueKind.Array
                 && layers.GetArrayLength() > 0
-                && layers.GetArrayLength() <= Chunks
+                && layers.GetArrayLength() <= ArchitecturalLayer.MaximumLayers
                 && layers.EnumerateArray().All(layer =>
                     Exact(layer, "materialName,thicknessM")
                     && layer.GetProperty("materialName").ValueKind == JsonValueKind.String

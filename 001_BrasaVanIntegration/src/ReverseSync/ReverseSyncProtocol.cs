@@ -157,13 +157,13 @@ public static class ReverseSyncProtocol
             // chunkCount must equal ceil(byteLength/ChunkBytes). For example, 131073 bytes needs 2
             // chunks, and the 8 MiB ceiling needs exactly 64.
             if(kind=="reverse-begin"&&(!Integer(root,"byteLength",1,ReverseDeltaProtocol.BatchBytes)
-                ||!Integer(root,"chunkCount",1,64)
+                ||!Integer(root,"chunkCount",1,ReverseDeltaProtocol.Chunks)
                 ||root.GetProperty("chunkCount").GetInt64()!=(root.GetProperty("byteLength").GetInt64()+
                     ChunkBytes-1)/ChunkBytes))return false;
             if(kind=="reverse-chunk")
             {
                 // Index 0..63 covers the largest possible chunkCount of 64.
-                if(!Integer(root,"index",0,63)||root.GetProperty("data").ValueKind!=JsonValueKind.String)return false;
+                if(!Integer(root,"index",0,ReverseDeltaProtocol.Chunks-1)||root.GetProperty("data").ValueKind!=JsonValueKind.String)return false;
                 var data=root.GetProperty("data").GetString();
                 // Caps the text at the Base64 length of one full chunk, ceil(131072/3)·4 = 174764
                 // characters. The pattern accepts only canonical padding, so the length is always
