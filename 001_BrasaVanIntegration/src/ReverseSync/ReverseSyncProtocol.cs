@@ -186,5 +186,5 @@ public static class ReverseSyncProtocol
     /// time. All patterns here need 80 characters or fewer.
     /// </summary>
     private static bool Text(JsonElement entry,string key,string pattern)
-        => entry.TryGetProperty(key,out var value)&&value.ValueKind==JsonValueKind.String&&value.GetString() is {Length:<=BindingChunkSources} text&&Regex.IsMatch(text,pattern,RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(50));
+        => entry.TryGetProperty(key,out var value)&&value.ValueKind==JsonValueKind.String&&value.GetString() is {Length:<=128} text&&Regex.IsMatch(text,pattern,RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(50));
 }
