@@ -11,16 +11,14 @@ using Xbim.Ifc4.MeasureResource;
 using Xbim.Ifc4.ProductExtension; using Xbim.Ifc4.PresentationAppearanceResource;
 using Xbim.Ifc4.RepresentationResource;
 using Xbim.Ifc4.UtilityResource;
-using EditableQuantityLength = Xbim.Ifc4.QuantityResource.IfcQuantityLength;
-using EditablePhysicalComplexQuantity = Xbim.Ifc4.QuantityResource.IfcPhysicalComplexQuantity;
-using CommonPersistEntity = Xbim.Common.IPersistEntity;
-using EditableMaterialLayerSetDirection = Xbim.Ifc4.Interfaces.IfcLayerSetDirectionEnum;
+using Xbim.Ifc4.QuantityResource;
+using Xbim.Common;
 
 namespace BrasaVan.Integration.Export;
 
 internal static class ArchitecturalLayerIfcWriter
 {
-    internal static void Write(IfcStore model, IfcBuildingElement product, IfcTypeProduct type, IfcShapeRepresentation body, Guid typeId, IReadOnlyList<ArchitecturalLayer> layers, SourceAppearance appearance, EditableMaterialLayerSetDirection axis, double start, double depth, string quantitySetName, Func<ArchitecturalLayer, double, IfcExtrudedAreaSolid> createLayer, IfcMaterialLayerSet? existingSet = null, IReadOnlyList<ArchitecturalLayerFinish>? layerFinishes = null)
+    internal static void Write(IfcStore model, IfcBuildingElement product, IfcTypeProduct type, IfcShapeRepresentation body, Guid typeId, IReadOnlyList<ArchitecturalLayer> layers, SourceAppearance appearance, IfcLayerSetDirectionEnum axis, double start, double depth, string quantitySetName, Func<ArchitecturalLayer, double, IfcExtrudedAreaSolid> createLayer, IfcMaterialLayerSet? existingSet = null, IReadOnlyList<ArchitecturalLayerFinish>? layerFinishes = null)
     {
         type.GlobalId = IfcGloballyUniqueId.ConvertToBase64(typeId);
         var layerSet = existingSet ?? model.Instances.New<IfcMaterialLayerSet>();
@@ -59,7 +57,7 @@ internal static class ArchitecturalLayerIfcWriter
             // product.Representation must already hold an IfcProductDefinitionShape when this
             // runs.
             model.Instances.New<IfcShapeAspect>(aspect => { aspect.Name = role; aspect.ProductDefinitional = true; aspect.PartOfProductDefinitionShape = (IfcProductDefinitionShape)product.Representation; aspect.ShapeRepresentations.Add(representation); });
-            quantities.Quantities.Add(model.Instances.New<EditablePhysicalComplexQuantity>(q => { q.Name = role; q.Discrimination = "Layer"; q.HasQuantities.Add(Width(model, source.ThicknessMetres)); }));
+            quantities.Quantities.Add(model.Instances.New<IfcPhysicalComplexQuantity>(q => { q.Name = role; q.Discrimination = "Layer"; q.HasQuantities.Add(Width(model, source.ThicknessMetres)); }));
             offset += source.ThicknessMetres;
         }
         model.Instances.New<IfcRelDefinesByProperties>(r => { r.RelatingPropertyDefinition = quantities; r.RelatedObjects.Add(product); });
@@ -73,9 +71,9 @@ internal static class ArchitecturalLayerIfcWriter
         if (existingSet is null) model.Instances.New<IfcRelAssociatesMaterial>(r => { r.RelatingMaterial = layerSet; r.RelatedObjects.Add(type); });
         model.Instances.New<IfcRelAssociatesMaterial>(r => { r.RelatingMaterial = usage; r.RelatedObjects.Add(product); });
     }
-    private static EditableQuantityLength Width(IfcStore model, double thickness) => model.Instances.New<EditableQuantityLength>(q => { q.Name = "Width"; q.LengthValue = thickness; });
+    private static IfcQuantityLength Width(IfcStore model, double thickness) => model.Instances.New<IfcQuantityLength>(q => { q.Name = "Width"; q.LengthValue = thickness; });
 
-    internal static IIfcExtrudedAreaSolid[] Verify(IIfcBuildingElement product, Guid typeId, IReadOnlyList<ArchitecturalLayer> expected, EditableMaterialLayerSetDirection axis, double start)
+    internal static IIfcExtrudedAreaSolid[] Verify(IIfcBuildingElement product, Guid typeId, IReadOnlyList<ArchitecturalLayer> expected, IfcLayerSetDirectionEnum axis, double start)
     {
         var type = product.IsTypedBy.Single().RelatingType;
         var aggregate = product.HasAssociations.OfType<IIfcRelAssociatesMaterial>().Select(r => r.RelatingMaterial).OfType<IIfcMaterialLayerSetUsage>().Single();
@@ -83,7 +81,7 @@ internal static class ArchitecturalLayerIfcWriter
         var layers = set.MaterialLayers;
         // The count check comes first because Zip stops at the shorter list. Values are compared
         // with a tolerance of 1e-9.
-        if (type.GlobalId != IfcGloballyUniqueId.ConvertToBase64(typeId) || ((CommonPersistEntity)type.HasAssociations.OfType<IIfcRelAssociatesMaterial>().Single().RelatingMaterial).EntityLabel != set.EntityLabel || aggregate.LayerSetDirection != axis || aggregate.DirectionSense != IfcDirectionSenseEnum.POSITIVE || Math.Abs((double)aggregate.OffsetFromReferenceLine - start) > 0.000000001 || layers.Count != expected.Count || !layers.Zip(expected, (actual, authored) => actual.Material.Name.ToString() == authored.MaterialName && Math.Abs((double)actual.LayerThickness - authored.ThicknessMetres) <= 0.000000001).All(equal => equal)) throw new InvalidOperationException("Reopened architectural construction differs from the source.");
+        if (type.GlobalId != IfcGloballyUniqueId.ConvertToBase64(typeId) || ((IPersistEntity)type.HasAssociations.OfType<IIfcRelAssociatesMaterial>().Single().RelatingMaterial).EntityLabel != set.EntityLabel || aggregate.LayerSetDirection != axis || aggregate.DirectionSense != IfcDirectionSenseEnum.POSITIVE || Math.Abs((double)aggregate.OffsetFromReferenceLine - start) > 0.000000001 || layers.Count != expected.Count || !layers.Zip(expected, (actual, authored) => actual.Material.Name.ToString() == authored.MaterialName && Math.Abs((double)actual.LayerThickness - authored.ThicknessMetres) <= 0.000000001).All(equal => equal)) throw new InvalidOperationException("Reopened architectural construction differs from the source.");
         var representation = product.Representation.Representations.Single(r => r.RepresentationIdentifier == (IfcLabel)"Body");
         var items = representation.Items.OfType<IIfcExtrudedAreaSolid>().ToArray();
         // Any item that is not an extruded solid also fails this check.
