@@ -37,14 +37,14 @@ internal sealed record ArchitecturalDoorBinding(
             // The opening's left edge along the wall, not its width. For example, centre 2.0 and
             // width 0.9 give 1.55. Placing the origin there at sill height puts captured parts in
             // opening space, where X runs from 0 to width and Z from 0 to height.
-            var width = opening.CenterMetres - opening.WidthMetres / 2d;
+            var leftEdge = opening.CenterMetres - opening.WidthMetres / 2d;
             var sill = opening.SillMetres;
             var placement = wall with
             {
                 OriginMetres = new Vertex3(
-                    wall.OriginMetres.X + wall.XAxis.X * width + wall.ZAxis.X * sill,
-                    wall.OriginMetres.Y + wall.XAxis.Y * width + wall.ZAxis.Y * sill,
-                    wall.OriginMetres.Z + wall.XAxis.Z * width + wall.ZAxis.Z * sill)
+                    wall.OriginMetres.X + wall.XAxis.X * leftEdge + wall.ZAxis.X * sill,
+                    wall.OriginMetres.Y + wall.XAxis.Y * leftEdge + wall.ZAxis.Y * sill,
+                    wall.OriginMetres.Z + wall.XAxis.Z * leftEdge + wall.ZAxis.Z * sill)
             };
 
             var parts = new List<ArchitecturalFillPart>();
