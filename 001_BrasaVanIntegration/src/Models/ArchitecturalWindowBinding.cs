@@ -18,7 +18,7 @@ internal sealed record ArchitecturalWindowBinding(
         HashSet<Guid> reserved)
     {
         if(windows.Count>ArchitecturalWindow.MaximumWindows)throw new InvalidOperationException("Too many authored windows.");
-        var byOpening=new Dictionary<Guid,ArchitecturalWindowBinding>();
+        var byWindow=new Dictionary<Guid,ArchitecturalWindowBinding>();
         var byType=new Dictionary<Guid,ArchitecturalWindowBinding>();
         var openings=new HashSet<Guid>();
         var parts=new HashSet<Guid>();
@@ -52,11 +52,11 @@ internal sealed record ArchitecturalWindowBinding(
             }
             else{if(!reserved.Add(window.TypeId))throw new InvalidOperationException("A window type identity collides with an exported object or type.");byType.Add(window.TypeId,binding);}
             // The result is keyed by window id.
-            byOpening.Add(window.Id,binding);
+            byWindow.Add(window.Id,binding);
         }
-        return byOpening;
+        return byWindow;
     }
-    private static ArchitecturalFillPart[] ReadParts(ArchitecturalWindow window,IReadOnlyDictionary<Guid,MeshObject> objects,IReadOnlyDictionary<Guid,ArchitecturalRoofAssembly>? roofOwners,HashSet<Guid> usedParts,SourceFrame plane)
+    private static ArchitecturalFillPart[] ReadParts(ArchitecturalWindow window,IReadOnlyDictionary<Guid,MeshObject> objects,IReadOnlyDictionary<Guid,ArchitecturalRoofAssembly>? roofOwners,HashSet<Guid> usedParts,SourceFrame placement)
     {
         ArchitecturalFillPart part(Guid id,bool glazing)
         {
@@ -64,7 +64,7 @@ internal sealed record ArchitecturalWindowBinding(
             // or both roles. Roof-owned parts are rejected.
             if(!usedParts.Add(id)||roofOwners?.ContainsKey(id)==true||!objects.TryGetValue(id,out var source)||!source.IsClosed||source.TriangleAppearances.Count!=0||source.EditableSource is not{Lane:"Affine"}authored)
                 throw new InvalidOperationException($"Window '{window.Name}' has a missing, shared or unqualified part ({id}).");
-            return ArchitecturalFillPart.Capture(source,authored.Appearance,glazing?"Glazing":"Frame",plane);
+            return ArchitecturalFillPart.Capture(source,authored.Appearance,glazing?"Glazing":"Frame",placement);
         }
         return window.FramePartIds.Select(id=>part(id,false)).Concat(window.GlazingPartIds.Select(id=>part(id,true))).ToArray();
     }
