@@ -67,10 +67,10 @@ namespace BrasaVan.Integration.Models
             // and Z axes.
             if(System.Math.Abs(Dot(relative,a.XAxis))>ContactTolerance||System.Math.Abs(Dot(relative,a.ZAxis))>ContactTolerance)return null;
             var yCenter=Dot(relative,a.YAxis);
-            var (sweepLeft,sweepRight)=other.Opening.Sweep(other.Wall.Profile.DepthMetres,0);
+            var (sweepOrigin,sweepDepth)=other.Opening.Sweep(other.Wall.Profile.DepthMetres,0);
             // When normalDot is -1 the two ends swap, so Min and Max put them back in order.
-            var left=yCenter+(sweepLeft-sweepRight)*normalDot;
-            var right=yCenter+sweepLeft*normalDot;
+            var left=yCenter+(sweepOrigin-sweepDepth)*normalDot;
+            var right=yCenter+sweepOrigin*normalDot;
             return new NormalInterval(other.Opening.Id,System.Math.Min(left,right),System.Math.Max(left,right));
         }
         private static double Dot(Vertex3 a,Vertex3 b)=>a.X*b.X+a.Y*b.Y+a.Z*b.Z;
