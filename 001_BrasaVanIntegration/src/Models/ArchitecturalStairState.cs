@@ -90,16 +90,16 @@ public static class ArchitecturalStairState
 
         bool close(double a, double b) => Math.Abs(a - b) <= tolerance;
         var nextParts = after.ToDictionary(part => part.Id);
-        var oldLeaves = before.Where(part => part.Walking is not null).ToArray();
-        if (oldLeaves.Length == 0)
+        var oldFlights = before.Where(part => part.Walking is not null).ToArray();
+        if (oldFlights.Length == 0)
         {
             return false;
         }
 
-        var oldLow = oldLeaves.Min(part => RunCross(part.Walking!).Low);
-        var oldHigh = oldLeaves.Max(part => RunCross(part.Walking!).High);
-        var newLow = oldLeaves.Min(part => RunCross(nextParts[part.Id].Walking!).Low);
-        var newHigh = oldLeaves.Max(part => RunCross(nextParts[part.Id].Walking!).High);
+        var oldLow = oldFlights.Min(part => RunCross(part.Walking!).Low);
+        var oldHigh = oldFlights.Max(part => RunCross(part.Walking!).High);
+        var newLow = oldFlights.Min(part => RunCross(nextParts[part.Id].Walking!).Low);
+        var newHigh = oldFlights.Max(part => RunCross(nextParts[part.Id].Walking!).High);
         // Compares the width across all runs before and after. A zero old width gives infinity or
         // NaN, and a mirrored or collapsed width gives a value of zero or less; all of these fail.
         var crossScale = (newHigh - newLow) / (oldHigh - oldLow);
@@ -116,10 +116,10 @@ public static class ArchitecturalStairState
         {
             var next = nextParts[landing.Id];
             var connected = false;
-            foreach (var leaf in oldLeaves)
+            foreach (var flight in oldFlights)
             {
-                var run = leaf.Walking!;
-                var nextRun = nextParts[leaf.Id].Walking!;
+                var run = flight.Walking!;
+                var nextRun = nextParts[flight.Id].Walking!;
                 // Flips the landing's Y extent when the run points along -Y, so that near is
                 // always the lower value along the walking direction.
                 var sourceNear = run.Longitudinal.Y > 0 ? landing.ReferenceMin.Y : -landing.ReferenceMax.Y;
@@ -183,9 +183,9 @@ public static class ArchitecturalStairState
                 return false;
             }
 
-            foreach (var leaf in oldLeaves)
+            foreach (var flight in oldFlights)
             {
-                var run = leaf.Walking!;
+                var run = flight.Walking!;
                 var (low, high) = RunCross(run);
                 var (near, far) = RunLongitudinal(run);
                 // The Y test is strict, so a stringer that only touches the run's end is ignored.
@@ -208,7 +208,7 @@ public static class ArchitecturalStairState
                     continue;
                 }
 
-                var nextRun = nextParts[leaf.Id].Walking!;
+                var nextRun = nextParts[flight.Id].Walking!;
                 var (nextNear, nextFar) = RunLongitudinal(nextRun);
                 var nextCross = RunCross(nextRun);
                 // For example, a run going from 0..4 to 0..6 gives a scale of 1.5, so a stringer
