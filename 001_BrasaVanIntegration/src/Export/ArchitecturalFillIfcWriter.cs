@@ -92,7 +92,7 @@ internal static class ArchitecturalFillIfcWriter
 
     internal static IfcSurfaceStyle LinearSurfaceStyle(IfcStore model,SourceAppearance appearance)
     {
-        var color=model.Instances.New<IfcColourRgb>(c=>{c.Red=sw(appearance.Red);c.Green=sw(appearance.Green);c.Blue=sw(appearance.Blue);});
+        var color=model.Instances.New<IfcColourRgb>(c=>{c.Red=SrgbToLinear(appearance.Red);c.Green=SrgbToLinear(appearance.Green);c.Blue=SrgbToLinear(appearance.Blue);});
         var rendering=model.Instances.New<IfcSurfaceStyleRendering>(style=>
         {
             style.SurfaceColour=color;
@@ -159,8 +159,8 @@ internal static class ArchitecturalFillIfcWriter
         // structure. The storey is matched by name only.
         if(opening is null||opening.GlobalId!=IfcGloballyUniqueId.ConvertToBase64(openingId)||
             opening.VoidsElements.RelatingBuildingElement.GlobalId!=IfcGloballyUniqueId.ConvertToBase64(hostId)
-            ||element.ContainedInStructure.Single().RelatingStructure is not Xbim.Ifc4.Interfaces.IIfcBuildingStorey building
-            ||building.Name!=level.Name)
+            ||element.ContainedInStructure.Single().RelatingStructure is not Xbim.Ifc4.Interfaces.IIfcBuildingStorey storey
+            ||storey.Name!=level.Name)
             throw new InvalidOperationException("Reopened fill lost its host, aperture or storey.");
         var roles=parts.GroupBy(p=>p.Role).ToArray();
         if(element.Representation is not IIfcProductDefinitionShape
@@ -180,5 +180,5 @@ internal static class ArchitecturalFillIfcWriter
     /// Converts an 8-bit sRGB channel to linear intensity with the sRGB transfer curve. For
     /// example, 128 gives about 0.216 and 10 gives 10/255/12.92, about 0.003.
     /// </summary>
-    internal static double sw(byte channel){double s=channel/255d;return s<=0.04045?s/12.92:Math.Pow((s+0.055)/1.055,2.4);}
+    internal static double SrgbToLinear(byte channel){double s=channel/255d;return s<=0.04045?s/12.92:Math.Pow((s+0.055)/1.055,2.4);}
 }
