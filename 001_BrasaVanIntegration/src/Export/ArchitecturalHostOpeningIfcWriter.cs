@@ -159,10 +159,10 @@ internal static class ArchitecturalHostOpeningIfcWriter
                 cut.PredefinedType == type &&
                 cut.ObjectPlacement is IIfcLocalPlacement cutPlacement &&
                 cutPlacement.PlacementRelTo.EntityLabel == host.ObjectPlacement.EntityLabel &&
-                cutPlacement.RelativePlacement is IIfcAxis2Placement3D wantedPlacement &&
-                Near(wantedPlacement.Location.Coordinates[0], wanted.CenterMetres) &&
-                Near(wantedPlacement.Location.Coordinates[1], startY) &&
-                Near(wantedPlacement.Location.Coordinates[2], wanted.SillMetres) &&
+                cutPlacement.RelativePlacement is IIfcAxis2Placement3D relativePlacement &&
+                Near(relativePlacement.Location.Coordinates[0], wanted.CenterMetres) &&
+                Near(relativePlacement.Location.Coordinates[1], startY) &&
+                Near(relativePlacement.Location.Coordinates[2], wanted.SillMetres) &&
                 cut.Representation.Representations.Single().Items.Single() is IIfcExtrudedAreaSolid solid &&
                 Near(solid.Depth, depth) &&
                 ProfileMatches(solid.SweptArea, wanted))
