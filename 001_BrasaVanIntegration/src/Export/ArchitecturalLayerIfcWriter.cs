@@ -76,12 +76,12 @@ internal static class ArchitecturalLayerIfcWriter
     internal static IIfcExtrudedAreaSolid[] Verify(IIfcBuildingElement product, Guid typeId, IReadOnlyList<ArchitecturalLayer> expected, IfcLayerSetDirectionEnum axis, double start)
     {
         var type = product.IsTypedBy.Single().RelatingType;
-        var aggregate = product.HasAssociations.OfType<IIfcRelAssociatesMaterial>().Select(r => r.RelatingMaterial).OfType<IIfcMaterialLayerSetUsage>().Single();
-        var set = aggregate.ForLayerSet;
+        var usage = product.HasAssociations.OfType<IIfcRelAssociatesMaterial>().Select(r => r.RelatingMaterial).OfType<IIfcMaterialLayerSetUsage>().Single();
+        var set = usage.ForLayerSet;
         var layers = set.MaterialLayers;
         // The count check comes first because Zip stops at the shorter list. Values are compared
         // with a tolerance of 1e-9.
-        if (type.GlobalId != IfcGloballyUniqueId.ConvertToBase64(typeId) || ((IPersistEntity)type.HasAssociations.OfType<IIfcRelAssociatesMaterial>().Single().RelatingMaterial).EntityLabel != set.EntityLabel || aggregate.LayerSetDirection != axis || aggregate.DirectionSense != IfcDirectionSenseEnum.POSITIVE || Math.Abs((double)aggregate.OffsetFromReferenceLine - start) > 0.000000001 || layers.Count != expected.Count || !layers.Zip(expected, (actual, authored) => actual.Material.Name.ToString() == authored.MaterialName && Math.Abs((double)actual.LayerThickness - authored.ThicknessMetres) <= 0.000000001).All(equal => equal)) throw new InvalidOperationException("Reopened architectural construction differs from the source.");
+        if (type.GlobalId != IfcGloballyUniqueId.ConvertToBase64(typeId) || ((IPersistEntity)type.HasAssociations.OfType<IIfcRelAssociatesMaterial>().Single().RelatingMaterial).EntityLabel != set.EntityLabel || usage.LayerSetDirection != axis || usage.DirectionSense != IfcDirectionSenseEnum.POSITIVE || Math.Abs((double)usage.OffsetFromReferenceLine - start) > 0.000000001 || layers.Count != expected.Count || !layers.Zip(expected, (actual, authored) => actual.Material.Name.ToString() == authored.MaterialName && Math.Abs((double)actual.LayerThickness - authored.ThicknessMetres) <= 0.000000001).All(equal => equal)) throw new InvalidOperationException("Reopened architectural construction differs from the source.");
         var representation = product.Representation.Representations.Single(r => r.RepresentationIdentifier == (IfcLabel)"Body");
         var items = representation.Items.OfType<IIfcExtrudedAreaSolid>().ToArray();
         // Any item that is not an extruded solid also fails this check.
