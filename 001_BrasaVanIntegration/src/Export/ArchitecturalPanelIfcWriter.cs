@@ -40,7 +40,7 @@ internal static class ArchitecturalPanelIfcWriter
         // Panels sharing a TypeId share one type entity, named by the first of them.
         types.TryGetValue(panel.TypeId, out var typing);
         var shared = typing?.RelatingType as IfcTypeProduct;
-        var (product, type, quantityMethod) = panel.Role switch
+        var (product, type, quantitySetName) = panel.Role switch
         {
             ArchitecturalPanelRole.Floor => CreateSlab(model, IfcSlabTypeEnum.FLOOR, shared),
             ArchitecturalPanelRole.RoofSlab => CreateSlab(model, IfcSlabTypeEnum.ROOF, shared),
@@ -87,7 +87,7 @@ internal static class ArchitecturalPanelIfcWriter
         ArchitecturalLayerIfcWriter.Write(
             model, product, type, body, panel.TypeId, panel.Layers, appearance,
             IfcLayerSetDirectionEnum.AXIS3, normalDown ? 0 : -panel.ThicknessMetres,
-            panel.ThicknessMetres, quantityMethod,
+            panel.ThicknessMetres, quantitySetName,
             (layer, boundary) => model.Instances.New<IfcExtrudedAreaSolid>(solid =>
             {
                 solid.SweptArea = profile;
