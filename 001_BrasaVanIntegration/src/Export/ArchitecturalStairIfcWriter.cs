@@ -51,12 +51,12 @@ internal static class ArchitecturalStairIfcWriter
             relation.RelatingPropertyDefinition = marker;
             relation.RelatedObjects.Add(root);
         });
-        var type = model.Instances.New<IfcStairType>(assembly =>
+        var type = model.Instances.New<IfcStairType>(stairType =>
         {
-            assembly.GlobalId = IfcGloballyUniqueId.ConvertToBase64(source.TypeId);
-            assembly.Name = source.Name;
+            stairType.GlobalId = IfcGloballyUniqueId.ConvertToBase64(source.TypeId);
+            stairType.Name = source.Name;
             // This copies the stair's predefined type, which was always set above.
-            assembly.PredefinedType = root.PredefinedType!.Value;
+            stairType.PredefinedType = root.PredefinedType!.Value;
         });
         model.Instances.New<IfcRelDefinesByType>(relation =>
         {
@@ -163,7 +163,7 @@ internal static class ArchitecturalStairIfcWriter
     {
         // A missing riser height or tread length on the reopened flight reads as 0. Sizes must
         // match within 1e-9.
-        var role = source.Part.Role switch
+        var roleMatches = source.Part.Role switch
         {
             ArchitecturalStairRole.Flight => product is IIfcStairFlight flight &&
                 flight.NumberOfRisers == source.Part.RiserCount &&
@@ -177,7 +177,7 @@ internal static class ArchitecturalStairIfcWriter
         };
         // Single throws unless the part has exactly one aggregation and exactly one typing
         // relation. Both are checked by GlobalId against the source ids.
-        if (!role ||
+        if (!roleMatches ||
             product.Decomposes.Single().RelatingObject.GlobalId !=
                 IfcGloballyUniqueId.ConvertToBase64(source.Assembly.Id) ||
             product.IsTypedBy.Single().RelatingType.GlobalId !=
