@@ -225,11 +225,11 @@ internal static class EditableIfcWriter
         }
         else { var solid = items.OfType<IIfcExtrudedAreaSolid>().Single(); if (!Near(solid.Depth, member.SweepMetres) || !ProfileMatches(solid.SweptArea, member.Profile!)) throw new InvalidOperationException("Reopened sweep differs from capture."); }
         var axis = (IIfcAxis2Placement3D)((IIfcLocalPlacement)product.ObjectPlacement!).RelativePlacement!;
-        var base0 = member.BaseLevel?.ElevationMetres ?? 0;
+        var baseElevation = member.BaseLevel?.ElevationMetres ?? 0;
         var c = axis.Location.Coordinates;
         // The element must be typed exactly once, matching the single type relation written at
         // export.
-        if (!Near(c[0],member.Placement.OriginMetres.X)||!Near(c[1],member.Placement.OriginMetres.Y)||!Near(c[2]+base0,member.Placement.OriginMetres.Z)||product.IsTypedBy.Count()!=1) throw new InvalidOperationException("Reopened type or placement differs from capture.");
+        if (!Near(c[0],member.Placement.OriginMetres.X)||!Near(c[1],member.Placement.OriginMetres.Y)||!Near(c[2]+baseElevation,member.Placement.OriginMetres.Z)||product.IsTypedBy.Count()!=1) throw new InvalidOperationException("Reopened type or placement differs from capture.");
         // Containment is checked only for an explicit base level. The element must sit in exactly
         // one structure, a storey with the same name and elevation.
         if (member.BaseLevel is { } level && (product.ContainedInStructure.Single().RelatingStructure as IIfcBuildingStorey is not { } containedStorey || containedStorey.Name!.ToString() != level.Name || !Near(containedStorey.Elevation!.GetValueOrDefault(), level.ElevationMetres))) throw new InvalidOperationException("Reopened configured containment differs from capture.");
