@@ -46,7 +46,7 @@ internal sealed class IfcUploadRetryPolicy
             .Or<IfcUploadAttemptTimeoutException>()
             .WaitAndRetryAsync(
                 RetryCount,
-                (r, o, _) =>
+                (retryAttempt, outcome, _) =>
                 {
                     // Polly computes the wait before it runs the retry hook. When the budget check
                     // throws here, the hook never disposes this response, so it is disposed before
@@ -54,23 +54,23 @@ internal sealed class IfcUploadRetryPolicy
                     try
                     {
                         return GetDelay(
-                            o,
-                            r,
+                            outcome,
+                            retryAttempt,
                             _getRemainingBudget(),
                             _getUtcNow());
                     }
                     catch (IfcUploadException)
                     {
-                        o.Result?.Dispose();
+                        outcome.Result?.Dispose();
                         throw;
                     }
                 },
-                (o, _, _, _) =>
+                (outcome, _, _, _) =>
                 {
                     // The failed response is disposed before the wait, so it is not held open
                     // across it.
-                    o.Result?.Dispose();
-                    ReportSafely(Classify(o));
+                    outcome.Result?.Dispose();
+                    ReportSafely(Classify(outcome));
                     return System.Threading.Tasks.Task.CompletedTask;
                 });
     }
