@@ -141,7 +141,7 @@ internal static class ArchitecturalFillIfcWriter
         var item=model.Instances.New<IfcTriangulatedFaceSet>(s=>{s.Coordinates=points;s.Closed=true;});
         // IFC coordinate indices are 1-based, so a face on points 0,1,2 is written as 1,2,3. Face
         // indices must follow the order of Points.
-        foreach(var f in part.Faces)item.CoordIndex.GetAt(item.CoordIndex.Count).AddRange(new IfcPositiveInteger[]{(long)f.A+1L,(long)f.B+1L,(long)f.C+1L});
+        foreach(var f in part.Faces)item.CoordIndex.GetAt(item.CoordIndex.Count).AddRange(new IfcPositiveInteger[]{f.A+1L,f.B+1L,f.C+1L});
         return item;
     }
     private static IfcShapeRepresentation Representation(IfcStore model,IfcGeometricRepresentationContext context)

@@ -81,7 +81,7 @@ internal static class ArchitecturalPanelIfcWriter
             r.RepresentationIdentifier = "Body";
             r.RepresentationType = "SweptSolid";
         });
-        product.Representation = (IfcProductRepresentation)model.Instances.New<IfcProductDefinitionShape>(s =>
+        product.Representation = model.Instances.New<IfcProductDefinitionShape>(s =>
             s.Representations.Add(body));
         var profile = Profile(model, panel);
         ArchitecturalLayerIfcWriter.Write(

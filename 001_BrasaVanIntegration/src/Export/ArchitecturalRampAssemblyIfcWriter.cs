@@ -44,7 +44,7 @@ internal static class ArchitecturalRampAssemblyIfcWriter
                     p.PlacementRelTo = storey.ObjectPlacement;
                     // Z becomes relative to the level elevation, e.g. a frame origin Z of 7.5 on a
                     // level at 3.0 is written as 4.5.
-                    p.RelativePlacement = (IfcAxis2Placement)EditableIfcWriter.Placement(
+                    p.RelativePlacement = EditableIfcWriter.Placement(
                         model,
                         group.Frame with
                         {
@@ -121,7 +121,7 @@ internal static class ArchitecturalRampAssemblyIfcWriter
         };
         var placement = (IfcLocalPlacement)product.ObjectPlacement;
         placement.PlacementRelTo = ((IfcProduct)parent.RelatingObject).ObjectPlacement;
-        placement.RelativePlacement = (IfcAxis2Placement)EditableIfcWriter.Placement(model, local);
+        placement.RelativePlacement = EditableIfcWriter.Placement(model, local);
         parent.RelatedObjects.Add(product);
     }
 

@@ -160,7 +160,7 @@ static class ArchitecturalRampIfcWriter
         // Every check must hold: element kind, type id, storey identity, elevation and name,
         // origin, axes, profile, thickness and the layer sequence in order.
         var ok = expectedProduct && type.GlobalId == IfcGloballyUniqueId.ConvertToBase64(source.TypeId)
-            && storey?.GlobalId == (Xbim.Ifc4.UtilityResource.IfcGloballyUniqueId)IfcGloballyUniqueId.ConvertToBase64(source.StoreyId)
+            && storey?.GlobalId == IfcGloballyUniqueId.ConvertToBase64(source.StoreyId)
             && Near(storey.Elevation.GetValueOrDefault(), source.Level.ElevationMetres) && storey.Name.ToString() == source.Level.Name
             && Near(x, o.X) && Near(y, o.Y) && Near(z, o.Z)
             && Direction(placement.Axis, source.ReferenceFrame.ZAxis) && Direction(placement.RefDirection, source.ReferenceFrame.XAxis)

@@ -119,7 +119,7 @@ internal static class ArchitecturalRoofAssemblyIfcWriter
         // The roof must carry no representation of its own.
         if (product is not Xbim.Ifc4.Interfaces.IIfcRoof roof || product.Representation is not null
             || roof.IsTypedBy.Single().RelatingType is not Xbim.Ifc4.Interfaces.IIfcRoofType type
-            || type.GlobalId != (IfcGloballyUniqueId)IfcGloballyUniqueId.ConvertToBase64(assembly.TypeId)
+            || type.GlobalId != IfcGloballyUniqueId.ConvertToBase64(assembly.TypeId)
             || roof.ContainedInStructure.Single().RelatingStructure is not Xbim.Ifc4.Interfaces.IIfcBuildingStorey storey
             || roof.ObjectPlacement is not Xbim.Ifc4.Interfaces.IIfcLocalPlacement placement
             || placement.PlacementRelTo.EntityLabel != storey.ObjectPlacement.EntityLabel)
