@@ -87,7 +87,7 @@ public static class ReverseSyncProtocol
     /// <summary>Maximum total unique opening sources in one capability binding session.</summary>
     public const int BindingSources=100_000;
 
-    /// <summary>Calculates the exact OD1 publication digest over normalized canonical bytes.</summary>
+    /// <summary>Calculates the exact publication digest over normalized canonical bytes.</summary>
     public static string SourceDefinitionDigest(EditableSource source)=>EditableIfcWriter.DefinitionDigest(source);
 
     /// <summary>Parses and structurally validates one message without recursion.</summary>
