@@ -35,11 +35,11 @@ internal sealed record ArchitecturalWindowBinding(
             // width of 1.2 shift the origin 0.9 along the wall's X axis, then by the sill along Z.
             var tolerance=host.EditableSource.ToleranceMetres;var placement=member.Placement with{OriginMetres=Add(Add(member.Placement.OriginMetres,member.Placement.XAxis,opening.CenterMetres-opening.WidthMetres/2),member.Placement.ZAxis,opening.SillMetres)};
             var fillParts=ReadParts(window,objects,roofOwners,parts,placement);var frame=fillParts.Where(part=>part.Role=="Frame").ToArray();var glazing=fillParts.Where(part=>part.Role=="Glazing").ToArray();
-            var all=frame.SelectMany(part=>part.Points).ToArray();var minY=all.Min(point=>point.Y);var maxY=all.Max(point=>point.Y);
+            var framePoints=frame.SelectMany(part=>part.Points).ToArray();var minY=framePoints.Min(point=>point.Y);var maxY=framePoints.Max(point=>point.Y);
             // The frame must span the whole opening within tolerance, have positive depth and
             // overlap the wall's depth band. With a 0.3 wall depth, minY must stay below 0.15
             // minus tolerance. Frame and glazing may each carry only one appearance.
-            if(Math.Abs(all.Min(point=>point.X))>tolerance||Math.Abs(all.Max(point=>point.X)-opening.WidthMetres)>tolerance||Math.Abs(all.Min(point=>point.Z))>tolerance||Math.Abs(all.Max(point=>point.Z)-opening.HeightMetres)>tolerance||maxY-minY<=tolerance||minY>=member.Profile.DepthMetres/2-tolerance||maxY<=-member.Profile.DepthMetres/2+tolerance
+            if(Math.Abs(framePoints.Min(point=>point.X))>tolerance||Math.Abs(framePoints.Max(point=>point.X)-opening.WidthMetres)>tolerance||Math.Abs(framePoints.Min(point=>point.Z))>tolerance||Math.Abs(framePoints.Max(point=>point.Z)-opening.HeightMetres)>tolerance||maxY-minY<=tolerance||minY>=member.Profile.DepthMetres/2-tolerance||maxY<=-member.Profile.DepthMetres/2+tolerance
                 ||frame.Select(part=>part.Appearance).Distinct().Skip(1).Any()||glazing.Select(part=>part.Appearance).Distinct().Skip(1).Any()
                 ||glazing.SelectMany(part=>part.Points).Any(p=>p.X<-tolerance||p.X>opening.WidthMetres+tolerance||p.Z<-tolerance||p.Z>opening.HeightMetres+tolerance||p.Y<minY-tolerance||p.Y>maxY+tolerance))
                 throw new InvalidOperationException($"Window '{window.Name}' components do not match its aperture, depth or authored role materials.");
