@@ -51,8 +51,8 @@ static bool Crosses(PlanarPoint a,PlanarPoint b,PlanarPoint c,PlanarPoint d,doub
 if(Math.Max(a.X,b.X)+tolerance<Math.Min(c.X,d.X)||Math.Max(c.X,d.X)+tolerance<Math.Min(a.X,b.X)||Math.Max(a.Y,b.Y)+tolerance<Math.Min(c.Y,d.Y)||Math.Max(c.Y,d.Y)+tolerance<Math.Min(a.Y,b.Y))return false;
 // Dividing the cross product by edge length gives distance, so tolerance acts as length.
 // Near-collinear or touching segments count as crossing.
-double absolute=tolerance*Distance(a,b),other=tolerance*Distance(c,d);
-return Side(Cross(a,b,c),absolute)*Side(Cross(a,b,d),absolute)<=0&&Side(Cross(c,d,a),other)*Side(Cross(c,d,b),other)<=0;}
+double abLimit=tolerance*Distance(a,b),cdLimit=tolerance*Distance(c,d);
+return Side(Cross(a,b,c),abLimit)*Side(Cross(a,b,d),abLimit)<=0&&Side(Cross(c,d,a),cdLimit)*Side(Cross(c,d,b),cdLimit)<=0;}
 static double Cross(PlanarPoint origin,PlanarPoint a,PlanarPoint b)=>(a.X-origin.X)*(b.Y-origin.Y)-(a.Y-origin.Y)*(b.X-origin.X);
 static double Distance(PlanarPoint a,PlanarPoint b)=>Math.Sqrt((b.X-a.X)*(b.X-a.X)+(b.Y-a.Y)*(b.Y-a.Y));
 }
