@@ -47,10 +47,10 @@ internal sealed record ArchitecturalStairBinding(ArchitecturalStair Assembly, Ar
             ?? throw new InvalidOperationException("The authored stair flight does not match its actual walking surfaces.");
           flights.Add(run);
         }
-        var type = part.TypeAppearance ?? source.Appearance;
+        var typeAppearance = part.TypeAppearance ?? source.Appearance;
         if (definitions.TryGetValue(part.TypeId, out var existing))
         {
-          if (!ArchitecturalStairState.SameType(part with { TypeAppearance = type }, part with { Role = existing.Role, TypeName = existing.TypeName, TypeAppearance = existing.Appearance }))
+          if (!ArchitecturalStairState.SameType(part with { TypeAppearance = typeAppearance }, part with { Role = existing.Role, TypeName = existing.TypeName, TypeAppearance = existing.Appearance }))
             throw new InvalidOperationException("Stair parts have conflicting shared type defaults.");
         }
         else
@@ -58,7 +58,7 @@ internal sealed record ArchitecturalStairBinding(ArchitecturalStair Assembly, Ar
           // The first part of a type reserves the type's identity, and later parts of that type
           // are only compared against it.
           if (!reserved.Add(part.TypeId)) throw new InvalidOperationException("A stair part type identity conflicts with another product.");
-          definitions.Add(part.TypeId, (part.Role, part.TypeName, type));
+          definitions.Add(part.TypeId, (part.Role, part.TypeName, typeAppearance));
         }
         var updated = source with { StairSource = new(assembly, part, actual, run) };
         result.Add(part.Id, new(assembly, part, body, updated));
