@@ -87,7 +87,7 @@ public static class ReverseSyncProtocol
     /// <summary>Maximum total unique opening sources in one capability binding session.</summary>
     public const int BindingSources=100_000;
 
-    /// <summary>Calculates the exact OD1 publication digest over normalized canonical bytes.</summary>
+    /// <summary>Calculates the exact publication digest over normalized canonical bytes.</summary>
     public static string SourceDefinitionDigest(EditableSource source)=>EditableIfcWriter.DefinitionDigest(source);
 
     /// <summary>Parses and structurally validates one message without recursion.</summary>
@@ -156,14 +156,14 @@ public static class ReverseSyncProtocol
             }
             // chunkCount must equal ceil(byteLength/ChunkBytes). For example, 131073 bytes needs 2
             // chunks, and the 8 MiB ceiling needs exactly 64.
-            if(kind=="reverse-begin"&&(!Integer(root,"byteLength",1,8*1024*1024)
-                ||!Integer(root,"chunkCount",1,64)
+            if(kind=="reverse-begin"&&(!Integer(root,"byteLength",1,ReverseDeltaProtocol.BatchBytes)
+                ||!Integer(root,"chunkCount",1,ReverseDeltaProtocol.Chunks)
                 ||root.GetProperty("chunkCount").GetInt64()!=(root.GetProperty("byteLength").GetInt64()+
                     ChunkBytes-1)/ChunkBytes))return false;
             if(kind=="reverse-chunk")
             {
                 // Index 0..63 covers the largest possible chunkCount of 64.
-                if(!Integer(root,"index",0,63)||root.GetProperty("data").ValueKind!=JsonValueKind.String)return false;
+                if(!Integer(root,"index",0,ReverseDeltaProtocol.Chunks-1)||root.GetProperty("data").ValueKind!=JsonValueKind.String)return false;
                 var data=root.GetProperty("data").GetString();
                 // Caps the text at the Base64 length of one full chunk, ceil(131072/3)·4 = 174764
                 // characters. The pattern accepts only canonical padding, so the length is always
@@ -186,5 +186,5 @@ public static class ReverseSyncProtocol
     /// time. All patterns here need 80 characters or fewer.
     /// </summary>
     private static bool Text(JsonElement entry,string key,string pattern)
-        => entry.TryGetProperty(key,out var value)&&value.ValueKind==JsonValueKind.String&&value.GetString() is {Length:<=BindingChunkSources} text&&Regex.IsMatch(text,pattern,RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(50));
+        => entry.TryGetProperty(key,out var value)&&value.ValueKind==JsonValueKind.String&&value.GetString() is {Length:<=128} text&&Regex.IsMatch(text,pattern,RegexOptions.CultureInvariant,TimeSpan.FromMilliseconds(50));
 }

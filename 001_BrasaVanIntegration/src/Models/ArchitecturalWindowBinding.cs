@@ -17,8 +17,8 @@ internal sealed record ArchitecturalWindowBinding(
         IReadOnlyDictionary<Guid,ArchitecturalRoofAssembly>? roofOwners,
         HashSet<Guid> reserved)
     {
-        if(windows.Count>256)throw new InvalidOperationException("Too many authored windows.");
-        var byOpening=new Dictionary<Guid,ArchitecturalWindowBinding>();
+        if(windows.Count>ArchitecturalWindow.MaximumWindows)throw new InvalidOperationException("Too many authored windows.");
+        var byWindow=new Dictionary<Guid,ArchitecturalWindowBinding>();
         var byType=new Dictionary<Guid,ArchitecturalWindowBinding>();
         var openings=new HashSet<Guid>();
         var parts=new HashSet<Guid>();
@@ -35,11 +35,11 @@ internal sealed record ArchitecturalWindowBinding(
             // width of 1.2 shift the origin 0.9 along the wall's X axis, then by the sill along Z.
             var tolerance=host.EditableSource.ToleranceMetres;var placement=member.Placement with{OriginMetres=Add(Add(member.Placement.OriginMetres,member.Placement.XAxis,opening.CenterMetres-opening.WidthMetres/2),member.Placement.ZAxis,opening.SillMetres)};
             var fillParts=ReadParts(window,objects,roofOwners,parts,placement);var frame=fillParts.Where(part=>part.Role=="Frame").ToArray();var glazing=fillParts.Where(part=>part.Role=="Glazing").ToArray();
-            var all=frame.SelectMany(part=>part.Points).ToArray();var minY=all.Min(point=>point.Y);var maxY=all.Max(point=>point.Y);
+            var framePoints=frame.SelectMany(part=>part.Points).ToArray();var minY=framePoints.Min(point=>point.Y);var maxY=framePoints.Max(point=>point.Y);
             // The frame must span the whole opening within tolerance, have positive depth and
             // overlap the wall's depth band. With a 0.3 wall depth, minY must stay below 0.15
             // minus tolerance. Frame and glazing may each carry only one appearance.
-            if(Math.Abs(all.Min(point=>point.X))>tolerance||Math.Abs(all.Max(point=>point.X)-opening.WidthMetres)>tolerance||Math.Abs(all.Min(point=>point.Z))>tolerance||Math.Abs(all.Max(point=>point.Z)-opening.HeightMetres)>tolerance||maxY-minY<=tolerance||minY>=member.Profile.DepthMetres/2-tolerance||maxY<=-member.Profile.DepthMetres/2+tolerance
+            if(Math.Abs(framePoints.Min(point=>point.X))>tolerance||Math.Abs(framePoints.Max(point=>point.X)-opening.WidthMetres)>tolerance||Math.Abs(framePoints.Min(point=>point.Z))>tolerance||Math.Abs(framePoints.Max(point=>point.Z)-opening.HeightMetres)>tolerance||maxY-minY<=tolerance||minY>=member.Profile.DepthMetres/2-tolerance||maxY<=-member.Profile.DepthMetres/2+tolerance
                 ||frame.Select(part=>part.Appearance).Distinct().Skip(1).Any()||glazing.Select(part=>part.Appearance).Distinct().Skip(1).Any()
                 ||glazing.SelectMany(part=>part.Points).Any(p=>p.X<-tolerance||p.X>opening.WidthMetres+tolerance||p.Z<-tolerance||p.Z>opening.HeightMetres+tolerance||p.Y<minY-tolerance||p.Y>maxY+tolerance))
                 throw new InvalidOperationException($"Window '{window.Name}' components do not match its aperture, depth or authored role materials.");
@@ -52,11 +52,11 @@ internal sealed record ArchitecturalWindowBinding(
             }
             else{if(!reserved.Add(window.TypeId))throw new InvalidOperationException("A window type identity collides with an exported object or type.");byType.Add(window.TypeId,binding);}
             // The result is keyed by window id.
-            byOpening.Add(window.Id,binding);
+            byWindow.Add(window.Id,binding);
         }
-        return byOpening;
+        return byWindow;
     }
-    private static ArchitecturalFillPart[] ReadParts(ArchitecturalWindow window,IReadOnlyDictionary<Guid,MeshObject> objects,IReadOnlyDictionary<Guid,ArchitecturalRoofAssembly>? roofOwners,HashSet<Guid> usedParts,SourceFrame plane)
+    private static ArchitecturalFillPart[] ReadParts(ArchitecturalWindow window,IReadOnlyDictionary<Guid,MeshObject> objects,IReadOnlyDictionary<Guid,ArchitecturalRoofAssembly>? roofOwners,HashSet<Guid> usedParts,SourceFrame placement)
     {
         ArchitecturalFillPart part(Guid id,bool glazing)
         {
@@ -64,7 +64,7 @@ internal sealed record ArchitecturalWindowBinding(
             // or both roles. Roof-owned parts are rejected.
             if(!usedParts.Add(id)||roofOwners?.ContainsKey(id)==true||!objects.TryGetValue(id,out var source)||!source.IsClosed||source.TriangleAppearances.Count!=0||source.EditableSource is not{Lane:"Affine"}authored)
                 throw new InvalidOperationException($"Window '{window.Name}' has a missing, shared or unqualified part ({id}).");
-            return ArchitecturalFillPart.Capture(source,authored.Appearance,glazing?"Glazing":"Frame",plane);
+            return ArchitecturalFillPart.Capture(source,authored.Appearance,glazing?"Glazing":"Frame",placement);
         }
         return window.FramePartIds.Select(id=>part(id,false)).Concat(window.GlazingPartIds.Select(id=>part(id,true))).ToArray();
     }
