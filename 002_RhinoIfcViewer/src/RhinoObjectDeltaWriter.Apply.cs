@@ -15,7 +15,7 @@ internal sealed partial class RhinoObjectDeltaWriter :
     INativeReverseBinding,
     IDisposable
 {
-    private readonly Dictionary<Guid, (ArchitecturalDoor Door, JsonElement Proof)> _doorUpdates = [];
+    private readonly Dictionary<Guid, (ArchitecturalDoor Door, JsonElement Geometry)> _doorUpdates = [];
     private readonly Dictionary<Guid, (ArchitecturalWindow Window, JsonElement Recipe)> _windowUpdates = [];
     private readonly Dictionary<Guid, FillCutOwner> _fillCutOwners = [];
     private readonly Dictionary<Guid, Guid> _fillCutHosts = [];

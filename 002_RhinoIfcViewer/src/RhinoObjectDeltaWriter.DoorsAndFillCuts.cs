@@ -29,50 +29,50 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
         var changedTypeNames = new HashSet<string>(
             _doorUpdates.Values.Select(update => update.Door.TypeName),
             StringComparer.OrdinalIgnoreCase);
-        var geometry = new Dictionary<
+        var types = new Dictionary<
             Guid,
             (ArchitecturalDoor Door, double Width, double Height, double Depth)>();
         var names = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var source in _doors.Values)
         {
-            var ordinal = source.Door;
-            var proof = source.DoorSource;
+            var exportedDoor = source.Door;
+            var doorSource = source.DoorSource;
             // A door the writer holds but the document no longer has fails the whole check.
-            if (!current.TryGetValue(ordinal.Id, out var currentDoor))
+            if (!current.TryGetValue(exportedDoor.Id, out var currentDoor))
             {
                 return false;
             }
 
-            // Unchanged doors are checked in their current state, with an empty proof.
-            var update = _doorUpdates.TryGetValue(ordinal.Id, out var changed)
+            // Unchanged doors are checked in their current state, with no edited geometry.
+            var update = _doorUpdates.TryGetValue(exportedDoor.Id, out var changed)
                 ? changed
-                : (Door: currentDoor, Proof: default);
+                : (Door: currentDoor, Geometry: default);
             var door = update.Door;
             // Only doors sharing a type id or type name (case-insensitive) with a changed door are
             // checked. All others pass untouched.
             if (changedTypeIds.Contains(door.TypeId)
                 || changedTypeNames.Contains(door.TypeName))
             {
-                var opening = locate(ordinal.OpeningId);
+                var opening = locate(exportedDoor.OpeningId);
                 if (opening is null || opening.Host != door.HostId)
                 {
                     return false;
                 }
 
                 double depth;
-                if (_doorUpdates.TryGetValue(ordinal.Id, out var replacement))
+                if (_doorUpdates.TryGetValue(exportedDoor.Id, out var replacement))
                 {
-                    var changedProof = replacement.Proof;
-                    var width = changedProof.GetProperty("widthM").GetDouble();
-                    var height = changedProof.GetProperty("heightM").GetDouble();
-                    var sillOrigin = Vector(changedProof.GetProperty("origin"));
+                    var changedGeometry = replacement.Geometry;
+                    var width = changedGeometry.GetProperty("widthM").GetDouble();
+                    var height = changedGeometry.GetProperty("heightM").GetDouble();
+                    var sillOrigin = Vector(changedGeometry.GetProperty("origin"));
                     if (!Near(width, opening.Opening!.WidthMetres)
                         || !Near(height, opening.Opening.HeightMetres))
                     {
                         return false;
                     }
-                    foreach (var cut in proof.Cuts)
+                    foreach (var cut in doorSource.Cuts)
                     {
                         var cutOpening = locate(cut.Opening.Id);
                         if (cutOpening is null)
@@ -82,7 +82,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
 
                         var delta = Subtract(sillOrigin, cutOpening.Member.Placement.OriginMetres);
                         var normal = Dot(
-                            proof.Placement.XAxis,
+                            doorSource.Placement.XAxis,
                             cutOpening.Member.Placement.XAxis);
                         // The door's X axis must be parallel or antiparallel to the wall's within
                         // 1e-8. When reversed, normal is -1 and the door origin sits at the
@@ -100,17 +100,17 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                             return false;
                         }
                     }
-                    var parts = changedProof.GetProperty("parts").EnumerateArray()
+                    var parts = changedGeometry.GetProperty("parts").EnumerateArray()
                         .ToDictionary(
                             part => Guid.Parse(part.GetProperty("id").GetString()!));
                     // Every part listed in the door source must appear among the prepared rows.
                     // ToDictionary throws if two parts share an id.
-                    if (rows.Count(row => parts.ContainsKey(row.Id)) != proof.Parts.Count)
+                    if (rows.Count(row => parts.ContainsKey(row.Id)) != doorSource.Parts.Count)
                     {
                         return false;
                     }
 
-                    var frames = proof.Parts.Where(part => part.Role == "Frame")
+                    var frames = doorSource.Parts.Where(part => part.Role == "Frame")
                         .Select(part => parts[part.Id].Clone()).ToArray();
                     // Min and Max need at least one part with the Frame role; with none they
                     // throw.
@@ -118,7 +118,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                     var back = frames.Max(part => part.GetProperty("max")[1].GetDouble());
                     var sill = Dot(Subtract(sillOrigin, opening.Member.Placement.OriginMetres),
                         opening.Member.Placement.YAxis);
-                    var normalProduct = Dot(proof.Placement.YAxis,
+                    var normalProduct = Dot(doorSource.Placement.YAxis,
                         opening.Member.Placement.YAxis);
                     // The door origin must lie on the wall's centre plane. The frame's
                     // front-to-back span, flipped by the ±1 axis product, must reach inside the
@@ -141,7 +141,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                         || !Near(frames.Max(part => part.GetProperty("max")[0].GetDouble()), width)
                         || !Near(frames.Min(part => part.GetProperty("min")[2].GetDouble()), 0)
                         || !Near(frames.Max(part => part.GetProperty("max")[2].GetDouble()), height)
-                        || proof.Parts.Any(part => !part.Appearance.IsOpaque))
+                        || doorSource.Parts.Any(part => !part.Appearance.IsOpaque))
                     {
                         return false;
                     }
@@ -170,27 +170,27 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                     // from the document object of its first leaf, in the door's own plane.
                     // Positions are divided by _scale to get document units, and the result is
                     // multiplied back to metres.
-                    var normal = new Plane(
+                    var doorPlane = new Plane(
                         new Point3d(
-                            proof.Placement.OriginMetres.X / _scale,
-                            proof.Placement.OriginMetres.Y / _scale,
-                            proof.Placement.OriginMetres.Z / _scale),
+                            doorSource.Placement.OriginMetres.X / _scale,
+                            doorSource.Placement.OriginMetres.Y / _scale,
+                            doorSource.Placement.OriginMetres.Z / _scale),
                         new Vector3d(
-                            proof.Placement.XAxis.X,
-                            proof.Placement.XAxis.Y,
-                            proof.Placement.XAxis.Z),
+                            doorSource.Placement.XAxis.X,
+                            doorSource.Placement.XAxis.Y,
+                            doorSource.Placement.XAxis.Z),
                         new Vector3d(
-                            proof.Placement.YAxis.X,
-                            proof.Placement.YAxis.Y,
-                            proof.Placement.YAxis.Z));
-                    var host = _document.Objects.FindId(door.LeafPartIds[0]);
-                    if (host is null)
+                            doorSource.Placement.YAxis.X,
+                            doorSource.Placement.YAxis.Y,
+                            doorSource.Placement.YAxis.Z));
+                    var leaf = _document.Objects.FindId(door.LeafPartIds[0]);
+                    if (leaf is null)
                     {
                         return false;
                     }
                     var bounds = RhinoEditableSourceReader.BoundsInPlane(
-                        host.Geometry,
-                        normal);
+                        leaf.Geometry,
+                        doorPlane);
                     if (!bounds.IsValid)
                     {
                         return false;
@@ -202,13 +202,13 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                 // part role from its source.
                 var effective = update.Door with
                 {
-                    TypeAppearances = door.TypeAppearances ?? proof.Parts
+                    TypeAppearances = door.TypeAppearances ?? doorSource.Parts
                         .GroupBy(part => part.Role)
                         .ToDictionary(role => role.Key, role => role.First().Appearance)
                 };
                 // The first door of a type sets the expectation. Every later door of that type
                 // must match its name, operation, opening size, depth and appearances.
-                if (geometry.TryGetValue(door.TypeId, out var expected))
+                if (types.TryGetValue(door.TypeId, out var expected))
                 {
                     if (expected.Door.TypeName != door.TypeName
                         || expected.Door.Operation != door.Operation
@@ -223,7 +223,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                         return false;
                     }
                 }
-                geometry[door.TypeId] = (effective, opening.Opening!.WidthMetres,
+                types[door.TypeId] = (effective, opening.Opening!.WidthMetres,
                     opening.Opening.HeightMetres, depth);
                 // One type name, compared case-insensitively, may map to only one type id.
                 if (names.TryGetValue(door.TypeName, out var typeId) && typeId != door.TypeId)
