@@ -16,7 +16,7 @@ internal sealed partial class RhinoObjectDeltaWriter :
     IDisposable
 {
     private readonly Dictionary<Guid, (ArchitecturalDoor Door, JsonElement Geometry)> _doorUpdates = [];
-    private readonly Dictionary<Guid, (ArchitecturalWindow Window, JsonElement Recipe)> _windowUpdates = [];
+    private readonly Dictionary<Guid, (ArchitecturalWindow Window, JsonElement Geometry)> _windowUpdates = [];
     private readonly Dictionary<Guid, FillCutOwner> _fillCutOwners = [];
     private readonly Dictionary<Guid, Guid> _fillCutHosts = [];
     private readonly Dictionary<Guid, Guid> _pendingFillCutHosts = [];

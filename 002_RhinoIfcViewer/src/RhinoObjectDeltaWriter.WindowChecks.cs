@@ -51,12 +51,12 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
         return new SourceAffine(columns[0], columns[1], columns[2], newOrigin);
     }
 
-    private IReadOnlyList<ArchitecturalHostOpening>? WindowWallOpenings(JsonElement recipe, ArchitecturalWallConstruction wall, bool doors = false)
+    private IReadOnlyList<ArchitecturalHostOpening>? WindowWallOpenings(JsonElement geometry, ArchitecturalWallConstruction wall, bool doors = false)
     {
         var walls = (wall.Openings ?? []).ToDictionary(cut => cut.Id);
-        var cuts = recipe.GetProperty(doors ? "fillCuts" : "windowCuts").EnumerateArray().ToDictionary(cut => ReverseDeltaProtocol.ReadIfcId(cut.GetProperty("globalId")));
+        var cuts = geometry.GetProperty(doors ? "fillCuts" : "windowCuts").EnumerateArray().ToDictionary(cut => ReverseDeltaProtocol.ReadIfcId(cut.GetProperty("globalId")));
         var result = new List<ArchitecturalHostOpening>();
-        foreach (var cut in recipe.GetProperty("openings").EnumerateArray())
+        foreach (var cut in geometry.GetProperty("openings").EnumerateArray())
         {
             var id = ReverseDeltaProtocol.ReadIfcId(cut.GetProperty("globalId"));
             var isFill = _fillCutOwners.ContainsKey(id);
@@ -115,41 +115,41 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
             // Others cannot affect type consistency.
             if (!updatedTypeIds.Contains(window.TypeId) && !updatedTypeNames.Contains(window.TypeName))
                 continue;
-            var proof = source.WindowSource;
+            var windowSource = source.WindowSource;
             var location = locate(source.Window.OpeningId);
             if (location is null || location.Host != window.HostId) return false;
             double frameDepth;
             if (updated)
             {
-                var target = request.Recipe;
-                var translation = Vector(target.GetProperty("origin"));
-                var width = target.GetProperty("widthM").GetDouble();
-                var height = target.GetProperty("heightM").GetDouble();
+                var geometry = request.Geometry;
+                var translation = Vector(geometry.GetProperty("origin"));
+                var width = geometry.GetProperty("widthM").GetDouble();
+                var height = geometry.GetProperty("heightM").GetDouble();
                 if (!Near(width, location.Opening.WidthMetres) || !Near(height, location.Opening.HeightMetres))
                     return false;
-                foreach (var cut in proof.Cuts)
+                foreach (var cut in windowSource.Cuts)
                 {
                     var partLocation = locate(cut.Opening.Id);
                     if (partLocation is null) return false;
                     var local = Subtract(translation, partLocation.Member.Placement.OriginMetres);
-                    var dot = Dot(proof.Placement.XAxis, partLocation.Member.Placement.XAxis);
+                    var dot = Dot(windowSource.Placement.XAxis, partLocation.Member.Placement.XAxis);
                     if (Math.Abs(Math.Abs(dot) - 1) > 1e-8 || !Near(partLocation.Opening.WidthMetres, width) ||
                         !Near(partLocation.Opening.HeightMetres, height) || partLocation.Opening.CrownRiseMetres != 0 ||
                         partLocation.Opening.RecessDepthMetres is not null || !Near(Dot(local, partLocation.Member.Placement.ZAxis), partLocation.Opening.SillMetres) ||
                         !Near(Dot(local, partLocation.Member.Placement.XAxis) + dot * width / 2, partLocation.Opening.CenterMetres))
                         return false;
                 }
-                var owned = rows.Where(row => proof.Parts.Any(part => part.Id == row.Id)).ToArray();
-                if (owned.Length != proof.Parts.Count) return false;
-                var parts = target.GetProperty("parts").EnumerateArray().ToDictionary(part => Guid.Parse(part.GetProperty("id").GetString()!));
-                // Min and Max throw when the proof has no frame parts, and the indexer throws when
-                // the recipe lacks a proof part.
-                var frames = proof.Parts.Where(part => part.Role == "Frame").Select(part => parts[part.Id]).ToArray();
+                var owned = rows.Where(row => windowSource.Parts.Any(part => part.Id == row.Id)).ToArray();
+                if (owned.Length != windowSource.Parts.Count) return false;
+                var parts = geometry.GetProperty("parts").EnumerateArray().ToDictionary(part => Guid.Parse(part.GetProperty("id").GetString()!));
+                // Min and Max throw when the window source has no frame parts, and the indexer throws
+                // when the edited geometry lacks a source part.
+                var frames = windowSource.Parts.Where(part => part.Role == "Frame").Select(part => parts[part.Id]).ToArray();
                 var minY = frames.Min(part => part.GetProperty("min")[1].GetDouble());
                 var maxY = frames.Max(part => part.GetProperty("max")[1].GetDouble());
                 frameDepth = maxY - minY;
                 var normalOffset = Dot(Subtract(translation, location.Member.Placement.OriginMetres), location.Member.Placement.YAxis);
-                var localDot = Dot(proof.Placement.YAxis, location.Member.Placement.YAxis);
+                var localDot = Dot(windowSource.Placement.YAxis, location.Member.Placement.YAxis);
                 var low = normalOffset + Math.Min(minY * localDot, maxY * localDot);
                 var high = normalOffset + Math.Max(minY * localDot, maxY * localDot);
                 // The window origin must lie on the wall's center plane, and the frame depth band
@@ -170,7 +170,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
             {
                 // The placement origin is divided by _scale into model units. The measured depth
                 // is multiplied back into metres.
-                var plane = new Plane(new Point3d(proof.Placement.OriginMetres.X / _scale, proof.Placement.OriginMetres.Y / _scale, proof.Placement.OriginMetres.Z / _scale), new Vector3d(proof.Placement.XAxis.X, proof.Placement.XAxis.Y, proof.Placement.XAxis.Z), new Vector3d(proof.Placement.YAxis.X, proof.Placement.YAxis.Y, proof.Placement.YAxis.Z));
+                var plane = new Plane(new Point3d(windowSource.Placement.OriginMetres.X / _scale, windowSource.Placement.OriginMetres.Y / _scale, windowSource.Placement.OriginMetres.Z / _scale), new Vector3d(windowSource.Placement.XAxis.X, windowSource.Placement.XAxis.Y, windowSource.Placement.XAxis.Z), new Vector3d(windowSource.Placement.YAxis.X, windowSource.Placement.YAxis.Y, windowSource.Placement.YAxis.Z));
                 var bounds = BoundingBox.Empty;
                 foreach (var id in window.FramePartIds)
                 {
@@ -182,8 +182,8 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                 if (!bounds.IsValid) return false;
                 frameDepth = (bounds.Max.Y - bounds.Min.Y) * _scale;
             }
-            var outer = window.TypeFrameAppearance ?? proof.Parts.First(part => part.Role == "Frame").Appearance;
-            var glazing = window.TypeGlazingAppearance ?? proof.Parts.First(part => part.Role == "Glazing").Appearance;
+            var outer = window.TypeFrameAppearance ?? windowSource.Parts.First(part => part.Role == "Frame").Appearance;
+            var glazing = window.TypeGlazingAppearance ?? windowSource.Parts.First(part => part.Role == "Glazing").Appearance;
             // All windows of one type id must agree on name, size, frame depth and both
             // appearances.
             if (types.TryGetValue(window.TypeId, out var seen))
