@@ -59,9 +59,9 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
       // Any mismatch between mapping, stored source, definition digest, opening or component ids
       // rejects the row.
       if (!_mapping.TryGetValue(row.GlobalId, out var mapping) || !_doors.TryGetValue(mapping.SourceId, out var source) ||
-          source.Door is not { } current || source.DoorSource is not { } proof || source.Lane != "ArchitecturalDoor" ||
-          ReverseSyncProtocol.SourceDefinitionDigest(source) != mapping.DefinitionSha256 || !CurrentDoors().TryGetValue(current.Id, out var instance) ||
-          instance.OpeningId != current.OpeningId || !instance.ComponentIds().SequenceEqual(current.ComponentIds()))
+          source.Door is not { } exportedDoor || source.DoorSource is not { } doorSource || source.Lane != "ArchitecturalDoor" ||
+          ReverseSyncProtocol.SourceDefinitionDigest(source) != mapping.DefinitionSha256 || !CurrentDoors().TryGetValue(exportedDoor.Id, out var instance) ||
+          instance.OpeningId != exportedDoor.OpeningId || !instance.ComponentIds().SequenceEqual(exportedDoor.ComponentIds()))
       {
          return null;
       }
@@ -81,7 +81,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
       // The edited roles must be exactly the distinct roles of the stored parts. A repeated role
       // in the row makes ToDictionary throw rather than return null.
       if (!roles.Keys.OrderBy(static role => role).SequenceEqual(
-              proof.Parts.Select(static part => part.Role).Distinct().OrderBy(static role => role)))
+              doorSource.Parts.Select(static part => part.Role).Distinct().OrderBy(static role => role)))
       {
          return null;
       }
@@ -90,7 +90,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
          return WindowTypeAppearance(role.Value.GetProperty("typeAppearance"),
             instance.TypeAppearances?.TryGetValue(role.Key, out var inherited) is true
                ? inherited
-               : proof.Parts.First(part => part.Role == role.Key).Appearance);
+               : doorSource.Parts.First(part => part.Role == role.Key).Appearance);
       });
       var next = instance with { HostId = hostId, TypeAppearances = appearances };
       if (geometry.TryGetProperty("type", out var type))
@@ -103,7 +103,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
       }
       // A changed type id must not collide with a reserved id or an object already in the
       // document.
-      if (!next.IsValid() || (next.TypeId != current.TypeId && (_reservedIds.Contains(next.TypeId) ||
+      if (!next.IsValid() || (next.TypeId != exportedDoor.TypeId && (_reservedIds.Contains(next.TypeId) ||
           _document.Objects.FindId(next.TypeId) is not null)))
       {
          return null;
@@ -112,25 +112,25 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
       // Only placements whose Z axis is vertical within 1e-8 are accepted. The origin may sit
       // below the storey by at most the source tolerance: elevation 3.0 and tolerance 0.01 allow Z
       // down to 2.99.
-      if (Math.Abs(proof.Placement.ZAxis.Z - 1) > 1e-8 || origin.Z < level.Level.ElevationMetres - source.ToleranceMetres)
+      if (Math.Abs(doorSource.Placement.ZAxis.Z - 1) > 1e-8 || origin.Z < level.Level.ElevationMetres - source.ToleranceMetres)
       {
          return null;
       }
       var settings = JsonSerializer.Serialize(new RhinoDoorSettings.DoorState(
-         RhinoDoorSettings.DefinitionDigest(_doorDefinitions![current.Id]), next));
-      var values = PrepareFillParts(row, source, current.Id, proof.Placement, proof.Parts, origin,
+         RhinoDoorSettings.DefinitionDigest(_doorDefinitions![exportedDoor.Id]), next));
+      var values = PrepareFillParts(row, source, exportedDoor.Id, doorSource.Placement, doorSource.Parts, origin,
          roles.ToDictionary(static role => role.Key, static role => role.Value.GetProperty("appearance")), null, settings);
       if (values is not null)
       {
          // The door update is recorded only when every part was prepared, so one failing part
          // leaves no pending door change.
-         _doorUpdates.Add(current.Id, (next, geometry));
+         _doorUpdates.Add(exportedDoor.Id, (next, geometry));
       }
       return values;
    }
 
    private List<Prepared>? PrepareFillParts(ReverseOccurrence row, EditableSource source, Guid owner,
-      SourceFrame placement, IReadOnlyList<ArchitecturalFillPartSource> proof, Vertex3 origin,
+      SourceFrame placement, IReadOnlyList<ArchitecturalFillPartSource> sourceParts, Vertex3 origin,
       IReadOnlyDictionary<string, JsonElement> roles, string? windowSettings, string? doorSettings)
    {
       var geometry = row.State.GetProperty("geometry");
@@ -138,7 +138,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
          static part => Guid.Parse(part.GetProperty("id").GetString()!), static part => part);
       // Row parts and stored parts must match one to one by id; a repeated id in the row throws in
       // ToDictionary.
-      if (parts.Count != proof.Count || proof.Any(part => !parts.ContainsKey(part.Id)))
+      if (parts.Count != sourceParts.Count || sourceParts.Any(part => !parts.ContainsKey(part.Id)))
       {
          return null;
       }
@@ -146,7 +146,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
       var values = new List<Prepared>();
       try
       {
-         foreach (var part in proof)
+         foreach (var part in sourceParts)
          {
             var obj = _document.Objects.FindId(part.Id);
             // Parts with per-subobject materials or per-face colours are refused.
@@ -182,20 +182,20 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                {
                   return null;
                }
-               ArchitecturalFillLight exact = new(
+               ArchitecturalFillLight editedLight = new(
                   light.GetProperty("left").GetDouble(), light.GetProperty("right").GetDouble(),
                   light.GetProperty("bottom").GetDouble(), light.GetProperty("top").GetDouble());
                // If the edited light edges match the stored light within 1e-8 (both are in the
                // placement's coordinates, like the part bounds), the leaf is only transformed;
                // otherwise the leaf is rebuilt around the new light.
-               target = Math.Abs(part.Light.Left - exact.Left) < 1e-8 &&
-                        Math.Abs(part.Light.Right - exact.Right) < 1e-8 &&
-                        Math.Abs(part.Light.Bottom - exact.Bottom) < 1e-8 &&
-                        Math.Abs(part.Light.Top - exact.Top) < 1e-8
+               target = Math.Abs(part.Light.Left - editedLight.Left) < 1e-8 &&
+                        Math.Abs(part.Light.Right - editedLight.Right) < 1e-8 &&
+                        Math.Abs(part.Light.Bottom - editedLight.Bottom) < 1e-8 &&
+                        Math.Abs(part.Light.Top - editedLight.Top) < 1e-8
                   ? new ArchitecturalFillPartTarget(PartTransform(placement, origin, part.Min, part.Max, low, high,
                      source.ToleranceMetres))
                   : new ArchitecturalLeafTarget(placement, placement with { OriginMetres = origin },
-                     part.Min, part.Max, part.Light, low, high, exact);
+                     part.Min, part.Max, part.Light, low, high, editedLight);
             }
             else if (part.Light is null)
             {
@@ -239,15 +239,15 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                   appearance = roleState,
                   semantic = part.Id == owner ? row.State.GetProperty("semantic") : (JsonElement?)null
                }));
-               var candidateValue = new Prepared(part.Id, document.RootElement.Clone(), owned, captured, attributes,
+               var prepared = new Prepared(part.Id, document.RootElement.Clone(), owned, captured, attributes,
                   candidate, target, RhinoEditableSourceReader.ReadAppearance(obj, _document, ComponentIndex.Unset));
                if (part.Id == owner)
                {
-                  candidateValue.WindowSettings = windowSettings;
-                  candidateValue.DoorSettings = doorSettings;
+                  prepared.WindowSettings = windowSettings;
+                  prepared.DoorSettings = doorSettings;
                }
-               candidateValue.WindowRole = part.Role;
-               values.Add(candidateValue);
+               prepared.WindowRole = part.Role;
+               values.Add(prepared);
                // Clearing these locals passes ownership to the Prepared entry so the inner finally
                // does not dispose them; if anything throws before this, they are released there.
                owned = null;
