@@ -216,10 +216,9 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
             ObjectAttributes? captured = null;
             try
             {
-               Func<GeometryBase> capture = () => obj.Geometry.Duplicate();
                // The candidate is not yet owned by a Prepared entry, so it is disposed here on
                // failure.
-               if (!_budget.TryCapture(capture, RhinoGeometryAdapter.Measure(obj.Geometry),
+               if (!_budget.TryCapture(() => obj.Geometry.Duplicate(), RhinoGeometryAdapter.Measure(obj.Geometry),
                      RhinoGeometryAdapter.Measure, out owned))
                {
                   candidate.Dispose();
