@@ -134,20 +134,20 @@ internal sealed partial class RhinoObjectDeltaWriter :
                             int chunk = 0;
                             do
                             {
-                                var large = Stopwatch.GetTimestamp();
+                                var rowStart = Stopwatch.GetTimestamp();
                                 var row = batch.Occurrences[offset];
                                 // The window, door and stair lanes may yield several parts per
                                 // row. A null result falls through to the generic Prepare path.
-                                var construction = row.State.GetProperty("lane").GetString() switch
+                                var parts = row.State.GetProperty("lane").GetString() switch
                                 {
                                     "architectural-window" => PrepareWindow(row),
                                     "architectural-door" => PrepareDoor(row),
                                     "architectural-stair-part" => PrepareStair(row),
                                     _ => null,
                                 };
-                                if (construction is not null)
+                                if (parts is not null)
                                 {
-                                    foreach (var part in construction)
+                                    foreach (var part in parts)
                                     {
                                         prepared.Add(part);
                                         // UTF-16 uses two bytes per char, and checked makes an
@@ -155,14 +155,14 @@ internal sealed partial class RhinoObjectDeltaWriter :
                                         // (more than 4,194,304 chars) rejects the whole batch.
                                         attributeBytes += checked(part.BeforeJson.Length * 2);
                                     }
-                                    _longestPreparationMs = Math.Max(_longestPreparationMs, MonotonicClock.GetElapsedTime(large).TotalMilliseconds);
+                                    _longestPreparationMs = Math.Max(_longestPreparationMs, MonotonicClock.GetElapsedTime(rowStart).TotalMilliseconds);
                                     offset++;
                                     chunk++;
                                     if (attributeBytes > 8 * 1024 * 1024) return false;
                                     continue;
                                 }
                                 var edit = Prepare(row);
-                                _longestPreparationMs = Math.Max(_longestPreparationMs, MonotonicClock.GetElapsedTime(large).TotalMilliseconds);
+                                _longestPreparationMs = Math.Max(_longestPreparationMs, MonotonicClock.GetElapsedTime(rowStart).TotalMilliseconds);
                                 if (edit is null) return false;
                                 prepared.Add(edit);
                                 offset++;
@@ -291,7 +291,7 @@ internal sealed partial class RhinoObjectDeltaWriter :
             _descriptors.Add(identity.SourceId, expectedSource);
         }
         OwnedNativeGeometry<GeometryBase>? owned = null;
-        NativeGeometryCandidate? rollback = null;
+        NativeGeometryCandidate? candidate = null;
         ObjectAttributes? attributes = null;
         try
         {
@@ -307,20 +307,20 @@ internal sealed partial class RhinoObjectDeltaWriter :
             {
                 if (!_originals.TryGet(identity.SourceId, obj.Geometry, _stamp, out var original)) return null;
                 target = Target(row.State.GetProperty("geometry"), expectedSource, attributes);
-                if (target is ArchitecturalWallTarget architectural && MovesHostedWall(architectural, expectedSource)) return null;
+                if (target is ArchitecturalWallTarget wall && MovesHostedWall(wall, expectedSource)) return null;
                 // When the target matches the original layered body and the geometry still equals
-                // its snapshot, no candidate is built and rollback stays null.
+                // its snapshot, no candidate is built and it stays null.
                 if (!(MatchesOriginalLayeredBody(expectedSource, target) && GeometryBase.GeometryEquals(obj.Geometry, original)))
                 {
-                    bool rampBody = expectedSource.RampConstruction is not null && target is ArchitecturalPanelTarget variant &&
-                                    MatchesRampBody(obj.Geometry, variant.Construction);
+                    bool rampBody = expectedSource.RampConstruction is not null && target is ArchitecturalPanelTarget panel &&
+                                    MatchesRampBody(obj.Geometry, panel.Construction);
                     if (!rampBody)
                     {
                         // The tolerance is passed in metres. A 0.01 mm tolerance gives 0.00001.
-                        rollback = RhinoGeometryAdapter
+                        candidate = RhinoGeometryAdapter
                             .PrepareCandidate(original, expectedSource, target, _scale, _tolerance * _scale, _budget)
                             .Candidate;
-                        if (rollback is null) return null;
+                        if (candidate is null) return null;
                     }
                 }
             }
@@ -330,14 +330,14 @@ internal sealed partial class RhinoObjectDeltaWriter :
                 owned,
                 attributes,
                 attributesBefore,
-                rollback,
+                candidate,
                 target,
                 RhinoEditableSourceReader.ReadAppearance(obj, _document, ComponentIndex.Unset));
             // Ownership has passed to result. Clearing the locals keeps the finally block from
             // disposing it.
             owned = null;
             attributes = null;
-            rollback = null;
+            candidate = null;
             return result;
         }
         finally
@@ -345,7 +345,7 @@ internal sealed partial class RhinoObjectDeltaWriter :
             // Any early return or exception releases whatever was captured so far.
             owned?.Dispose();
             attributes?.Dispose();
-            rollback?.Dispose();
+            candidate?.Dispose();
         }
     }
 
@@ -357,9 +357,9 @@ internal sealed partial class RhinoObjectDeltaWriter :
         static bool Near(double left, double right) => Math.Abs(left - right) <= tolerance;
         static bool SameOrigin(Vertex3 left, Vertex3 right) =>
             Near(left.X, right.X) && Near(left.Y, right.Y) && Near(left.Z, right.Z);
-        double exactTolerance = _scale * _tolerance;
+        double modelToleranceMetres = _scale * _tolerance;
         if (target is ArchitecturalWallTarget wall && source.WallConstruction is { } construction && source.Member is { } member &&
-            wall.Construction.Matches(construction.OwnerId, wall.Member, exactTolerance) &&
+            wall.Construction.Matches(construction.OwnerId, wall.Member, modelToleranceMetres) &&
             SameOrigin(wall.Member.Placement.OriginMetres, member.Placement.OriginMetres) &&
             Near(wall.Member.Profile.WidthMetres, member.Profile.WidthMetres) &&
             Near(wall.Member.Profile.DepthMetres, member.Profile.DepthMetres) &&
@@ -368,7 +368,7 @@ internal sealed partial class RhinoObjectDeltaWriter :
             return true;
         // Ramp sources never count as an unchanged panel body here.
         return target is ArchitecturalPanelTarget panel && source.RampConstruction is null && source.PanelConstruction is { } panelConstruction &&
-               panel.Construction.Matches(panelConstruction.OwnerId, exactTolerance) &&
+               panel.Construction.Matches(panelConstruction.OwnerId, modelToleranceMetres) &&
                SameOrigin(panel.Construction.ReferenceFrame.OriginMetres, panelConstruction.ReferenceFrame.OriginMetres) &&
                Near(panel.Construction.ThicknessMetres, panelConstruction.ThicknessMetres);
     }
