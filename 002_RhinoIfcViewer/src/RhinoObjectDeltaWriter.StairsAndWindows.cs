@@ -35,7 +35,7 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
         var geometry=state.GetProperty("geometry");
         if(ReverseDeltaProtocol.ReadIfcId(geometry.GetProperty("assemblyGlobalId"))!=current.Id)return null;
         var storeyId=geometry.GetProperty("storeyGlobalId").GetString()!;
-        if(!_panelStoreys.TryGetValue(storeyId,out var edit))return null;
+        if(!_panelStoreys.TryGetValue(storeyId,out var storey))return null;
         var scale=Vector(geometry.GetProperty("scale"));
         var shift=Vector(geometry.GetProperty("shift"));
         var assemblyFrame=stair.Assembly.Frame with{OriginMetres=Vector(
@@ -70,24 +70,24 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
             (_reservedIds.Contains(part.TypeId)||
                 _document.Objects.FindId(part.TypeId)is not null)))return null;
         // Descriptors are read once per part and cached. Only the affine lane is accepted.
-        if(!_descriptors.TryGetValue(currentPart.Id,out var origin)){
-            origin=RhinoEditableSourceReader.Read(obj,_document,true);
-            if(origin.Lane!="Affine")return null;
-            _descriptors.Add(currentPart.Id,origin);
+        if(!_descriptors.TryGetValue(currentPart.Id,out var descriptor)){
+            descriptor=RhinoEditableSourceReader.Read(obj,_document,true);
+            if(descriptor.Lane!="Affine")return null;
+            _descriptors.Add(currentPart.Id,descriptor);
         }
-        if(!_originals.TryGet(currentPart.Id,obj.Geometry,_stamp,out var originGeometry))return null;
-        var distributed=PartTransform(stair.Assembly.Frame,assemblyFrame.OriginMetres,
+        if(!_originals.TryGet(currentPart.Id,obj.Geometry,_stamp,out var original))return null;
+        var transform=PartTransform(stair.Assembly.Frame,assemblyFrame.OriginMetres,
             stair.Geometry.Min,stair.Geometry.Max,part.ReferenceMin,part.ReferenceMax,
             source.ToleranceMetres);
-        var target=new ArchitecturalFillPartTarget(distributed);
+        var target=new ArchitecturalFillPartTarget(transform);
         NativeGeometryCandidate candidate=null;
-        OwnedNativeGeometry<GeometryBase> replacement=null;ObjectAttributes attributes=null;
+        OwnedNativeGeometry<GeometryBase> owned=null;ObjectAttributes attributes=null;
         try{
-            candidate=RhinoGeometryAdapter.PrepareCandidate(originGeometry,origin,target,
+            candidate=RhinoGeometryAdapter.PrepareCandidate(original,descriptor,target,
                 _scale,_tolerance*_scale,_budget).Candidate;
             if(candidate is null||!_budget.TryCapture(()=>obj.Geometry.Duplicate(),
                 RhinoGeometryAdapter.Measure(obj.Geometry),RhinoGeometryAdapter.Measure,
-                out replacement))return null;
+                out owned))return null;
             attributes=obj.Attributes.Duplicate();var json=RhinoEditableSourceReader.AttributesJson(attributes);
             // Attribute JSON longer than 65536 characters rejects the edit.
             if(json.Length>65536)return null;
@@ -99,7 +99,7 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
             // The element is cloned so it stays valid after the document is disposed.
             using var semanticDocument=JsonDocument.Parse(JsonSerializer.Serialize(semanticState));
             var prepared=new Prepared(currentPart.Id,semanticDocument.RootElement.Clone(),
-                replacement,attributes,json,candidate,target,
+                owned,attributes,json,candidate,target,
                 RhinoEditableSourceReader.ReadAppearance(obj,_document,ComponentIndex.Unset))
             {
                 WindowRole=currentPart.Role.ToString()
@@ -111,15 +111,15 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
             prepared.StairSettings=JsonSerializer.Serialize(new RhinoStairSettings.PartState(
                 RhinoStairSettings.Digest(_stairDefinitions[current.Id]),part,
                 currentPart.Id==structuralId?assemblyFrame:null,
-                currentPart.Id==structuralId?edit.Id:null,
+                currentPart.Id==structuralId?storey.Id:null,
                 currentPart.Id==structuralId?new ArchitecturalPanelLevel(
-                    edit.Id,edit.Level):null));
-            _stairUpdates.Add(currentPart.Id,(current.Id,part,assemblyFrame,edit.Id));
+                    storey.Id,storey.Level):null));
+            _stairUpdates.Add(currentPart.Id,(current.Id,part,assemblyFrame,storey.Id));
             // Ownership of these objects now belongs to the Prepared result, so they are cleared
             // here to keep the finally block from disposing them.
-            replacement=null;attributes=null;candidate=null;
+            owned=null;attributes=null;candidate=null;
             return[prepared];
-        }finally{replacement?.Dispose();attributes?.Dispose();candidate?.Dispose();}
+        }finally{owned?.Dispose();attributes?.Dispose();candidate?.Dispose();}
     }
     private static ArchitecturalStairRun TransformRun(ArchitecturalStairRun run,
         Vertex3 scale,Vertex3 shift){
@@ -234,7 +234,7 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
     List<Prepared> PrepareWindow(ReverseOccurrence row){
         if(!_mapping.TryGetValue(row.GlobalId,out var mapping)||
             !_windows.TryGetValue(mapping.SourceId,out var source)||source.Window is not {} window||
-            source.WindowSource is not {} seed||source.Lane!="ArchitecturalWindow"||
+            source.WindowSource is not {} windowSource||source.Lane!="ArchitecturalWindow"||
             ReverseSyncProtocol.SourceDefinitionDigest(source)!=mapping.DefinitionSha256)return null;
         if(!CurrentWindows().TryGetValue(window.Id,out var current)||
             current.OpeningId!=window.OpeningId||
@@ -244,16 +244,16 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
         var hostId=ReverseDeltaProtocol.ReadIfcId(geometry.GetProperty("hostGlobalId"));
         var storeyId=geometry.GetProperty("storeyGlobalId").GetString()!;
         // The new host must be mapped as an architectural wall.
-        if(!_panelStoreys.TryGetValue(storeyId,out var edit)||
+        if(!_panelStoreys.TryGetValue(storeyId,out var storey)||
             !_mapping.Values.Any(item=>item.SourceId==hostId&&item.Lane=="ArchitecturalWall"))
             return null;
         var proposed=current with{HostId=hostId,
         TypeFrameAppearance=WindowTypeAppearance(
             geometry.GetProperty("typeFrame"),current.TypeFrameAppearance??
-            seed.Parts.First(part=>part.Role=="Frame").Appearance),
+            windowSource.Parts.First(part=>part.Role=="Frame").Appearance),
         TypeGlazingAppearance=WindowTypeAppearance(
             geometry.GetProperty("typeGlazing"),current.TypeGlazingAppearance??
-            seed.Parts.First(part=>part.Role=="Glazing").Appearance)};
+            windowSource.Parts.First(part=>part.Role=="Glazing").Appearance)};
         if(geometry.TryGetProperty("type",out var type))
             proposed=proposed with{TypeId=ReverseDeltaProtocol.ReadTypeId(type),
                 TypeName=type.GetProperty("name").GetString()};
@@ -263,13 +263,13 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
         var origin=Vector(geometry.GetProperty("origin"));
         // Only upright placements are accepted, and the origin may not sit below the storey
         // elevation minus the tolerance.
-        if(Math.Abs(seed.Placement.ZAxis.Z-1)>1e-8||
-            origin.Z<edit.Level.ElevationMetres-source.ToleranceMetres)return null;
+        if(Math.Abs(windowSource.Placement.ZAxis.Z-1)>1e-8||
+            origin.Z<storey.Level.ElevationMetres-source.ToleranceMetres)return null;
         // This relies on CurrentWindows having already filled _windowDefinitions during the lookup
         // above. Reading the definitions before that call would find the field unset.
         var windowState=JsonSerializer.Serialize(new RhinoWindowSettings.WindowState(
             RhinoWindowSettings.DefinitionDigest(_windowDefinitions[window.Id]),proposed));
-        var writes=PrepareFillParts(row,source,window.Id,seed.Placement,seed.Parts,origin,
+        var writes=PrepareFillParts(row,source,window.Id,windowSource.Placement,windowSource.Parts,origin,
             new Dictionary<string,CoreJson>{["Frame"]=geometry.GetProperty("frame"),
                 ["Glazing"]=geometry.GetProperty("glazing")},windowState,null);
         // A window update is recorded only when its fill parts were prepared.
