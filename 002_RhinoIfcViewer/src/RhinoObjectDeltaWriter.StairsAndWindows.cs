@@ -11,7 +11,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using CoreJson=System.Text.Json.JsonElement;
 
 namespace RhinoIfcViewer;
 
@@ -270,7 +269,7 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
         var windowState=JsonSerializer.Serialize(new RhinoWindowSettings.WindowState(
             RhinoWindowSettings.DefinitionDigest(_windowDefinitions[window.Id]),proposed));
         var writes=PrepareFillParts(row,source,window.Id,windowSource.Placement,windowSource.Parts,origin,
-            new Dictionary<string,CoreJson>{["Frame"]=geometry.GetProperty("frame"),
+            new Dictionary<string,JsonElement>{["Frame"]=geometry.GetProperty("frame"),
                 ["Glazing"]=geometry.GetProperty("glazing")},windowState,null);
         // A window update is recorded only when its fill parts were prepared.
         if(writes is not null)_windowUpdates.Add(window.Id,(proposed,geometry));
