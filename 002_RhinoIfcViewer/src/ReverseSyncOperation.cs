@@ -25,9 +25,9 @@ new(StringComparer.Ordinal);private bool _valid=true;
         // The chunk count must equal the byte length rounded up to 128 KiB chunks. For example,
         // 300000 bytes needs (300000+131071)/131072 = 3 chunks, and the 8 MiB cap allows at most
         // 64.
-        if(header.ByteLength is<1 or>8388608||
+        if(header.ByteLength is<1 or>ReverseDeltaProtocol.BatchBytes||
 header.ChunkCount is<1 or>64||
-header.ChunkCount!=(header.ByteLength+131072-1)/131072||
+header.ChunkCount!=(header.ByteLength+ReverseSyncProtocol.ChunkBytes-1)/ReverseSyncProtocol.ChunkBytes||
 header.RequestId.Length is<1 or>80||!Hex(header.PayloadDigest))return false;
         lock(_gate){ExpireLocked(now);if(!_valid||!current||_execution!=null||_receipts.ContainsKey(header.RequestId))return false;
             if(_stage!=null)return false;_stage=new(header,new byte[header.ByteLength],now+TimeSpan.FromMinutes(2));return true;}
@@ -37,7 +37,7 @@ header.RequestId.Length is<1 or>80||!Hex(header.PayloadDigest))return false;
         lock(_gate){ExpireLocked(_now());if(!_valid||_stage==null||_execution!=null||_stage.Header.RequestId!=requestId||_stage.Header.PayloadDigest!=digest)return false;
             // Chunks must arrive in order, and each must be exactly min(128 KiB, bytes left); the
             // third chunk of 300000 bytes is 37856. Any mismatch drops the whole staged request.
-            if(_stage.Batch!=null||_stage.Checking||index!=_stage.Index||bytes.Length!=Math.Min(131072,_stage.Buffer.Length-_stage.Offset)||bytes.IsEmpty){_stage=null;return false;}
+            if(_stage.Batch!=null||_stage.Checking||index!=_stage.Index||bytes.Length!=Math.Min(ReverseSyncProtocol.ChunkBytes,_stage.Buffer.Length-_stage.Offset)||bytes.IsEmpty){_stage=null;return false;}
             bytes.CopyTo(_stage.Buffer.AsSpan(_stage.Offset));_stage.Offset+=bytes.Length;_stage.Index++;return true;}
     }
     internal bool Complete(string requestId,string digest)
