@@ -40,8 +40,8 @@ internal static class RhinoRampAssemblySettings
         var shared = new Dictionary<Guid, string>();
         foreach (var entry in sourcePaths)
         {
-            var group = document.Objects.FindId(entry.Key);
-            if (group is null)
+            var part = document.Objects.FindId(entry.Key);
+            if (part is null)
             {
                 // A missing part is tolerated only when allowMissing is set or the path's first
                 // assembly name matches repairGroup, ignoring case.
@@ -49,20 +49,20 @@ internal static class RhinoRampAssemblySettings
                     repairGroup, entry.Value[0].Name, StringComparison.OrdinalIgnoreCase)) continue;
                 throw new InvalidOperationException("An owned ramp part is missing.");
             }
-            var state = group.Attributes.GetUserString(OverrideKey);
-            if (state is null) continue;
-            if (state.Length > 128 * 1024) throw new InvalidOperationException("Ramp state exceeds its limit.");
-            var frame = JsonSerializer.Deserialize<State>(
-                state, new JsonSerializerOptions { MaxDepth = 12 })
+            var stateJson = part.Attributes.GetUserString(OverrideKey);
+            if (stateJson is null) continue;
+            if (stateJson.Length > 128 * 1024) throw new InvalidOperationException("Ramp state exceeds its limit.");
+            var state = JsonSerializer.Deserialize<State>(
+                stateJson, new JsonSerializerOptions { MaxDepth = 12 })
                 ?? throw new InvalidOperationException("Invalid native ramp state.");
             // An edit saved against a different registry is skipped, not rejected.
-            if (frame.RegistryDigest != expectedDigest) continue;
-            if (frame.Assemblies is null || frame.Assemblies.Count != entry.Value.Count)
+            if (state.RegistryDigest != expectedDigest) continue;
+            if (state.Assemblies is null || state.Assemblies.Count != entry.Value.Count)
                 throw new InvalidOperationException("Ramp path changed.");
             foreach (var source in entry.Value)
             {
                 // SingleOrDefault throws if the saved state lists the same Id twice.
-                var edited = frame.Assemblies.SingleOrDefault(a => a.Id == source.Id);
+                var edited = state.Assemblies.SingleOrDefault(a => a.Id == source.Id);
                 // Only members outside this list, such as the Z origin, may differ from the
                 // registry.
                 if (edited is null || edited.TypeId != source.TypeId || edited.Name != source.Name
