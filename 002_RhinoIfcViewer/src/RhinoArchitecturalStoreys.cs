@@ -34,18 +34,18 @@ internal static class RhinoArchitecturalStoreys
             ObjectAttributes attributes = rhinoObject.Attributes;
             // Each object is read under only the first key present, in the order floor, ceiling,
             // roof, ramp.
-            RhinoPanelSettings? floor = RhinoEditableSourceReader.ReadConfiguration<RhinoPanelSettings>(
+            RhinoPanelSettings? panel = RhinoEditableSourceReader.ReadConfiguration<RhinoPanelSettings>(
                 attributes.GetUserString("BrasaVan.ArchitecturalFloor.v1") ??
                 attributes.GetUserString("BrasaVan.ArchitecturalCeiling.v1") ??
                 attributes.GetUserString("BrasaVan.ArchitecturalRoof.v1") ??
                 attributes.GetUserString("BrasaVan.ArchitecturalRamp.v1"));
             // A configuration whose OwnerId is not this object's id is ignored.
-            if (floor?.OwnerId == rhinoObject.Id && floor.Level is not null)
+            if (panel?.OwnerId == rhinoObject.Id && panel.Level is not null)
             {
-                levels.Add(new(floor.StoreyId, floor.Level));
-                if (ArchitecturalPanelConstruction.SupportsReversePanel(floor.Role) &&
-                    floor.RetainedLevels is { } siblings)
-                    levels.AddRange(siblings.Where(entry => entry?.Level is not null));
+                levels.Add(new(panel.StoreyId, panel.Level));
+                if (ArchitecturalPanelConstruction.SupportsReversePanel(panel.Role) &&
+                    panel.RetainedLevels is { } retained)
+                    levels.AddRange(retained.Where(entry => entry?.Level is not null));
             }
             ArchitecturalWallConstruction? wall = RhinoEditableSourceReader.ReadConfiguration<ArchitecturalWallConstruction>(
                 attributes.GetUserString("BrasaVan.ArchitecturalWall.v1"));
