@@ -43,10 +43,10 @@ internal static class RhinoDoorSettings {
         if (raw is null) return Array.Empty<ArchitecturalDoor>();
         if (raw.Length > CharacterLimit) throw new InvalidOperationException("Door ownership data exceeds the document limit.");
         try {
-            var v = JsonSerializer.Deserialize<ArchitecturalDoor[]>(raw, new JsonSerializerOptions { MaxDepth = 8 });
+            var doors = JsonSerializer.Deserialize<ArchitecturalDoor[]>(raw, new JsonSerializerOptions { MaxDepth = 8 });
             // Accepted only when the array is non-null, has at most 256 entries, every entry is
             // non-null and valid, and every Id is distinct.
-            if (v is not null && v.Length <= 256 && v.All(static row => row?.IsValid() == true) && v.Select(static row => row.Id).Distinct().Count() == v.Length) return Array.AsReadOnly(v);
+            if (doors is not null && doors.Length <= 256 && doors.All(static row => row?.IsValid() == true) && doors.Select(static row => row.Id).Distinct().Count() == doors.Length) return Array.AsReadOnly(doors);
         } catch (JsonException) { }
         throw new InvalidOperationException("The document's door ownership definition is invalid.");
     }
