@@ -103,15 +103,15 @@ sealed partial class RhinoObjectDeltaWriter:INativeReverseBinding,IDisposable{
             {
                 WindowRole=currentPart.Role.ToString()
             };
-            var structuralId=current.Parts.First(part=>
+            var firstFlightId=current.Parts.First(part=>
                 part.Role==ArchitecturalStairRole.Flight).Id;
             // Only the first flight carries the assembly frame, edit storey and level. Every other
             // part stores null for them.
             prepared.StairSettings=JsonSerializer.Serialize(new RhinoStairSettings.PartState(
                 RhinoStairSettings.Digest(_stairDefinitions[current.Id]),part,
-                currentPart.Id==structuralId?assemblyFrame:null,
-                currentPart.Id==structuralId?storey.Id:null,
-                currentPart.Id==structuralId?new ArchitecturalPanelLevel(
+                currentPart.Id==firstFlightId?assemblyFrame:null,
+                currentPart.Id==firstFlightId?storey.Id:null,
+                currentPart.Id==firstFlightId?new ArchitecturalPanelLevel(
                     storey.Id,storey.Level):null));
             _stairUpdates.Add(currentPart.Id,(current.Id,part,assemblyFrame,storey.Id));
             // Ownership of these objects now belongs to the Prepared result, so they are cleared

@@ -55,7 +55,7 @@ internal static class RhinoStairSettings
         var frame = original.Frame;
         var baseStorey = original.BaseStoreyId;
         // The first flight carries the assembly's frame, storey and datum overrides.
-        var assembly = original.Parts.First(part => part.Role == ArchitecturalStairRole.Flight).Id;
+        var firstFlightId = original.Parts.First(part => part.Role == ArchitecturalStairRole.Flight).Id;
         var parts = new List<ArchitecturalStairPart>();
         foreach (var sourcePart in original.Parts)
         {
@@ -81,11 +81,11 @@ internal static class RhinoStairSettings
                     if (state.Part is not null &&
                         state.Part.Id == sourcePart.Id && state.Part.Role == sourcePart.Role &&
                         state.Part.RiserCount == sourcePart.RiserCount && state.Part.TreadCount == sourcePart.TreadCount &&
-                        (sourcePart.Id == assembly ||
+                        (sourcePart.Id == firstFlightId ||
                          (state.AssemblyFrame is null && state.BaseStoreyId is null && state.Datum is null)))
                     {
                         part = state.Part;
-                        if (sourcePart.Id == assembly)
+                        if (sourcePart.Id == firstFlightId)
                         {
                             frame = state.AssemblyFrame ?? frame;
                             baseStorey = state.BaseStoreyId ?? baseStorey;
@@ -140,7 +140,7 @@ internal static class RhinoStairSettings
                 frame.YAxis.X,
                 frame.YAxis.Y,
                 frame.YAxis.Z));
-        Vertex3? sharedDecoratedShift = null;
+        Vertex3? sharedShift = null;
         foreach (var part in parts)
         {
             // The part must exist here, because ReadEffectiveMetadata without allowMissing throws
@@ -161,15 +161,15 @@ internal static class RhinoStairSettings
             if (!bounds.IsValid || !Same(actualMax.X - actualMin.X, part.ReferenceMax.X - part.ReferenceMin.X) ||
                 !Same(actualMax.Y - actualMin.Y, part.ReferenceMax.Y - part.ReferenceMin.Y) ||
                 !Same(actualMax.Z - actualMin.Z, part.ReferenceMax.Z - part.ReferenceMin.Z) ||
-                (sharedDecoratedShift is { } centre && (!Same(centre.X, shift.X) ||
-                 !Same(centre.Y, shift.Y) || !Same(centre.Z, shift.Z))))
+                (sharedShift is { } firstShift && (!Same(firstShift.X, shift.X) ||
+                 !Same(firstShift.Y, shift.Y) || !Same(firstShift.Z, shift.Z))))
                 throw new InvalidOperationException("Stair geometry changed outside its verified connected layout. Reconfigure it before exporting.");
-            sharedDecoratedShift ??= shift;
+            sharedShift ??= shift;
         }
         // The plane-space shift is mapped back through the frame axes. For example, a shift of (1,
         // 0, 0) with XAxis (0, 1, 0) moves the origin +1 m in world Y. Shifts within tolerance
         // leave the frame unchanged.
-        if (sharedDecoratedShift is { } translation &&
+        if (sharedShift is { } translation &&
             Math.Sqrt(translation.X * translation.X + translation.Y * translation.Y + translation.Z * translation.Z) > tolerance)
             effective = effective with { Frame = frame with
             {
