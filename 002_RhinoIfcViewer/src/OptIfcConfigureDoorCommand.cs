@@ -30,12 +30,12 @@ namespace RhinoIfcViewer
             // The comparison is exact and case-sensitive, so "set" cancels the command.
             if (action != "Set" && action != "Remove") return Result.Cancel;
 
-            var framed = RhinoGet.GetOneObject(
+            var selectResult = RhinoGet.GetOneObject(
                 "Select the door's primary frame solid",
                 false,
                 ObjectType.Brep | ObjectType.Mesh | ObjectType.Extrusion,
                 out var reference);
-            if (framed != Result.Success) return framed;
+            if (selectResult != Result.Success) return selectResult;
 
             using (reference)
             {
@@ -62,8 +62,8 @@ namespace RhinoIfcViewer
                     }
                     else
                     {
-                        var setup = ReadDefinition(doc, anchor, previous, doors, out var door);
-                        if (setup != Result.Success) return setup;
+                        var definitionResult = ReadDefinition(doc, anchor, previous, doors, out var door);
+                        if (definitionResult != Result.Success) return definitionResult;
                         var requestedParts = new HashSet<Guid>(door.ComponentIds());
                         // A window conflicts if it holds the same opening or any of its frame or
                         // glazing parts is one of the parts this door asks for.
@@ -128,12 +128,12 @@ namespace RhinoIfcViewer
                 !Enum.IsDefined(typeof(ArchitecturalDoorOperation), parsedOperation))
                 return Result.Cancel;
 
-            var hosted = RhinoGet.GetOneObject(
+            var result = RhinoGet.GetOneObject(
                 "Select the authored host wall solid",
                 false,
                 ObjectType.Brep,
                 out var wallReference);
-            if (hosted != Result.Success) return hosted;
+            if (result != Result.Success) return result;
             using (wallReference)
             {
                 var wall = wallReference.Object();
@@ -152,11 +152,11 @@ namespace RhinoIfcViewer
                     (apertures?.FirstOrDefault(aperture =>
                         aperture.CrownRiseMetres == 0 &&
                         aperture.RecessDepthMetres is null)?.Name ?? "");
-                hosted = RhinoGet.GetString(
+                result = RhinoGet.GetString(
                     "Exact name of the rectangular through opening in this wall",
                     true,
                     ref apertureName);
-                if (hosted != Result.Success) return hosted;
+                if (result != Result.Success) return result;
                 // Names match case-insensitively after trimming. Two openings whose names differ
                 // only in case make SingleOrDefault throw, which cancels the command.
                 var aperture = apertures!.SingleOrDefault(item =>
@@ -168,30 +168,30 @@ namespace RhinoIfcViewer
                     throw new InvalidOperationException(
                         "Choose a named rectangular through opening on the selected wall.");
 
-                hosted = OptIfcConfigureWindowCommand.ReadParts(
+                result = OptIfcConfigureWindowCommand.ReadParts(
                     "Select any additional frame solids, or press Enter",
                     true,
                     32,
                     out var frame);
-                if (hosted != Result.Success) return hosted;
-                hosted = OptIfcConfigureWindowCommand.ReadParts(
+                if (result != Result.Success) return result;
+                result = OptIfcConfigureWindowCommand.ReadParts(
                     "Select the closed door leaf solids",
                     false,
                     32,
                     out var leaves);
-                if (hosted != Result.Success) return hosted;
-                hosted = OptIfcConfigureWindowCommand.ReadParts(
+                if (result != Result.Success) return result;
+                result = OptIfcConfigureWindowCommand.ReadParts(
                     "Select glazing solids, or press Enter",
                     true,
                     32,
                     out var glazing);
-                if (hosted != Result.Success) return hosted;
-                hosted = OptIfcConfigureWindowCommand.ReadParts(
+                if (result != Result.Success) return result;
+                result = OptIfcConfigureWindowCommand.ReadParts(
                     "Select hardware solids, or press Enter",
                     true,
                     32,
                     out var hardware);
-                if (hosted != Result.Success) return hosted;
+                if (result != Result.Success) return result;
 
                 var type = typeName.Trim();
                 // Another door with exactly the same trimmed type name (case-sensitive) shares its
