@@ -112,8 +112,7 @@ namespace RhinoIfcViewer
             // Assigned only to satisfy the out parameter on early returns. The caller reads it
             // only after Success.
             door = null!;
-            var forgeName = previous?.Name ?? anchor.Attributes.Name ?? "Door";
-            var name = forgeName;
+            var name = previous?.Name ?? anchor.Attributes.Name ?? "Door";
             var typeName = previous?.TypeName ?? name;
             var operation = previous?.Operation.ToString() ?? ArchitecturalDoorOperation.SingleSwingLeft.ToString();
             var nameResult = RhinoGet.GetString("Door occurrence name", true, ref name);
