@@ -82,7 +82,7 @@ namespace RhinoIfcViewer
                     // The limits apply to the final list on both paths, so Remove can also be
                     // refused. The cap is 256 doors or 262144 serialized characters.
                     if (doors.Count > 256 ||
-                        serialized.Length > 262144)
+                        serialized.Length > RhinoDoorSettings.CharacterLimit)
                         throw new InvalidOperationException("This document exceeds the authored door limit.");
                     // Both keys are read again just before writing, so a door or window edit made
                     // elsewhere during the prompts stops this save instead of being overwritten.

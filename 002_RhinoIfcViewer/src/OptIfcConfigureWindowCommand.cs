@@ -73,7 +73,7 @@ public sealed class OptIfcConfigureWindowCommand : Command
             // The limits are 256 windows and 262144 characters of serialized JSON. Exceeding
             // either cancels without saving.
             if (windows.Count > 256 ||
-                text.Length > 262144)
+                text.Length > RhinoWindowSettings.CharacterLimit)
                 throw new InvalidOperationException(
                     "This document exceeds the authored window limit.");
             // If either table differs from what was read at the start, the save is abandoned
