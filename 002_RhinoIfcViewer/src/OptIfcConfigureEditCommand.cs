@@ -438,7 +438,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                             wall);
                         // This cap counts UTF-16 characters of the JSON text. Material names are
                         // the only free text that can push it over the limit.
-                        if (wallJson.Length > 16384)
+                        if (wallJson.Length > RhinoEditableSourceReader.ConfigurationCharacterLimit)
                         {
                             Rhino.RhinoApp.WriteLine(
                                 "The wall layer definition is too large. Shorten the material names.");
@@ -719,7 +719,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
         }
 
         var json = System.Text.Json.JsonSerializer.Serialize(settings);
-        if (json.Length > 16384)
+        if (json.Length > RhinoEditableSourceReader.ConfigurationCharacterLimit)
         {
             Rhino.RhinoApp.WriteLine(
                 $"The {label} layer definition is too large. Shorten the material names.");

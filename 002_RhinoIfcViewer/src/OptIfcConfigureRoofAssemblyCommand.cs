@@ -152,7 +152,7 @@ public sealed class OptIfcConfigureRoofAssemblyCommand : Command
             var serialized = System.Text.Json.JsonSerializer.Serialize(assemblies);
             // This is a UTF-16 character count for all roof assemblies together, so adding one
             // assembly can push an otherwise valid document over 16384.
-            if (serialized.Length > 16384)
+            if (serialized.Length > RhinoEditableSourceReader.ConfigurationCharacterLimit)
             {
                 RhinoApp.WriteLine("This document's roof assembly definitions exceed the supported metadata size.");
                 return Result.Cancel;

@@ -75,7 +75,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
             // The limit counts characters of the serialized JSON, not bytes. It is checked after
             // types, layers and openings are applied, so the final configuration is what gets
             // measured.
-            if (JsonSerializer.Serialize(wall).Length > 16 * 1024)
+            if (JsonSerializer.Serialize(wall).Length > RhinoEditableSourceReader.ConfigurationCharacterLimit)
                 throw new InvalidOperationException("The updated native wall configuration exceeds the size limit.");
             var member = source.Member with {
                 Profile = source.Member.Profile with { WidthMetres = value.GetProperty("lengthM").GetDouble(), DepthMetres = layers.Sum(layer => layer.ThicknessMetres) },

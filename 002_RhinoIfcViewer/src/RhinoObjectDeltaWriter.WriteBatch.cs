@@ -141,7 +141,7 @@ internal sealed partial class RhinoObjectDeltaWriter
                     var json = JsonSerializer.Serialize(RhinoPanelSettings.From(panel.Construction));
                     // Panel settings longer than 16384 characters abort the write instead of being
                     // stored.
-                    if (json.Length > 16384) return false;
+                    if (json.Length > RhinoEditableSourceReader.ConfigurationCharacterLimit) return false;
                     SetOwnedString(row.Expected, RhinoEditableSourceReader.PanelConstructionKey(panel.Construction.Role), json);
                 }
                 var semantic = row.State.GetProperty("semantic");
