@@ -63,7 +63,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                 // Every edit goes to this copy, and only the ModifyAttributes call near the end
                 // writes it back. Any earlier return or exception therefore leaves the object's
                 // stored settings exactly as they were.
-                using var structure = obj.Attributes.Duplicate();
+                using var attributes = obj.Attributes.Duplicate();
                 var includesOpenings = category == "ArchitecturalWallWithOpenings";
                 var isArchitecturalWall =
                     category == "ArchitecturalWall" || includesOpenings;
@@ -73,9 +73,9 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                 var previousWall = isArchitecturalWall
                     ? RhinoEditableSourceReader.ReadConfiguration<
                         ArchitecturalWallConstruction>(
-                        structure.GetUserString("BrasaVan.ArchitecturalWall.v1"))
+                        attributes.GetUserString("BrasaVan.ArchitecturalWall.v1"))
                     : null;
-                structure.DeleteUserString("BrasaVan.ArchitecturalWall.v1");
+                attributes.DeleteUserString("BrasaVan.ArchitecturalWall.v1");
                 var panelRole = category switch
                 {
                     "ArchitecturalFloor" => ArchitecturalPanelRole.Floor,
@@ -91,7 +91,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
 
                 if (panelRole is not null)
                 {
-                    result = ConfigurePanel(doc, obj, structure, panelRole.Value);
+                    result = ConfigurePanel(doc, obj, attributes, panelRole.Value);
                     if (result != Rhino.Commands.Result.Success)
                     {
                         return result;
@@ -100,8 +100,8 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                 else if (category == "General")
                 {
                     // General stores no analytic member or frame, so any earlier ones are removed.
-                    structure.DeleteUserString("BrasaVan.Editable.v1");
-                    structure.DeleteUserString("BrasaVan.EditFrame.v1");
+                    attributes.DeleteUserString("BrasaVan.Editable.v1");
+                    attributes.DeleteUserString("BrasaVan.EditFrame.v1");
                 }
                 else
                 {
@@ -284,10 +284,10 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                         return Rhino.Commands.Result.Failure;
                     }
 
-                    structure.SetUserString(
+                    attributes.SetUserString(
                         "BrasaVan.Editable.v1",
                         System.Text.Json.JsonSerializer.Serialize(member));
-                    structure.SetUserString(
+                    attributes.SetUserString(
                         "BrasaVan.EditFrame.v1",
                         System.Text.Json.JsonSerializer.Serialize(frame));
 
@@ -296,9 +296,9 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                         // Per-face materials or face colours would make the layer materials
                         // ambiguous, so they are refused.
                         if (obj.HasSubobjectMaterials ||
-                            (obj.Geometry is Rhino.Geometry.Brep materialCarrier &&
+                            (obj.Geometry is Rhino.Geometry.Brep brep &&
                                 RhinoEditableSourceReader.HasFaceColors(
-                                    materialCarrier)))
+                                    brep)))
                         {
                             Rhino.RhinoApp.WriteLine(
                                 "Architectural wall configuration requires " +
@@ -360,12 +360,12 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                                     previousWall.TopLevel == topLevel
                                 ? previousWall.TopStoreyId ?? Guid.Empty
                                 : Guid.Empty;
-                            var typedTopLevel = RhinoArchitecturalStoreys.Read(
+                            var knownLevels = RhinoArchitecturalStoreys.Read(
                                 doc,
                                 obj.Id,
                                 null);
                             if (!RhinoArchitecturalStoreys.TryResolve(
-                                    typedTopLevel,
+                                    knownLevels,
                                     topLevel,
                                     previousTopStorey,
                                     out var storeyLevel))
@@ -428,7 +428,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
 
                             // For walls with openings this replaces the analytic member written
                             // above with the captured wall geometry.
-                            structure.SetUserString(
+                            attributes.SetUserString(
                                 "BrasaVan.Editable.v1",
                                 System.Text.Json.JsonSerializer.Serialize(
                                     wallGeometry));
@@ -445,7 +445,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                             return Rhino.Commands.Result.Failure;
                         }
 
-                        structure.SetUserString(
+                        attributes.SetUserString(
                             "BrasaVan.ArchitecturalWall.v1",
                             wallJson);
                     }
@@ -456,30 +456,30 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                 // roles share the ramp key. Walls, members and General clear all of them.
                 if (category != "ArchitecturalFloor")
                 {
-                    structure.DeleteUserString("BrasaVan.ArchitecturalFloor.v1");
+                    attributes.DeleteUserString("BrasaVan.ArchitecturalFloor.v1");
                 }
 
                 if (category != "ArchitecturalCeiling")
                 {
-                    structure.DeleteUserString("BrasaVan.ArchitecturalCeiling.v1");
+                    attributes.DeleteUserString("BrasaVan.ArchitecturalCeiling.v1");
                 }
 
                 if (panelRole is not (ArchitecturalPanelRole.Roof or
                     ArchitecturalPanelRole.RoofSlab or
                     ArchitecturalPanelRole.Roofing))
                 {
-                    structure.DeleteUserString("BrasaVan.ArchitecturalRoof.v1");
+                    attributes.DeleteUserString("BrasaVan.ArchitecturalRoof.v1");
                 }
 
                 if (panelRole is not (ArchitecturalPanelRole.Ramp or
                     ArchitecturalPanelRole.RampFlight or
                     ArchitecturalPanelRole.RampLanding))
                 {
-                    structure.DeleteUserString("BrasaVan.ArchitecturalRamp.v1");
+                    attributes.DeleteUserString("BrasaVan.ArchitecturalRamp.v1");
                 }
 
                 // The stored class is the default. Leaving it blank removes the classification.
-                var materialClass = structure.GetUserString(
+                var materialClass = attributes.GetUserString(
                     "BrasaVan.MaterialClass.v1") ?? string.Empty;
                 result = Rhino.Input.RhinoGet.GetString(
                     "Explicit material class (blank leaves classification unset)",
@@ -500,16 +500,16 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
 
                 if (string.IsNullOrWhiteSpace(materialClass))
                 {
-                    structure.DeleteUserString("BrasaVan.MaterialClass.v1");
+                    attributes.DeleteUserString("BrasaVan.MaterialClass.v1");
                 }
                 else
                 {
-                    structure.SetUserString(
+                    attributes.SetUserString(
                         "BrasaVan.MaterialClass.v1",
                         materialClass);
                 }
 
-                if (!doc.Objects.ModifyAttributes(obj.Id, structure, true))
+                if (!doc.Objects.ModifyAttributes(obj.Id, attributes, true))
                 {
                     return Rhino.Commands.Result.Failure;
                 }
@@ -541,8 +541,8 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
         var label = role.ToString().ToLowerInvariant();
         var constructionKey = RhinoEditableSourceReader.PanelConstructionKey(role);
         if (obj.HasSubobjectMaterials ||
-            (obj.Geometry is Rhino.Geometry.Brep materialCarrier &&
-                RhinoEditableSourceReader.HasFaceColors(materialCarrier)))
+            (obj.Geometry is Rhino.Geometry.Brep brep &&
+                RhinoEditableSourceReader.HasFaceColors(brep)))
         {
             Rhino.RhinoApp.WriteLine(
                 $"Architectural {label} configuration requires unambiguous " +
@@ -648,12 +648,12 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
             previousStorey = previous.RetainedLevels?
                 .FirstOrDefault(entry => entry.Level == sourceLevel)?.Id ?? Guid.Empty;
         }
-        var typedLevel = RhinoArchitecturalStoreys.Read(
+        var knownLevels = RhinoArchitecturalStoreys.Read(
             document,
             obj.Id,
             null);
         if (!RhinoArchitecturalStoreys.TryResolve(
-                typedLevel,
+                knownLevels,
                 sourceLevel,
                 previousStorey,
                 out var storeyLevel))
