@@ -26,8 +26,8 @@ public sealed class OptIfcConfigureStairCommand : Command
         try
         {
             var raw = doc.Strings.GetValue("BrasaVan.Stairs.v1");
-            var read = RhinoStairSettings.Read(raw).ToList();
-            var known = read.Select(stair => RhinoStairSettings.ReadEffectiveMetadata(doc, stair, true)).ToArray();
+            var stairs = RhinoStairSettings.Read(raw).ToList();
+            var known = stairs.Select(stair => RhinoStairSettings.ReadEffectiveMetadata(doc, stair, true)).ToArray();
             var knownLevels = RhinoArchitecturalStoreys.Read(doc, stairLevels: known.SelectMany(stair => stair.Levels));
             // SingleOrDefault throws if two saved stairs already share this name. That exception
             // is reported by the InvalidOperationException handler below.
@@ -62,7 +62,7 @@ public sealed class OptIfcConfigureStairCommand : Command
                 throw new InvalidOperationException("Choose distinct, owned stair bodies.");
 
             // The selection must not already own one of its bodies under another assembly.
-            var others = read.Where(stair => stair.Id != previous?.Id).SelectMany(stair => stair.Parts.Select(part => part.Id)).ToHashSet();
+            var others = stairs.Where(stair => stair.Id != previous?.Id).SelectMany(stair => stair.Parts.Select(part => part.Id)).ToHashSet();
             if (parts.Any(part => others.Contains(part.Object.Id)))
                 throw new InvalidOperationException("Another stair already owns a selected body.");
             // All later geometry and elevations are in metres, whatever the model units.
@@ -103,7 +103,7 @@ public sealed class OptIfcConfigureStairCommand : Command
                 if (current is null) { levels.Add(level); knownLevels.Add(level); }
                 return level.Id;
             }
-            var by = Add(baseName, baseElevation);
+            var baseStoreyId = Add(baseName, baseElevation);
             // The 128 limit counts the base and any previously saved levels.
             while (levels.Count < 128)
             {
@@ -127,12 +127,12 @@ public sealed class OptIfcConfigureStairCommand : Command
                     ? null : (levels.SingleOrDefault(level => level.Level.Name == topName)?.Id ?? throw new InvalidOperationException("Choose a configured top reference datum."));
                 Vertex3 Comb(Vertex3 p)
                 {
-                    var o = new Vertex3(p.X - frame.OriginMetres.X, p.Y - frame.OriginMetres.Y, p.Z - frame.OriginMetres.Z);
+                    var offset = new Vertex3(p.X - frame.OriginMetres.X, p.Y - frame.OriginMetres.Y, p.Z - frame.OriginMetres.Z);
                     // Projects a point into the comb frame: X along the transverse axis, Y along
                     // the longitudinal axis, and Z as height above the flight base. With across
                     // (1,0), along (0,1), origin (2,3,0.5) and point (5,7,1.5), the result is
                     // (3,4,1.0).
-                    return new(o.X * across.X + o.Y * across.Y, o.X * along.X + o.Y * along.Y, o.Z);
+                    return new(offset.X * across.X + offset.Y * across.Y, offset.X * along.X + offset.Y * along.Y, offset.Z);
                 }
                 var assignments = new List<ArchitecturalStairPart>();
                 for (var index = 0; index < meshes.Length; index++)
@@ -161,14 +161,14 @@ public sealed class OptIfcConfigureStairCommand : Command
                 }
                 // Reusing the previous ids keeps a reconfigured stair the same entity across
                 // exports.
-                var stair = new ArchitecturalStair(previous?.Id ?? Guid.NewGuid(), previous?.TypeId ?? Guid.NewGuid(), name, frame, by)
+                var stair = new ArchitecturalStair(previous?.Id ?? Guid.NewGuid(), previous?.TypeId ?? Guid.NewGuid(), name, frame, baseStoreyId)
                 { Parts = assignments, Levels = levels, TopStoreyId = topId };
                 if (!stair.IsValid())
                     throw new InvalidOperationException("The stair definition is incomplete or exceeds its limits.");
                 // The old entry is replaced at its own index, so registry order is kept.
-                if (previous is null) read.Add(stair);
-                else read[read.FindIndex(item => item.Id == previous.Id)] = stair;
-                var serialized = RhinoStairSettings.SerializeRegistry(read);
+                if (previous is null) stairs.Add(stair);
+                else stairs[stairs.FindIndex(item => item.Id == previous.Id)] = stair;
+                var serialized = RhinoStairSettings.SerializeRegistry(stairs);
                 // The registry is read again just before writing. If anything replaced it while
                 // the prompts were open, the command fails instead of overwriting that change with
                 // a registry built from the stale copy.
