@@ -117,9 +117,8 @@ public sealed class OptIfcConfigureStairCommand : Command
                     return Result.Cancel;
                 Add(label, elevation);
             }
-            var top = previous?.TopStoreyId is { } previousTop
+            var topName = previous?.TopStoreyId is { } previousTop
                 ? levels.Single(level => level.Id == previousTop).Level.Name : "";
-            var topName = top;
             // Cancelling this prompt skips saving and falls through to the final Cancel.
             if (RhinoGet.GetString("Top reference level name, or Enter for none", true, ref topName) is Result.Success or Result.Nothing)
             {
