@@ -3,7 +3,6 @@ using BrasaVan.Integration.Models;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Runtime;
 using System.Linq;
 using System.Text.RegularExpressions;
 using RhinoMaterialRef = Rhino.DocObjects.MaterialRef;
@@ -75,15 +74,15 @@ internal static class RhinoEditableSourceReader
         string rejection = string.Empty;
         // && binds tighter than ||, so face colours only count for breps. A member in any of these
         // states is dropped silently, whereas a panel in the same state throws below.
-        if (member is not null && (obj.IsLocked || ((ModelComponent)obj).IsReference || obj.IsInstanceDefinitionGeometry || obj.HasSubobjectMaterials || geometry is Brep brepWithColors && HasFaceColors(brepWithColors)))
+        if (member is not null && (obj.IsLocked || obj.IsReference || obj.IsInstanceDefinitionGeometry || obj.HasSubobjectMaterials || geometry is Brep brepWithColors && HasFaceColors(brepWithColors)))
             member = null;
         else if (member is not null && wall?.Openings is not null)
-            member = RhinoArchitecturalOpeningReader.Capture(geometry, member, wall, ((ModelComponent)obj).Id, scale, tolerance, out rejection);
+            member = RhinoArchitecturalOpeningReader.Capture(geometry, member, wall, obj.Id, scale, tolerance, out rejection);
         else if (member is not null && !Qualifies(geometry, member, scale, tolerance))
             member = null;
         // Wall data that fails to parse leaves wall null, which also throws. TrimEnd drops the
         // trailing space when no rejection text was produced.
-        if (wallData is not null && (wall?.Matches(((ModelComponent)obj).Id, member, tolerance) != true))
+        if (wallData is not null && (wall?.Matches(obj.Id, member, tolerance) != true))
         {
             throw new InvalidOperationException(("Architectural wall construction no longer matches this object. Reconfigure the wall before exporting. " + rejection).TrimEnd());
         }
@@ -101,9 +100,9 @@ internal static class RhinoEditableSourceReader
             // The capture assignment is the last operand, so it runs only after every other check
             // passes. A panel may not share an object with a wall or member configuration.
             if (panelSettings is null || panelCount != 1 || !Enum.IsDefined(panelSettings.Role) || PanelConstructionKey(panelSettings.Role) != expectedKey
-                || wallData is not null || obj.Attributes.GetUserString(ConfigurationKey) is not null || obj.IsLocked || ((ModelComponent)obj).IsReference
+                || wallData is not null || obj.Attributes.GetUserString(ConfigurationKey) is not null || obj.IsLocked || obj.IsReference
                 || obj.IsInstanceDefinitionGeometry || obj.HasSubobjectMaterials || (geometry is Brep panelBrep && HasFaceColors(panelBrep))
-                || (panelConstruction = RhinoArchitecturalPanelReader.Capture(geometry, panelSettings, ((ModelComponent)obj).Id, scale, tolerance)) is null)
+                || (panelConstruction = RhinoArchitecturalPanelReader.Capture(geometry, panelSettings, obj.Id, scale, tolerance)) is null)
             {
                 throw new InvalidOperationException("Architectural panel outline or construction no longer matches this object. Reconfigure it before exporting.");
             }
@@ -125,7 +124,7 @@ internal static class RhinoEditableSourceReader
             CeilingConstruction = panelConstruction?.Role == ArchitecturalPanelRole.Ceiling ? panelConstruction : null,
             RoofConstruction = roofData is not null ? panelConstruction : null,
             RampConstruction = rampData is not null ? panelConstruction : null,
-            RampAssemblies = includeRampOwnership && rampData is not null && ArchitecturalRampAssembly.Paths(RhinoRampAssemblySettings.ReadEffective(document, document.Strings.GetValue("BrasaVan.RampAssemblies.v1"), null, false)).TryGetValue(((ModelComponent)obj).Id, out IReadOnlyList<ArchitecturalRampAssembly> assemblies) ? assemblies : null,
+            RampAssemblies = includeRampOwnership && rampData is not null && ArchitecturalRampAssembly.Paths(RhinoRampAssemblySettings.ReadEffective(document, document.Strings.GetValue("BrasaVan.RampAssemblies.v1"), null, false)).TryGetValue(obj.Id, out IReadOnlyList<ArchitecturalRampAssembly> assemblies) ? assemblies : null,
             LocalAxes = plane.XAxis != Vector3d.XAxis || plane.YAxis != Vector3d.YAxis || plane.ZAxis != Vector3d.ZAxis || obj.Attributes.GetUserString(FrameKey) is not null
         };
     }
@@ -210,7 +209,7 @@ internal static class RhinoEditableSourceReader
     {
         // The sweep must exceed tolerance, and the profile and placement must both be valid before
         // any geometry is built.
-        if (member.Profile is null || member.Placement is null || !((CommonObject)geometry).IsValid || !Enum.IsDefined(member.Category) || !Enum.IsDefined(member.Profile.Family) || !NumericCompatibility.IsFinite(scale)
+        if (member.Profile is null || member.Placement is null || !geometry.IsValid || !Enum.IsDefined(member.Category) || !Enum.IsDefined(member.Profile.Family) || !NumericCompatibility.IsFinite(scale)
             || scale <= 0 || !NumericCompatibility.IsFinite(member.SweepMetres) || member.SweepMetres <= toleranceMetres
             || !ValidProfile(member.Profile, toleranceMetres) || !TryPlane(member.Placement, scale, out Plane plane)) return false;
         if (member.BaseLevel is { } localLevel && (string.IsNullOrWhiteSpace(localLevel.Name) || localLevel.Name.Length > 256 || !NumericCompatibility.IsFinite(localLevel.ElevationMetres))) return false;
