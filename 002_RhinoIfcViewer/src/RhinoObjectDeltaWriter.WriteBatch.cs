@@ -98,10 +98,10 @@ internal sealed partial class RhinoObjectDeltaWriter
                 var materialStateChanged = appearance.ValueKind == JsonValueKind.Object && (row.Target is not (ArchitecturalFillPartTarget or ArchitecturalLeafTarget) || !SameWindowAppearance(row.BeforeAppearance, appearance, row.WindowRole));
                 if (materialStateChanged)
                 {
-                    var source = owner._document.Objects.FindId(row.Id)!;
+                    var obj = owner._document.Objects.FindId(row.Id)!;
                     // A single object material cannot stand for per-subobject materials or brep
                     // face colours, so the whole write aborts.
-                    if (source.HasSubobjectMaterials || source.Geometry is Brep legacyBrep && RhinoEditableSourceReader.HasFaceColors(legacyBrep)) return false;
+                    if (obj.HasSubobjectMaterials || obj.Geometry is Brep brep && RhinoEditableSourceReader.HasFaceColors(brep)) return false;
                     var color = System.Drawing.ColorTranslator.FromHtml(appearance.GetProperty("colorHex").GetString()!);
                     using var material = new Material
                     {
