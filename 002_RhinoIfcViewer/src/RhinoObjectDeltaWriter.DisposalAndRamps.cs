@@ -174,22 +174,22 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
         // such a root is checked, including paths whose rows were not edited.
         HashSet<Guid> affectedRoots = paths.Where(pair => updated.ContainsKey(pair.Key))
             .Select(pair => pair.Value.Last().Id).ToHashSet();
-        foreach (IGrouping<Guid, KeyValuePair<Guid, IReadOnlyList<ArchitecturalRampAssembly>>> byPath
+        foreach (IGrouping<Guid, KeyValuePair<Guid, IReadOnlyList<ArchitecturalRampAssembly>>> pathsByRoot
             in paths.Where(pair => affectedRoots.Contains(pair.Value.Last().Id)).GroupBy(pair => pair.Value.Last().Id))
         {
-            Dictionary<Guid, ArchitecturalPanelConstruction> tops = new();
-            foreach (KeyValuePair<Guid, IReadOnlyList<ArchitecturalRampAssembly>> path in byPath)
+            Dictionary<Guid, ArchitecturalPanelConstruction> constructions = new();
+            foreach (KeyValuePair<Guid, IReadOnlyList<ArchitecturalRampAssembly>> path in pathsByRoot)
             {
                 // Any path row that is missing or not readable as a ramp fails the whole check.
-                if (_document.Objects.FindId(path.Key) is not RhinoObject row ||
-                    RhinoEditableSourceReader.Read(row, _document, false).RampConstruction is not { } value)
+                if (_document.Objects.FindId(path.Key) is not RhinoObject obj ||
+                    RhinoEditableSourceReader.Read(obj, _document, false).RampConstruction is not { } construction)
                     return false;
-                tops.Add(path.Key, value);
+                constructions.Add(path.Key, construction);
             }
-            foreach (ArchitecturalPanelConstruction platform in tops.Values.Where(panel =>
+            foreach (ArchitecturalPanelConstruction platform in constructions.Values.Where(panel =>
                          panel.Role is ArchitecturalPanelRole.RampFlight or ArchitecturalPanelRole.Ramp))
             {
-                foreach (ArchitecturalPanelConstruction landing in tops.Values.Where(panel =>
+                foreach (ArchitecturalPanelConstruction landing in constructions.Values.Where(panel =>
                              panel.Role == ArchitecturalPanelRole.RampLanding))
                 {
                     // Pairs where neither side was edited are skipped. An unedited side is
