@@ -109,8 +109,7 @@ internal sealed partial class RhinoObjectDeltaWriter
                         DiffuseColor = color,
                         Transparency = appearance.GetProperty("transparency").GetDouble(),
                     };
-                    int materialIndex;
-                    materialIndex = owner.Expect("material", Guid.Empty, () => owner._document.Materials.Add(material));
+                    int materialIndex = owner.Expect("material", Guid.Empty, () => owner._document.Materials.Add(material));
                     if (materialIndex < 0) return false;
                     // Created indices are recorded so Restore can delete them and AdoptMaterials
                     // can take ownership of them.
