@@ -60,13 +60,13 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
       // rejects the row.
       if (!_mapping.TryGetValue(row.GlobalId, out var mapping) || !_doors.TryGetValue(mapping.SourceId, out var source) ||
           source.Door is not { } exportedDoor || source.DoorSource is not { } doorSource || source.Lane != "ArchitecturalDoor" ||
-          ReverseSyncProtocol.SourceDefinitionDigest(source) != mapping.DefinitionSha256 || !CurrentDoors().TryGetValue(exportedDoor.Id, out var instance) ||
-          instance.OpeningId != exportedDoor.OpeningId || !instance.ComponentIds().SequenceEqual(exportedDoor.ComponentIds()))
+          ReverseSyncProtocol.SourceDefinitionDigest(source) != mapping.DefinitionSha256 || !CurrentDoors().TryGetValue(exportedDoor.Id, out var currentDoor) ||
+          currentDoor.OpeningId != exportedDoor.OpeningId || !currentDoor.ComponentIds().SequenceEqual(exportedDoor.ComponentIds()))
       {
          return null;
       }
       var geometry = row.State.GetProperty("geometry");
-      if (geometry.GetProperty("operation").GetInt32() != (int)instance.Operation)
+      if (geometry.GetProperty("operation").GetInt32() != (int)currentDoor.Operation)
       {
          return null;
       }
@@ -88,11 +88,11 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
       var appearances = roles.ToDictionary(static role => role.Key, role =>
       {
          return WindowTypeAppearance(role.Value.GetProperty("typeAppearance"),
-            instance.TypeAppearances?.TryGetValue(role.Key, out var inherited) is true
+            currentDoor.TypeAppearances?.TryGetValue(role.Key, out var inherited) is true
                ? inherited
                : doorSource.Parts.First(part => part.Role == role.Key).Appearance);
       });
-      var next = instance with { HostId = hostId, TypeAppearances = appearances };
+      var next = currentDoor with { HostId = hostId, TypeAppearances = appearances };
       if (geometry.TryGetProperty("type", out var type))
       {
          next = next with
