@@ -76,7 +76,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
             {
                 // Names compare case-insensitively, so "Brick" and "BRICK" must name the same type
                 // id.
-                if (typesByName.TryGetValue(name, out var identity) && identity != stored.TypeId) return false;
+                if (typesByName.TryGetValue(name, out var knownTypeId) && knownTypeId != stored.TypeId) return false;
                 typesByName[name] = stored.TypeId;
             }
         }
