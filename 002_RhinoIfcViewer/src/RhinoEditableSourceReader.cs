@@ -298,9 +298,9 @@ internal static class RhinoEditableSourceReader
             // These outlines run counter-clockwise, so a negative cross product marks a re-entrant
             // corner, and those corners take the root radius. For C, corners 0, 1, 10 and 11 are
             // the outer corners of the bent plate and take radius plus web thickness.
-            bool convex = Vector3d.CrossProduct(previous, next).Z < 0;
+            bool reentrant = Vector3d.CrossProduct(previous, next).Z < 0;
             double joinRadius = p.Family == ProfileFamily.Rectangle ? 0
-                : convex ? p.RadiusMetres / scale
+                : reentrant ? p.RadiusMetres / scale
                 : p.Family == ProfileFamily.C && i is 0 or 1 or 10 or 11 ? (p.RadiusMetres + p.WebMetres) / scale
                 : 0;
             // Every outline corner is a right angle, so `diagonal` is the fillet centre and
