@@ -56,11 +56,11 @@ internal static class RhinoArchitecturalPanelReader
             if (!bounds.IsValid ||
                 !ArchitecturalLayer.MatchesThickness(settings.Layers, thickness * metresPerUnit, toleranceMetres))
                 return null;
-            var downward = settings.Role == ArchitecturalPanelRole.Ceiling;
+            var upward = settings.Role == ArchitecturalPanelRole.Ceiling;
             // Ceilings are referenced at their bottom face and extrude upward; other roles at
             // their top face and extrude downward. Moving the origin to the minimum X and Y of the
             // bounds measures the loop coordinates from that corner.
-            plane.Origin = plane.PointAt(bounds.Min.X, bounds.Min.Y, downward ? bounds.Min.Z : bounds.Max.Z);
+            plane.Origin = plane.PointAt(bounds.Min.X, bounds.Min.Y, upward ? bounds.Min.Z : bounds.Max.Z);
             BrepFace? match = null;
             // Exactly one face may lie parallel to the reference plane at the origin height. A
             // second such face rejects the solid.
@@ -105,7 +105,7 @@ internal static class RhinoArchitecturalPanelReader
             // The matched face is extruded through the solid's own thickness. The result must
             // reproduce every face of the original, so only straight prisms of that face pass.
             using var rebuildPath = new LineCurve(plane.Origin, plane.Origin + plane.ZAxis *
-                (downward ? thickness : -thickness));
+                (upward ? thickness : -thickness));
             using var section = match.DuplicateFace(false);
             using var expected = section?.Faces[0].CreateExtrusion(rebuildPath, true);
             if (expected is null || !expected.IsValid || !expected.IsSolid) return null;
@@ -132,8 +132,8 @@ internal static class RhinoArchitecturalPanelReader
         var thickness = panel.ThicknessMetres / metresPerUnit;
         var extrusion = kind == SourceGeometryKind.Extrusion;
         if (!extrusion && kind != SourceGeometryKind.Brep) return null;
-        var downward = panel.Role == ArchitecturalPanelRole.Ceiling;
-        var offset = plane.Origin + plane.ZAxis * (downward ? thickness : -thickness);
+        var upward = panel.Role == ArchitecturalPanelRole.Ceiling;
+        var offset = plane.Origin + plane.ZAxis * (upward ? thickness : -thickness);
         var curves = new List<PolylineCurve>();
         GeometryBase? candidate = null;
         try
@@ -154,7 +154,7 @@ internal static class RhinoArchitecturalPanelReader
                 candidate = swept;
                 // The path always runs along the plane's Z axis, from the lower end to the upper
                 // end. Using YAxis as up aligns the profile axes with the plane.
-                if (!swept.SetPathAndUp(downward ? plane.Origin : offset, downward ? offset : plane.Origin,
+                if (!swept.SetPathAndUp(upward ? plane.Origin : offset, upward ? offset : plane.Origin,
                         plane.YAxis)
                     || !swept.SetOuterProfile(curves[0], true)
                     || curves.Skip(1).Any(ring => !swept.AddInnerProfile(ring)))
