@@ -66,7 +66,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                     var changedGeometry = replacement.Geometry;
                     var width = changedGeometry.GetProperty("widthM").GetDouble();
                     var height = changedGeometry.GetProperty("heightM").GetDouble();
-                    var sillOrigin = Vector(changedGeometry.GetProperty("origin"));
+                    var doorOrigin = Vector(changedGeometry.GetProperty("origin"));
                     if (!Near(width, opening.Opening!.WidthMetres)
                         || !Near(height, opening.Opening.HeightMetres))
                     {
@@ -80,7 +80,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                             return false;
                         }
 
-                        var delta = Subtract(sillOrigin, cutOpening.Member.Placement.OriginMetres);
+                        var delta = Subtract(doorOrigin, cutOpening.Member.Placement.OriginMetres);
                         var normal = Dot(
                             doorSource.Placement.XAxis,
                             cutOpening.Member.Placement.XAxis);
@@ -116,7 +116,7 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                     // throw.
                     var front = frames.Min(part => part.GetProperty("min")[1].GetDouble());
                     var back = frames.Max(part => part.GetProperty("max")[1].GetDouble());
-                    var sill = Dot(Subtract(sillOrigin, opening.Member.Placement.OriginMetres),
+                    var normalOffset = Dot(Subtract(doorOrigin, opening.Member.Placement.OriginMetres),
                         opening.Member.Placement.YAxis);
                     var normalProduct = Dot(doorSource.Placement.YAxis,
                         opening.Member.Placement.YAxis);
@@ -125,14 +125,14 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                     // wall thickness shrunk by the tolerance. For a 0.2 m wall with 0.01 m
                     // tolerance, the frame must overlap (-0.09, 0.09). Frames must also span
                     // exactly 0..width and 0..height, and every part must be opaque.
-                    if (!Near(sill, 0)
+                    if (!Near(normalOffset, 0)
                         || Math.Abs(Math.Abs(normalProduct) - 1) > 0.00000001
-                        || sill + Math.Min(
+                        || normalOffset + Math.Min(
                             front * normalProduct,
                             back * normalProduct)
                             >= opening.Member.Profile.DepthMetres / 2
                             - source.ToleranceMetres
-                        || sill + Math.Max(
+                        || normalOffset + Math.Max(
                             front * normalProduct,
                             back * normalProduct)
                             <= -opening.Member.Profile.DepthMetres / 2
