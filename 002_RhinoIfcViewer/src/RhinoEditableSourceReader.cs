@@ -148,15 +148,15 @@ internal static class RhinoEditableSourceReader
         Rhino.DocObjects.Material material = component.Equals(ComponentIndex.Unset) ? obj.GetMaterial(true) : obj.GetMaterial(component);
         // A material counts as assigned only with a non-negative index, taken from the object or
         // otherwise from its layer's render material.
-        bool material_assigned = obj.Attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject ? obj.Attributes.MaterialIndex >= 0 : document.Layers[obj.Attributes.LayerIndex].RenderMaterialIndex >= 0;
-        bool component_material = !component.Equals(ComponentIndex.Unset) && obj.HasSubobjectMaterials;
-        var color = material_assigned || component_material ? material?.DiffuseColor : null;
+        bool materialAssigned = obj.Attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject ? obj.Attributes.MaterialIndex >= 0 : document.Layers[obj.Attributes.LayerIndex].RenderMaterialIndex >= 0;
+        bool componentMaterial = !component.Equals(ComponentIndex.Unset) && obj.HasSubobjectMaterials;
+        var color = materialAssigned || componentMaterial ? material?.DiffuseColor : null;
         color ??= obj.Attributes.DrawColor(document);
         Color faceColor = obj.Geometry is Brep coloredBrep ? ReadFaceColor(coloredBrep, component) : Color.Empty;
         if (!faceColor.IsEmpty) color = faceColor;
-        else if (!material_assigned && !component_material && obj.Attributes.ColorSource == ObjectColorSource.ColorFromLayer && obj.Attributes.LayerIndex == 0 && color.Value.R == 0 && color.Value.G == 0 && color.Value.B == 0)
+        else if (!materialAssigned && !componentMaterial && obj.Attributes.ColorSource == ObjectColorSource.ColorFromLayer && obj.Attributes.LayerIndex == 0 && color.Value.R == 0 && color.Value.G == 0 && color.Value.B == 0)
             color = Color.FromArgb(200, 200, 200);
-        return new SourceAppearance(color.Value.R, color.Value.G, color.Value.B, material is not null && (material_assigned || component_material) ? material.Transparency : 0, material_assigned || component_material ? material?.Name : null, obj.Attributes.GetUserString(MaterialClassKey), component_material ? "Component" : material_assigned ? obj.Attributes.MaterialSource.ToString() : "Display");
+        return new SourceAppearance(color.Value.R, color.Value.G, color.Value.B, material is not null && (materialAssigned || componentMaterial) ? material.Transparency : 0, materialAssigned || componentMaterial ? material?.Name : null, obj.Attributes.GetUserString(MaterialClassKey), componentMaterial ? "Component" : materialAssigned ? obj.Attributes.MaterialSource.ToString() : "Display");
     }
 
     internal static bool HasFaceColors(Brep brep) => brep.Faces.HasPerFaceColors;
