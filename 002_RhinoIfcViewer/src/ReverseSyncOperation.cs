@@ -149,12 +149,12 @@ await _writer(batch,guard);
         // An applied outcome counts only if the commit point was passed and the reported ids match
         // the batch ids exactly, with no duplicates. Other statuses must report no ids, and
         // rejected is not allowed after commit. Anything else becomes recovery-required.
-        bool hostValid=Hex(outcome.HostStamp)&&(outcome.Status=="applied"?
+        bool outcomeValid=Hex(outcome.HostStamp)&&(outcome.Status=="applied"?
 execution.Committed&&actual.Count==outcome.AppliedGlobalIds.Count&&expected.SetEquals(actual):
 outcome.AppliedGlobalIds.Count==0&&
 (outcome.Status is "rejected" or "rolled-back" or "recovery-required")&&
 (!execution.Committed||outcome.Status!="rejected"));
-        if(!hostValid)outcome=new("recovery-required",[],batch.Binding.HostStamp);
+        if(!outcomeValid)outcome=new("recovery-required",[],batch.Binding.HostStamp);
         Task? cancelled;
         lock(_gate)
         {
