@@ -127,11 +127,11 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                     // This is the factor from model units to metres. For example, millimetres give
                     // 0.001, so a plane origin at X = 2500 becomes 2.5. The tolerance is scaled by
                     // the same factor wherever it is passed on.
-                    var metres = Rhino.RhinoMath.UnitScale(
+                    var metresPerUnit = Rhino.RhinoMath.UnitScale(
                         doc.ModelUnitSystem,
                         Rhino.UnitSystem.Meters);
-                    if (!NumericCompatibility.IsFinite(metres) ||
-                        metres <= 0)
+                    if (!NumericCompatibility.IsFinite(metresPerUnit) ||
+                        metresPerUnit <= 0)
                     {
                         return Rhino.Commands.Result.Failure;
                     }
@@ -140,9 +140,9 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                     // terms unchanged.
                     var frame = new SourceFrame(
                         new Vertex3(
-                            plane.OriginX * metres,
-                            plane.OriginY * metres,
-                            plane.OriginZ * metres),
+                            plane.OriginX * metresPerUnit,
+                            plane.OriginY * metresPerUnit,
+                            plane.OriginZ * metresPerUnit),
                         new Vertex3(
                             plane.XAxis.X,
                             plane.XAxis.Y,
@@ -275,8 +275,8 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                         !RhinoEditableSourceReader.Qualifies(
                             obj.Geometry,
                             member,
-                            metres,
-                            doc.ModelAbsoluteTolerance * metres))
+                            metresPerUnit,
+                            doc.ModelAbsoluteTolerance * metresPerUnit))
                     {
                         Rhino.RhinoApp.WriteLine(
                             "The selected geometry does not match this analytic " +
@@ -318,7 +318,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                             obj.Id,
                             candidateType,
                             member,
-                            doc.ModelAbsoluteTolerance * metres,
+                            doc.ModelAbsoluteTolerance * metresPerUnit,
                             out var wall);
 
                         if (result != Rhino.Commands.Result.Success)
@@ -389,7 +389,7 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                         if (!wall.Matches(
                                 obj.Id,
                                 member,
-                                doc.ModelAbsoluteTolerance * metres))
+                                doc.ModelAbsoluteTolerance * metresPerUnit))
                         {
                             Rhino.RhinoApp.WriteLine(
                                 "The connected wall requires a distinct top level " +
@@ -417,8 +417,8 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                                     member,
                                     wall,
                                     obj.Id,
-                                    metres,
-                                    doc.ModelAbsoluteTolerance * metres,
+                                    metresPerUnit,
+                                    doc.ModelAbsoluteTolerance * metresPerUnit,
                                     out var rejectionReason);
                             if (wallGeometry is null)
                             {
@@ -571,11 +571,11 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
             return result;
         }
 
-        var metres = Rhino.RhinoMath.UnitScale(
+        var metresPerUnit = Rhino.RhinoMath.UnitScale(
             document.ModelUnitSystem,
             Rhino.UnitSystem.Meters);
-        if (!NumericCompatibility.IsFinite(metres) ||
-            metres <= 0 ||
+        if (!NumericCompatibility.IsFinite(metresPerUnit) ||
+            metresPerUnit <= 0 ||
             plane.ZAxis.Z <= 0.000001)
         {
             return Rhino.Commands.Result.Failure;
@@ -583,9 +583,9 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
 
         var frame = new SourceFrame(
             new Vertex3(
-                plane.OriginX * metres,
-                plane.OriginY * metres,
-                plane.OriginZ * metres),
+                plane.OriginX * metresPerUnit,
+                plane.OriginY * metresPerUnit,
+                plane.OriginZ * metresPerUnit),
             new Vertex3(
                 plane.XAxis.X,
                 plane.XAxis.Y,
@@ -699,12 +699,12 @@ public sealed class OptIfcConfigureEditCommand : Rhino.Commands.Command
                 RetainedLevels = retained.Count == 0 ? null : retained.AsReadOnly()
             };
         }
-        var tolerance = document.ModelAbsoluteTolerance * metres;
+        var tolerance = document.ModelAbsoluteTolerance * metresPerUnit;
         var captured = RhinoArchitecturalPanelReader.Capture(
             obj.Geometry,
             settings,
             obj.Id,
-            metres,
+            metresPerUnit,
             tolerance);
 
         // Ramps must also pass the ramp geometry check, not just the capture.
