@@ -98,10 +98,10 @@ internal sealed partial class RhinoObjectDeltaWriter
                 var materialStateChanged = appearance.ValueKind == JsonValueKind.Object && (row.Target is not (ArchitecturalFillPartTarget or ArchitecturalLeafTarget) || !SameWindowAppearance(row.BeforeAppearance, appearance, row.WindowRole));
                 if (materialStateChanged)
                 {
-                    var source = owner._document.Objects.FindId(row.Id)!;
+                    var obj = owner._document.Objects.FindId(row.Id)!;
                     // A single object material cannot stand for per-subobject materials or brep
                     // face colours, so the whole write aborts.
-                    if (source.HasSubobjectMaterials || source.Geometry is Brep legacyBrep && RhinoEditableSourceReader.HasFaceColors(legacyBrep)) return false;
+                    if (obj.HasSubobjectMaterials || obj.Geometry is Brep brep && RhinoEditableSourceReader.HasFaceColors(brep)) return false;
                     var color = System.Drawing.ColorTranslator.FromHtml(appearance.GetProperty("colorHex").GetString()!);
                     using var material = new Material
                     {
@@ -109,8 +109,7 @@ internal sealed partial class RhinoObjectDeltaWriter
                         DiffuseColor = color,
                         Transparency = appearance.GetProperty("transparency").GetDouble(),
                     };
-                    int materialIndex;
-                    materialIndex = owner.Expect("material", Guid.Empty, () => owner._document.Materials.Add(material));
+                    int materialIndex = owner.Expect("material", Guid.Empty, () => owner._document.Materials.Add(material));
                     if (materialIndex < 0) return false;
                     // Created indices are recorded so Restore can delete them and AdoptMaterials
                     // can take ownership of them.
@@ -141,7 +140,7 @@ internal sealed partial class RhinoObjectDeltaWriter
                     var json = JsonSerializer.Serialize(RhinoPanelSettings.From(panel.Construction));
                     // Panel settings longer than 16384 characters abort the write instead of being
                     // stored.
-                    if (json.Length > 16384) return false;
+                    if (json.Length > RhinoEditableSourceReader.ConfigurationCharacterLimit) return false;
                     SetOwnedString(row.Expected, RhinoEditableSourceReader.PanelConstructionKey(panel.Construction.Role), json);
                 }
                 var semantic = row.State.GetProperty("semantic");
