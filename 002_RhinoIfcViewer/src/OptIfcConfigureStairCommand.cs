@@ -137,7 +137,7 @@ public sealed class OptIfcConfigureStairCommand : Command
                 for (var index = 0; index < meshes.Length; index++)
                 {
                     var mesh = meshes[index]; var role = parts[index].Role;
-                    int? treads = null, risers = null; double? riser = null, tread = null;
+                    int? risers = null, treads = null; double? riser = null, tread = null;
                     if (role == ArchitecturalStairRole.Flight)
                     {
                         var measured = ArchitecturalStairGeometry.Measure(mesh.VerticesMetres, mesh.Triangles)
@@ -146,7 +146,7 @@ public sealed class OptIfcConfigureStairCommand : Command
                         // The user may accept the measured count or one more, and nothing else.
                         if (RhinoGet.GetInteger($"Number of risers for {mesh.Name}", false, ref n, measured.Treads, measured.Treads + 1) is not Result.Success)
                             return Result.Cancel;
-                        treads = n; risers = measured.Treads; riser = measured.RiserM; tread = measured.TreadM;
+                        risers = n; treads = measured.Treads; riser = measured.RiserM; tread = measured.TreadM;
                     }
                     var points = mesh.VerticesMetres.Select(Comb).ToArray();
                     var minimum = new Vertex3(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
@@ -156,7 +156,7 @@ public sealed class OptIfcConfigureStairCommand : Command
                     var previousPart = previous?.Parts.SingleOrDefault(part => part.Id == mesh.SourceId);
                     assignments.Add(new(mesh.SourceId, role, previousPart?.TypeId ?? Guid.NewGuid(),
                         previousPart?.TypeName ?? $"{role} - {name}", minimum, maximum,
-                        treads, risers, riser, tread) { TypeAppearance = previousPart?.TypeAppearance ?? mesh.EditableSource!.Appearance });
+                        risers, treads, riser, tread) { TypeAppearance = previousPart?.TypeAppearance ?? mesh.EditableSource!.Appearance });
                 }
                 // Reusing the previous ids keeps a reconfigured stair the same entity across
                 // exports.
