@@ -26,7 +26,7 @@ new(StringComparer.Ordinal);private bool _valid=true;
         // 300000 bytes needs (300000+131071)/131072 = 3 chunks, and the 8 MiB cap allows at most
         // 64.
         if(header.ByteLength is<1 or>ReverseDeltaProtocol.BatchBytes||
-header.ChunkCount is<1 or>64||
+header.ChunkCount is<1 or>ReverseDeltaProtocol.Chunks||
 header.ChunkCount!=(header.ByteLength+ReverseSyncProtocol.ChunkBytes-1)/ReverseSyncProtocol.ChunkBytes||
 header.RequestId.Length is<1 or>80||!Hex(header.PayloadDigest))return false;
         lock(_gate){ExpireLocked(now);if(!_valid||!current||_execution!=null||_receipts.ContainsKey(header.RequestId))return false;
