@@ -154,12 +154,12 @@ internal sealed partial class RhinoObjectDeltaWriter : INativeReverseBinding, ID
                         - leaves[0].GetProperty("min")[1].GetDouble();
                     // A pair of leaves may overlap by at most the tolerance and must share the
                     // same front face.
-                    if ((leaves.Length == 2
+                    if (leaves.Length == 2
                         && ((leaves[0].GetProperty("max")[0].GetDouble()
                         > leaves[1].GetProperty("min")[0].GetDouble()
                         + source.ToleranceMetres)
                         || !Near(leaves[0].GetProperty("min")[1].GetDouble(),
-                            leaves[1].GetProperty("min")[1].GetDouble()))))
+                            leaves[1].GetProperty("min")[1].GetDouble())))
                     {
                         return false;
                     }
