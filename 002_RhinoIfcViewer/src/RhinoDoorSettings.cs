@@ -46,7 +46,7 @@ internal static class RhinoDoorSettings {
             var doors = JsonSerializer.Deserialize<ArchitecturalDoor[]>(raw, new JsonSerializerOptions { MaxDepth = 8 });
             // Accepted only when the array is non-null, has at most 256 entries, every entry is
             // non-null and valid, and every Id is distinct.
-            if (doors is not null && doors.Length <= 256 && doors.All(static row => row?.IsValid() == true) && doors.Select(static row => row.Id).Distinct().Count() == doors.Length) return Array.AsReadOnly(doors);
+            if (doors is not null && doors.Length <= ArchitecturalDoor.MaximumDoors && doors.All(static row => row?.IsValid() == true) && doors.Select(static row => row.Id).Distinct().Count() == doors.Length) return Array.AsReadOnly(doors);
         } catch (JsonException) { }
         throw new InvalidOperationException("The document's door ownership definition is invalid.");
     }

@@ -36,7 +36,7 @@ internal static class RhinoStairSettings
             var stairs = JsonSerializer.Deserialize<ArchitecturalStair[]>(raw, new JsonSerializerOptions { MaxDepth = 14 });
             // Stair ids must be unique, and part ids must be unique across all stairs, not just
             // within one stair. An empty array passes.
-            if (stairs is { Length: <= 128 } &&
+            if (stairs is { Length: <= ArchitecturalStair.MaximumStairs } &&
                 stairs.All(value => value is not null && value.IsValid()) &&
                 stairs.Select(value => value.Id).Distinct().Count() == stairs.Length &&
                 stairs.SelectMany(value => value.Parts.Select(part => part.Id)).Distinct().Count() ==

@@ -74,7 +74,7 @@ internal static class RhinoWindowSettings
                 raw, new JsonSerializerOptions { MaxDepth = 8 });
             // Requires at most 256 valid rows with distinct Ids; malformed JSON gets the same
             // error.
-            if (value is not null && value.Length <= 256 &&
+            if (value is not null && value.Length <= ArchitecturalWindow.MaximumWindows &&
                 value.All(row => row is not null && row.IsValid()) &&
                 value.Select(row => row.Id).Distinct().Count() == value.Length)
                 return Array.AsReadOnly(value);
